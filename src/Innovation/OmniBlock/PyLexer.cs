@@ -196,14 +196,19 @@ namespace Innovation.OmniBlock
             if (width < currentTop)
             {
                 // 找到匹配的缩进级别
+                int popped = 0;
                 while (m_indentStack.Count > 1 && m_indentStack[m_indentStack.Count - 1] > width)
+                {
                     m_indentStack.RemoveAt(m_indentStack.Count - 1);
+                    popped++;
+                }
                 int top = m_indentStack[m_indentStack.Count - 1];
                 if (top != width)
                     throw PyError.Syntax("缩进不一致", m_line);
-                // Only the stack's top is unwound per line: popping from 8 and 4 back to 0 pops
-                // two levels but yields a single Dedent, so a caller counting Dedent tokens sees
-                // one block end here, not two.
+                // One Dedent per closed level: popping from 8 and 4 back to 0 yields two, so the
+                // parser sees each block end.
+                for (int i = 1; i < popped; i++)
+                    m_pending.Enqueue(new PyToken { Kind = PyTokenKind.Dedent, Text = "", Line = m_line, IndentWidth = width });
                 return new PyToken { Kind = PyTokenKind.Dedent, Text = "", Line = m_line, IndentWidth = width };
             }
             return null;

@@ -1,0 +1,39 @@
+// The host example's screen: the active hierarchy, each object with its components.
+using System.Text;
+using UnityEngine;
+
+namespace Host
+{
+    public static class Tree
+    {
+        public static string Print(string path)
+        {
+            var sb = new StringBuilder();
+            if (path != null)
+            {
+                GameObject go = GameObject.Find("/" + path.Trim('/'));
+                if (go == null) return "not found: " + path + "\n";
+                Write(go.transform, 0, sb);
+                return sb.ToString();
+            }
+            foreach (GameObject root in Player.Roots())
+                if (root.activeSelf) Write(root.transform, 0, sb);
+            return sb.ToString();
+        }
+
+        private static void Write(Transform t, int depth, StringBuilder sb)
+        {
+            sb.Append(' ', depth * 2).Append(t.name);
+            var parts = new StringBuilder();
+            foreach (Component c in t.GetComponents<Component>())
+            {
+                if (c is Transform) continue;
+                parts.Append(parts.Length > 0 ? ", " : "").Append(c.GetType().Name);
+            }
+            if (parts.Length > 0) sb.Append(" [").Append(parts).Append(']');
+            sb.Append('\n');
+            for (int i = 0; i < t.childCount; i++)
+                if (t.GetChild(i).gameObject.activeSelf) Write(t.GetChild(i), depth + 1, sb);
+        }
+    }
+}
