@@ -33,12 +33,36 @@ namespace Host
                     Player.Frame();
                     Console.WriteLine("pressed " + key);
                     return true;
+                case "place":
+                    Place(a);
+                    return true;
+                case "play":
+                    Scene.Level.SetGameState(LevelManager.GameState.Running);
+                    Console.WriteLine("running: " + Scene.Level.ContraptionRunning.Parts.Count + " parts");
+                    return true;
+                case "build":
+                    Scene.Level.SetGameState(LevelManager.GameState.Building);
+                    Console.WriteLine("building: " + Scene.Level.ContraptionProto.Parts.Count + " parts");
+                    return true;
                 case "quit":
                     return false;
                 default:
                     Console.WriteLine("unknown command: " + a[0]);
                     return true;
             }
+        }
+
+        /// <summary>place PARTTYPE X Y [LAYER]: the build screen drops a part of its palette on a cell.</summary>
+        private static void Place(string[] a)
+        {
+            BasePart.PartType type = Scene.ParsePartType(a[1]);
+            int x = int.Parse(a[2]), y = int.Parse(a[3]);
+            Contraption contraption = Scene.Level.ContraptionProto;
+            if (a.Length > 4) contraption.ActiveLayer = int.Parse(a[4]);
+            BasePart part = Scene.Level.ConstructionUI.PlacePart(type, x, y);
+            Console.WriteLine(part != null
+                ? "placed " + type + " at (" + x + ", " + y + ") layer " + part.LayerIndex
+                : "cannot place " + type + " at (" + x + ", " + y + ")");
         }
     }
 }

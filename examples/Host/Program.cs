@@ -47,13 +47,14 @@ namespace Host
         /// <summary>The mod's assembly, as the game loads it.</summary>
         public static Assembly Mod => Assembly.Load("Innovation");
 
-        /// <summary>Starts the player as Unity does: the start-up methods in order, the scene, then AfterSceneLoad.</summary>
+        /// <summary>Starts the player as Unity does: the start-up methods in order, the construction scene, then AfterSceneLoad.</summary>
         public static void Boot()
         {
             Player.RunInitializers(Mod, RuntimeInitializeLoadType.SubsystemRegistration);
             Player.RunInitializers(Mod, RuntimeInitializeLoadType.AfterAssembliesLoaded);
             Player.RunInitializers(Mod, RuntimeInitializeLoadType.BeforeSplashScreen);
             Player.RunInitializers(Mod, RuntimeInitializeLoadType.BeforeSceneLoad);
+            Scene.Build();
             Player.RunInitializers(Mod, RuntimeInitializeLoadType.AfterSceneLoad);
         }
 

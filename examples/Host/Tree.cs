@@ -17,7 +17,7 @@ namespace Host
                 return sb.ToString();
             }
             foreach (GameObject root in Player.Roots())
-                if (root.activeSelf) Write(root.transform, 0, sb);
+                if (root.activeSelf && (root.hideFlags & HideFlags.HideInHierarchy) == 0) Write(root.transform, 0, sb);
             return sb.ToString();
         }
 
@@ -31,6 +31,10 @@ namespace Host
                 parts.Append(parts.Length > 0 ? ", " : "").Append(c.GetType().Name);
             }
             if (parts.Length > 0) sb.Append(" [").Append(parts).Append(']');
+            BasePart part = t.GetComponent<BasePart>();
+            if (part != null)
+                sb.Append(" cell (").Append(part.m_coordX).Append(", ").Append(part.m_coordY).Append(") layer ").Append(part.LayerIndex)
+                  .Append(" at ").Append(t.position.ToString("F2"));
             sb.Append('\n');
             for (int i = 0; i < t.childCount; i++)
                 if (t.GetChild(i).gameObject.activeSelf) Write(t.GetChild(i), depth + 1, sb);

@@ -90,13 +90,4 @@ namespace UnityEngine
         public Transform transform => collider != null ? collider.transform : null;
         public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
-
-    public class Rigidbody : Component
-    {
-        public float mass { get; set; } = 1f;
-        public bool useGravity { get; set; } = true;
-        public bool isKinematic { get; set; }
-        public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
-    }
 }

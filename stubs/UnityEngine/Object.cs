@@ -112,6 +112,13 @@ namespace UnityEngine
         private static Object CloneWith(Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
         {
             if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
+            long start = System.Diagnostics.Stopwatch.GetTimestamp();
+            try { return CloneObject(original, parent, worldPositionStays, position, rotation); }
+            finally { Profiling.Recorder.Sample("Instantiate", start); }
+        }
+
+        private static Object CloneObject(Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
+        {
             GameObject sourceObject = original as GameObject ?? (original as Component)?.gameObject;
             if (sourceObject == null)
             {

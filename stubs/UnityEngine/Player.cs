@@ -82,6 +82,17 @@ namespace UnityEngine
 
         internal static IEnumerable<GameObject> AllGameObjects() => s_gameObjects.ToArray();
 
+        /// <summary>Live objects: game objects, their components and the assets.</summary>
+        public static long LiveObjectCount
+        {
+            get
+            {
+                long n = s_assets.Count;
+                foreach (GameObject go in s_gameObjects) n += 1 + go.m_Components.Count;
+                return n;
+            }
+        }
+
         internal static IEnumerable<Object> FindAll(Type type, bool includeInactive)
         {
             foreach (GameObject go in s_gameObjects.ToArray())
@@ -156,7 +167,9 @@ namespace UnityEngine
             {
                 if (pair.Value < 0f ? timedOnly : Time.time < pair.Value) continue;
                 s_destroyQueue.Remove(pair);
+                long start = System.Diagnostics.Stopwatch.GetTimestamp();
                 pair.Key.DestroyNow();
+                Profiling.Recorder.Sample("Destroy", start);
             }
         }
 
@@ -279,6 +292,7 @@ namespace UnityEngine
             s_invokes.Clear();
             QuitRequested = false;
             Time.s_time = Time.s_fixedTime = Time.s_unscaledTime = Time.s_fixedUnscaledTime = 0f;
+            Time.s_frameCount = 0;
             Time.timeScale = 1f;
             Time.fixedDeltaTime = 0.02f;
             Input.Clear();

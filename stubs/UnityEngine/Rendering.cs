@@ -61,6 +61,14 @@ namespace UnityEngine
         }
     }
 
+    public class Font : Object
+    {
+        public Font() { }
+        public Font(string name) { this.name = name; }
+        public Material material { get; set; }
+        public int fontSize { get; set; }
+    }
+
     public class Shader : Object
     {
         public static Shader Find(string name) => new Shader { name = name };

@@ -33,5 +33,30 @@ namespace Innovation.Tests
                 output = sw.ToString();
             }
         }
+
+        /// <summary>Starts the program on that data folder (a new one when null); the player stays up after.</summary>
+        internal static string Boot(string dataDir = null)
+        {
+            dataDir = dataDir ?? NewDataDir();
+            Run("quit\n", out _, "--data", dataDir);
+            return dataDir;
+        }
+
+        /// <summary>Runs frames with the console captured; returns what was logged.</summary>
+        internal static string Frames(int count, float deltaTime = 1f / 60f)
+        {
+            TextWriter oldOut = Console.Out;
+            var sw = new StringWriter();
+            Console.SetOut(sw);
+            try
+            {
+                for (int i = 0; i < count; i++) Player.Frame(deltaTime);
+            }
+            finally
+            {
+                Console.SetOut(oldOut);
+            }
+            return sw.ToString();
+        }
     }
 }

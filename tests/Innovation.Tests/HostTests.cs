@@ -11,7 +11,7 @@ namespace Innovation.Tests
 
             Assert.Equal(0, rc);
             Assert.Contains("host ready", output);
-            Assert.Contains("> frames 3\nframe 3,", output);
+            Assert.Contains("\nframe 3, time 0.05\n", output);
             Assert.Contains("> tree\n", output);
             Assert.EndsWith("host quit\n", output);
         }

@@ -1,0 +1,1 @@
+Placeholder for the shader asset Unlit_ColorTransparent (no renderer here).

@@ -1,0 +1,68 @@
+// Stand-in for the game's ConstructionUI: the build screen, its palette of parts (PartDescriptors)
+// and placing a part into the contraption at a cell of the active layer.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class ConstructionUI : WPFMonoBehaviour
+{
+    public class PartDesc
+    {
+        public BasePart part;
+        public int useCount;
+        public int maxCount = -1;
+
+        /// <summary>How many of the part the contraption uses.</summary>
+        public int CurrentCount => useCount;
+    }
+
+    public List<PartDesc> PartDescriptors { get; } = new List<PartDesc>();
+
+    /// <summary>Set while another panel owns the pointer: the build screen then takes no input.</summary>
+    public bool DisableFunctionality { get; set; }
+
+    private LevelManager Level => levelManager;
+
+    public PartDesc FindPartDesc(BasePart.PartType type)
+    {
+        foreach (PartDesc d in PartDescriptors)
+            if (d.part != null && d.part.m_partType == type) return d;
+        return null;
+    }
+
+    /// <summary>
+    /// Instantiates the template into the contraption at that cell of the active layer; null
+    /// while viewing all layers or where the cell is taken or outside the grid.
+    /// </summary>
+    public BasePart SetPartAt(int x, int y, BasePart template, bool sendEvents)
+    {
+        Contraption contraption = Level.ContraptionProto;
+        if (template == null || contraption == null || contraption.IsViewingAllLayers) return null;
+        if (!Level.CanPlacePartAtGridCell(x, y) || contraption.FindPartAt(x, y, contraption.ActiveLayer) != null) return null;
+        GameObject go = Instantiate(template.gameObject, contraption.transform);
+        // A custom part's template is kept inactive; its copy in the contraption is live.
+        go.SetActive(true);
+        BasePart part = go.GetComponent<BasePart>();
+        part.name = template.name;
+        part.m_coordX = x;
+        part.m_coordY = y;
+        part.LayerIndex = contraption.ActiveLayer;
+        part.transform.localPosition = new Vector3(x, y, part.m_ZOffset);
+        part.RefreshPhysicsLayer();
+        contraption.AddPart(part);
+        if (sendEvents) EventManager.Send(new PartPlacedEvent(part.m_partType, part.m_partTier, part.transform.position));
+        return part;
+    }
+
+    /// <summary>What the build screen does when the player drops a part of the palette on a cell.</summary>
+    public BasePart PlacePart(BasePart.PartType type, int x, int y)
+    {
+        PartDesc desc = FindPartDesc(type);
+        if (desc == null || DisableFunctionality) return null;
+        BasePart part = SetPartAt(x, y, desc.part, true);
+        if (part == null) return null;
+        desc.useCount++;
+        part.OnPartPlaced();
+        EventManager.Send(new PartCountChanged(type, desc.CurrentCount));
+        return part;
+    }
+}
