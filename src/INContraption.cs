@@ -67,6 +67,21 @@ public class INContraption
         return null;
     }
 
+    /// <summary>
+    /// 把建造中的载具存盘：每个零件连同它的覆盖值经 <see cref="PartPhysicsOverride.AddPartTo" /> 写进游戏的存档数据。
+    /// </summary>
+    public static void SaveContraption()
+    {
+        LevelManager level = WPFMonoBehaviour.levelManager;
+        if (level == null || level.ContraptionProto == null) return;
+        ContraptionDataset dataset = new ContraptionDataset();
+        foreach (BasePart part in GetAllParts())
+        {
+            PartPhysicsOverride.AddPartTo(dataset, part);
+        }
+        level.WriteContraption(dataset);
+    }
+
     /// <summary>挂在载具对象上的模组模块。</summary>
     public List<INBehaviour> GetBehaviours()
     {

@@ -7,7 +7,7 @@ using UnityEngine;
 public static class INUnity
 {
     /// <summary>
-    /// 模组数据目录（玩家持久化目录下的 Innovation）；<see cref="InitializeRoot" /> 之前为 null。
+    /// 数据根目录，即玩家的持久化目录（游戏的 Addons、contraptions 等都在其下）；<see cref="InitializeRoot" /> 之前为 null。
     /// </summary>
     public static string DataPath { get; private set; }
 
@@ -40,7 +40,7 @@ public static class INUnity
     [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
     public static void InitializeRoot()
     {
-        DataPath = Path.Combine(Application.persistentDataPath, "Innovation");
+        DataPath = Application.persistentDataPath;
         Directory.CreateDirectory(SettingsPath);
         INSettings.Reload();
     }

@@ -44,6 +44,18 @@ namespace Host
                     Scene.Level.SetGameState(LevelManager.GameState.Building);
                     Console.WriteLine("building: " + Scene.Level.ContraptionProto.Parts.Count + " parts");
                     return true;
+                case "pointer":
+                    Pointer(a[1], Program.ParseFloat(a[2]), Program.ParseFloat(a[3]));
+                    return true;
+                case "save":
+                    INContraption.SaveContraption();
+                    Console.WriteLine("saved " + Scene.Level.ContraptionProto.Parts.Count + " parts to " + Scene.Level.ContraptionPath);
+                    return true;
+                case "load":
+                    Console.WriteLine(Scene.Level.LoadContraption()
+                        ? "loaded " + Scene.Level.ContraptionProto.Parts.Count + " parts"
+                        : "nothing to load");
+                    return true;
                 case "quit":
                     return false;
                 default:
@@ -52,14 +64,27 @@ namespace Host
             }
         }
 
-        /// <summary>place PARTTYPE X Y [LAYER]: the build screen drops a part of its palette on a cell.</summary>
+        /// <summary>pointer down|move|up X Y: the mouse at that screen pixel, pressed, moved or released; one frame runs.</summary>
+        private static void Pointer(string action, float x, float y)
+        {
+            Input.mousePosition = new Vector3(x, y, 0f);
+            if (action == "down") Input.PressKey(KeyCode.Mouse0);
+            else if (action == "up") Input.ReleaseKey(KeyCode.Mouse0);
+            Player.Frame();
+            GuiManager.Pointer p = GuiManager.GetPointer();
+            Console.WriteLine("pointer " + action + " at (" + x + ", " + y + ")" + (p.widget != null ? " on " + p.widget.name : ""));
+        }
+
+        /// <summary>place PARTTYPE[:CUSTOMINDEX] X Y [LAYER]: the build screen drops a part of its palette on a cell.</summary>
         private static void Place(string[] a)
         {
-            BasePart.PartType type = Scene.ParsePartType(a[1]);
+            string[] kind = a[1].Split(':');
+            BasePart.PartType type = Scene.ParsePartType(kind[0]);
+            int custom = kind.Length > 1 ? int.Parse(kind[1]) : 0;
             int x = int.Parse(a[2]), y = int.Parse(a[3]);
             Contraption contraption = Scene.Level.ContraptionProto;
             if (a.Length > 4) contraption.ActiveLayer = int.Parse(a[4]);
-            BasePart part = Scene.Level.ConstructionUI.PlacePart(type, x, y);
+            BasePart part = Scene.Level.ConstructionUI.PlacePart(type, x, y, custom);
             Console.WriteLine(part != null
                 ? "placed " + type + " at (" + x + ", " + y + ") layer " + part.LayerIndex
                 : "cannot place " + type + " at (" + x + ", " + y + ")");

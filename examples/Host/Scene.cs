@@ -18,15 +18,27 @@ namespace Host
             prefabs.SetActive(false);
             AddPart<Frame>(data, prefabs, BasePart.PartType.WoodenFrame, 1f);
             AddPart<BoxFrame>(data, prefabs, BasePart.PartType.BoxFrame, 1.5f);
-            AddPart<MotorWheel>(data, prefabs, BasePart.PartType.MotorWheel, 1f);
-            AddPart<OffRoadWheel>(data, prefabs, BasePart.PartType.OffRoadWheel, 1.2f);
-            AddPart<StickyWheel>(data, prefabs, BasePart.PartType.StickyWheel, 1f);
+            AddPart<MotorWheel>(data, prefabs, BasePart.PartType.MotorWheel, 1f, PrimitiveType.Sphere);
+            AddPart<OffRoadWheel>(data, prefabs, BasePart.PartType.OffRoadWheel, 1.2f, PrimitiveType.Sphere);
+            AddPart<StickyWheel>(data, prefabs, BasePart.PartType.StickyWheel, 1f, PrimitiveType.Sphere);
             AddPart<Rocket>(data, prefabs, BasePart.PartType.Rocket, 0.5f);
             AddPart<Umbrella>(data, prefabs, BasePart.PartType.Umbrella, 0.5f);
             AddPart<Spring>(data, prefabs, BasePart.PartType.Spring, 0.5f);
             AddPart<FanPropeller>(data, prefabs, BasePart.PartType.FanPropeller, 0.5f);
             AddPart<SuperMagnet>(data, prefabs, BasePart.PartType.SuperMagnet, 1f);
-            AddPart<BasePart>(data, prefabs, BasePart.PartType.Egg, 0.5f);
+            GameObject balloon = AddPart<Balloon>(data, prefabs, BasePart.PartType.Balloon, 0.2f);
+            SetSerialized(balloon.AddComponent<PartLevitation>(), ("force", 4f), ("enclosedForce", 8f));
+            GameObject egg = AddPart<Egg>(data, prefabs, BasePart.PartType.Egg, 0.5f);
+            // The special eggs are the egg's custom parts 1 to 4 (EggManager.EggType).
+            var eggs = new CustomPartInfo(BasePart.PartType.Egg, new System.Collections.Generic.List<BasePart>());
+            for (int i = 1; i <= 4; i++)
+            {
+                GameObject variant = UnityEngine.Object.Instantiate(egg, prefabs.transform);
+                variant.name = "Part_Egg_" + (EggManager.EggType)i;
+                variant.GetComponent<Egg>().customPartIndex = i;
+                eggs.PartList.Add(variant.GetComponent<Egg>());
+            }
+            data.m_customParts.Add(eggs);
 
             new GameObject("GameManager").AddComponent<GameManager>().m_gameData = data;
             new GameObject("GuiManager").AddComponent<GuiManager>();
@@ -49,10 +61,10 @@ namespace Host
             Level.ContraptionProto = new GameObject("Contraption").AddComponent<Contraption>();
         }
 
-        /// <summary>A part prefab: a unit cube (mesh, renderer, box collider) with the part's script.</summary>
-        private static void AddPart<T>(GameData data, GameObject holder, BasePart.PartType type, float mass) where T : BasePart
+        /// <summary>A part prefab: a unit cube (or a sphere for wheels) with its mesh, renderer and collider, and the part's script.</summary>
+        private static GameObject AddPart<T>(GameData data, GameObject holder, BasePart.PartType type, float mass, PrimitiveType shape = PrimitiveType.Cube) where T : BasePart
         {
-            GameObject go = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            GameObject go = GameObject.CreatePrimitive(shape);
             go.name = "Part_" + type;
             go.transform.SetParent(holder.transform, false);
             go.GetComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Unlit/Texture")) { name = type.ToString() };
@@ -60,6 +72,15 @@ namespace Host
             part.m_partType = type;
             part.m_mass = mass;
             data.m_parts.Add(go);
+            return go;
+        }
+
+        /// <summary>A prefab's serialized values, as the game's prefab holds them.</summary>
+        private static void SetSerialized(Component component, params (string Field, object Value)[] values)
+        {
+            foreach (var v in values)
+                component.GetType().GetField(v.Field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)
+                    .SetValue(component, v.Value);
         }
 
         public static BasePart.PartType ParsePartType(string name)

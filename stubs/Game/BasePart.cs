@@ -10,8 +10,11 @@ public class BasePart : WPFMonoBehaviour, IBasePart
     public enum PartType
     {
         Unknown, WoodenFrame, MetalFrame, BoxFrame, Egg, MotorWheel, OffRoadWheel, StickyWheel, Rocket,
-        Umbrella, PoweredUmbrella, Spring, Fan, FanPropeller, SuperMagnet,
+        Umbrella, PoweredUmbrella, Spring, Fan, FanPropeller, SuperMagnet, Balloon, Marker,
     }
+
+    /// <summary>Where a part's effect points.</summary>
+    public enum Direction { Right, Up, Left, Down }
 
     public enum PartTier { Common, Rare, Epic, Legendary }
 
@@ -43,7 +46,7 @@ public class BasePart : WPFMonoBehaviour, IBasePart
     public BasePart enclosedInto;
     public BasePart enclosedPart;
     [SerializeField] protected bool m_enabled;
-    [SerializeField] private int m_layerIndex;
+    [SerializeField] private int m_layerIndex = 1;
     [SerializeField] private int m_generationIndex;
 
     public PartType Type => m_partType;
@@ -54,7 +57,7 @@ public class BasePart : WPFMonoBehaviour, IBasePart
     public bool Flipped => m_flipped;
     /// <summary>Index of the part in its contraption.</summary>
     public int Index => contraption != null ? contraption.Parts.IndexOf(this) : -1;
-    /// <summary>Build layer of the part (multi-layer building).</summary>
+    /// <summary>Build layer of the part (multi-layer building), counted from 1.</summary>
     public int LayerIndex { get => m_layerIndex; set => m_layerIndex = value; }
     /// <summary>Slot of the part map it takes in its cell: 0, or 1 for a part enclosed in another.</summary>
     public int GenerationIndex { get => m_generationIndex; set => m_generationIndex = value; }
@@ -90,12 +93,26 @@ public class BasePart : WPFMonoBehaviour, IBasePart
     public void ProcessTouch() => OnTouch();
     protected virtual void OnTouch() { }
 
+    /// <summary>The direction the part's effect points, from its rotation.</summary>
+    public Direction EffectDirection()
+    {
+        switch (m_gridRotation)
+        {
+            case GridRotation.Deg_90: return Direction.Up;
+            case GridRotation.Deg_180: return Direction.Left;
+            case GridRotation.Deg_270: return Direction.Down;
+            default: return Direction.Right;
+        }
+    }
+
     public List<Rigidbody> GetRigidbodies() => new List<Rigidbody>(GetComponentsInChildren<Rigidbody>());
 
     public void SetRotation(GridRotation rotation)
     {
         m_gridRotation = rotation;
         transform.localRotation = Quaternion.Euler(0f, 0f, RotationAngle(rotation));
+        // The mod keeps its own extra turn on top of the game's orientation.
+        PartPhysicsOverride.NotifyGameRotation(this);
     }
 
     public void SetFlipped(bool flipped)
@@ -123,7 +140,7 @@ public class BasePart : WPFMonoBehaviour, IBasePart
     /// <summary>Physics layer of the part and its children follows its build layer.</summary>
     public void RefreshPhysicsLayer()
     {
-        int layer = Contraption.PartPhysicsLayer + m_layerIndex;
+        int layer = Contraption.PartPhysicsLayer + m_layerIndex - 1;
         foreach (Transform t in GetComponentsInChildren<Transform>(true)) t.gameObject.layer = layer;
     }
 }

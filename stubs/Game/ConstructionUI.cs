@@ -31,13 +31,15 @@ public class ConstructionUI : WPFMonoBehaviour
 
     /// <summary>
     /// Instantiates the template into the contraption at that cell of the active layer; null
-    /// while viewing all layers or where the cell is taken or outside the grid.
+    /// while viewing all layers, outside the grid, or where the cell is taken (a part that can be
+    /// enclosed goes into an empty box frame there).
     /// </summary>
     public BasePart SetPartAt(int x, int y, BasePart template, bool sendEvents)
     {
         Contraption contraption = Level.ContraptionProto;
-        if (template == null || contraption == null || contraption.IsViewingAllLayers) return null;
-        if (!Level.CanPlacePartAtGridCell(x, y) || contraption.FindPartAt(x, y, contraption.ActiveLayer) != null) return null;
+        if (template == null || contraption == null || contraption.IsViewingAllLayers || !Level.CanPlacePartAtGridCell(x, y)) return null;
+        BasePart box = contraption.FindPartAt(x, y, contraption.ActiveLayer);
+        if (box != null && (!(box is BoxFrame) || box.enclosedPart != null || !template.CanBeEnclosed())) return null;
         GameObject go = Instantiate(template.gameObject, contraption.transform);
         // A custom part's template is kept inactive; its copy in the contraption is live.
         go.SetActive(true);
@@ -46,6 +48,12 @@ public class ConstructionUI : WPFMonoBehaviour
         part.m_coordX = x;
         part.m_coordY = y;
         part.LayerIndex = contraption.ActiveLayer;
+        if (box != null)
+        {
+            part.GenerationIndex = 1;
+            part.enclosedInto = box;
+            box.enclosedPart = part;
+        }
         part.transform.localPosition = new Vector3(x, y, part.m_ZOffset);
         part.RefreshPhysicsLayer();
         contraption.AddPart(part);
@@ -53,12 +61,12 @@ public class ConstructionUI : WPFMonoBehaviour
         return part;
     }
 
-    /// <summary>What the build screen does when the player drops a part of the palette on a cell.</summary>
-    public BasePart PlacePart(BasePart.PartType type, int x, int y)
+    /// <summary>What the build screen does when the player drops a part of the palette (or one of its custom variants) on a cell.</summary>
+    public BasePart PlacePart(BasePart.PartType type, int x, int y, int customPartIndex = 0)
     {
         PartDesc desc = FindPartDesc(type);
         if (desc == null || DisableFunctionality) return null;
-        BasePart part = SetPartAt(x, y, desc.part, true);
+        BasePart part = SetPartAt(x, y, gameData.GetCustomPart(type, customPartIndex), true);
         if (part == null) return null;
         desc.useCount++;
         part.OnPartPlaced();

@@ -7,7 +7,7 @@ using UnityEngine;
 
 public class Contraption : WPFMonoBehaviour
 {
-    /// <summary>Physics layer of build layer 0; layer n uses this plus n.</summary>
+    /// <summary>Physics layer of build layer 1; layer n uses this plus n - 1.</summary>
     public const int PartPhysicsLayer = 8;
 
     public class JointConnection
@@ -21,13 +21,14 @@ public class Contraption : WPFMonoBehaviour
     [NonSerialized] private Dictionary<(int, int, int, int), BasePart> m_partMap;
     [NonSerialized] private readonly List<JointConnection> m_jointMap = new List<JointConnection>();
     [NonSerialized] private int m_componentCount;
+    [NonSerialized] private readonly Dictionary<(BasePart.PartType, BasePart.Direction), int> m_oneShotParts = new Dictionary<(BasePart.PartType, BasePart.Direction), int>();
 
     public List<BasePart> Parts => m_parts;
     public List<JointConnection> JointMap => m_jointMap;
     public bool IsRunning { get; private set; }
     /// <summary>Raised on every change of the parts or joints.</summary>
     public int StructureVersion { get; private set; }
-    public int ActiveLayer { get; set; }
+    public int ActiveLayer { get; set; } = 1;
     public bool IsViewingAllLayers { get; set; }
     public int ConnectedComponentCount => m_componentCount;
     public event Action ConnectedComponentsChanged;
@@ -97,21 +98,64 @@ public class Contraption : WPFMonoBehaviour
         return list;
     }
 
+    /// <summary>Puts the part back on its cell.</summary>
+    public void AutoAlign(BasePart part)
+    {
+        part.transform.localPosition = new Vector3(part.m_coordX, part.m_coordY, part.m_ZOffset);
+    }
+
+    /// <summary>The parts around a cell redraw their connections.</summary>
+    public void RefreshNeighboursVisual(int x, int y) => RefreshNeighboursVisual(x, y, ActiveLayer);
+
+    public void RefreshNeighboursVisual(int x, int y, int layer)
+    {
+        foreach (var d in new[] { (0, 0), (1, 0), (-1, 0), (0, 1), (0, -1) })
+        {
+            BasePart n = FindPartAt(x + d.Item1, y + d.Item2, layer);
+            if (n != null) n.OnChangeConnections();
+        }
+    }
+
+    /// <summary>Every part redraws its connections.</summary>
+    public void RefreshConnections()
+    {
+        foreach (BasePart p in m_parts) if (p != null) p.OnChangeConnections();
+    }
+
+    /// <summary>Counts the parts that fire once (per type and direction) while running.</summary>
+    public void ChangeOneShotPartAmount(BasePart.PartType type, BasePart.Direction direction, int amount)
+    {
+        m_oneShotParts.TryGetValue((type, direction), out int n);
+        m_oneShotParts[(type, direction)] = n + amount;
+    }
+
+    public int GetOneShotPartAmount(BasePart.PartType type, BasePart.Direction direction)
+        => m_oneShotParts.TryGetValue((type, direction), out int n) ? n : 0;
+
     // ------------------------------------------------------------ running
 
-    /// <summary>The level starts: bodies, Initialize, joints between neighbours, PostInitialize.</summary>
+    /// <summary>The level starts: bodies, Initialize, joints between neighbours, PostInitialize, the optimiser.</summary>
     public void StartRunning()
     {
         IsRunning = true;
         m_parts.RemoveAll(p => p == null);
-        foreach (BasePart p in m_parts) p.EnsureRigidbody();
+        foreach (BasePart p in m_parts)
+        {
+            p.EnsureRigidbody();
+            // The game, as the mod patched it, puts each part's overrides on its new body.
+            PartPhysicsOverride.ApplyTo(p);
+        }
         foreach (BasePart p in m_parts) p.Initialize();
         var neighbours = new List<BasePart>();
+        foreach (BasePart p in m_parts)
+            if (p.enclosedInto != null) Connect(p, p.enclosedInto);
         foreach (BasePart p in m_parts)
             foreach (BasePart n in FindNeighbours(p, neighbours))
                 if (p.GetInstanceID() < n.GetInstanceID() && CanConnect(p, n)) Connect(p, n);
         RefreshConnectedComponents();
         foreach (BasePart p in m_parts) p.PostInitialize();
+        // The game (as the mod patched it) hands the running contraption to the collision optimiser.
+        gameObject.AddComponent<ContraptionPhysicsOptimizer>().Initialize(this);
         StructureVersion++;
     }
 

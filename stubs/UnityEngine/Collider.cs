@@ -7,6 +7,8 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public float contactOffset { get; set; } = 0.01f;
+        public PhysicMaterial sharedMaterial { get; set; }
+        public PhysicMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
 
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
@@ -32,6 +34,13 @@ namespace UnityEngine
                 b.Encapsulate(t.TransformPoint(center + new Vector3((i & 1) == 0 ? -h.x : h.x, (i & 2) == 0 ? -h.y : h.y, (i & 4) == 0 ? -h.z : h.z)));
             return b;
         }
+    }
+
+    public class PhysicMaterial : Object
+    {
+        public float dynamicFriction { get; set; } = 0.6f;
+        public float staticFriction { get; set; } = 0.6f;
+        public float bounciness { get; set; }
     }
 
     public class BoxCollider : Collider

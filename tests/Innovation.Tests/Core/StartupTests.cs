@@ -12,7 +12,7 @@ namespace Innovation.Tests.Core
         {
             string data = HostRun.Boot();
 
-            Assert.Equal(Path.Combine(data, "Innovation"), INUnity.DataPath);
+            Assert.Equal(data, INUnity.DataPath);
             Assert.True(Directory.Exists(INUnity.SettingsPath));
             Assert.True(INSettings.GetBool(INFeature.FrameNineSlice));
             Assert.True(INPerf.Enabled);

@@ -1,0 +1,5 @@
+// Namespaces of the game that the mod's files name in a using directive and take nothing from.
+namespace Brickshot { }
+namespace BlockPhysics { }
+namespace ShellFileDialogs { }
+namespace UnityEngine.UI { }
