@@ -3,6 +3,7 @@
 using System;
 using System.Text;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 namespace Host
 {
@@ -25,6 +26,9 @@ namespace Host
                     return true;
                 case "tree":
                     Console.Write(Tree.Print(a.Length > 1 ? line.Substring(line.IndexOf(' ') + 1) : null));
+                    return true;
+                case "click":
+                    Click(line.Substring(line.IndexOf(' ') + 1).Trim());
                     return true;
                 case "key":
                     var key = (KeyCode)Enum.Parse(typeof(KeyCode), a[1], true);
@@ -50,6 +54,26 @@ namespace Host
                     Console.WriteLine("unknown command: " + a[0]);
                     return true;
             }
+        }
+
+        /// <summary>click PATH: the event system sends a pointer click to the object's handlers, then a frame runs.</summary>
+        private static void Click(string path)
+        {
+            GameObject go = GameObject.Find("/" + path.Trim('/'));
+            if (go == null)
+            {
+                Console.WriteLine("not found: " + path);
+                return;
+            }
+            int handled = 0;
+            foreach (IPointerClickHandler handler in go.GetComponents<IPointerClickHandler>())
+            {
+                if (handler is Behaviour b && !b.isActiveAndEnabled) continue;
+                handler.OnPointerClick(new PointerEventData(null));
+                handled++;
+            }
+            Player.Frame();
+            Console.WriteLine(handled > 0 ? "clicked " + path : "nothing to click at " + path);
         }
 
         /// <summary>place PARTTYPE X Y [LAYER]: the build screen drops a part of its palette on a cell.</summary>

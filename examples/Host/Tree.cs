@@ -31,6 +31,8 @@ namespace Host
                 parts.Append(parts.Length > 0 ? ", " : "").Append(c.GetType().Name);
             }
             if (parts.Length > 0) sb.Append(" [").Append(parts).Append(']');
+            TMPro.TMP_Text text = t.GetComponent<TMPro.TMP_Text>();
+            if (text != null) sb.Append(" \"").Append(text.text.Replace("\n", "\\n")).Append('"');
             BasePart part = t.GetComponent<BasePart>();
             if (part != null)
                 sb.Append(" cell (").Append(part.m_coordX).Append(", ").Append(part.m_coordY).Append(") layer ").Append(part.LayerIndex)

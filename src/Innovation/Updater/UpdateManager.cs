@@ -20,6 +20,15 @@ namespace Innovation.Updater
 
         private UpdateCheckResult m_result;
 
+        // 每次启动检查一次：管理器挂在常驻对象上，建好面板后开始检查。
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        private static void StartOnLaunch()
+        {
+            UpdateManager manager = new GameObject("INUpdateManager").AddComponent<UpdateManager>();
+            UpdateUI.Create(manager);
+            manager.BeginCheck(null);
+        }
+
         private void Awake()
         {
             // The last Awake wins. OnDestroy clears Instance only while it still points at this
