@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Innovation.Updater;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -72,24 +73,25 @@ namespace Innovation.Tests.Updater
         }
 
         [Fact]
-        public void A_200_reply_to_a_range_request_drops_the_part_and_starts_again_from_zero()
+        public async Task A_200_reply_to_a_range_request_drops_the_part_and_starts_again_from_zero()
         {
             byte[] package = Enumerable.Range(0, 50000).Select(i => (byte)i).ToArray();
             WebApplication app = WebApplication.CreateBuilder().Build();
             app.Urls.Add("http://127.0.0.1:0");
             // A server that ignores Range.
             app.MapGet("/package.zip", () => Results.Bytes(package));
-            app.StartAsync().Wait();
+            await app.StartAsync();
             try
             {
-                List<int> retries = Download(app.Urls.First() + "/package.zip", PartWith(Junk), package.Length, out string final);
+                // Size unknown, so only the 200's rejection keeps the whole file from landing after the part.
+                List<int> retries = Download(app.Urls.First() + "/package.zip", PartWith(Junk), 0, out string final);
 
                 Assert.Equal(package, File.ReadAllBytes(final));
                 Assert.Equal(new[] { 2 }, retries);
             }
             finally
             {
-                app.StopAsync().Wait();
+                await app.StopAsync();
             }
         }
     }

@@ -94,7 +94,10 @@ namespace Innovation.Tests.Updater
             string argsFile = Path.Combine(bin, "args.txt");
             string fake = Path.Combine(bin, "powershell.exe");
             File.WriteAllText(fake, "#!/bin/sh\nprintf '%s\\n' \"$@\" > '" + argsFile + "'\n");
-            File.SetUnixFileMode(fake, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            if (!OperatingSystem.IsWindows())
+            {
+                File.SetUnixFileMode(fake, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            }
 
             WithPath(bin, delegate
             {
