@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.EventSystems: the pointer click that the host's `click` sends to the
-// handlers on an object, as the event system does for a click on it.
+// Stand-in for UnityEngine.EventSystems: the event system and the pointer click that the host's
+// `click` sends to the handlers on an object, as the event system does for a click on it.
 namespace UnityEngine.EventSystems
 {
     public interface IEventSystemHandler { }
@@ -9,7 +9,27 @@ namespace UnityEngine.EventSystems
         void OnPointerClick(PointerEventData eventData);
     }
 
-    public class EventSystem : MonoBehaviour { }
+    public abstract class UIBehaviour : MonoBehaviour { }
+
+    /// <summary>The scene's event system; the last one enabled is current.</summary>
+    public class EventSystem : UIBehaviour
+    {
+        public static EventSystem current { get; set; }
+        public GameObject currentSelectedGameObject { get; private set; }
+
+        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+
+        private void OnEnable() => current = this;
+
+        private void OnDisable()
+        {
+            if (current == this) current = null;
+        }
+    }
+
+    public class BaseInputModule : UIBehaviour { }
+
+    public class StandaloneInputModule : BaseInputModule { }
 
     public class BaseEventData
     {

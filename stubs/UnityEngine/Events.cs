@@ -23,3 +23,23 @@ namespace UnityEngine.Events
         }
     }
 }
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    [Serializable]
+    public class UnityEvent<T0>
+    {
+        [NonSerialized] private readonly List<UnityAction<T0>> m_Listeners = new List<UnityAction<T0>>();
+
+        public void AddListener(UnityAction<T0> call) => m_Listeners.Add(call);
+        public void RemoveListener(UnityAction<T0> call) => m_Listeners.Remove(call);
+        public void RemoveAllListeners() => m_Listeners.Clear();
+
+        public void Invoke(T0 arg0)
+        {
+            foreach (UnityAction<T0> call in m_Listeners.ToArray()) call(arg0);
+        }
+    }
+}

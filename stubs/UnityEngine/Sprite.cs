@@ -1,0 +1,18 @@
+// Stand-in for UnityEngine.Sprite: a region of a texture with its border (for sliced images).
+namespace UnityEngine
+{
+    public enum SpriteMeshType { FullRect, Tight }
+
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; } = 100f;
+        public Vector4 border { get; private set; }
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0,
+            SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default)
+            => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, border = border };
+    }
+}
