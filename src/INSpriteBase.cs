@@ -42,9 +42,10 @@ public abstract class INSpriteBase : MonoBehaviour
         Rect uv = m_spriteData.uv;
         Mesh mesh = new Mesh();
         mesh.name = name;
-        mesh.vertices = new[] { new Vector3(-w, -h, 0f), new Vector3(w, -h, 0f), new Vector3(-w, h, 0f), new Vector3(w, h, 0f) };
-        mesh.uv = new[] { new Vector2(uv.xMin, uv.yMin), new Vector2(uv.xMax, uv.yMin), new Vector2(uv.xMin, uv.yMax), new Vector2(uv.xMax, uv.yMax) };
-        mesh.triangles = new[] { 0, 2, 1, 2, 3, 1 };
+        // Corners bottom-left, top-left, top-right, bottom-right, as the frame visuals read them.
+        mesh.vertices = new[] { new Vector3(-w, -h, 0f), new Vector3(-w, h, 0f), new Vector3(w, h, 0f), new Vector3(w, -h, 0f) };
+        mesh.uv = new[] { new Vector2(uv.xMin, uv.yMin), new Vector2(uv.xMin, uv.yMax), new Vector2(uv.xMax, uv.yMax), new Vector2(uv.xMax, uv.yMin) };
+        mesh.triangles = new[] { 0, 1, 2, 2, 3, 0 };
         MeshFilter filter = GetComponent<MeshFilter>();
         if (filter == null) filter = gameObject.AddComponent<MeshFilter>();
         filter.sharedMesh = mesh;

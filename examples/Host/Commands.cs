@@ -56,6 +56,12 @@ namespace Host
                         ? "loaded " + Scene.Level.ContraptionProto.Parts.Count + " parts"
                         : "nothing to load");
                     return true;
+                case "omni":
+                    PartTools.Omni(a, line);
+                    return true;
+                case "override":
+                    PartTools.Override(a);
+                    return true;
                 case "quit":
                     return false;
                 default:

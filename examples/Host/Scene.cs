@@ -18,6 +18,8 @@ namespace Host
             prefabs.SetActive(false);
             AddPart<Frame>(data, prefabs, BasePart.PartType.WoodenFrame, 1f);
             AddPart<BoxFrame>(data, prefabs, BasePart.PartType.BoxFrame, 1.5f);
+            AddFrameVisuals(data.GetPart(BasePart.PartType.WoodenFrame));
+            AddFrameVisuals(data.GetPart(BasePart.PartType.BoxFrame));
             AddPart<MotorWheel>(data, prefabs, BasePart.PartType.MotorWheel, 1f, PrimitiveType.Sphere);
             AddPart<OffRoadWheel>(data, prefabs, BasePart.PartType.OffRoadWheel, 1.2f, PrimitiveType.Sphere);
             AddPart<StickyWheel>(data, prefabs, BasePart.PartType.StickyWheel, 1f, PrimitiveType.Sphere);
@@ -73,6 +75,27 @@ namespace Host
             part.m_mass = mass;
             data.m_parts.Add(go);
             return go;
+        }
+
+        /// <summary>
+        /// A frame prefab as the game's: its art a Sprite quad, the glass panels Foreground and
+        /// Background, and the mod's FrameNineSlice and FrameShape.
+        /// </summary>
+        private static void AddFrameVisuals(GameObject frame)
+        {
+            Sprite sprite = frame.AddComponent<Sprite>();
+            SetSerialized(sprite, ("m_id", frame.name));
+            sprite.RebuildMesh();
+            foreach (string panel in new[] { "Foreground", "Background" })
+            {
+                var glass = new GameObject(panel);
+                glass.transform.SetParent(frame.transform, false);
+                glass.transform.localPosition = new Vector3(0f, 0f, panel == "Foreground" ? -0.05f : 0.05f);
+                glass.AddComponent<MeshFilter>().sharedMesh = frame.GetComponent<MeshFilter>().sharedMesh;
+                glass.AddComponent<MeshRenderer>().sharedMaterial = frame.GetComponent<MeshRenderer>().sharedMaterial;
+            }
+            frame.AddComponent<Innovation.FrameNineSlice>();
+            frame.AddComponent<Innovation.FrameShape>();
         }
 
         /// <summary>A prefab's serialized values, as the game's prefab holds them.</summary>

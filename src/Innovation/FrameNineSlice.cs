@@ -93,8 +93,9 @@ namespace Innovation
 
         private void OnSettingChanged()
         {
-            // The next enabled update sees -1 and rescans, and ScanLayers restores every layer
-            // before anything is rebuilt.
+            // The originals go back now: with -1 set, the disabled update restores nothing. The
+            // next enabled update sees -1 and rescans.
+            if (m_lastChildCount >= 0) RestoreAll();
             m_lastChildCount = -1;
         }
 
@@ -293,15 +294,16 @@ namespace Innovation
             Mesh src = layer.Filter.sharedMesh;
             Vector3[] verts = src.vertices;
             Vector2[] uv = src.uv;
-            if (verts.Length != 4 || uv.Length != 4) return;
+            // The source is the quad or, at a new scale, our own grid: both span the same bounds.
+            if (verts.Length < 4 || uv.Length != verts.Length) return;
 
             float minX = verts[0].x, maxX = verts[0].x, minY = verts[0].y, maxY = verts[0].y;
-            for (int i = 1; i < 4; i++) {
+            for (int i = 1; i < verts.Length; i++) {
                 minX = Mathf.Min(minX, verts[i].x); maxX = Mathf.Max(maxX, verts[i].x);
                 minY = Mathf.Min(minY, verts[i].y); maxY = Mathf.Max(maxY, verts[i].y);
             }
             float minU = uv[0].x, maxU = uv[0].x, minV = uv[0].y, maxV = uv[0].y;
-            for (int i = 1; i < 4; i++) {
+            for (int i = 1; i < uv.Length; i++) {
                 minU = Mathf.Min(minU, uv[i].x); maxU = Mathf.Max(maxU, uv[i].x);
                 minV = Mathf.Min(minV, uv[i].y); maxV = Mathf.Max(maxV, uv[i].y);
             }

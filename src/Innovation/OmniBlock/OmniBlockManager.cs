@@ -479,6 +479,7 @@ namespace Innovation.OmniBlock
                 // The print callback is set again on every fire so that prints go through WriteLog
                 // to the firing block.
                 block.Interpreter.OnPrint = text => WriteLog(text, OmniLogLevel.Info);
+                block.Interpreter.Globals.SetLocal("game", PyValue.NewProxy(m_api));
                 block.Interpreter.ResetBudget();
 
                 // 每次执行前刷新一次速度快照

@@ -1,0 +1,77 @@
+// The host example's part tools: what the mod's command-block panel and part menu do, for the
+// commands omni and override. Each prints what it did.
+using System;
+using System.Linq;
+using Innovation.OmniBlock;
+using UnityEngine;
+using Block = Innovation.OmniBlock.OmniBlock;
+
+namespace Host
+{
+    public static class PartTools
+    {
+        /// <summary>
+        /// omni: the registered command-block part, the blocks the built parts carry and the free-standing
+        /// ones. omni bind X Y CODE | omni run X Y | omni new [CODE] | omni delete ID (CODE takes \n for a new line).
+        /// </summary>
+        public static void Omni(string[] a, string line)
+        {
+            OmniBlockManager manager = OmniBlockManager.Instance;
+            switch (a.Length > 1 ? a[1] : "list")
+            {
+                case "bind":
+                    var block = new Block { Id = Block.NewId(), Name = "命令方块 " + a[2] + " " + a[3], Code = Rest(line, 4), Trigger = OmniTrigger.OnTouch };
+                    Console.WriteLine(OmniBlockPartRegistry.BindToBlock(PartAt(a[2], a[3]), block) ? "bound " + block.Id + " to (" + a[2] + ", " + a[3] + ")" : "cannot bind");
+                    return;
+                case "run":
+                    Block bound = manager.FindBlockForPart(PartAt(a[2], a[3]));
+                    manager.RunBlockOnce(bound);
+                    Console.WriteLine(bound == null ? "no block on (" + a[2] + ", " + a[3] + ")" : bound.Id + " log: " + string.Join(" | ", bound.Log.Entries.Select(e => e.Level + " " + e.Text)));
+                    return;
+                case "new":
+                    Block created = manager.CreateStandaloneBlock();
+                    if (a.Length > 2) { created.Code = Rest(line, 2); manager.SaveAllStandalone(); }
+                    Console.WriteLine("created " + created.Id + " \"" + created.Name + "\" in " + System.IO.Path.Combine(OmniBlockStore.SidecarDir(), "blocks.json"));
+                    return;
+                case "delete":
+                    manager.DeleteBlock(manager.FindBlockById(a[2]));
+                    Console.WriteLine("deleted " + a[2]);
+                    return;
+            }
+            BasePart template = OmniBlockPartRegistry.Template;
+            Console.WriteLine("command-block part: WoodenFrame:" + OmniBlockPartRegistry.CustomIndex + " " + template.name + " " + template.GetComponent<Renderer>().sharedMaterial.color);
+            foreach (BasePart part in INContraption.GetAllParts())
+            {
+                Block b = OmniBlockStore.ReadFromPart(part);
+                if (b == null) continue;
+                var keys = PartPhysicsOverride.Find(part).MemberOverrides;
+                Console.WriteLine("part (" + b.AnchorX + ", " + b.AnchorY + ") layer " + b.AnchorLayer + ": " + Describe(b)
+                    + (keys.ContainsKey(OmniBlockStore.KeyRef) ? " from " + OmniBlockStore.SidecarPath(keys[OmniBlockStore.KeyRef]) : " inline"));
+            }
+            foreach (Block b in OmniBlockStore.LoadStandalone()) Console.WriteLine("free-standing: " + Describe(b));
+        }
+
+        /// <summary>override X Y PATH VALUE: the part menu sets a member of the part at that cell; one frame runs.</summary>
+        public static void Override(string[] a)
+        {
+            BasePart part = PartAt(a[1], a[2]);
+            bool ok = PartPhysicsOverride.Ensure(part).SetMemberValue(part, a[3], a[4]);
+            Player.Frame();
+            Console.WriteLine((ok ? "set " : "refused ") + a[3] + "=" + a[4] + " on " + part.name + ": scale " + part.transform.localScale
+                + ", meshes " + string.Join(", ", part.GetComponentsInChildren<MeshFilter>().Select(f => f.name + " " + f.sharedMesh.vertexCount + " vertices"))
+                + ", colliders " + string.Join(", ", part.GetComponents<Collider>().Select(c => c.GetType().Name + (c.enabled ? " on" : " off"))));
+        }
+
+        /// <summary>The line after its first n words, with \n as a new line.</summary>
+        private static string Rest(string line, int n)
+        {
+            string[] words = line.Split(new[] { ' ' }, n + 1, StringSplitOptions.RemoveEmptyEntries);
+            return words.Length > n ? words[n].Replace("\\n", "\n") : string.Empty;
+        }
+
+        private static BasePart PartAt(string x, string y) => INContraption.SelectPart(int.Parse(x), int.Parse(y), SortedPartType.ALL, -1);
+
+        private static string Describe(Block b)
+            => b.Id + " \"" + b.Name + "\" " + b.TriggerLabel() + " " + b.PermissionLabel() + (b.Enabled ? "" : " off") + ", " + b.Code.Length + " chars: " + b.Code.Replace("\n", "\\n").Substring(0, Math.Min(40, b.Code.Length));
+    }
+}

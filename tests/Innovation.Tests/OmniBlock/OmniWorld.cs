@@ -1,0 +1,34 @@
+using System.Reflection;
+using Innovation.OmniBlock;
+using Block = Innovation.OmniBlock.OmniBlock;
+
+namespace Innovation.Tests.OmniBlock
+{
+    /// <summary>A freshly started program with its command-block manager.</summary>
+    internal static class OmniWorld
+    {
+        internal static LevelManager Level => WPFMonoBehaviour.levelManager;
+        internal static OmniBlockManager Manager => OmniBlockManager.Instance;
+
+        /// <summary>
+        /// Starts the program as a new session: in Unity each session begins with fresh statics, so
+        /// the manager's once-a-session install flag is cleared first (the tests share one process).
+        /// </summary>
+        internal static string Boot(string dataDir = null)
+        {
+            typeof(OmniBlockManager).GetField("s_installed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            dataDir = HostRun.Boot(dataDir);
+            HostRun.Frames(1);
+            return dataDir;
+        }
+
+        /// <summary>The build screen drops the command-block part (the wooden frame's custom part) on a cell.</summary>
+        internal static BasePart PlaceBlockPart(int x, int y)
+            => Level.ConstructionUI.PlacePart(OmniBlockPartRegistry.BaseType, x, y, OmniBlockPartRegistry.CustomIndex);
+
+        internal static BasePart PartAt(int x, int y) => INContraption.SelectPart(x, y, SortedPartType.ALL, -1);
+
+        internal static Block NewBlock(string code, OmniTrigger trigger = OmniTrigger.Manual)
+            => new Block { Id = Block.NewId(), Name = "测试方块", Code = code, Trigger = trigger };
+    }
+}
