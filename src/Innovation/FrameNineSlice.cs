@@ -201,9 +201,11 @@ namespace Innovation
                 return;
             }
 
-            // At scale 1 the plain quad already looks right, so the original mesh stays.
-            if (!ours && IsUnitScale(rootScale))
+            // At scale 1 the plain quad already looks right, so the original mesh stays, or comes
+            // back once the stretch goes.
+            if (IsUnitScale(rootScale))
             {
+                if (ours) RestoreAll();
                 layer.LastScale = rootScale;
                 return;
             }

@@ -29,10 +29,10 @@ namespace Innovation.Tests.Frames
             // The glass panels have no sprite of their own: they keep the frame's span.
             Assert.Equal(4, MeshOf(frame, "Foreground").vertexCount);
 
-            // Unstretched, the slices fall on thirds: the plain quad's look.
+            // Unstretched, the plain quad comes back.
             o.SetMemberValue(frame, PartMemberTuner.StretchXPath, "1");
             HostRun.Frames(1);
-            Assert.Equal(new[] { -0.5f, -0.1667f, 0.1667f, 0.5f }, Columns(MeshOf(frame)));
+            Assert.Equal(new[] { -0.5f, 0.5f }, Columns(MeshOf(frame)));
 
             o.SetMemberValue(frame, PartMemberTuner.StretchXPath, "2");
             INSettings.SetValue(INFeature.FrameNineSlice, "false");
