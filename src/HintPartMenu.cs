@@ -205,6 +205,7 @@ public class HintPartMenu : MonoBehaviour
         DrawTuner();
         RefreshValues();
         UpdateHighlight();
+        InitializeCommandUI();
     }
 
     public void Hide()
@@ -1317,6 +1318,11 @@ public class HintPartMenu : MonoBehaviour
     {
         if (m_target == null) return;
         m_commandUI = new PartCommandUI(m_target);
+    }
+
+    private void OnGUI()
+    {
+        RenderCommandUI();
     }
 
     private void RenderCommandUI()

@@ -262,12 +262,10 @@ public class PartCommandUI
         if (part == null)
             return;
 
-        // 创建同类型的新实例来获取默认值
-        var partType = part.GetType();
-        // This needs a public parameterless constructor on the concrete part type, and
-        // CreateInstance throws if there is none. The fresh instance only supplies default values
-        // and is never placed.
-        var defaultPart = Activator.CreateInstance(partType) as BasePart;
+        // 游戏数据里同类型（同变体）的模板零件提供默认值
+        // The template only supplies default values and is never placed. (A part made with new
+        // has no game object, so its members could not be discovered.)
+        var defaultPart = WPFMonoBehaviour.gameData.GetCustomPart(part.m_partType, part.customPartIndex);
         if (defaultPart == null)
             return;
 

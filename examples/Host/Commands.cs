@@ -27,11 +27,12 @@ namespace Host
                     Console.Write(Tree.Print(a.Length > 1 ? line.Substring(line.IndexOf(' ') + 1) : null));
                     return true;
                 case "key":
-                    var key = (KeyCode)Enum.Parse(typeof(KeyCode), a[1], true);
-                    Input.TapKey(key);
+                    // KEY or a chord such as LeftControl+RightArrow: all go down together for one frame.
+                    var keys = Array.ConvertAll(a[1].Split('+'), k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true));
+                    foreach (KeyCode key in keys) Input.TapKey(key);
                     Player.Frame();
                     Player.Frame();
-                    Console.WriteLine("pressed " + key);
+                    Console.WriteLine("pressed " + string.Join("+", keys));
                     return true;
                 case "place":
                     Place(a);
@@ -55,6 +56,15 @@ namespace Host
                     Console.WriteLine(Scene.Level.LoadContraption()
                         ? "loaded " + Scene.Level.ContraptionProto.Parts.Count + " parts"
                         : "nothing to load");
+                    return true;
+                case "click":
+                    if (!GameWidgets.Click(a[1])) Console.WriteLine("no game widget at " + a[1]);
+                    return true;
+                case "type":
+                    if (!GameWidgets.Type(a[1], a.Length > 2 ? a[2] : "")) Console.WriteLine("no game widget at " + a[1]);
+                    return true;
+                case "gui":
+                    GameWidgets.Gui(a.Length > 1 ? line.Substring(line.IndexOf(' ') + 1).Trim() : null);
                     return true;
                 case "quit":
                     return false;

@@ -1,6 +1,7 @@
 // The host example's construction scene, as the game builds it: the game manager with its data
-// (part prefabs), the GUI manager, the game and HUD cameras, and the level in Building with its
-// construction screen and an empty contraption.
+// (part prefabs), the GUI and audio managers, the game and HUD cameras, the level in Building with
+// its construction screen (at the contraption's origin) and an empty contraption, and the build
+// screen's hint button on the HUD.
 using System;
 using UnityEngine;
 
@@ -42,6 +43,7 @@ namespace Host
 
             new GameObject("GameManager").AddComponent<GameManager>().m_gameData = data;
             new GameObject("GuiManager").AddComponent<GuiManager>();
+            new GameObject("AudioManager").AddComponent<AudioManager>();
             Camera main = new GameObject("MainCamera").AddComponent<Camera>();
             main.tag = "MainCamera";
             main.orthographicSize = 10f;
@@ -53,13 +55,53 @@ namespace Host
 
             Level = new GameObject("LevelManager").AddComponent<LevelManager>();
             ConstructionUI ui = new GameObject("ConstructionUI").AddComponent<ConstructionUI>();
-            ui.transform.SetParent(hud.transform, false);
-            ui.transform.localPosition = new Vector3(0f, 0f, 15f);
             foreach (GameObject prefab in data.m_parts)
                 ui.PartDescriptors.Add(new ConstructionUI.PartDesc { part = prefab.GetComponent<BasePart>() });
             Level.ConstructionUI = ui;
             Level.ContraptionProto = new GameObject("Contraption").AddComponent<Contraption>();
+            BuildHintButton(hud.transform);
         }
+
+        /// <summary>
+        /// The hint button as the game's prefab has it: a game Button with the HintButtonSlide clip
+        /// and the popup, whose slots HintSlotC, HintSlotV and HintSlotD (copy, paste, delete) the
+        /// clip fans out to its right. A click on the button calls the popup's OnPressed; a click
+        /// on a slot, its action.
+        /// </summary>
+        private static void BuildHintButton(Transform hud)
+        {
+            GameObject button = HudQuad("HintButton", hud, new Vector3(7f, -8f, 5f));
+            HintButtonPopup popup = null;
+            var clip = new AnimationClip { name = "HintButtonSlide", legacy = true };
+            string[] slots = { "HintSlotC", "HintSlotV", "HintSlotD" };
+            Action[] actions = { () => popup.SaveSelectionToClipboard(), () => popup.PasteClipboardAtViewCenter(), () => popup.DeletePartsInRectangle() };
+            for (int i = 0; i < slots.Length; i++)
+            {
+                OnClick(HudQuad(slots[i], button.transform, Vector3.zero).GetComponent<Button>(), actions[i]);
+                clip.SetCurve(slots[i], typeof(Transform), "localPosition.x", AnimationCurve.Linear(0f, 0f, 0.25f, 1.5f * (i + 1)));
+                clip.SetCurve(slots[i], typeof(Transform), "localEulerAngles.z", AnimationCurve.Linear(0f, 180f, 0.25f, 360f));
+                foreach (string axis in new[] { "x", "y", "z" })
+                    clip.SetCurve(slots[i], typeof(Transform), "localScale." + axis, AnimationCurve.Linear(0f, 0.1f, 0.25f, 1f));
+            }
+            button.AddComponent<Animation>().AddClip(clip, clip.name);
+            popup = button.AddComponent<HintButtonPopup>();
+            OnClick(button.GetComponent<Button>(), () => popup.OnPressed());
+        }
+
+        /// <summary>A HUD quad with its collider and a game Button.</summary>
+        private static GameObject HudQuad(string name, Transform parent, Vector3 localPosition)
+        {
+            GameObject go = GameObject.CreatePrimitive(PrimitiveType.Quad);
+            go.name = name;
+            go.transform.SetParent(parent, false);
+            go.transform.localPosition = localPosition;
+            go.AddComponent<Button>();
+            return go;
+        }
+
+        /// <summary>The prefab's wiring: the action runs when the button is released with the pointer on it.</summary>
+        private static void OnClick(Button button, Action action)
+            => button.SetInputDelegate(e => { if (e.type == InputEvent.EventType.Release && GuiManager.GetPointer().widget == button) action(); });
 
         /// <summary>A part prefab: a unit cube (or a sphere for wheels) with its mesh, renderer and collider, and the part's script.</summary>
         private static GameObject AddPart<T>(GameData data, GameObject holder, BasePart.PartType type, float mass, PrimitiveType shape = PrimitiveType.Cube) where T : BasePart

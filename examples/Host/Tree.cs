@@ -31,6 +31,8 @@ namespace Host
                 parts.Append(parts.Length > 0 ? ", " : "").Append(c.GetType().Name);
             }
             if (parts.Length > 0) sb.Append(" [").Append(parts).Append(']');
+            TextMesh text = t.GetComponent<TextMesh>();
+            if (text != null) sb.Append(" \"").Append(text.text).Append('"');
             BasePart part = t.GetComponent<BasePart>();
             if (part != null)
                 sb.Append(" cell (").Append(part.m_coordX).Append(", ").Append(part.m_coordY).Append(") layer ").Append(part.LayerIndex)

@@ -37,9 +37,9 @@ public class ConstructionUI : WPFMonoBehaviour
     public BasePart SetPartAt(int x, int y, BasePart template, bool sendEvents)
     {
         Contraption contraption = Level.ContraptionProto;
-        if (template == null || contraption == null || contraption.IsViewingAllLayers || !Level.CanPlacePartAtGridCell(x, y)) return null;
+        if (template == null || contraption == null || Contraption.IsViewingAllLayers || !Level.CanPlacePartAtGridCell(x, y)
+            || !contraption.CanPlaceSpecificPartAt(x, y, template)) return null;
         BasePart box = contraption.FindPartAt(x, y, contraption.ActiveLayer);
-        if (box != null && (!(box is BoxFrame) || box.enclosedPart != null || !template.CanBeEnclosed())) return null;
         GameObject go = Instantiate(template.gameObject, contraption.transform);
         // A custom part's template is kept inactive; its copy in the contraption is live.
         go.SetActive(true);
@@ -60,6 +60,21 @@ public class ConstructionUI : WPFMonoBehaviour
         if (sendEvents) EventManager.Send(new PartPlacedEvent(part.m_partType, part.m_partTier, part.transform.position));
         return part;
     }
+
+    /// <summary>
+    /// The build screen's pointer handling, each frame in Building (GuiManager asks it before the
+    /// widgets): as the mod patched it, the part gizmo takes the pointer first. True when taken.
+    /// </summary>
+    public bool HandleBuildPointer(GuiManager.Pointer pointer) => Innovation.PartEditGizmo.HandleBuildPointer(pointer);
+
+    /// <summary>Drops the drag the build screen began on this press; the stand-in's begins none (parts are dropped with PlacePart).</summary>
+    public void CancelPendingPartGesture() { }
+
+    /// <summary>The contraption's move buttons follow whether it can shift; the stand-in's build screen has none.</summary>
+    public void SetMoveButtonStates() { }
+
+    /// <summary>A part on that cell changed: the parts around it redraw their connections.</summary>
+    public void ContraptionPartChanged(int x, int y) => Level.ContraptionProto.RefreshNeighboursVisual(x, y);
 
     /// <summary>What the build screen does when the player drops a part of the palette (or one of its custom variants) on a cell.</summary>
     public BasePart PlacePart(BasePart.PartType type, int x, int y, int customPartIndex = 0)

@@ -1,6 +1,7 @@
 // Stand-in for the game's Contraption: its parts, the part map by cell, layer and slot, and,
 // while running, the joints between neighbouring parts and their connected components. Members
-// the mod added (StructureVersion, ActiveLayer, IsViewingAllLayers) are here too.
+// the mod added (StructureVersion, ActiveLayer, IsViewingAllLayers, RemovePartsAt,
+// CanPlaceSpecificPartAt) are here too.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -29,7 +30,8 @@ public class Contraption : WPFMonoBehaviour
     /// <summary>Raised on every change of the parts or joints.</summary>
     public int StructureVersion { get; private set; }
     public int ActiveLayer { get; set; } = 1;
-    public bool IsViewingAllLayers { get; set; }
+    /// <summary>Set while the build screen shows every layer at once (no single layer is edited).</summary>
+    public static bool IsViewingAllLayers { get; set; }
     public int ConnectedComponentCount => m_componentCount;
     public event Action ConnectedComponentsChanged;
 
@@ -62,6 +64,26 @@ public class Contraption : WPFMonoBehaviour
         var key = (part.m_coordX, part.m_coordY, part.GenerationIndex, part.LayerIndex);
         if (PartMap.TryGetValue(key, out BasePart at) && at == part) PartMap.Remove(key);
         StructureVersion++;
+    }
+
+    /// <summary>
+    /// Takes the part on that cell of the active layer, with the part enclosed in it, out of the
+    /// contraption; returns the outer part (the caller destroys them).
+    /// </summary>
+    public BasePart RemovePartsAt(int x, int y)
+    {
+        BasePart part = FindPartAt(x, y, ActiveLayer);
+        if (part == null) return null;
+        if (part.enclosedPart != null) RemovePart(part.enclosedPart);
+        RemovePart(part);
+        return part;
+    }
+
+    /// <summary>The template may go on that cell of the active layer: it is free, or holds an empty box frame the template fits in.</summary>
+    public bool CanPlaceSpecificPartAt(int x, int y, BasePart template)
+    {
+        BasePart box = FindPartAt(x, y, ActiveLayer);
+        return box == null || (box is BoxFrame && box.enclosedPart == null && template.CanBeEnclosed());
     }
 
     public BasePart FindPartAt(int x, int y, int layer) => FindPartAt(x, y, 0, layer);

@@ -1,5 +1,7 @@
 // Stand-in for the game's GUI input: GuiManager turns the mouse (Input, fed by the host) into its
 // Pointer each frame and sends InputEvents to the Widget under it, found through the HUD camera.
+// In Building the construction screen handles the pointer first; what it takes reaches no widget.
+// A plain Widget only blocks the pointer (onWidget); the pointer's widget is one that takes input.
 using UnityEngine;
 
 public class GuiManager : Singleton<GuiManager>
@@ -18,6 +20,8 @@ public class GuiManager : Singleton<GuiManager>
     /// <summary>Pixels the pointer moves while held before it counts as a drag.</summary>
     public const float DragThreshold = 8f;
 
+    public AudioClip DefaultButtonAudio;
+
     private static readonly Pointer s_pointer = new Pointer();
     private Vector3 m_downPosition;
     private Widget m_pressed;
@@ -35,7 +39,7 @@ public class GuiManager : Singleton<GuiManager>
         if (p.down) m_downPosition = p.position;
         p.dragging = (p.touching || p.up) && (p.position - m_downPosition).magnitude > DragThreshold;
         Widget w = WidgetAt(p.position);
-        p.widget = w;
+        p.widget = w != null && w.GetType() != typeof(Widget) ? w : null;
         p.onWidget = w != null;
 
         if (w != m_hover)
@@ -43,6 +47,13 @@ public class GuiManager : Singleton<GuiManager>
             if (m_hover != null) m_hover.SendInput(new InputEvent(InputEvent.EventType.MouseLeave, p.position));
             if (w != null) w.SendInput(new InputEvent(m_pressed == w ? InputEvent.EventType.MouseReturn : InputEvent.EventType.MouseEnter, p.position));
             m_hover = w;
+        }
+        LevelManager level = WPFMonoBehaviour.levelManager;
+        if (level != null && level.gameState == LevelManager.GameState.Building && level.ConstructionUI != null
+            && level.ConstructionUI.isActiveAndEnabled && level.ConstructionUI.HandleBuildPointer(p))
+        {
+            if (p.up) m_pressed = null;
+            return;
         }
         if (p.down && w != null)
         {

@@ -1,6 +1,6 @@
 // Stand-in for the Unity player: the object registry and the player loop that the host drives
-// frame by frame (Frame), with the script messages, coroutines, Invoke, deferred Destroy and
-// the [RuntimeInitializeOnLoadMethod] calls in Unity's order.
+// frame by frame (Frame), with the script messages, coroutines, the legacy animations, the OnGUI
+// pass, Invoke, deferred Destroy and the [RuntimeInitializeOnLoadMethod] calls in Unity's order.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -224,10 +224,12 @@ namespace UnityEngine
             RunStarts();
             ForEachLive("Update");
             ResumeCoroutines(Phase.AfterUpdate);
+            Animation.StepAll(Time.s_deltaTime);
             RunInvokes();
             RunDestroys(true);
             ForEachLive("LateUpdate");
             RunDestroys(false);
+            GUI.Pass(() => ForEachLive("OnGUI"));
             ResumeCoroutines(Phase.EndOfFrame);
             Input.EndFrame();
         }
