@@ -27,15 +27,13 @@ namespace Host
                 case "tree":
                     Console.Write(Tree.Print(a.Length > 1 ? line.Substring(line.IndexOf(' ') + 1) : null));
                     return true;
-                case "click":
-                    Click(line.Substring(line.IndexOf(' ') + 1).Trim());
-                    return true;
                 case "key":
-                    var key = (KeyCode)Enum.Parse(typeof(KeyCode), a[1], true);
-                    Input.TapKey(key);
+                    // KEY or a chord such as LeftControl+RightArrow: all go down together for one frame.
+                    var keys = Array.ConvertAll(a[1].Split('+'), k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true));
+                    foreach (KeyCode key in keys) Input.TapKey(key);
                     Player.Frame();
                     Player.Frame();
-                    Console.WriteLine("pressed " + key);
+                    Console.WriteLine("pressed " + string.Join("+", keys));
                     return true;
                 case "place":
                     Place(a);
@@ -65,6 +63,16 @@ namespace Host
                     return true;
                 case "override":
                     PartTools.Override(a);
+                    return true;
+                case "click":
+                    // A game widget is pressed and released; anything else gets the event system's click.
+                    if (!GameWidgets.Click(a[1])) Click(line.Substring(line.IndexOf(' ') + 1).Trim());
+                    return true;
+                case "type":
+                    if (!GameWidgets.Type(a[1], a.Length > 2 ? a[2] : "")) Console.WriteLine("no game widget at " + a[1]);
+                    return true;
+                case "gui":
+                    GameWidgets.Gui(a.Length > 1 ? line.Substring(line.IndexOf(' ') + 1).Trim() : null);
                     return true;
                 case "quit":
                     return false;

@@ -33,6 +33,8 @@ namespace Host
             if (parts.Length > 0) sb.Append(" [").Append(parts).Append(']');
             TMPro.TMP_Text text = t.GetComponent<TMPro.TMP_Text>();
             if (text != null) sb.Append(" \"").Append(text.text.Replace("\n", "\\n")).Append('"');
+            TextMesh mesh = t.GetComponent<TextMesh>();
+            if (mesh != null) sb.Append(" \"").Append(mesh.text).Append('"');
             BasePart part = t.GetComponent<BasePart>();
             if (part != null)
                 sb.Append(" cell (").Append(part.m_coordX).Append(", ").Append(part.m_coordY).Append(") layer ").Append(part.LayerIndex)
