@@ -59,7 +59,7 @@ namespace UnityEngine
                 bool engine = IsEngineType(t);
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsInitOnly || (f.Attributes & FieldAttributes.NotSerialized) != 0) continue;
+                    if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
                     if (!engine && !f.IsPublic && f.GetCustomAttribute<SerializeField>() == null) continue;
                     if (CloneValue(f.GetValue(source), f.FieldType, map, depth, engine, out object value))
                         f.SetValue(target, value);
@@ -94,7 +94,7 @@ namespace UnityEngine
                 result = copy;
                 return true;
             }
-            if ((type.Attributes & TypeAttributes.Serializable) != 0 && !typeof(Delegate).IsAssignableFrom(type))
+            if (type.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(type))
             {
                 object copy = NewInstance(type);
                 CopyFields(value, copy, map, depth + 1);
