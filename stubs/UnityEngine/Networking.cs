@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Networking (UnityWebRequest and its download handlers), handing on to
+// Stand-in for UnityEngine.Networking (UnityWebRequest, its upload and download handlers), handing on to
 // System.Net.Http. The setting UNITY_HOST_MAP ("gitee.com=http://127.0.0.1:5080", several joined
 // by ',' or ';') sends requests for a named host to that address on this machine, path and query
 // kept. Nothing here reaches the internet: a request for any other host that is not this machine
@@ -45,6 +45,7 @@ namespace UnityEngine.Networking
         public int timeout { get; set; }
         public int redirectLimit { get; set; } = 32;
         public DownloadHandler downloadHandler { get; set; }
+        public UploadHandler uploadHandler { get; set; }
         public bool disposeDownloadHandlerOnDispose { get; set; } = true;
         public long responseCode { get; private set; }
         public string error { get; private set; }
@@ -104,7 +105,11 @@ namespace UnityEngine.Networking
                     MaxAutomaticRedirections = Math.Max(1, redirectLimit),
                 }) { Timeout = Timeout.InfiniteTimeSpan };
                 using var message = new HttpRequestMessage(new HttpMethod(method ?? kHttpVerbGET), target);
-                foreach (var header in m_RequestHeaders) message.Headers.TryAddWithoutValidation(header.Key, header.Value);
+                if (uploadHandler != null) message.Content = new ByteArrayContent(uploadHandler.data ?? new byte[0]);
+                foreach (var header in m_RequestHeaders)
+                {
+                    if (!message.Headers.TryAddWithoutValidation(header.Key, header.Value)) message.Content?.Headers.TryAddWithoutValidation(header.Key, header.Value);
+                }
                 using HttpResponseMessage response = await client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, linked.Token);
                 lock (m_ResponseHeaders)
                 {
@@ -147,6 +152,22 @@ namespace UnityEngine.Networking
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
         public UnityWebRequest webRequest { get; internal set; }
+    }
+
+    public abstract class UploadHandler : IDisposable
+    {
+        public virtual byte[] data => null;
+        public virtual void Dispose() { }
+    }
+
+    /// <summary>Sends these bytes as the request's body.</summary>
+    public sealed class UploadHandlerRaw : UploadHandler
+    {
+        private readonly byte[] m_Data;
+
+        public UploadHandlerRaw(byte[] data) { m_Data = data; }
+
+        public override byte[] data => m_Data;
     }
 
     public abstract class DownloadHandler : IDisposable

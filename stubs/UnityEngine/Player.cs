@@ -194,8 +194,15 @@ namespace UnityEngine
 
         // ------------------------------------------------------------ the frame
 
-        /// <summary>Runs one frame of the player loop, deltaTime seconds after the last.</summary>
+        /// <summary>Runs one frame of the player loop, deltaTime seconds after the last, with Unity's main-thread context current.</summary>
         public static void Frame(float deltaTime = 1f / 60f)
+        {
+            System.Threading.SynchronizationContext previous = UnitySynchronizationContext.Enter();
+            try { RunFrame(deltaTime); }
+            finally { System.Threading.SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        private static void RunFrame(float deltaTime)
         {
             Time.s_frameCount++;
             Time.s_unscaledDeltaTime = deltaTime;
@@ -224,6 +231,7 @@ namespace UnityEngine
             RunStarts();
             ForEachLive("Update");
             ResumeCoroutines(Phase.AfterUpdate);
+            UnitySynchronizationContext.RunPending();
             RunInvokes();
             RunDestroys(true);
             ForEachLive("LateUpdate");
@@ -290,6 +298,7 @@ namespace UnityEngine
             s_assets.Clear();
             s_destroyQueue.Clear();
             s_invokes.Clear();
+            UnitySynchronizationContext.Clear();
             QuitRequested = false;
             Time.s_time = Time.s_fixedTime = Time.s_unscaledTime = Time.s_fixedUnscaledTime = 0f;
             Time.s_frameCount = 0;
