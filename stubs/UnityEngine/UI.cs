@@ -200,8 +200,3 @@ namespace UnityEngine.UI
 
     public class GraphicRaycaster : UIBehaviour { }
 }
-
-namespace UnityEngine
-{
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-}
