@@ -69,7 +69,18 @@ namespace Host
                     if (!GameWidgets.Click(a[1])) Click(line.Substring(line.IndexOf(' ') + 1).Trim());
                     return true;
                 case "type":
-                    if (!GameWidgets.Type(a[1], a.Length > 2 ? a[2] : "")) Console.WriteLine("no game widget at " + a[1]);
+                    // A game widget gets the keys typed; a UI input field gets the text.
+                    string typed = a.Length > 2 ? line.Substring(line.IndexOf(a[1], line.IndexOf(' ')) + a[1].Length + 1) : "";
+                    if (!GameWidgets.Type(a[1], typed)) UiWidgets.Type(a[1], typed);
+                    return true;
+                case "submit":
+                    UiWidgets.Submit(a[1]);
+                    return true;
+                case "workshop":
+                    // The game's menu opens the workshop window.
+                    Innovation.Workshop.WorkshopUI.Open();
+                    Player.Frame();
+                    Console.WriteLine("workshop opened");
                     return true;
                 case "gui":
                     GameWidgets.Gui(a.Length > 1 ? line.Substring(line.IndexOf(' ') + 1).Trim() : null);
@@ -85,7 +96,7 @@ namespace Host
         /// <summary>click PATH: the event system sends a pointer click to the object's handlers, then a frame runs.</summary>
         private static void Click(string path)
         {
-            GameObject go = GameObject.Find("/" + path.Trim('/'));
+            GameObject go = Paths.Find(path);
             if (go == null)
             {
                 Console.WriteLine("not found: " + path);

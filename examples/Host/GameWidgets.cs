@@ -12,7 +12,7 @@ namespace Host
         /// <summary>click PATH: the mouse presses and releases on the game widget at PATH, at its place on the screen through the HUD camera; false when PATH is no game widget.</summary>
         public static bool Click(string path)
         {
-            GameObject go = GameObject.Find("/" + path.Trim('/'));
+            GameObject go = Paths.Find(path);
             if (go == null || go.GetComponent<Widget>() == null) return false;
             Vector3 screen = WPFMonoBehaviour.hudCamera.WorldToScreenPoint(go.transform.position);
             Input.mousePosition = new Vector3(Mathf.Round(screen.x), Mathf.Round(screen.y), 0f);

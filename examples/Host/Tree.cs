@@ -11,7 +11,7 @@ namespace Host
             var sb = new StringBuilder();
             if (path != null)
             {
-                GameObject go = GameObject.Find("/" + path.Trim('/'));
+                GameObject go = Paths.Find(path);
                 if (go == null) return "not found: " + path + "\n";
                 Write(go.transform, 0, sb);
                 return sb.ToString();
@@ -33,6 +33,10 @@ namespace Host
             if (parts.Length > 0) sb.Append(" [").Append(parts).Append(']');
             TMPro.TMP_Text text = t.GetComponent<TMPro.TMP_Text>();
             if (text != null) sb.Append(" \"").Append(text.text.Replace("\n", "\\n")).Append('"');
+            TMPro.TMP_InputField input = t.GetComponent<TMPro.TMP_InputField>();
+            if (input != null && input.textComponent != null) sb.Append(" value \"").Append(input.textComponent.text).Append('"');
+            UnityEngine.UI.Toggle toggle = t.GetComponent<UnityEngine.UI.Toggle>();
+            if (toggle != null) sb.Append(toggle.isOn ? " [on]" : " [off]");
             TextMesh mesh = t.GetComponent<TextMesh>();
             if (mesh != null) sb.Append(" \"").Append(mesh.text).Append('"');
             BasePart part = t.GetComponent<BasePart>();

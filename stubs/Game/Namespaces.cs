@@ -2,4 +2,3 @@
 namespace Brickshot { }
 namespace BlockPhysics { }
 namespace ShellFileDialogs { }
-namespace UnityEngine.UI { }

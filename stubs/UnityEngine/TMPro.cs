@@ -86,7 +86,7 @@ namespace TMPro
                 string v = value ?? "";
                 if (v == m_Text) return;
                 m_Text = v;
-                if (textComponent != null) textComponent.text = v;
+                ShowText();
                 onValueChanged.Invoke(v);
             }
         }
@@ -94,7 +94,13 @@ namespace TMPro
         public void SetTextWithoutNotify(string value)
         {
             m_Text = value ?? "";
-            if (textComponent != null) textComponent.text = m_Text;
+            ShowText();
+        }
+
+        /// <summary>The text component shows the text, or a star a character for a password.</summary>
+        private void ShowText()
+        {
+            if (textComponent != null) textComponent.text = contentType == ContentType.Password ? new string('*', m_Text.Length) : m_Text;
         }
 
         public RectTransform textViewport { get; set; }

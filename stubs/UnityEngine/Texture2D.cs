@@ -57,6 +57,13 @@ namespace UnityEngine
                     if (destX + i < width && destY + j < height) m_Pixels[(destY + j) * width + destX + i] = new Color(0f, 0f, 0f, 1f);
         }
 
+        public void SetPixels32(Color32[] colors)
+        {
+            var converted = new Color[colors.Length];
+            for (int i = 0; i < colors.Length; i++) converted[i] = colors[i];
+            SetPixels(converted);
+        }
+
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 

@@ -9,6 +9,8 @@ using Image = UnityEngine.UI.Image;
 
 namespace Innovation.Workshop
 {
+    // The game's own Button sits in the global namespace; the UI button is meant here.
+    using Button = UnityEngine.UI.Button;
     /// <summary>
     /// Self-built UI for the Workshop: a screen-space overlay canvas holding the panel, its
     /// toolbar with search, sort, tag and filter controls, and the scrolling entry list.

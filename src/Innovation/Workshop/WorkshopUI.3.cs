@@ -16,6 +16,8 @@ using Innovation.Workshop.Unity;
 
 namespace Innovation.Workshop
 {
+    // The game's own Button sits in the global namespace; the UI button is meant here.
+    using Button = UnityEngine.UI.Button;
     public partial class WorkshopUI : MonoBehaviour
     {
         private void RefreshInstalledPacks()
@@ -392,7 +394,7 @@ namespace Innovation.Workshop
                 m_versionTypeCode = string.Empty;
             }
         }
-        private void SetStatus(string text, bool isError)
+        private void SetStatus(string text, bool error = false)
         {
             if (m_statusText == null)
             {
@@ -405,8 +407,8 @@ namespace Innovation.Workshop
                 text = L("点一行即安装；含脚本的包会先弹确认。", "Tap a row to install; script packs ask for confirmation first.");
             }
             m_statusText.text = text;
-            m_statusText.color = isError ? ErrorColor : DimTextColor;
-            if (isError)
+            m_statusText.color = error ? ErrorColor : DimTextColor;
+            if (error)
             {
                 // Only errors go to the Unity warning log and the log file; normal status text
                 // stays on screen only.
@@ -536,7 +538,7 @@ namespace Innovation.Workshop
             label2.text = label;
             return button;
         }
-        private static Sprite MakeRoundedSprite()
+        private static UnityEngine.Sprite MakeRoundedSprite()
         {
             return BPUIKit.RoundedSprite();
         }

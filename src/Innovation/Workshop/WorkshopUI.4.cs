@@ -7,6 +7,8 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 
 namespace Innovation.Workshop;
+// The game's own Button sits in the global namespace; the UI button is meant here.
+using Button = UnityEngine.UI.Button;
 
 public partial class WorkshopUI
 {

@@ -15,6 +15,8 @@ using Innovation.Workshop.Unity;
 
 namespace Innovation.Workshop
 {
+    // The game's own Button sits in the global namespace; the UI button is meant here.
+    using Button = UnityEngine.UI.Button;
     public partial class WorkshopUI : MonoBehaviour
     {
         void BuildProfile(Transform parent)

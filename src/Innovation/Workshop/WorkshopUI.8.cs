@@ -241,13 +241,6 @@ namespace Innovation.Workshop
 
         string m_versionTypeCode = string.Empty;
 
-        class PublishRow
-        {
-            public GameObject Root;
-            public Image Background;
-            public PublishItem Item;
-        }
-
         class ManagedRow
         {
             public GameObject Root;

@@ -8,6 +8,8 @@ using UnityEngine.UI;
 
 namespace Innovation.Workshop
 {
+    // The game's own Button sits in the global namespace; the UI button is meant here.
+    using Button = UnityEngine.UI.Button;
     // 「管理已装内容」页：列出 Addons/ 里已安装的插件包并卸载。
     //
     // 卸载要做两件事：删文件 + 调游戏自己的

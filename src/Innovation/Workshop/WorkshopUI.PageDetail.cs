@@ -6,6 +6,8 @@ using UnityEngine.UI;
 
 namespace Innovation.Workshop
 {
+    // The game's own Button sits in the global namespace; the UI button is meant here.
+    using Button = UnityEngine.UI.Button;
     // 「包详情」页的构建。包详情是一个独立的**同级页面**，不是模态面板。
     //
     // 布局（自上而下）：顶栏（标题 + 返回）→ 底部动作栏（安装 + 编辑信息 + 状态）

@@ -12,6 +12,8 @@ using UnityEngine.UI;
 
 namespace Innovation.Workshop
 {
+    // The game's own Button sits in the global namespace; the UI button is meant here.
+    using Button = UnityEngine.UI.Button;
     public partial class WorkshopUI
     {
         private sealed class PublishRow
@@ -42,12 +44,12 @@ namespace Innovation.Workshop
             {
                 // The processed copy goes into a temp file, so the user's original file is never
                 // the one attached to the draft.
-                string dest = WorkshopScreenshot.PrepareFromFile(path, 512, WorkshopScreenshot.TempFileName("avatar"), square: true);
+                string dest = WorkshopScreenshot.PrepareFromFile(path, 512, WorkshopScreenshot.TempFileName("avatar"), cropSquare: true);
                 ApplyAvatarPath(dest);
             }
             else
             {
-                string dest = WorkshopScreenshot.PrepareFromFile(path, 1280, WorkshopScreenshot.TempFileName("cover"), square: false);
+                string dest = WorkshopScreenshot.PrepareFromFile(path, 1280, WorkshopScreenshot.TempFileName("cover"), cropSquare: false);
                 ApplyCoverPath(dest);
             }
         }
@@ -97,7 +99,7 @@ namespace Innovation.Workshop
 
             // Even the profile avatar is reprocessed into a fresh temp copy. The status message is
             // shown only when preparation produced a path.
-            string dest = WorkshopScreenshot.PrepareFromFile(path, 512, WorkshopScreenshot.TempFileName("avatar"), square: true);
+            string dest = WorkshopScreenshot.PrepareFromFile(path, 512, WorkshopScreenshot.TempFileName("avatar"), cropSquare: true);
             ApplyAvatarPath(dest);
             if (!string.IsNullOrEmpty(dest))
             {
@@ -172,7 +174,7 @@ namespace Innovation.Workshop
             string contraptions = SafePath(() => WorkshopPaths.DataRoot);
             BeginPublishWork(L("正在扫描可导出的内容…", "Scanning for publishable content..."));
             Log("投稿扫描：Addons=" + addons + "，contraptionsRoot=" + contraptions);
-            StartCoroutine(AwaitTask(ScanPublishableAsync(includeBackups: true), OnPublishScanned, OnPublishWorkFailed));
+            StartCoroutine(AwaitTask(ScanPublishableAsync(includeContraptions: true), OnPublishScanned, OnPublishWorkFailed));
         }
 
         private void OnPublishScanned(List<PublishItem> items)

@@ -98,7 +98,7 @@ namespace Innovation.Tests.Workshop
             Assert.EndsWith("装置已安装到 contraptions/car01（2 个零件）", result.Message);
             Assert.Equal(result.Bytes, progress.Last());
             Assert.True(File.Exists(DataFile(world, "Addons/car01.zip")));
-            Assert.Contains("已加载插件包 car01 1.0.0", world.Log.ToString());
+            Assert.Contains("已加载插件包 car01 1.0.0", File.ReadAllText(DataFile(world, "Innovation.log")));
             Assert.Equal(Car, File.ReadAllText(DataFile(world, "contraptions/car01")));
             Assert.Equal("old save", File.ReadAllText(DataFile(world, "contraptions/car01.before-workshop.bak")));
             Assert.Equal(WorkshopInstallState.Installed, StateOf(index, "car01"));
@@ -119,7 +119,7 @@ namespace Innovation.Tests.Workshop
             Assert.False(File.Exists(DataFile(world, "Addons/scripted.zip")));
             // A pack that does not declare its script installs, but the add-on manager does not run it.
             Assert.Equal(WorkshopInstallStatus.Installed, Install(world, index, "undeclared").Status);
-            Assert.Contains("插件包 undeclared 的脚本 content/hello.cs 未运行", world.Log.ToString());
+            Assert.Contains("插件包 undeclared 的脚本 content/hello.cs 未运行", File.ReadAllText(DataFile(world, "Innovation.log")));
             Assert.Null(GameObject.Find("ScriptedPackRan"));
 
             WorkshopConfig.UseScriptPacks = true;

@@ -54,13 +54,20 @@ namespace Innovation.Tests.Workshop
         /// <summary>The repository's index with these packs, the server, and the program started with the client initialised.</summary>
         public WorkshopWorld Start(params string[] packEntries)
         {
+            StartServer(packEntries);
+            HostRun.Run("quit\n", out _, "--data", Data, "--host-map", HostMap);
+            Initialize();
+            return this;
+        }
+
+        /// <summary>The repository's index with these packs, the server, and the data folder's mirror.json pointing at it.</summary>
+        public WorkshopWorld StartServer(params string[] packEntries)
+        {
             SetEntries(packEntries);
             m_app = GiteeApp.Build(Root, "http://127.0.0.1:0", TextWriter.Synchronized(ServerLog), new[] { Token });
             m_app.StartAsync().Wait();
             Url = m_app.Urls.First();
             File.WriteAllText(Path.Combine(Data, "mirror.json"), "{\"schema\":1,\"giteeRoot\":\"" + RawRoot + "\"}");
-            HostRun.Run("quit\n", out _, "--data", Data, "--host-map", HostMap);
-            Initialize();
             return this;
         }
 
