@@ -20,9 +20,12 @@ namespace Innovation.Tests.Workshop
         private static WorkshopWorld Serve()
         {
             var world = new WorkshopWorld();
+            Directory.CreateDirectory(world.Master);
+            File.WriteAllBytes(world.RepoFile("cover.png"), UnityEngine.ImageConversion.EncodeToPNG(new UnityEngine.Texture2D(8, 4)));
+            string images = ",\"coverUrl\":\"" + WorkshopWorld.RawRoot + "cover.png\",\"avatarUrl\":\"" + WorkshopWorld.RawRoot + "cover.png\"";
             world.StartServer(
                 world.AddPack("tools", "1.0.0", ",\"tags\":[\"kit\"],\"contentType\":\"addon\"", ("TextAsset", "content/a.txt", "a")),
-                world.AddPack("car01", "1.0.0", ",\"tags\":[\"kit\",\"car\"],\"contentType\":\"save\",\"bpVersion\":\"bple\"", ("TextAsset", "content/car01.contraption", "WoodenFrame,0,0\n")),
+                world.AddPack("car01", "1.0.0", ",\"tags\":[\"kit\",\"car\"],\"contentType\":\"save\",\"bpVersion\":\"bple\"" + images, ("TextAsset", "content/car01.contraption", "WoodenFrame,0,0\n")),
                 world.AddPack("scripted", "0.3.0", ",\"requiresScript\":true", ("Script", "scripts/run.cs", "1")),
                 System.Text.RegularExpressions.Regex.Replace(world.AddPack("broken", "1.0.0", ",\"contentType\":\"addon\""), "[0-9a-f]{64}", new string('0', 64)));
             return world;
@@ -78,7 +81,7 @@ namespace Innovation.Tests.Workshop
         }
 
         [Fact]
-        public void Details_show_the_pack_and_back_returns_to_the_list()
+        public void Details_show_the_pack_its_cover_and_avatar_and_back_returns_to_the_list()
         {
             using WorkshopWorld world = Serve();
             string output = Run(world, Open + Find("car01") + "click " + Rows + "/Pack/Detail\nwait 0.5\ntree " + Panel + "/Detail\n"
@@ -87,6 +90,8 @@ namespace Innovation.Tests.Workshop
             Assert.Contains("Title [TextMeshProUGUI] \"car01 包\"", output);
             Assert.Contains("Value [TextMeshProUGUI, LayoutElement] \"save pack\"", output);
             Assert.Contains("Value [TextMeshProUGUI, LayoutElement] \"kit、car\"", output);
+            Assert.Contains("CoverHint [TextMeshProUGUI, LayoutElement] \"\"", output);
+            Assert.Contains("Avatar [RawImage, LayoutElement]", output);
             Assert.Contains("not found: " + Panel + "/Detail", output);
         }
 
@@ -175,6 +180,21 @@ namespace Innovation.Tests.Workshop
             Run(world, unpublish + "type " + password + " wrongpass\nclick " + Confirm + "/Box/Accept\nwait 2\n");
             Assert.True(File.Exists(world.RepoFile("cache/tools/1.1.0/pack.json")));
             Run(world, unpublish + "type " + password + " secret1\nclick " + Confirm + "/Box/Accept\nwait 2\n");
+            Assert.False(File.Exists(world.RepoFile("cache/tools/1.1.0/pack.json")));
+        }
+
+        [Fact]
+        public void A_shortcut_remembered_at_upload_unpublishes_without_the_password()
+        {
+            using WorkshopWorld world = Serve();
+            string field = Form + "/Field#";
+            string publish = Open + "click " + Panel + "/Toolbar/Publish\nwait 1\nclick " + Form + "/PublishItems/PublishItem\ntype " + field + "4/Input 1.1.0\n";
+            Run(world, Open + Find("tools") + "click " + Rows + "/Pack\nwait 1\n"
+                + publish.Substring(Open.Length) + "type " + field + "6/Input secret1\ntype " + field + "7/Input secret1\nclick " + Upload + "\nwait 3\n");
+            Assert.True(File.Exists(world.RepoFile("cache/tools/1.1.0/pack.json")));
+
+            string output = Run(world, publish + "click " + Panel + "/Publish/PublishActions/Unpublish\nwait 2\n");
+            Assert.Contains("快捷密码放行：True", output);
             Assert.False(File.Exists(world.RepoFile("cache/tools/1.1.0/pack.json")));
         }
 
