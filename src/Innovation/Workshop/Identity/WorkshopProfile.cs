@@ -21,25 +21,12 @@ namespace Innovation.Workshop.Identity
 
         private static Data Load()
         {
-            try
-            {
-                string path = WorkshopPaths.ProfilePath;
-                if (File.Exists(path))
-                {
-                    return Json.Deserialize<Data>(File.ReadAllText(path)) ?? new Data();
-                }
-            }
-            catch (Exception)
-            {
-            }
-            return new Data();
+            return IdFile.Read<Data>(WorkshopPaths.ProfilePath);
         }
 
         private static void Save(Data data)
         {
-            string path = WorkshopPaths.ProfilePath;
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, Json.Serialize(data, true));
+            IdFile.Write(WorkshopPaths.ProfilePath, data);
         }
 
         public static string Name
@@ -128,11 +115,7 @@ namespace Innovation.Workshop.Identity
             {
                 return string.Empty;
             }
-            byte[] hash;
-            using (var sha = System.Security.Cryptography.SHA256.Create())
-            {
-                hash = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(password));
-            }
+            byte[] hash = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(password));
             ulong value = BitConverter.ToUInt64(hash, 0) % 100000000UL;
             return value.ToString("D8", System.Globalization.CultureInfo.InvariantCulture);
         }
@@ -145,26 +128,20 @@ namespace Innovation.Workshop.Identity
     {
         public static void Set(string path, string id, Core.DeleteCredential credential)
         {
-            Dictionary<string, object> all = IdFile.Read(path);
-            all[id] = credential.BuildJson(string.Empty);
-            IdFile.Write(path, all);
+            IdFile.Set(path, id, credential.BuildJson(string.Empty));
         }
 
         /// <summary>这台电脑为该包记过的凭据就是列表里的这一份（同盐同哈希）。</summary>
         public static bool TryMatch(string id, Core.DeleteCredential listed)
         {
             object stored;
-            return listed != null && IdFile.Read(WorkshopPaths.ShortcutsPath).TryGetValue(id ?? string.Empty, out stored)
+            return listed != null && IdFile.Read<Dictionary<string, object>>(WorkshopPaths.ShortcutsPath).TryGetValue(id ?? string.Empty, out stored)
                 && stored as string == listed.BuildJson(string.Empty);
         }
 
         public static void Remove(string path, string id)
         {
-            Dictionary<string, object> all = IdFile.Read(path);
-            if (all.Remove(id ?? string.Empty))
-            {
-                IdFile.Write(path, all);
-            }
+            IdFile.Remove(path, id);
         }
     }
 
@@ -175,48 +152,58 @@ namespace Innovation.Workshop.Identity
     {
         public static void Set(string path, string id, string version)
         {
-            Dictionary<string, object> all = IdFile.Read(path);
-            all[id] = version ?? string.Empty;
-            IdFile.Write(path, all);
+            IdFile.Set(path, id, version ?? string.Empty);
         }
 
         public static void Remove(string path, string id)
         {
-            Dictionary<string, object> all = IdFile.Read(path);
-            if (all.Remove(id ?? string.Empty))
-            {
-                IdFile.Write(path, all);
-            }
+            IdFile.Remove(path, id);
         }
 
         public static bool Contains(string path, string id)
         {
-            return !string.IsNullOrEmpty(id) && IdFile.Read(path).ContainsKey(id);
+            return !string.IsNullOrEmpty(id) && IdFile.Read<Dictionary<string, object>>(path).ContainsKey(id);
         }
     }
 
-    /// <summary>按包 ID 存的小 JSON 文件；读不出时当空表。</summary>
+    /// <summary>资料与按包 ID 存的小 JSON 文件；读不出时当空的。</summary>
     internal static class IdFile
     {
-        internal static Dictionary<string, object> Read(string path)
+        internal static T Read<T>(string path) where T : class, new()
         {
             try
             {
                 if (File.Exists(path))
                 {
-                    return Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(path)) ?? new Dictionary<string, object>();
+                    return Json.Deserialize<T>(File.ReadAllText(path)) ?? new T();
                 }
             }
             catch (Exception)
             {
             }
-            return new Dictionary<string, object>();
+            return new T();
         }
 
-        internal static void Write(string path, Dictionary<string, object> all)
+        internal static void Write<T>(string path, T value)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, Json.Serialize(all, true));
+            File.WriteAllText(path, Json.Serialize(value, true));
+        }
+
+        internal static void Set(string path, string id, object value)
+        {
+            Dictionary<string, object> all = Read<Dictionary<string, object>>(path);
+            all[id] = value;
+            Write(path, all);
+        }
+
+        internal static void Remove(string path, string id)
+        {
+            Dictionary<string, object> all = Read<Dictionary<string, object>>(path);
+            if (all.Remove(id ?? string.Empty))
+            {
+                Write(path, all);
+            }
         }
     }
 }
