@@ -202,10 +202,10 @@ namespace Innovation
             }
 
             // At scale 1 the plain quad already looks right, so the original mesh stays, or comes
-            // back once the stretch goes.
+            // back once the stretch goes, with a rescan to follow as after every other restore.
             if (IsUnitScale(rootScale))
             {
-                if (ours) RestoreAll();
+                if (ours) { RestoreAll(); m_lastChildCount = -1; }
                 layer.LastScale = rootScale;
                 return;
             }

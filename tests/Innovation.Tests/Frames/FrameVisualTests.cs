@@ -35,6 +35,9 @@ namespace Innovation.Tests.Frames
             Assert.Equal(new[] { -0.5f, 0.5f }, Columns(MeshOf(frame)));
 
             o.SetMemberValue(frame, PartMemberTuner.StretchXPath, "2");
+            Assert.Equal(16, MeshOf(frame).vertexCount);
+            Assert.Equal(4, MeshOf(frame, "Foreground").vertexCount);
+            Assert.Equal(4, MeshOf(frame, "Background").vertexCount);
             INSettings.SetValue(INFeature.FrameNineSlice, "false");
             HostRun.Frames(1);
             Assert.Equal(4, MeshOf(frame).vertexCount);
