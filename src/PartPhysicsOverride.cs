@@ -1112,7 +1112,11 @@ public class PartPhysicsOverride : MonoBehaviour
         if (part == null) return null;
 
         PartPhysicsOverride overridable = part.GetComponent<PartPhysicsOverride>();
-        if (overridable == null) overridable = part.gameObject.AddComponent<PartPhysicsOverride>();
+        if (overridable == null) {
+            // A part the game already turned keeps that turn as its game orientation.
+            overridable = part.gameObject.AddComponent<PartPhysicsOverride>();
+            overridable.m_gameOrientation = part.transform.localRotation;
+        }
         return overridable;
     }
 

@@ -164,6 +164,8 @@ public class Contraption : WPFMonoBehaviour
         foreach (BasePart p in m_parts)
         {
             p.EnsureRigidbody();
+            // The copy is turned to its grid rotation again, which the mod's hook records as the game's turn.
+            p.SetRotation(p.m_gridRotation);
             // The game, as the mod patched it, puts each part's overrides on its new body.
             PartPhysicsOverride.ApplyTo(p);
         }

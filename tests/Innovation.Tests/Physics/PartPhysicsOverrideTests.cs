@@ -127,7 +127,11 @@ namespace Innovation.Tests.Physics
             BasePart upper = Place(BasePart.PartType.WoodenFrame, 4, 4, 0);
             upper.contraption.ActiveLayer = 2;
             BasePart rocket = Place(BasePart.PartType.Rocket, 4, 4);
+            // The command bar's 旋转 90° turns it before it has an override; its own turn stacks on that.
+            Innovation.BP.RotateParts(new System.Collections.Generic.List<Innovation.IBasePart> { frame }, 1);
             PartPhysicsOverride o = PartPhysicsOverride.Ensure(frame);
+            o.SetMemberValue(frame, PartMemberTuner.RotationZPath, "30");
+            Assert.Equal(120f, frame.transform.localEulerAngles.z, 3);
             o.SetMemberValue(frame, "Frame:m_mass", "4");
             o.SetMemberValue(frame, PartMemberTuner.OffsetYPath, "0.25");
             o.SetGravity(frame, false);
@@ -142,9 +146,11 @@ namespace Innovation.Tests.Physics
             Assert.Equal(4f, frameBack.m_mass);
             Assert.Equal(0, back.GravityOverride);
             Assert.Equal(1.25f, frameBack.transform.localPosition.y, 3);
+            Assert.Equal(120f, frameBack.transform.localEulerAngles.z, 3);
             var rocketBack = (Rocket)loaded.FindPartAt(4, 4, 2);
             Assert.Equal(2, rocketBack.LayerIndex);
             Assert.Equal(30f, rocketBack.m_force, 3);
+            Assert.Equal(120f, Play(frameBack)[0].transform.localEulerAngles.z, 3);
         }
 
         [Fact]
