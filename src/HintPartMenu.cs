@@ -1329,7 +1329,13 @@ public class HintPartMenu : MonoBehaviour
     {
         // These GUILayout calls work only while IMGUI is handling an event, so this must be called
         // from OnGUI.
-        if (m_commandUI == null || !m_showCommandUI) return;
+        if (m_commandUI == null) return;
+        // Collapsed, only the button that expands the bar again is drawn.
+        if (!m_showCommandUI)
+        {
+            DrawCommandToggle();
+            return;
+        }
 
         GUILayout.BeginHorizontal(GUILayout.Height(25));
         foreach (PartCommandUI.CommandSection section in Enum.GetValues(typeof(PartCommandUI.CommandSection)))
@@ -1366,7 +1372,11 @@ public class HintPartMenu : MonoBehaviour
         }
         GUILayout.EndScrollView();
         GUILayout.EndVertical();
+        DrawCommandToggle();
+    }
 
+    private void DrawCommandToggle()
+    {
         if (GUILayout.Button(m_showCommandUI ? "▼ 指令栏" : "▶ 指令栏", GUILayout.Height(20)))
         {
             m_showCommandUI = !m_showCommandUI;

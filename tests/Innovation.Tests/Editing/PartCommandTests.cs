@@ -51,6 +51,11 @@ namespace Innovation.Tests.Editing
             Gui("批量应用");
             Assert.All(Level.ContraptionProto.Parts, p => Assert.Equal(5f, p.m_mass));
 
+            // Collapsed, the bar shows only its expand button, which brings it back.
+            Gui("▼ 指令栏");
+            HostRun.Frames(1);
+            Assert.Equal(new[] { ("▶ 指令栏", true) }, GUI.Shown);
+            Gui("▶ 指令栏");
             Gui("部件编辑");
             Gui("删除部件");
             HostRun.Frames(2);
