@@ -577,7 +577,7 @@ public class HintPartMenu : MonoBehaviour
         }
     }
 
-    private void RefreshValues()
+    internal void RefreshValues()
     {
         // While a box is being typed, even a successful commit leaves the other boxes and the
         // title untouched.

@@ -41,7 +41,7 @@ public static class HintPartMenuUI
     /// <summary>A gizmo drag or key edit changed the part: the open panel shows its new values.</summary>
     public static void NotifyGestureEdit()
     {
-        if (IsOpen && s_target != null) s_menu.Show(s_target);
+        if (IsOpen && s_target != null) s_menu.RefreshValues();
     }
 
     private static HintPartMenu Menu()

@@ -33,6 +33,19 @@ namespace Innovation.Tests.Editing
             Hold(Cell(0f, 3f), 0);
             Assert.False(o.HasRemoteLink(wheel));
             Assert.Same(frame, HintPartMenuUI.TargetPart);
+
+            // A key edit refreshes the shown values where the panel was scrolled to.
+            string Top() => GameObject.Find("/" + Menu + "/TunerList/TunerRow0/TunerRow0Label").GetComponent<TextMesh>().text;
+            string unscrolled = Top();
+            Vector3 title = Hud(Menu + "/Title");
+            Drag(title, title + new Vector3(0f, 120f, 0f));
+            string top = Top();
+            Assert.NotEqual(unscrolled, top);
+            Input.PressKey(KeyCode.LeftControl);
+            Tap(KeyCode.UpArrow);
+            Input.ReleaseKey(KeyCode.LeftControl);
+            Assert.Equal("1.2", Value("Stretch Y"));
+            Assert.Equal(top, Top());
         }
 
         [Fact]
