@@ -34,8 +34,10 @@ namespace Host
                     Console.WriteLine("created " + created.Id + " \"" + created.Name + "\" in " + System.IO.Path.Combine(OmniBlockStore.SidecarDir(), "blocks.json"));
                     return;
                 case "delete":
-                    manager.DeleteBlock(manager.FindBlockById(a[2]));
-                    Console.WriteLine("deleted " + a[2]);
+                    manager.SaveAllStandalone(); // the manager reads blocks.json in first
+                    Block gone = manager.FindBlockById(a[2]);
+                    manager.DeleteBlock(gone);
+                    Console.WriteLine((gone == null ? "no block " : "deleted ") + a[2]);
                     return;
             }
             BasePart template = OmniBlockPartRegistry.Template;
@@ -48,7 +50,8 @@ namespace Host
                 Console.WriteLine("part (" + b.AnchorX + ", " + b.AnchorY + ") layer " + b.AnchorLayer + ": " + Describe(b)
                     + (keys.ContainsKey(OmniBlockStore.KeyRef) ? " from " + OmniBlockStore.SidecarPath(keys[OmniBlockStore.KeyRef]) : " inline"));
             }
-            foreach (Block b in OmniBlockStore.LoadStandalone()) Console.WriteLine("free-standing: " + Describe(b));
+            manager.SaveAllStandalone();
+            foreach (Block b in manager.Blocks.Where(b => !b.HasAnchor)) Console.WriteLine("free-standing: " + Describe(b));
         }
 
         /// <summary>override X Y PATH VALUE: the part menu sets a member of the part at that cell; one frame runs.</summary>
@@ -72,6 +75,6 @@ namespace Host
         private static BasePart PartAt(string x, string y) => INContraption.SelectPart(int.Parse(x), int.Parse(y), SortedPartType.ALL, -1);
 
         private static string Describe(Block b)
-            => b.Id + " \"" + b.Name + "\" " + b.TriggerLabel() + " " + b.PermissionLabel() + (b.Enabled ? "" : " off") + ", " + b.Code.Length + " chars: " + b.Code.Replace("\n", "\\n").Substring(0, Math.Min(40, b.Code.Length));
+            => b.Id + " \"" + b.Name + "\" " + b.TriggerLabel() + " " + b.PermissionLabel() + (b.Enabled ? "" : " off") + ", " + b.Code.Length + " chars: " + b.Code.Substring(0, Math.Min(40, b.Code.Length)).Replace("\n", "\\n");
     }
 }

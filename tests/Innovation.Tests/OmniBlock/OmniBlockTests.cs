@@ -79,6 +79,16 @@ namespace Innovation.Tests.OmniBlock
 
             Manager.DeleteBlock(Manager.FindBlockById(first.Id));
             Assert.Equal(new[] { second.Id }, OmniBlockStore.LoadStandalone().Select(b => b.Id));
+            second.Code = "print('hi')\nprint(1+2)";
+            Manager.SaveAllStandalone();
+
+            // The command-block panel of a new start lists what it can delete, and says when an id is unknown.
+            string output = Session(data, "omni\nomni delete " + second.Id + "\nomni delete nosuchid\nquit\n");
+            Assert.Contains("free-standing: " + second.Id, output);
+            Assert.Contains("22 chars: print('hi')\\nprint(1+2)\n", output);
+            Assert.Contains("deleted " + second.Id, output);
+            Assert.Contains("no block nosuchid", output);
+            Assert.Empty(OmniBlockStore.LoadStandalone());
         }
 
         [Fact]

@@ -16,10 +16,18 @@ namespace Innovation.Tests.OmniBlock
         /// </summary>
         internal static string Boot(string dataDir = null)
         {
-            typeof(OmniBlockManager).GetField("s_installed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-            dataDir = HostRun.Boot(dataDir);
+            dataDir = dataDir ?? HostRun.NewDataDir();
+            Session(dataDir, "quit\n");
             HostRun.Frames(1);
             return dataDir;
+        }
+
+        /// <summary>A new session of the program on that data folder, given those commands; returns what it printed.</summary>
+        internal static string Session(string dataDir, string commands)
+        {
+            typeof(OmniBlockManager).GetField("s_installed", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            HostRun.Run(commands, out string output, "--data", dataDir);
+            return output;
         }
 
         /// <summary>The build screen drops the command-block part (the wooden frame's custom part) on a cell.</summary>
