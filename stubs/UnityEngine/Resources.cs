@@ -1,6 +1,6 @@
-// Stand-in for UnityEngine.Resources: reads the Resources folder beside Innovation.dll. A text
-// file gives a TextAsset; art (fonts, shaders, textures, sprites) is a blank placeholder of the
-// asked type when a file of that path exists; null when nothing is there.
+// Stand-in for UnityEngine.Resources: reads the Resources folder beside Innovation.dll. A file of
+// a text-asset extension gives a TextAsset; art (fonts, shaders, textures, sprites) is a blank
+// placeholder of the asked type when a file of that path exists; null when nothing is there.
 using System;
 using System.IO;
 using System.Linq;
@@ -24,6 +24,8 @@ namespace UnityEngine
 
     public static class Resources
     {
+        private static readonly string[] s_textExtensions = { ".txt", ".bytes", ".json", ".xml", ".csv", ".yaml", ".html", ".htm", ".fnt", ".md" };
+
         /// <summary>The Resources folder beside the mod's assembly (or the program).</summary>
         public static string Root
         {
@@ -52,8 +54,10 @@ namespace UnityEngine
                 if (prefab != null) return PrefabLoader.Load(prefab, name);
                 if (systemTypeInstance != typeof(Object)) return null;
             }
+            // As in Unity, only files of the text-asset extensions are TextAssets.
+            string text = files.FirstOrDefault(f => s_textExtensions.Contains(Path.GetExtension(f)));
             if (systemTypeInstance.IsAssignableFrom(typeof(TextAsset)))
-                return new TextAsset(File.ReadAllBytes(files[0])) { name = name };
+                return text == null ? null : new TextAsset(File.ReadAllBytes(text)) { name = name };
             if (systemTypeInstance.IsAbstract) return null;
             // Missing art: a blank placeholder of the asked type.
             var placeholder = (Object)ObjectCloner.NewInstance(systemTypeInstance);
