@@ -20,7 +20,7 @@ namespace Innovation.Tests
             TextReader oldIn = Console.In;
             TextWriter oldOut = Console.Out;
             var sw = new StringWriter();
-            Console.SetIn(new StringReader(commands));
+            Console.SetIn(new Script(commands, sw));
             Console.SetOut(sw);
             try
             {
@@ -31,6 +31,36 @@ namespace Innovation.Tests
                 Console.SetIn(oldIn);
                 Console.SetOut(oldOut);
                 output = sw.ToString();
+            }
+        }
+
+        /// <summary>
+        /// The host's standard input. A line `until TEXT` is the tests' own: frames run in real time
+        /// until the scene or the output shows TEXT (a minute at most), so work on the network is waited for by its result.
+        /// </summary>
+        private sealed class Script : StringReader
+        {
+            private readonly StringWriter m_output;
+
+            internal Script(string commands, StringWriter output) : base(commands) { m_output = output; }
+
+            public override string ReadLine()
+            {
+                string line = base.ReadLine();
+                for (; line != null && line.StartsWith("until ", StringComparison.Ordinal); line = base.ReadLine())
+                {
+                    var clock = System.Diagnostics.Stopwatch.StartNew();
+                    while (!Shown(line.Substring(6)) && clock.Elapsed.TotalSeconds < 60) Host.Program.Wait(0.05f);
+                    if (clock.Elapsed.TotalSeconds >= 60) Console.WriteLine("not shown: " + line.Substring(6));
+                }
+                return line;
+            }
+
+            private bool Shown(string text)
+            {
+                // Console.Out writes under a lock on itself; the output is read under the same one.
+                lock (Console.Out) if (m_output.ToString().Contains(text)) return true;
+                return Host.Tree.Print(null).Contains(text);
             }
         }
 

@@ -14,7 +14,9 @@ namespace Innovation.Tests.Workshop
         private const string Message = "WorkshopUI/Canvas/WorkshopRoot/Message";
         private const string Form = Panel + "/Publish/PublishViewport/PublishContent";
         private const string Upload = Panel + "/Publish/PublishActions/Upload";
-        private const string Open = "workshop\nwait 1\n";
+        /// <summary>The detail page's cover has loaded (its hint is cleared).</summary>
+        private const string CoverShown = "until CoverHint [TextMeshProUGUI, LayoutElement] \"\"\n";
+        private const string Open = "workshop\nuntil Index source\n";
 
         /// <summary>A repository with an add-on, a save pack, a script pack and one whose hash is wrong.</summary>
         private static WorkshopWorld Serve()
@@ -52,7 +54,7 @@ namespace Innovation.Tests.Workshop
             Assert.Contains("Index source: remote · " + WorkshopWorld.RawRoot + "index.json", opened);
 
             world.StopServer();
-            string cached = Run(world, Open + "click " + Panel + "/Toolbar/Refresh\nwait 1\ntree " + Panel + "/InfoBar\ntree " + Rows + "\n");
+            string cached = Run(world, Open + "click " + Panel + "/Toolbar/Refresh\nuntil Index source: local cache\ntree " + Panel + "/InfoBar\ntree " + Rows + "\n");
             Assert.Contains("Index source: local cache", cached);
             Assert.Contains("\"car01 包  v1.0.0\"", cached);
         }
@@ -84,7 +86,7 @@ namespace Innovation.Tests.Workshop
         public void Details_show_the_pack_its_cover_and_avatar_and_back_returns_to_the_list()
         {
             using WorkshopWorld world = Serve();
-            string output = Run(world, Open + Find("car01") + "click " + Rows + "/Pack/Detail\nwait 0.5\ntree " + Panel + "/Detail\n"
+            string output = Run(world, Open + Find("car01") + "click " + Rows + "/Pack/Detail\n" + CoverShown + "tree " + Panel + "/Detail\n"
                 + "click " + Panel + "/Detail/DetailHeader/Back\ntree " + Panel + "/Detail\n");
 
             Assert.Contains("Title [TextMeshProUGUI] \"car01 包\"", output);
@@ -100,10 +102,10 @@ namespace Innovation.Tests.Workshop
         {
             using WorkshopWorld world = Serve();
             string output = Run(world, Open
-                + Find("tools") + "click " + Rows + "/Pack\ntree " + Panel + "/Footer\nwait 1\ntree " + Status + "\n"
-                + "click " + Panel + "/Toolbar/Refresh\nwait 1\ntree " + Rows + "/Pack/Tags\n"
+                + Find("tools") + "click " + Rows + "/Pack\ntree " + Panel + "/Footer\nuntil Installed: tools\ntree " + Status + "\n"
+                + "click " + Panel + "/Toolbar/Refresh\nuntil INSTALLED v1.0.0\ntree " + Rows + "/Pack/Tags\n"
                 + Find("scripted") + "click " + Rows + "/Pack\ntree " + Confirm + "/Box/Title\nclick " + Confirm + "/Box/Cancel\n"
-                + Find("broken") + "click " + Rows + "/Pack\nwait 1\ntree " + Message + "\n");
+                + Find("broken") + "click " + Rows + "/Pack\nuntil Install failed\ntree " + Message + "\n");
 
             Assert.Contains("  Progress [Image]", output);
             Assert.Contains("Installed: tools 包", output);
@@ -119,12 +121,12 @@ namespace Innovation.Tests.Workshop
         public void Manage_lists_the_installed_packs_and_uninstalls_keeping_or_deleting_the_save()
         {
             using WorkshopWorld world = Serve();
-            string manage = "click " + Panel + "/Toolbar/Managed\nwait 1\n";
+            string manage = "click " + Panel + "/Toolbar/Managed\nuntil installed 2 item(s)\n";
             string item = Panel + "/Managed/ManagedViewport/ManagedContent/ManagedItems/ManagedItem";
-            string output = Run(world, Open + Find("car01") + "click " + Rows + "/Pack\nwait 1\n" + Find("tools") + "click " + Rows + "/Pack\nwait 1\n"
+            string output = Run(world, Open + Find("car01") + "click " + Rows + "/Pack\nuntil Installed: car01\n" + Find("tools") + "click " + Rows + "/Pack\nuntil Installed: tools\n"
                 + manage + "tree " + Panel + "/Managed/ManagedToolbar/ManagedCount\n"
-                + "click " + item + "#2/Uninstall\nclick " + Confirm + "/Box/Accept\nwait 1\n"
-                + "click " + item + "/Uninstall\nclick " + Confirm + "/Box/Alt\nwait 1\n");
+                + "click " + item + "#2/Uninstall\nclick " + Confirm + "/Box/Accept\nuntil installed 1 item(s)\n"
+                + "click " + item + "/Uninstall\nclick " + Confirm + "/Box/Alt\nuntil installed 0 item(s)\n");
 
             Assert.Contains("ManagedCount [TextMeshProUGUI] \"installed 2 item(s)\"", output);
             Assert.False(File.Exists(Path.Combine(world.Data, "Addons", "tools.zip")));
@@ -137,13 +139,13 @@ namespace Innovation.Tests.Workshop
         {
             using WorkshopWorld world = Serve();
             string field = Form + "/Field#";
-            string output = Run(world, Open + Find("tools") + "click " + Rows + "/Pack\nwait 1\n"
-                + "click " + Panel + "/Toolbar/Publish\nwait 1\nclick " + Form + "/PublishItems/PublishItem\ntree " + field + "1/Input\n"
+            string output = Run(world, Open + Find("tools") + "click " + Rows + "/Pack\nuntil Installed: tools\n"
+                + "click " + Panel + "/Toolbar/Publish\nuntil Found \nclick " + Form + "/PublishItems/PublishItem\ntree " + field + "1/Input\n"
                 + "type " + field + "1/Input\nclick " + Upload + "\ntree " + Form + "/PublishResult/Body\n"
                 + "type " + field + "1/Input tools\ntype " + field + "4/Input 1.x\nclick " + Upload + "\ntree " + Form + "/PublishResult/Body\n"
                 + "type " + field + "4/Input 1.1.0\ntype " + field + "6/Input abc\ntype " + field + "7/Input abc\nclick " + Upload + "\ntree " + Form + "/PublishResult/Body\n"
-                + "type " + field + "6/Input secret1\ntype " + field + "7/Input secret1\nclick " + Upload + "\nwait 3\ntree " + Form + "/PublishResult/Title\n"
-                + "type " + field + "4/Input 1.2.0\nclick " + Form + "/Toggle#2\nclick " + Upload + "\nwait 3\ntree " + Form + "/PublishResult\n");
+                + "type " + field + "6/Input secret1\ntype " + field + "7/Input secret1\nclick " + Upload + "\nuntil Upload succeeded\ntree " + Form + "/PublishResult/Title\n"
+                + "type " + field + "4/Input 1.2.0\nclick " + Form + "/Toggle#2\nclick " + Upload + "\nuntil Branch: workshop/tools-1.2.0\ntree " + Form + "/PublishResult\n");
 
             Assert.Contains("Input [Image, TMP_InputField] value \"tools\"", output);
             Assert.Contains("ID 非法", output);
@@ -163,23 +165,23 @@ namespace Innovation.Tests.Workshop
             string edit = Panel + "/Edit";
             string password = Confirm + "/Box/PasswordRow/Password";
             // Published without remembering the shortcut, so each change asks for the password.
-            Run(world, Open + Find("tools") + "click " + Rows + "/Pack\nwait 1\n"
-                + "click " + Panel + "/Toolbar/Publish\nwait 1\nclick " + Form + "/PublishItems/PublishItem\n"
-                + "type " + field + "4/Input 1.1.0\ntype " + field + "6/Input secret1\ntype " + field + "7/Input secret1\nclick " + Form + "/Toggle#1\nclick " + Upload + "\nwait 3\n");
-            string openEdit = Open + Find("tools") + "click " + Rows + "/Pack/Detail\nwait 0.5\nclick " + Panel + "/Detail/DetailActions/EditInfo\n"
+            Run(world, Open + Find("tools") + "click " + Rows + "/Pack\nuntil Installed: tools\n"
+                + "click " + Panel + "/Toolbar/Publish\nuntil Found \nclick " + Form + "/PublishItems/PublishItem\n"
+                + "type " + field + "4/Input 1.1.0\ntype " + field + "6/Input secret1\ntype " + field + "7/Input secret1\nclick " + Form + "/Toggle#1\nclick " + Upload + "\nuntil Upload succeeded\n");
+            string openEdit = Open + Find("tools") + "click " + Rows + "/Pack/Detail\nclick " + Panel + "/Detail/DetailActions/EditInfo\n"
                 + "type " + edit + "/EditForm/Field#1/Input Tools Deluxe\nclick " + edit + "/SaveEdit\n";
 
-            string wrong = Run(world, openEdit + "type " + password + " wrongpass\nclick " + Confirm + "/Box/Accept\nwait 2\n");
+            string wrong = Run(world, openEdit + "type " + password + " wrongpass\nclick " + Confirm + "/Box/Accept\nuntil Save failed: \n");
             Assert.Contains("下架密码不正确", wrong);
             Assert.DoesNotContain("Tools Deluxe", File.ReadAllText(world.RepoFile("cache/tools/1.1.0/pack.json")));
-            Run(world, openEdit + "type " + password + " secret1\nclick " + Confirm + "/Box/Accept\nwait 2\n");
+            Run(world, openEdit + "type " + password + " secret1\nclick " + Confirm + "/Box/Accept\nuntil 编辑信息成功\n");
             Assert.Contains("Tools Deluxe", File.ReadAllText(world.RepoFile("cache/tools/1.1.0/pack.json")));
 
-            string unpublish = Open + "click " + Panel + "/Toolbar/Publish\nwait 1\nclick " + Form + "/PublishItems/PublishItem\ntype " + field + "4/Input 1.1.0\n"
+            string unpublish = Open + "click " + Panel + "/Toolbar/Publish\nuntil Found \nclick " + Form + "/PublishItems/PublishItem\ntype " + field + "4/Input 1.1.0\n"
                 + "click " + Panel + "/Publish/PublishActions/Unpublish\n";
-            Run(world, unpublish + "type " + password + " wrongpass\nclick " + Confirm + "/Box/Accept\nwait 2\n");
+            Run(world, unpublish + "type " + password + " wrongpass\nclick " + Confirm + "/Box/Accept\nuntil Unpublish failed: \n");
             Assert.True(File.Exists(world.RepoFile("cache/tools/1.1.0/pack.json")));
-            Run(world, unpublish + "type " + password + " secret1\nclick " + Confirm + "/Box/Accept\nwait 2\n");
+            Run(world, unpublish + "type " + password + " secret1\nclick " + Confirm + "/Box/Accept\nuntil Unpublished: \n");
             Assert.False(File.Exists(world.RepoFile("cache/tools/1.1.0/pack.json")));
         }
 
@@ -188,12 +190,12 @@ namespace Innovation.Tests.Workshop
         {
             using WorkshopWorld world = Serve();
             string field = Form + "/Field#";
-            string publish = Open + "click " + Panel + "/Toolbar/Publish\nwait 1\nclick " + Form + "/PublishItems/PublishItem\ntype " + field + "4/Input 1.1.0\n";
-            Run(world, Open + Find("tools") + "click " + Rows + "/Pack\nwait 1\n"
-                + publish.Substring(Open.Length) + "type " + field + "6/Input secret1\ntype " + field + "7/Input secret1\nclick " + Upload + "\nwait 3\n");
+            string publish = Open + "click " + Panel + "/Toolbar/Publish\nuntil Found \nclick " + Form + "/PublishItems/PublishItem\ntype " + field + "4/Input 1.1.0\n";
+            Run(world, Open + Find("tools") + "click " + Rows + "/Pack\nuntil Installed: tools\n"
+                + publish.Substring(Open.Length) + "type " + field + "6/Input secret1\ntype " + field + "7/Input secret1\nclick " + Upload + "\nuntil Upload succeeded\n");
             Assert.True(File.Exists(world.RepoFile("cache/tools/1.1.0/pack.json")));
 
-            string output = Run(world, publish + "click " + Panel + "/Publish/PublishActions/Unpublish\nwait 2\n");
+            string output = Run(world, publish + "click " + Panel + "/Publish/PublishActions/Unpublish\nuntil Unpublished: \n");
             Assert.Contains("快捷密码放行：True", output);
             Assert.False(File.Exists(world.RepoFile("cache/tools/1.1.0/pack.json")));
         }
@@ -219,7 +221,7 @@ namespace Innovation.Tests.Workshop
         public void Escape_closes_one_layer_at_a_time()
         {
             using WorkshopWorld world = Serve();
-            string output = Run(world, Open + "click " + Rows + "/Pack/Detail\nwait 0.5\nclick " + Panel + "/Toolbar/Profile\n"
+            string output = Run(world, Open + "click " + Rows + "/Pack/Detail\nclick " + Panel + "/Toolbar/Profile\n"
                 + "key Escape\ntree " + Panel + "/Profile\ntree " + Panel + "/Detail/DetailHeader/Title\n"
                 + "key Escape\ntree " + Panel + "/Detail\ntree " + Panel + "/Toolbar/Count\n"
                 + "key Escape\ntree WorkshopUI/Canvas/WorkshopRoot\n");
@@ -238,8 +240,8 @@ namespace Innovation.Tests.Workshop
             Directory.CreateDirectory(Path.Combine(world.Data, "Workshop"));
             File.WriteAllText(Path.Combine(world.Data, "Workshop", "mine.json"), "{\"car01\":\"1.0.0\"}");
             string view = "click " + Panel + "/Toolbar/ViewFilter\n";
-            string output = Run(world, Open + Find("tools") + "click " + Rows + "/Pack\nwait 1\n" + Find("")
-                + "click " + Panel + "/Toolbar/Refresh\nwait 1\n"
+            string output = Run(world, Open + Find("tools") + "click " + Rows + "/Pack\nuntil Installed: tools\n" + Find("")
+                + "click " + Panel + "/Toolbar/Refresh\nuntil INSTALLED v1.0.0\n"
                 + view + "tree " + Rows + "\n" + view + "tree " + Rows + "\n");
 
             string[] views = output.Split("> tree " + Rows);
