@@ -39,10 +39,12 @@ namespace Host
             if (toggle != null) sb.Append(toggle.isOn ? " [on]" : " [off]");
             TextMesh mesh = t.GetComponent<TextMesh>();
             if (mesh != null) sb.Append(" \"").Append(mesh.text).Append('"');
+            MeshFilter filter = t.GetComponent<MeshFilter>();
+            if (filter != null && filter.sharedMesh != null) sb.Append(" mesh ").Append(filter.sharedMesh.vertexCount).Append(" vertices");
             BasePart part = t.GetComponent<BasePart>();
             if (part != null)
                 sb.Append(" cell (").Append(part.m_coordX).Append(", ").Append(part.m_coordY).Append(") layer ").Append(part.LayerIndex)
-                  .Append(" at ").Append(t.position.ToString("F2"));
+                  .Append(" at ").Append(t.position.ToString("F2")).Append(" turned ").Append(t.eulerAngles.z.ToString("0"));
             sb.Append('\n');
             for (int i = 0; i < t.childCount; i++)
                 if (t.GetChild(i).gameObject.activeSelf) Write(t.GetChild(i), depth + 1, sb);
