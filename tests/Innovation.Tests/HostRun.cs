@@ -36,7 +36,8 @@ namespace Innovation.Tests
 
         /// <summary>
         /// The host's standard input. A line `until TEXT` is the tests' own: frames run in real time
-        /// until the scene or the output shows TEXT (a minute at most), so work on the network is waited for by its result.
+        /// until the scene or the output shows TEXT (a minute at most, else the run fails), so work
+        /// on the network is waited for by its result.
         /// </summary>
         private sealed class Script : StringReader
         {
@@ -51,7 +52,7 @@ namespace Innovation.Tests
                 {
                     var clock = System.Diagnostics.Stopwatch.StartNew();
                     while (!Shown(line.Substring(6)) && clock.Elapsed.TotalSeconds < 60) Host.Program.Wait(0.05f);
-                    if (clock.Elapsed.TotalSeconds >= 60) Console.WriteLine("not shown: " + line.Substring(6));
+                    if (!Shown(line.Substring(6))) throw new TimeoutException("not shown: " + line.Substring(6));
                 }
                 return line;
             }

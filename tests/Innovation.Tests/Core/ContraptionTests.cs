@@ -20,7 +20,7 @@ namespace Innovation.Tests.Core
             Assert.Equal(0, rc);
             Assert.Contains("placed Rocket at (0, 0) layer 2", output);
             Assert.Contains("cannot place WoodenFrame at (0, 0)", output);
-            Assert.Contains("  Part_MotorWheel [MeshFilter, MeshRenderer, SphereCollider, MotorWheel] cell (1, 0) layer 1 at (1.00, 0.00, 0.00)", output);
+            Assert.Contains("  Part_MotorWheel [MeshFilter, MeshRenderer, SphereCollider, MotorWheel] mesh 8 vertices cell (1, 0) layer 1 at (1.00, 0.00, 0.00) turned 0", output);
             Assert.Contains("running: 3 parts", output);
             Assert.Contains("building: 3 parts", output);
             Assert.Null(GameObject.Find("ContraptionRunning"));

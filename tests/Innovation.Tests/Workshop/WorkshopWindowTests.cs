@@ -140,7 +140,7 @@ namespace Innovation.Tests.Workshop
             using WorkshopWorld world = Serve();
             string field = Form + "/Field#";
             string output = Run(world, Open + Find("tools") + "click " + Rows + "/Pack\nuntil Installed: tools\n"
-                + "click " + Panel + "/Toolbar/Publish\nuntil Found \nclick " + Form + "/PublishItems/PublishItem\ntree " + field + "1/Input\n"
+                + "click " + Panel + "/Toolbar/Publish\nuntil Found 1 item(s)\nclick " + Form + "/PublishItems/PublishItem\ntree " + field + "1/Input\n"
                 + "type " + field + "1/Input\nclick " + Upload + "\ntree " + Form + "/PublishResult/Body\n"
                 + "type " + field + "1/Input tools\ntype " + field + "4/Input 1.x\nclick " + Upload + "\ntree " + Form + "/PublishResult/Body\n"
                 + "type " + field + "4/Input 1.1.0\ntype " + field + "6/Input abc\ntype " + field + "7/Input abc\nclick " + Upload + "\ntree " + Form + "/PublishResult/Body\n"
@@ -166,7 +166,7 @@ namespace Innovation.Tests.Workshop
             string password = Confirm + "/Box/PasswordRow/Password";
             // Published without remembering the shortcut, so each change asks for the password.
             Run(world, Open + Find("tools") + "click " + Rows + "/Pack\nuntil Installed: tools\n"
-                + "click " + Panel + "/Toolbar/Publish\nuntil Found \nclick " + Form + "/PublishItems/PublishItem\n"
+                + "click " + Panel + "/Toolbar/Publish\nuntil Found 1 item(s)\nclick " + Form + "/PublishItems/PublishItem\n"
                 + "type " + field + "4/Input 1.1.0\ntype " + field + "6/Input secret1\ntype " + field + "7/Input secret1\nclick " + Form + "/Toggle#1\nclick " + Upload + "\nuntil Upload succeeded\n");
             string openEdit = Open + Find("tools") + "click " + Rows + "/Pack/Detail\nclick " + Panel + "/Detail/DetailActions/EditInfo\n"
                 + "type " + edit + "/EditForm/Field#1/Input Tools Deluxe\nclick " + edit + "/SaveEdit\n";
@@ -177,7 +177,7 @@ namespace Innovation.Tests.Workshop
             Run(world, openEdit + "type " + password + " secret1\nclick " + Confirm + "/Box/Accept\nuntil 编辑信息成功\n");
             Assert.Contains("Tools Deluxe", File.ReadAllText(world.RepoFile("cache/tools/1.1.0/pack.json")));
 
-            string unpublish = Open + "click " + Panel + "/Toolbar/Publish\nuntil Found \nclick " + Form + "/PublishItems/PublishItem\ntype " + field + "4/Input 1.1.0\n"
+            string unpublish = Open + "click " + Panel + "/Toolbar/Publish\nuntil Found 1 item(s)\nclick " + Form + "/PublishItems/PublishItem\ntype " + field + "4/Input 1.1.0\n"
                 + "click " + Panel + "/Publish/PublishActions/Unpublish\n";
             Run(world, unpublish + "type " + password + " wrongpass\nclick " + Confirm + "/Box/Accept\nuntil Unpublish failed: \n");
             Assert.True(File.Exists(world.RepoFile("cache/tools/1.1.0/pack.json")));
@@ -190,7 +190,7 @@ namespace Innovation.Tests.Workshop
         {
             using WorkshopWorld world = Serve();
             string field = Form + "/Field#";
-            string publish = Open + "click " + Panel + "/Toolbar/Publish\nuntil Found \nclick " + Form + "/PublishItems/PublishItem\ntype " + field + "4/Input 1.1.0\n";
+            string publish = Open + "click " + Panel + "/Toolbar/Publish\nuntil Found 1 item(s)\nclick " + Form + "/PublishItems/PublishItem\ntype " + field + "4/Input 1.1.0\n";
             Run(world, Open + Find("tools") + "click " + Rows + "/Pack\nuntil Installed: tools\n"
                 + publish.Substring(Open.Length) + "type " + field + "6/Input secret1\ntype " + field + "7/Input secret1\nclick " + Upload + "\nuntil Upload succeeded\n");
             Assert.True(File.Exists(world.RepoFile("cache/tools/1.1.0/pack.json")));
