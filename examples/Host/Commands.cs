@@ -61,9 +61,6 @@ namespace Host
                 case "omni":
                     PartTools.Omni(a, line);
                     return true;
-                case "override":
-                    PartTools.Override(a);
-                    return true;
                 case "click":
                     // A game widget is pressed and released; anything else gets the event system's click.
                     if (!GameWidgets.Click(a[1])) Click(line.Substring(line.IndexOf(' ') + 1).Trim());

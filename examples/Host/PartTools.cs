@@ -1,5 +1,5 @@
-// The host example's part tools: what the mod's command-block panel and part menu do, for the
-// commands omni and override. Each prints what it did.
+// The host example's part tools: what the mod's command-block panel does, for the command omni.
+// Each prints what it did.
 using System;
 using System.Linq;
 using Innovation.OmniBlock;
@@ -52,17 +52,6 @@ namespace Host
             }
             manager.SaveAllStandalone();
             foreach (Block b in manager.Blocks.Where(b => !b.HasAnchor)) Console.WriteLine("free-standing: " + Describe(b));
-        }
-
-        /// <summary>override X Y PATH VALUE: the part menu sets a member of the part at that cell; one frame runs.</summary>
-        public static void Override(string[] a)
-        {
-            BasePart part = PartAt(a[1], a[2]);
-            bool ok = PartPhysicsOverride.Ensure(part).SetMemberValue(part, a[3], a[4]);
-            Player.Frame();
-            Console.WriteLine((ok ? "set " : "refused ") + a[3] + "=" + a[4] + " on " + part.name + ": scale " + part.transform.localScale
-                + ", meshes " + string.Join(", ", part.GetComponentsInChildren<MeshFilter>().Select(f => f.name + " " + f.sharedMesh.vertexCount + " vertices"))
-                + ", colliders " + string.Join(", ", part.GetComponents<Collider>().Select(c => c.GetType().Name + (c.enabled ? " on" : " off"))));
         }
 
         /// <summary>The line after its first n words, with \n as a new line.</summary>
