@@ -33,25 +33,13 @@ public static class INSettings
     private const string VersionTypeKey = "VersionType";
     private const string VersionSelectedKey = "VersionSelected";
 
+    /// <summary>The settings catalogue: the defaults of the features it lists come from it.</summary>
+    private static readonly CommandSettingsPanel s_catalogue = new CommandSettingsPanel();
+
+    /// <summary>The defaults of the features that the catalogue lacks.</summary>
     private static readonly Dictionary<INFeature, string> s_defaults = new Dictionary<INFeature, string>
     {
-        { INFeature.ApplicationInterface, "true" }, { INFeature.CommandSystem, "true" }, { INFeature.InputSettings, "default" },
-        { INFeature.RuntimeGameData, "false" }, { INFeature.GridSize, "1" }, { INFeature.InfiniteGrid, "false" },
-        { INFeature.RenderInfiniteGrid, "false" }, { INFeature.PartCounter, "true" }, { INFeature.PartPlacementOperation, "true" },
-        { INFeature.PartDeletionOperation, "true" }, { INFeature.AutoSetPartBuildingIndex, "true" },
-        { INFeature.AutoSetPartBuildingRotation, "true" }, { INFeature.CancelPartValidation, "false" },
-        { INFeature.InfiniteTools, "false" }, { INFeature.InfiniteSnoutCoins, "false" }, { INFeature.CameraInitialZoom, "1.0" },
-        { INFeature.CameraMaxZoom, "10.0" }, { INFeature.RotatableCamera, "false" }, { INFeature.EnclosableParts, "true" },
-        { INFeature.OffRoadWheel, "true" }, { INFeature.AutoConnector, "false" }, { INFeature.SeparatorConnection, "true" },
-        { INFeature.MarkerSeparator, "false" }, { INFeature.EnableWaterSystem, "false" }, { INFeature.DynamicPowerSystem, "true" },
-        { INFeature.EnginePowerLimit, "10000" }, { INFeature.LayerSelfCollision, "true" }, { INFeature.SameTeamNoCollision, "true" },
-        { INFeature.DisableAlienPartParticles, "false" }, { INFeature.HideDarkMask, "false" }, { INFeature.DimInactiveLayers, "true" },
-        { INFeature.FrameNineSlice, "true" }, { INFeature.ResourceReclaimEnabled, "true" },
-        { INFeature.ResourceReclaimIntervalSeconds, "1800" }, { INFeature.ResourceReclaimDeferNextFrame, "true" },
-        { INFeature.ParticleCleanupDefer, "false" }, { INFeature.PerfProbe, "false" }, { INFeature.MultiLayerBuild, "true" },
-        { INFeature.LayerCount, "3" }, { INFeature.InheritSizeAngleOffset, "false" }, { INFeature.OffsetPartConnection, "false" },
-        { INFeature.UnlockLevels, "false" }, { INFeature.UnlockSandBoxes, "false" }, { INFeature.UnlockCustomParts, "false" },
-        { INFeature.AutoGetCollections, "false" }, { INFeature.OffRoadWheelScale, "1" }, { INFeature.SpecialEggs, "false" },
+        { INFeature.ResourceReclaimDeferNextFrame, "true" }, { INFeature.OffRoadWheelScale, "1" }, { INFeature.SpecialEggs, "false" },
         { INFeature.GravityEggForce, "100" }, { INFeature.GravityEggInnerRadius, "1" }, { INFeature.GravityEggOuterRadius, "20" },
         { INFeature.GravityEggMass, "25" }, { INFeature.OmniCommandBlock, "true" },
     };
@@ -69,7 +57,6 @@ public static class INSettings
             int type;
             return int.TryParse(Read(VersionTypeKey, "0"), NumberStyles.Integer, CultureInfo.InvariantCulture, out type) ? type : 0;
         }
-        set { Write(VersionTypeKey, value.ToString(CultureInfo.InvariantCulture)); }
     }
 
     /// <summary>
@@ -78,7 +65,6 @@ public static class INSettings
     public static bool VersionSelected
     {
         get { return ParseBool(Read(VersionSelectedKey, "false"), false); }
-        set { Write(VersionSelectedKey, value ? "true" : "false"); }
     }
 
     private static string FilePath
@@ -86,10 +72,16 @@ public static class INSettings
         get { return INUnity.SettingsPath == null ? null : Path.Combine(INUnity.SettingsPath, "settings.json"); }
     }
 
+    private static string DefaultOf(INFeature feature)
+    {
+        string fallback = s_catalogue.GetCommand(feature.ToString()).DefaultValue;
+        if (fallback == null) s_defaults.TryGetValue(feature, out fallback);
+        return fallback;
+    }
+
     public static string GetString(INFeature feature)
     {
-        string fallback;
-        s_defaults.TryGetValue(feature, out fallback);
+        string fallback = DefaultOf(feature);
         return Read(feature.ToString(), fallback ?? string.Empty);
     }
 
@@ -98,8 +90,7 @@ public static class INSettings
     /// </summary>
     public static bool GetBool(INFeature feature)
     {
-        string fallback;
-        s_defaults.TryGetValue(feature, out fallback);
+        string fallback = DefaultOf(feature);
         return ParseBool(GetString(feature), ParseBool(fallback, false));
     }
 
@@ -110,8 +101,7 @@ public static class INSettings
     {
         float value;
         if (float.TryParse(GetString(feature), NumberStyles.Float, CultureInfo.InvariantCulture, out value)) return value;
-        string fallback;
-        s_defaults.TryGetValue(feature, out fallback);
+        string fallback = DefaultOf(feature);
         return float.TryParse(fallback, NumberStyles.Float, CultureInfo.InvariantCulture, out value) ? value : 0f;
     }
 
