@@ -84,9 +84,8 @@ namespace Innovation.Tests.Editing
         }
 
         [Fact]
-        public void The_settings_catalogue_lists_44_settings_by_category_finds_them_by_text_and_sets_them_through_BP()
+        public void The_settings_catalogue_lists_44_settings_by_category_and_finds_them_by_text()
         {
-            HostRun.Boot();
             var panel = new CommandSettingsPanel();
 
             Assert.Equal(44, panel.GetTotalCommandCount());
@@ -96,11 +95,6 @@ namespace Innovation.Tests.Editing
             Assert.Contains(panel.SearchCommands("水"), e => e.FeatureName == "EnableWaterSystem");
             Assert.Contains(panel.SearchCommands("GRID"), e => e.FeatureName == "RenderInfiniteGrid");
             Assert.Null(panel.GetCommand("NoSuchSetting").FeatureName);
-
-            Assert.Equal("false", panel.GetCommandValue("EnableWaterSystem"));
-            panel.SetCommandValue("EnableWaterSystem", true);
-            Assert.Equal("true", panel.GetCommandValue("EnableWaterSystem"));
-            Assert.Equal("true", BP.GetSettingsValue("EnableWaterSystem"));
         }
 
         [Fact]

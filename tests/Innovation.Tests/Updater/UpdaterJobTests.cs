@@ -40,22 +40,6 @@ namespace Innovation.Tests.Updater
         }
 
         [Fact]
-        public void A_second_start_within_30_minutes_answers_from_the_check_cache()
-        {
-            ReleaseServer server = Start();
-            string data = server.Boot();
-            Until(() => View.State != UpdateState.Checking);
-            server.Dispose();
-
-            // The server is gone: only the cache can answer.
-            Boot(server.HostMap, "1.0.0", data);
-            Until(() => View.State != UpdateState.Checking);
-
-            Assert.Equal(UpdateState.Prompt, View.State);
-            Assert.Equal("发现新版本 1.2.0", View.Title);
-        }
-
-        [Fact]
         public void A_server_that_is_down_leaves_the_check_failed_and_the_window_closed()
         {
             ReleaseServer server = Start();

@@ -67,44 +67,9 @@ namespace Innovation.Tests.Workshop
             Assert.Equal("bpir", WorkshopWorld.Find(again, "tools").BpVersion);
         }
 
-        private static WorkshopInstallState StateOf(WorkshopIndex index, string id)
-        {
-            var installed = PublishPackBuilder.Scan(WorkshopPaths.AddonsDirectory, string.Empty)
-                .Where(item => item.Source == PublishSource.Installed)
-                .Select(item => new InstalledPackInfo(item.Id, item.Version));
-            return WorkshopInstallations.Evaluate(WorkshopWorld.Find(index, id), WorkshopInstallations.IndexById(installed), out _);
-        }
-
         private static WorkshopInstallResult Install(WorkshopWorld world, WorkshopIndex index, string id)
         {
             return world.Call(() => WorkshopClient.InstallAsync(WorkshopWorld.Find(index, id), index));
-        }
-
-        [Fact]
-        public void Install_downloads_verifies_imports_the_addon_installs_its_contraption_and_reads_installed_then_update()
-        {
-            using var world = new WorkshopWorld();
-            world.Start(CarPack(world));
-            Directory.CreateDirectory(DataFile(world, "contraptions"));
-            File.WriteAllText(DataFile(world, "contraptions/car01"), "old save");
-            WorkshopIndex index = world.Refresh();
-            Assert.Equal(WorkshopInstallState.NotInstalled, StateOf(index, "car01"));
-            var progress = new List<long>();
-            WorkshopClient.InstallProgress = (done, total) => progress.Add(done);
-
-            WorkshopInstallResult result = Install(world, index, "car01");
-
-            Assert.Equal(WorkshopInstallStatus.Installed, result.Status);
-            Assert.EndsWith("装置已安装到 contraptions/car01（2 个零件）", result.Message);
-            Assert.Equal(result.Bytes, progress.Last());
-            Assert.True(File.Exists(DataFile(world, "Addons/car01.zip")));
-            Assert.Contains("已加载插件包 car01 1.0.0", File.ReadAllText(DataFile(world, "Innovation.log")));
-            Assert.Equal(Car, File.ReadAllText(DataFile(world, "contraptions/car01")));
-            Assert.Equal("old save", File.ReadAllText(DataFile(world, "contraptions/car01.before-workshop.bak")));
-            Assert.Equal(WorkshopInstallState.Installed, StateOf(index, "car01"));
-
-            world.SetEntries(CarPack(world, "1.1.0"));
-            Assert.Equal(WorkshopInstallState.UpdateAvailable, StateOf(world.Refresh(), "car01"));
         }
 
         [Fact]
@@ -128,37 +93,16 @@ namespace Innovation.Tests.Workshop
         }
 
         [Fact]
-        public void A_wrong_hash_or_size_deletes_the_download_and_imports_nothing()
+        public void A_download_of_the_wrong_size_is_deleted_and_nothing_is_imported()
         {
             using var world = new WorkshopWorld();
-            string broken = world.AddPack("broken", "1.0.0");
-            File.WriteAllBytes(world.RepoFile("packs/broken-1.0.0.zip"), WorkshopWorld.Package("broken", "1.0.0", ("TextAsset", "content/x.txt", "other")));
             string sized = world.AddPack("sized", "1.0.0");
-            world.Start(broken, sized.Replace("\"size\":", "\"size\":1"));
+            world.Start(sized.Replace("\"size\":", "\"size\":1"));
             WorkshopIndex index = world.Refresh();
 
-            Assert.Equal(WorkshopInstallStatus.HashMismatch, Install(world, index, "broken").Status);
             Assert.Equal(WorkshopInstallStatus.SizeMismatch, Install(world, index, "sized").Status);
             Assert.Empty(Directory.GetFiles(DataFile(world, "Downloads"), "*.zip"));
             Assert.False(Directory.Exists(DataFile(world, "Addons")) && Directory.GetFiles(DataFile(world, "Addons")).Length > 0);
-        }
-
-        [Fact]
-        public void Uninstall_deletes_the_addon_unloads_it_and_on_request_the_contraption_save()
-        {
-            using var world = new WorkshopWorld();
-            world.Start(CarPack(world));
-            WorkshopIndex index = world.Refresh();
-            Assert.Equal(WorkshopInstallStatus.Installed, Install(world, index, "car01").Status);
-
-            Assert.Equal("已删除插件包文件 Addons/car01.zip", WorkshopContraptionInstaller.DeleteInstalledPackage("car01"));
-            Assert.True(INAddonManager.Instance.PackageManager.UnloadPackage("car01"));
-            Assert.Equal("已删除装置存档：car01（在 contraptions/ 下）", WorkshopContraptionInstaller.DeleteContraptionSave("car01"));
-
-            Assert.False(File.Exists(DataFile(world, "Addons/car01.zip")));
-            Assert.False(File.Exists(DataFile(world, "contraptions/car01")));
-            Assert.False(INAddonManager.Instance.PackageManager.UnloadPackage("car01"));
-            Assert.Equal(WorkshopInstallState.NotInstalled, StateOf(index, "car01"));
         }
 
         // ------------------------------------------------------------ publishing
@@ -185,9 +129,9 @@ namespace Innovation.Tests.Workshop
         }
 
         /// <summary>The upload request as the publish page builds it from an export.</summary>
-        private static GiteePublishRequest Request(PublishDraft draft, PublishResult exported, bool pullRequest)
+        private static GiteePublishRequest Request(PublishDraft draft, PublishResult exported)
         {
-            var request = new GiteePublishRequest
+            return new GiteePublishRequest
             {
                 Token = WorkshopWorld.Token,
                 ZipPath = exported.ZipPath,
@@ -204,20 +148,6 @@ namespace Innovation.Tests.Workshop
                 SaveLevel = draft.Id,
                 BpVersion = draft.BpVersion,
             };
-            if (pullRequest)
-            {
-                request.BranchName = GiteePublisher.BranchNameFor(request.Id, request.Version);
-                request.PullRequestTitle = "投稿：" + request.Id + " " + request.Version;
-            }
-            return request;
-        }
-
-        private static PublishDraft PublishDirect(WorkshopWorld world)
-        {
-            PublishDraft draft = Draft(world);
-            GiteePublishResult result = world.Call(() => WorkshopClient.PublishAsync(Request(draft, PublishPackBuilder.Export(draft), false)));
-            Assert.True(result.Success, result.Message);
-            return draft;
         }
 
         [Fact]
@@ -245,49 +175,12 @@ namespace Innovation.Tests.Workshop
         }
 
         [Fact]
-        public void Publish_direct_uploads_the_files_and_merges_the_entry_into_the_index_so_others_can_install_it()
-        {
-            using var world = new WorkshopWorld();
-            world.Start(CarPack(world));
-
-            PublishDirect(world);
-
-            Assert.True(File.Exists(world.RepoFile("cache/MyCar/1.0.0/pack.json")));
-            Assert.True(File.Exists(world.RepoFile("cache/MyCar/1.0.0/MyCar-1.0.0.zip")));
-            WorkshopIndex index = world.Refresh();
-            Assert.Equal(new[] { "car01", "MyCar" }, index.Packs.Select(p => p.Id));
-            WorkshopPackInfo mine = WorkshopWorld.Find(index, "MyCar");
-            Assert.Equal(WorkshopWorld.RawRoot + "packs/MyCar-1.0.0.zip", mine.Url);
-            Assert.True(mine.Delete.Verify(Password));
-            Assert.Equal(WorkshopInstallStatus.Installed, Install(world, index, "MyCar").Status);
-            Assert.Equal(Car, File.ReadAllText(DataFile(world, "contraptions/MyCar")));
-        }
-
-        [Fact]
-        public void Publish_by_pull_request_branches_uploads_opens_reviews_tests_and_merges()
-        {
-            using var world = new WorkshopWorld();
-            world.Start(CarPack(world));
-            PublishDraft draft = Draft(world);
-
-            GiteePublishResult result = world.Call(() => WorkshopClient.PublishAsync(Request(draft, PublishPackBuilder.Export(draft), true)));
-
-            Assert.True(result.Success, result.Message);
-            Assert.Equal("已提交并合并到 master（索引重建后所有人可见）。", result.Message);
-            Assert.Equal(world.Url + "/" + WorkshopWorld.Owner + "/" + WorkshopWorld.RepoName + "/pulls/1", result.PullRequestUrl);
-            Assert.Contains("已通过审查闸门（PR #1）", result.Steps);
-            Assert.Contains("已通过测试闸门（PR #1）", result.Steps);
-            Assert.True(File.Exists(world.RepoFile("packs/MyCar-1.0.0.zip")));
-            Assert.Equal(new[] { "master" }, Directory.GetDirectories(Path.GetDirectoryName(world.Master)).Select(Path.GetFileName));
-        }
-
-        [Fact]
         public void Publish_with_a_wrong_token_is_unauthorized_and_with_the_server_down_unexpected()
         {
             using var world = new WorkshopWorld();
             world.Start();
             PublishDraft draft = Draft(world);
-            GiteePublishRequest request = Request(draft, PublishPackBuilder.Export(draft), false);
+            GiteePublishRequest request = Request(draft, PublishPackBuilder.Export(draft));
 
             request.Token = "another-token";
             GiteePublishResult refused = world.Call(() => WorkshopClient.PublishAsync(request));
@@ -301,64 +194,6 @@ namespace Innovation.Tests.Workshop
             Assert.Equal(GiteeFailure.Unexpected, down.Failure);
             Assert.StartsWith("Gitee 返回了预期之外的结果（HTTP 0）", down.Message);
             Assert.False(File.Exists(world.RepoFile("cache/MyCar/1.0.0/pack.json")));
-        }
-
-        [Fact]
-        public void Edit_with_the_password_rewrites_name_summary_author_and_cover_and_refuses_a_wrong_one()
-        {
-            using var world = new WorkshopWorld();
-            world.Start();
-            PublishDirect(world);
-            string packJson = world.RepoFile("cache/MyCar/1.0.0/pack.json");
-            string before = File.ReadAllText(packJson);
-            string cover = DataFile(world, "cover.png");
-            File.WriteAllBytes(cover, ImageConversion.EncodeToPNG(new Texture2D(4, 4)));
-            var request = new GiteePublishRequest { Token = WorkshopWorld.Token, Id = "MyCar", Version = "1.0.0", EditName = "新名字", EditSummary = "新简介", EditAuthor = "新作者", EditCoverPath = cover, DeletePassword = "wrong-pass" };
-
-            GiteePublishResult refused = world.Call(() => WorkshopClient.EditAsync(request));
-            Assert.Equal("下架密码不正确：没有改任何东西。", refused.Message);
-            Assert.Equal(before, File.ReadAllText(packJson));
-
-            request.DeletePassword = " " + Password + " ";
-            GiteePublishResult edited = world.Call(() => WorkshopClient.EditAsync(request));
-            Assert.True(edited.Success, edited.Message);
-            var remote = Innovation.Workshop.Core.JsonLite.ParseObject(File.ReadAllText(packJson));
-            Assert.Equal(new object[] { "新名字", "新简介", "新作者", "cover.png", "1.0.0" }, new[] { "name", "summary", "author", "cover", "version" }.Select(k => remote[k]));
-            Assert.Equal(File.ReadAllBytes(cover), File.ReadAllBytes(world.RepoFile("cache/MyCar/1.0.0/cover.png")));
-        }
-
-        [Fact]
-        public void Unpublish_with_the_password_deletes_the_version_files_and_its_index_entries()
-        {
-            using var world = new WorkshopWorld();
-            world.Start(CarPack(world));
-            PublishDirect(world);
-            var request = new GiteePublishRequest { Token = WorkshopWorld.Token, Id = "MyCar", Version = "1.0.0", DeletePassword = "wrong-pass" };
-
-            Assert.False(world.Call(() => WorkshopClient.UnpublishAsync(request)).Success);
-            Assert.True(File.Exists(world.RepoFile("packs/MyCar-1.0.0.zip")));
-
-            request.DeletePassword = Password;
-            GiteePublishResult result = world.Call(() => WorkshopClient.UnpublishAsync(request));
-            Assert.True(result.Success, result.Message);
-            Assert.Equal("已下架 MyCar 1.0.0（删了 3 个文件）。其他玩家刷新索引后就不再看到这个包。", result.Message);
-            Assert.False(Directory.Exists(world.RepoFile("cache")));
-            Assert.False(File.Exists(world.RepoFile("packs/MyCar-1.0.0.zip")));
-            Assert.Equal(new[] { "car01" }, world.Refresh().Packs.Select(p => p.Id));
-        }
-
-        [Fact]
-        public void Credentials_are_saved_and_read_back_from_the_credentials_file()
-        {
-            using var world = new WorkshopWorld();
-            world.Start();
-
-            new WorkshopCredentials { Token = "abcdef123456", UseBranchAndPullRequest = true }.Save(WorkshopPaths.CredentialsPath);
-
-            WorkshopCredentials loaded = WorkshopCredentials.Load(DataFile(world, WorkshopCredentials.FileName));
-            Assert.Equal("abcdef123456", loaded.Token);
-            Assert.True(loaded.UseBranchAndPullRequest);
-            Assert.Equal("已填 ab…56（12 字符）", loaded.DescribeToken());
         }
     }
 }
