@@ -16,7 +16,7 @@ public class BasePart : WPFMonoBehaviour, IBasePart
     /// <summary>Where a part's effect points.</summary>
     public enum Direction { Right, Up, Left, Down }
 
-    public enum PartTier { Common, Rare, Epic, Legendary }
+    public enum PartTier { Common, Rare, Epic }
 
     public enum GridRotation { Deg_0, Deg_90, Deg_180, Deg_270, UpRight, UpLeft, DownLeft, DownRight }
 
@@ -54,7 +54,6 @@ public class BasePart : WPFMonoBehaviour, IBasePart
     public int CoordX => m_coordX;
     public int CoordY => m_coordY;
     public GridRotation Rotation => m_gridRotation;
-    public bool Flipped => m_flipped;
     /// <summary>Index of the part in its contraption.</summary>
     public int Index => contraption != null ? contraption.Parts.IndexOf(this) : -1;
     /// <summary>Build layer of the part (multi-layer building), counted from 1.</summary>

@@ -22,7 +22,6 @@ public class Contraption : WPFMonoBehaviour
     [NonSerialized] private Dictionary<(int, int, int, int), BasePart> m_partMap;
     [NonSerialized] private readonly List<JointConnection> m_jointMap = new List<JointConnection>();
     [NonSerialized] private int m_componentCount;
-    [NonSerialized] private readonly Dictionary<(BasePart.PartType, BasePart.Direction), int> m_oneShotParts = new Dictionary<(BasePart.PartType, BasePart.Direction), int>();
 
     public List<BasePart> Parts => m_parts;
     public List<JointConnection> JointMap => m_jointMap;
@@ -144,15 +143,8 @@ public class Contraption : WPFMonoBehaviour
         foreach (BasePart p in m_parts) if (p != null) p.OnChangeConnections();
     }
 
-    /// <summary>Counts the parts that fire once (per type and direction) while running.</summary>
-    public void ChangeOneShotPartAmount(BasePart.PartType type, BasePart.Direction direction, int amount)
-    {
-        m_oneShotParts.TryGetValue((type, direction), out int n);
-        m_oneShotParts[(type, direction)] = n + amount;
-    }
-
-    public int GetOneShotPartAmount(BasePart.PartType type, BasePart.Direction direction)
-        => m_oneShotParts.TryGetValue((type, direction), out int n) ? n : 0;
+    /// <summary>The game counts the parts that fire once (per type and direction) for its own screens; nothing here shows that count.</summary>
+    public void ChangeOneShotPartAmount(BasePart.PartType type, BasePart.Direction direction, int amount) { }
 
     // ------------------------------------------------------------ running
 

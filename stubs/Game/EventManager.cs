@@ -1,29 +1,10 @@
-// Stand-in for the game's EventManager and the events the mod sends: typed events handed to the
-// listeners of their type.
-using System;
-using System.Collections.Generic;
+// Stand-in for the game's EventManager and the events the mod sends: the game's listeners are not
+// here, so a sent event reaches no one.
 using UnityEngine;
 
 public static class EventManager
 {
-    private static readonly Dictionary<Type, List<Delegate>> s_listeners = new Dictionary<Type, List<Delegate>>();
-
-    public static void Connect<T>(Action<T> listener)
-    {
-        if (!s_listeners.TryGetValue(typeof(T), out List<Delegate> list)) s_listeners[typeof(T)] = list = new List<Delegate>();
-        list.Add(listener);
-    }
-
-    public static void Disconnect<T>(Action<T> listener)
-    {
-        if (s_listeners.TryGetValue(typeof(T), out List<Delegate> list)) list.Remove(listener);
-    }
-
-    public static void Send<T>(T data)
-    {
-        if (!s_listeners.TryGetValue(typeof(T), out List<Delegate> list)) return;
-        foreach (Delegate d in list.ToArray()) ((Action<T>)d)(data);
-    }
+    public static void Send<T>(T data) { }
 }
 
 public struct PartPlacedEvent
