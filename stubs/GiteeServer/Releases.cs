@@ -1,7 +1,7 @@
 // The releases part of the Gitee replacement. Under the root folder, releases/{owner}/{repo}/{tag}/
 // is one release and its files are the assets; an optional {tag}.json beside that folder gives
 // "prerelease", "name" and "body". The release's time is its folder's last write.
-//   GET /api/v5/repos/{owner}/{repo}/releases?page=&per_page=   the releases, newest first
+//   GET /api/v5/repos/{owner}/{repo}/releases?per_page=         the releases, newest first
 //   GET /{owner}/{repo}/releases/download/{tag}/{name}           an asset, with Range (206, 416 past the end)
 using System;
 using System.Collections.Generic;
@@ -19,25 +19,24 @@ namespace GiteeServer
         {
             string releases = Path.Combine(root, "releases");
 
-            app.MapGet("/api/v5/repos/{owner}/{repo}/releases", (string owner, string repo, int? page, int? per_page, HttpRequest request) =>
+            app.MapGet("/api/v5/repos/{owner}/{repo}/releases", (string owner, string repo, int? per_page, HttpRequest request) =>
             {
-                string repoDir = Inside(releases, owner, repo);
-                if (repoDir == null || !Directory.Exists(repoDir)) return NotFound();
+                string repoDir = Repos.Inside(releases, owner, repo);
+                if (repoDir == null || !Directory.Exists(repoDir)) return Repos.Message(404, "Not Found");
                 int size = Math.Clamp(per_page ?? 20, 1, 100);
-                int skip = (Math.Max(page ?? 1, 1) - 1) * size;
                 string baseUrl = request.Scheme + "://" + request.Host + request.PathBase;
                 var list = new DirectoryInfo(repoDir).GetDirectories()
                     .OrderByDescending(d => d.LastWriteTimeUtc).ThenByDescending(d => d.Name, StringComparer.Ordinal)
-                    .Skip(skip).Take(size)
-                    .Select((d, i) => Describe(d, skip + i + 1, baseUrl + "/" + owner + "/" + repo + "/releases/download/"))
+                    .Take(size)
+                    .Select((d, i) => Describe(d, i + 1, baseUrl + "/" + owner + "/" + repo + "/releases/download/"))
                     .ToList();
                 return Results.Json(list);
             });
 
             app.MapGet("/{owner}/{repo}/releases/download/{tag}/{name}", (string owner, string repo, string tag, string name) =>
             {
-                string file = Inside(releases, owner, repo, tag, name);
-                if (file == null || !File.Exists(file)) return NotFound();
+                string file = Repos.Inside(releases, owner, repo, tag, name);
+                if (file == null || !File.Exists(file)) return Repos.Message(404, "Not Found");
                 return Results.File(file, "application/octet-stream", enableRangeProcessing: true);
             });
         }
@@ -68,14 +67,5 @@ namespace GiteeServer
         {
             return meta != null && meta.TryGetValue(key, out object value) ? value : null;
         }
-
-        /// <summary>The path of those names under the folder, or null when a name would leave it.</summary>
-        private static string Inside(string folder, params string[] names)
-        {
-            string path = Path.GetFullPath(Path.Combine(new[] { folder }.Concat(names).ToArray()));
-            return path.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.Ordinal) ? path : null;
-        }
-
-        private static IResult NotFound() => Results.Json(new Dictionary<string, object> { ["message"] = "Not Found" }, statusCode: 404);
     }
 }

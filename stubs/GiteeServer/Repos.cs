@@ -6,7 +6,7 @@
 // Pull requests are kept as pulls/{owner}/{repo}/{number}.json. The default branch is master when
 // it exists, else the first branch.
 //   GET  /api/v5/repos/{o}/{r}                          repository info (default_branch)
-//   GET  /api/v5/repos/{o}/{r}/branches[/{b}]           branches with their tip commit sha
+//   GET  /api/v5/repos/{o}/{r}/branches/{b}             a branch with its tip commit sha
 //   POST /api/v5/repos/{o}/{r}/branches                 {branch_name, refs}: new branch from a branch or tip sha
 //   GET  /api/v5/repos/{o}/{r}/contents/{path}?ref=     a file (sha, base64 content) or a folder (array of {type, name})
 //   POST|PUT|DELETE /api/v5/repos/{o}/{r}/contents/{path}   create, update (sha), delete (?sha=&branch=)
@@ -63,13 +63,6 @@ namespace GiteeServer
                     ["name"] = repo,
                     ["default_branch"] = DefaultBranch(repoDir),
                 });
-            });
-
-            app.MapGet("/api/v5/repos/{owner}/{repo}/branches", (string owner, string repo) =>
-            {
-                string repoDir = Inside(repos, owner, repo);
-                if (repoDir == null || !Directory.Exists(repoDir)) return Message(404, "Not Found Project");
-                lock (s_gate) return Results.Json(Branches(repoDir).Select(b => Branch(repoDir, b)).ToList());
             });
 
             app.MapGet("/api/v5/repos/{owner}/{repo}/branches/{**branch}", (string owner, string repo, string branch) =>
@@ -204,7 +197,7 @@ namespace GiteeServer
             {
                 string pullDir = Inside(pulls, owner, repo);
                 if (pullDir == null) return Message(404, "Not Found Project");
-                lock (s_gate) return Results.Json(Pulls(pullDir).Where(p => state == "all" || (string)p["state"] == (state ?? "open")).ToList());
+                lock (s_gate) return Results.Json(Pulls(pullDir).Where(p => (string)p["state"] == (state ?? "open")).ToList());
             });
 
             app.MapPost("/api/v5/repos/{owner}/{repo}/pulls/{number:int}/{gate}", (string owner, string repo, int number, string gate) =>
@@ -436,7 +429,7 @@ namespace GiteeServer
         private static bool Flag(Dictionary<string, object> pull, string key) => pull.TryGetValue(key, out object v) && v is bool b && b;
 
         /// <summary>The path of those names under the folder, or null when a name would leave it.</summary>
-        private static string Inside(string folder, params string[] names)
+        internal static string Inside(string folder, params string[] names)
         {
             if (folder == null || names.Any(string.IsNullOrEmpty)) return null;
             string path = Path.GetFullPath(Path.Combine(new[] { folder }.Concat(names).ToArray()));
@@ -449,6 +442,6 @@ namespace GiteeServer
             return path == folder || path.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.Ordinal) ? path : null;
         }
 
-        private static IResult Message(int status, string message) => Results.Json(new Dictionary<string, object> { ["message"] = message }, statusCode: status);
+        internal static IResult Message(int status, string message) => Results.Json(new Dictionary<string, object> { ["message"] = message }, statusCode: status);
     }
 }
