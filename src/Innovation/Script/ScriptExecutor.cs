@@ -55,17 +55,10 @@ namespace Innovation.Script
             object returnValue;
             try
             {
-                if (syntaxTree.Options.Kind == SourceCodeKind.Script)
-                {
-                    // A script's entry takes the submission array and returns a Task of its value.
-                    var task = method.Invoke(null, new object[] { new object[2] }) as System.Threading.Tasks.Task;
-                    task.GetAwaiter().GetResult();
-                    returnValue = task.GetType().GetProperty("Result").GetValue(task);
-                }
-                else
-                {
-                    returnValue = method.Invoke(null, method.GetParameters().Length == 0 ? null : new object[] { new string[0] });
-                }
+                // A script's entry takes the submission array and returns a Task of its value.
+                var task = method.Invoke(null, new object[] { new object[2] }) as System.Threading.Tasks.Task;
+                task.GetAwaiter().GetResult();
+                returnValue = task.GetType().GetProperty("Result").GetValue(task);
             }
             catch (TargetInvocationException e)
             {

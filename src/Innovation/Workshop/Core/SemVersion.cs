@@ -86,8 +86,6 @@ namespace Innovation.Workshop.Core
 
         public static bool operator >(SemVersion a, SemVersion b) { return Compare(a, b) > 0; }
         public static bool operator <(SemVersion a, SemVersion b) { return Compare(a, b) < 0; }
-        public static bool operator >=(SemVersion a, SemVersion b) { return Compare(a, b) >= 0; }
-        public static bool operator <=(SemVersion a, SemVersion b) { return Compare(a, b) <= 0; }
 
         public override string ToString()
         {
