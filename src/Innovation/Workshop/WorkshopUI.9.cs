@@ -294,22 +294,8 @@ namespace Innovation.Workshop
 
         private void BuildConfirm()
         {
-            m_confirmRoot = NewDialogOverlay("Confirm");
-
-            GameObject box = NewDialogBox(m_confirmRoot.transform, 720f, 360f);
-
-            m_confirmTitle = NewText("Title", box.transform, 21f, TextAlignmentOptions.Left);
-            m_confirmTitle.color = TextColor;
-            PlaceDialogTitle(m_confirmTitle.rectTransform);
-
-            m_confirmInfo = NewText("Info", box.transform, 15f, TextAlignmentOptions.TopLeft);
-            m_confirmInfo.enableWordWrapping = true;
-            m_confirmInfo.color = DimTextColor;
+            m_confirmRoot = NewDialog("Confirm", 720f, 360f, "Info", 92f, out GameObject box, out m_confirmTitle, out m_confirmInfo);
             m_confirmInfoRect = m_confirmInfo.rectTransform;
-            m_confirmInfoRect.anchorMin = new Vector2(0f, 0f);
-            m_confirmInfoRect.anchorMax = new Vector2(1f, 1f);
-            m_confirmInfoRect.offsetMin = new Vector2(24f, 92f);
-            m_confirmInfoRect.offsetMax = new Vector2(-24f, -56f);
 
             // Password row: sits between the text and the buttons, shown only for password
             // confirmations (ShowConfirmPasswordRow moves the text up to make room).
@@ -353,22 +339,7 @@ namespace Innovation.Workshop
 
         private void BuildMessage()
         {
-            m_messageRoot = NewDialogOverlay("Message");
-
-            GameObject box = NewDialogBox(m_messageRoot.transform, 760f, 420f);
-
-            m_messageTitle = NewText("Title", box.transform, 21f, TextAlignmentOptions.Left);
-            m_messageTitle.color = TextColor;
-            PlaceDialogTitle(m_messageTitle.rectTransform);
-
-            m_messageBody = NewText("Body", box.transform, 15f, TextAlignmentOptions.TopLeft);
-            m_messageBody.enableWordWrapping = true;
-            m_messageBody.color = DimTextColor;
-            RectTransform bodyRect = m_messageBody.rectTransform;
-            bodyRect.anchorMin = new Vector2(0f, 0f);
-            bodyRect.anchorMax = new Vector2(1f, 1f);
-            bodyRect.offsetMin = new Vector2(24f, 72f);
-            bodyRect.offsetMax = new Vector2(-24f, -56f);
+            m_messageRoot = NewDialog("Message", 760f, 420f, "Body", 72f, out GameObject box, out m_messageTitle, out m_messageBody);
 
             Button close = NewDialogButton(box.transform, "Close", L("知道了", "OK"), -24f, AccentColor);
             close.onClick.AddListener(HideMessage);
@@ -397,21 +368,18 @@ namespace Innovation.Workshop
             }
         }
 
-        // 弹框的遮罩：盖满整个根并接住射线，弹框在时后面什么都点不到。
-        private GameObject NewDialogOverlay(string name)
+        // 弹框：遮罩盖满整个根并接住射线，弹框在时后面什么都点不到；圆角底板居中，里面是标题与正文，
+        // 正文的底边离底板 bodyBottom。返回遮罩。
+        private GameObject NewDialog(string name, float width, float height, string bodyName, float bodyBottom,
+            out GameObject box, out TMP_Text title, out TMP_Text body)
         {
             GameObject root = NewUI(name, m_root.transform);
             Stretch(root.GetComponent<RectTransform>());
             Image overlay = root.AddComponent<Image>();
             overlay.color = new Color(0f, 0f, 0f, 0.55f);
             overlay.raycastTarget = true;
-            return root;
-        }
 
-        // 弹框的圆角底板，居中。
-        private GameObject NewDialogBox(Transform parent, float width, float height)
-        {
-            GameObject box = NewUI("Box", parent);
+            box = NewUI("Box", root.transform);
             RectTransform boxRect = box.GetComponent<RectTransform>();
             boxRect.anchorMin = new Vector2(0.5f, 0.5f);
             boxRect.anchorMax = new Vector2(0.5f, 0.5f);
@@ -423,16 +391,25 @@ namespace Innovation.Workshop
             boxImage.type = Image.Type.Sliced;
             boxImage.color = PanelColor;
             boxImage.raycastTarget = true;
-            return box;
-        }
 
-        private static void PlaceDialogTitle(RectTransform titleRect)
-        {
+            title = NewText("Title", box.transform, 21f, TextAlignmentOptions.Left);
+            title.color = TextColor;
+            RectTransform titleRect = title.rectTransform;
             titleRect.anchorMin = new Vector2(0f, 1f);
             titleRect.anchorMax = new Vector2(1f, 1f);
             titleRect.pivot = new Vector2(0.5f, 1f);
             titleRect.sizeDelta = new Vector2(-48f, PublishFormRowHeight);
             titleRect.anchoredPosition = new Vector2(0f, -12f);
+
+            body = NewText(bodyName, box.transform, 15f, TextAlignmentOptions.TopLeft);
+            body.enableWordWrapping = true;
+            body.color = DimTextColor;
+            RectTransform bodyRect = body.rectTransform;
+            bodyRect.anchorMin = new Vector2(0f, 0f);
+            bodyRect.anchorMax = new Vector2(1f, 1f);
+            bodyRect.offsetMin = new Vector2(24f, bodyBottom);
+            bodyRect.offsetMax = new Vector2(-24f, -56f);
+            return root;
         }
 
         // 弹框底部右对齐的一排按钮之一；x 为它右边缘到底板右边的距离（负数）。

@@ -43,7 +43,7 @@ namespace Innovation.Workshop.Core
             return new SemVersion(trimmed, parts.ToArray());
         }
 
-        private static bool IsDigits(string s)
+        internal static bool IsDigits(string s)
         {
             for (int i = 0; i < s.Length; i++)
             {

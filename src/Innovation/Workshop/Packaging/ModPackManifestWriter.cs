@@ -46,16 +46,9 @@ namespace Innovation.Workshop.Packaging
             }
             for (int i = 0; i < segments.Length; i++)
             {
-                if (segments[i].Length == 0 || segments[i].Length > 9)
+                if (segments[i].Length == 0 || segments[i].Length > 9 || !SemVersion.IsDigits(segments[i]))
                 {
                     return false;
-                }
-                for (int k = 0; k < segments[i].Length; k++)
-                {
-                    if (segments[i][k] < '0' || segments[i][k] > '9')
-                    {
-                        return false;
-                    }
                 }
             }
             return true;
