@@ -43,7 +43,7 @@ namespace Innovation.Workshop.Core
             return new SemVersion(trimmed, parts.ToArray());
         }
 
-        private static bool IsDigits(string s)
+        internal static bool IsDigits(string s)
         {
             for (int i = 0; i < s.Length; i++)
             {
@@ -86,8 +86,6 @@ namespace Innovation.Workshop.Core
 
         public static bool operator >(SemVersion a, SemVersion b) { return Compare(a, b) > 0; }
         public static bool operator <(SemVersion a, SemVersion b) { return Compare(a, b) < 0; }
-        public static bool operator >=(SemVersion a, SemVersion b) { return Compare(a, b) >= 0; }
-        public static bool operator <=(SemVersion a, SemVersion b) { return Compare(a, b) <= 0; }
 
         public override string ToString()
         {
