@@ -19,20 +19,14 @@ namespace UnityEngine
         internal override void SetName(string value) { if ((object)m_GameObject != null) m_GameObject.name = value; else base.SetName(value); }
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => m_GameObject.GetComponentsInChildren(results);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInChildren(includeInactive, results);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentsInParent<T>(includeInactive);
         public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
-        public void SendMessage(string methodName, object value = null) => m_GameObject.SendMessage(methodName, value);
 
         internal override void DestroyNow()
         {
@@ -73,10 +67,6 @@ namespace UnityEngine
         [NonSerialized] internal bool m_Awoken;
         [NonSerialized] internal bool m_Started;
         internal readonly List<Coroutine> m_Coroutines = new List<Coroutine>();
-
-        public bool useGUILayout { get; set; } = true;
-
-        public static void print(object message) => Debug.Log(message);
 
         /// <summary>The object became active in the hierarchy (or was added to an active one).</summary>
         internal void BecameLive()
@@ -127,12 +117,6 @@ namespace UnityEngine
             return co;
         }
 
-        public Coroutine StartCoroutine(string methodName)
-        {
-            var m = GetType().GetMethod(methodName, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
-            return StartCoroutine((IEnumerator)m.Invoke(this, null));
-        }
-
         public void StopCoroutine(Coroutine routine)
         {
             if (routine == null) return;
@@ -140,24 +124,10 @@ namespace UnityEngine
             m_Coroutines.Remove(routine);
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine co in m_Coroutines.ToArray())
-                if (co.Root == routine) StopCoroutine(co);
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine co in m_Coroutines.ToArray()) co.Stop();
             m_Coroutines.Clear();
         }
-
-        // ------------------------------------------------------------ Invoke
-
-        public void Invoke(string methodName, float time) => Player.ScheduleInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Player.ScheduleInvoke(this, methodName, time, repeatRate);
-        public void CancelInvoke() => Player.CancelInvoke(this, null);
-        public void CancelInvoke(string methodName) => Player.CancelInvoke(this, methodName);
-        public bool IsInvoking(string methodName) => Player.IsInvoking(this, methodName);
     }
 }

@@ -287,8 +287,6 @@ namespace UnityEngine
 
         public bool CompareTag(string tag) => this.tag == tag;
 
-        public void SendMessage(string methodName, object value = null) => Player.SendMessageToObject(this, methodName, value);
-
         /// <summary>The active object of that name, or a path of names from a root.</summary>
         public static GameObject Find(string name)
         {

@@ -1,6 +1,6 @@
 // Stand-in for the Unity player: the object registry and the player loop that the host drives
 // frame by frame (Frame), with the script messages, coroutines, the legacy animations, the OnGUI
-// pass, Invoke, deferred Destroy and the [RuntimeInitializeOnLoadMethod] calls in Unity's order.
+// pass, deferred Destroy and the [RuntimeInitializeOnLoadMethod] calls in Unity's order.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -18,16 +18,7 @@ namespace UnityEngine
         private static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
         private static readonly List<Object> s_assets = new List<Object>();
         private static readonly List<KeyValuePair<Object, float>> s_destroyQueue = new List<KeyValuePair<Object, float>>();
-        private static readonly List<InvokeEntry> s_invokes = new List<InvokeEntry>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
-
-        private sealed class InvokeEntry
-        {
-            public MonoBehaviour Target;
-            public string Method;
-            public float Time;
-            public float Repeat;
-        }
 
         /// <summary>Set by Application.Quit: the host ends its loop.</summary>
         public static bool QuitRequested { get; internal set; }
@@ -51,11 +42,7 @@ namespace UnityEngine
 
         internal static void RegisterAsset(Object o) => s_assets.Add(o);
         internal static void RegisterBehaviour(MonoBehaviour mb) => s_behaviours.Add(mb);
-        internal static void UnregisterBehaviour(MonoBehaviour mb)
-        {
-            s_behaviours.Remove(mb);
-            s_invokes.RemoveAll(e => e.Target == mb);
-        }
+        internal static void UnregisterBehaviour(MonoBehaviour mb) => s_behaviours.Remove(mb);
 
         internal static void RootsChanged(Transform t, bool isRoot)
         {
@@ -140,24 +127,7 @@ namespace UnityEngine
             }
         }
 
-        internal static void SendMessageToObject(GameObject go, string method, object value)
-        {
-            foreach (Component c in go.m_Components.ToArray())
-            {
-                if (!(c is MonoBehaviour)) continue;
-                foreach (MethodInfo m in c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                {
-                    if (m.Name != method) continue;
-                    int n = m.GetParameters().Length;
-                    if (n > 1) continue;
-                    try { m.Invoke(c, n == 0 ? null : new[] { value }); }
-                    catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-                    break;
-                }
-            }
-        }
-
-        // ------------------------------------------------------------ destroy and invoke
+        // ------------------------------------------------------------ destroy
 
         internal static void ScheduleDestroy(Object obj, float atTime) => s_destroyQueue.Add(new KeyValuePair<Object, float>(obj, atTime));
 
@@ -170,25 +140,6 @@ namespace UnityEngine
                 long start = System.Diagnostics.Stopwatch.GetTimestamp();
                 pair.Key.DestroyNow();
                 Profiling.Recorder.Sample("Destroy", start);
-            }
-        }
-
-        internal static void ScheduleInvoke(MonoBehaviour target, string method, float delay, float repeat)
-            => s_invokes.Add(new InvokeEntry { Target = target, Method = method, Time = Time.time + delay, Repeat = repeat });
-
-        internal static void CancelInvoke(MonoBehaviour target, string method)
-            => s_invokes.RemoveAll(e => e.Target == target && (method == null || e.Method == method));
-
-        internal static bool IsInvoking(MonoBehaviour target, string method)
-            => s_invokes.Any(e => e.Target == target && e.Method == method);
-
-        private static void RunInvokes()
-        {
-            foreach (InvokeEntry e in s_invokes.ToArray())
-            {
-                if (Time.time < e.Time || !s_invokes.Contains(e)) continue;
-                if (e.Repeat > 0f) e.Time += e.Repeat; else s_invokes.Remove(e);
-                if (e.Target && e.Target.isActiveAndEnabled) SendMessageTo(e.Target, e.Method);
             }
         }
 
@@ -233,7 +184,6 @@ namespace UnityEngine
             ResumeCoroutines(Phase.AfterUpdate);
             Animation.StepAll(Time.s_deltaTime);
             UnitySynchronizationContext.RunPending();
-            RunInvokes();
             RunDestroys(true);
             ForEachLive("LateUpdate");
             RunDestroys(false);
@@ -299,7 +249,6 @@ namespace UnityEngine
             s_behaviours.Clear();
             s_assets.Clear();
             s_destroyQueue.Clear();
-            s_invokes.Clear();
             UnitySynchronizationContext.Clear();
             QuitRequested = false;
             Time.s_time = Time.s_fixedTime = Time.s_unscaledTime = Time.s_fixedUnscaledTime = 0f;
