@@ -167,8 +167,6 @@ namespace UnityEngine
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
             {
                 if (rc.m_Type0 != null) yield return rc.m_Type0;
-                if (rc.m_Type1 != null) yield return rc.m_Type1;
-                if (rc.m_Type2 != null) yield return rc.m_Type2;
             }
         }
 

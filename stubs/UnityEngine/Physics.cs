@@ -16,13 +16,11 @@ namespace UnityEngine
     public static class Physics
     {
         private static readonly HashSet<(int, int)> s_ignored = new HashSet<(int, int)>();
-        private static readonly HashSet<(int, int)> s_ignoredLayers = new HashSet<(int, int)>();
         internal static readonly List<Rigidbody> s_bodies = new List<Rigidbody>();
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         /// <summary>When off, only Simulate moves the bodies (a physics manager drives it).</summary>
         public static bool autoSimulation { get; set; } = true;
-        public static bool autoSyncTransforms { get; set; }
         public static int defaultSolverIterations { get; set; } = 6;
         public static int defaultSolverVelocityIterations { get; set; } = 1;
         public const int DefaultRaycastLayers = -5;
@@ -48,15 +46,6 @@ namespace UnityEngine
 
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2)
             => collider1 != null && collider2 != null && s_ignored.Contains(Key(collider1, collider2));
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            var k = layer1 < layer2 ? (layer1, layer2) : (layer2, layer1);
-            if (ignore) s_ignoredLayers.Add(k); else s_ignoredLayers.Remove(k);
-        }
-
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2)
-            => s_ignoredLayers.Contains(layer1 < layer2 ? (layer1, layer2) : (layer2, layer1));
 
         public static void SyncTransforms() { }
 
@@ -88,15 +77,11 @@ namespace UnityEngine
                 if (!found || h.distance < hitInfo.distance) { hitInfo = h; found = true; }
             return found;
         }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
-            => Raycast(new Ray(origin, direction), out _, maxDistance, layerMask);
     }
 
     public class Rigidbody : Component
     {
         private Vector3 m_Force;
-        private Vector3 m_Torque;
         private float m_Mass = 1f;
 
         public Rigidbody() { Physics.s_bodies.Add(this); }
@@ -106,15 +91,10 @@ namespace UnityEngine
         public float angularDrag { get; set; } = 0.05f;
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public bool detectCollisions { get; set; } = true;
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
-        public float maxAngularVelocity { get; set; } = 7f;
         public int solverIterations { get; set; } = Physics.defaultSolverIterations;
-        public int solverVelocityIterations { get; set; } = Physics.defaultSolverVelocityIterations;
-        public float sleepThreshold { get; set; } = 0.005f;
         public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
         public RigidbodyConstraints constraints { get; set; }
         public Vector3 centerOfMass { get; set; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
@@ -126,11 +106,6 @@ namespace UnityEngine
 
         public void ResetCenterOfMass() => centerOfMass = Vector3.zero;
         public void ResetInertiaTensor() { inertiaTensor = Vector3.one * mass; inertiaTensorRotation = Quaternion.identity; }
-        public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion r) => rotation = r;
-        public void Sleep() { velocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() { }
-        public bool IsSleeping() => false;
 
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
 
@@ -145,39 +120,20 @@ namespace UnityEngine
             }
         }
 
-        public void AddForce(float x, float y, float z) => AddForce(new Vector3(x, y, z));
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
-        {
-            AddForce(force, mode);
-            AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
-        }
-
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            switch (mode)
-            {
-                case ForceMode.Force: m_Torque += torque; break;
-                case ForceMode.Acceleration: m_Torque += torque * mass; break;
-                case ForceMode.Impulse: angularVelocity += torque / mass; break;
-                case ForceMode.VelocityChange: angularVelocity += torque; break;
-            }
-        }
-
         /// <summary>One explicit Euler step: forces and gravity change the velocity, drag damps it, the body moves.</summary>
         internal void Integrate(float dt)
         {
-            if (isKinematic) { m_Force = m_Torque = Vector3.zero; return; }
+            if (isKinematic) { m_Force = Vector3.zero; return; }
             Vector3 acceleration = m_Force / mass + (useGravity ? Physics.gravity : Vector3.zero);
             velocity = (velocity + acceleration * dt) * (1f / (1f + drag * dt));
-            angularVelocity = (angularVelocity + m_Torque / mass * dt) * (1f / (1f + angularDrag * dt));
+            angularVelocity = angularVelocity * (1f / (1f + angularDrag * dt));
             if ((constraints & RigidbodyConstraints.FreezePositionX) != 0) velocity = new Vector3(0f, velocity.y, velocity.z);
             if ((constraints & RigidbodyConstraints.FreezePositionY) != 0) velocity = new Vector3(velocity.x, 0f, velocity.z);
             if ((constraints & RigidbodyConstraints.FreezePositionZ) != 0) velocity = new Vector3(velocity.x, velocity.y, 0f);
             transform.position += velocity * dt;
             if (angularVelocity.sqrMagnitude > 0f && (constraints & RigidbodyConstraints.FreezeRotation) != RigidbodyConstraints.FreezeRotation)
                 transform.rotation = Quaternion.AngleAxis(angularVelocity.magnitude * dt * Mathf.Rad2Deg, angularVelocity) * transform.rotation;
-            m_Force = m_Torque = Vector3.zero;
+            m_Force = Vector3.zero;
         }
 
         internal override void OnDestroying() => Physics.s_bodies.Remove(this);
@@ -187,17 +143,7 @@ namespace UnityEngine
     {
         public Rigidbody connectedBody { get; set; }
         public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
-        public bool enableCollision { get; set; }
-        public bool enablePreprocessing { get; set; } = true;
-        public Vector3 anchor { get; set; }
-        public Vector3 connectedAnchor { get; set; }
-        public Vector3 axis { get; set; } = Vector3.right;
-        public bool autoConfigureConnectedAnchor { get; set; } = true;
     }
 
     public class FixedJoint : Joint { }
-    public class HingeJoint : Joint { public bool useSpring { get; set; } public bool useMotor { get; set; } }
-    public class SpringJoint : Joint { public float spring { get; set; } = 10f; public float damper { get; set; } = 0.2f; }
-    public class ConfigurableJoint : Joint { }
 }
