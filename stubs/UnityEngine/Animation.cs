@@ -88,8 +88,6 @@ namespace UnityEngine
 
         public AnimationState this[string name] => m_States.Find(s => s.name == name);
 
-        public bool isPlaying => m_States.Exists(s => s.enabled);
-
         public void AddClip(AnimationClip clip, string newName) => m_States.Add(new AnimationState { name = newName, clip = clip });
 
         public bool Play(string animation)
@@ -98,11 +96,6 @@ namespace UnityEngine
             if (state == null) return false;
             foreach (AnimationState s in m_States) s.enabled = s == state;
             return true;
-        }
-
-        public void Stop()
-        {
-            foreach (AnimationState s in m_States) { s.enabled = false; s.time = 0f; }
         }
 
         /// <summary>The player loop's animation step, after Update.</summary>

@@ -4,28 +4,18 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-
     public sealed class Camera : Behaviour
     {
         private static readonly List<Camera> s_cameras = new List<Camera>();
 
         public Camera() { lock (s_cameras) s_cameras.Add(this); }
 
-        public bool orthographic { get; set; } = true;
         public float orthographicSize { get; set; } = 5f;
-        public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public Color backgroundColor { get; set; } = Color.black;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.SolidColor;
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
 
         public Rect pixelRect => new Rect(rect.x * Screen.width, rect.y * Screen.height, rect.width * Screen.width, rect.height * Screen.height);
-        public int pixelWidth => (int)pixelRect.width;
-        public int pixelHeight => (int)pixelRect.height;
         public float aspect => pixelRect.height > 0f ? pixelRect.width / pixelRect.height : 1f;
 
         /// <summary>The first enabled camera tagged MainCamera.</summary>
@@ -39,7 +29,6 @@ namespace UnityEngine
         }
 
         public static Camera[] allCameras => Live().ToArray();
-        public static int allCamerasCount => Live().Count;
 
         private static List<Camera> Live()
         {
@@ -82,20 +71,10 @@ namespace UnityEngine
             return new Vector3((position.x - r.x) / r.width, (position.y - r.y) / r.height, position.z);
         }
 
-        public Vector3 ViewportToScreenPoint(Vector3 position)
-        {
-            Rect r = pixelRect;
-            return new Vector3(r.x + position.x * r.width, r.y + position.y * r.height, position.z);
-        }
-
         public Ray ScreenPointToRay(Vector3 position)
         {
             Vector3 v = ScreenToViewportPoint(position);
             return new Ray(ViewportToWorldPoint(new Vector3(v.x, v.y, nearClipPlane)), transform.forward);
         }
-
-        public Ray ViewportPointToRay(Vector3 position) => new Ray(ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane)), transform.forward);
-
-        public void Render() { }
     }
 }

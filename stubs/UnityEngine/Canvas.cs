@@ -8,7 +8,6 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public Camera worldCamera { get; set; }
 
         /// <summary>Layout is not computed here: nothing to bring up to date.</summary>
         public static void ForceUpdateCanvases() { }

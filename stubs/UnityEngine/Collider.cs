@@ -6,16 +6,12 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
         public PhysicMaterial sharedMaterial { get; set; }
-        public PhysicMaterial material { get => sharedMaterial; set => sharedMaterial = value; }
 
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         /// <summary>World-space bounds of the shape.</summary>
         public virtual Bounds bounds => TransformBounds(transform, Vector3.zero, Vector3.zero);
-
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -93,10 +89,7 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 }

@@ -7,12 +7,6 @@ namespace UnityEngine
 {
     public class YieldInstruction { }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float m_Seconds;
-        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
-    }
-
     public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public sealed class WaitForFixedUpdate : YieldInstruction { }
@@ -43,27 +37,10 @@ namespace UnityEngine
         public override void Reset() { m_WaitUntil = -1f; }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         private bool m_IsDone;
         public bool isDone => m_IsDone;
-        public float progress => m_IsDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
         public event Action<AsyncOperation> completed;
 
         internal void Complete()
@@ -80,7 +57,6 @@ namespace UnityEngine
         internal readonly MonoBehaviour m_Owner;
         private readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal object m_Wait;
-        internal float m_WaitUntil;
         internal int m_SteppedFrame = -1;
         internal bool m_Done;
 
@@ -88,10 +64,7 @@ namespace UnityEngine
         {
             m_Owner = owner;
             m_Stack.Push(routine);
-            Root = routine;
         }
-
-        internal IEnumerator Root { get; }
 
         internal void Stop()
         {
@@ -131,7 +104,6 @@ namespace UnityEngine
                     continue;
                 }
                 m_Wait = y;
-                if (y is WaitForSeconds w) m_WaitUntil = Time.time + w.m_Seconds;
                 return;
             }
             Finish();
@@ -152,7 +124,6 @@ namespace UnityEngine
             {
                 case WaitForEndOfFrame _: return phase == Player.Phase.EndOfFrame;
                 case WaitForFixedUpdate _: return phase == Player.Phase.AfterFixedUpdate;
-                case WaitForSeconds _: return phase == Player.Phase.AfterUpdate && Time.time >= m_WaitUntil;
                 case Coroutine other: return phase == Player.Phase.AfterUpdate && other.m_Done;
                 case AsyncOperation op: return phase == Player.Phase.AfterUpdate && op.isDone;
                 default: return phase == Player.Phase.AfterUpdate && m_SteppedFrame != Time.frameCount;

@@ -17,8 +17,6 @@ namespace UnityEngine.EventSystems
         public static EventSystem current { get; set; }
         public GameObject currentSelectedGameObject { get; private set; }
 
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
-
         private void OnEnable() => current = this;
 
         private void OnDisable()

@@ -13,8 +13,6 @@ namespace UnityEngine.Events
         [NonSerialized] private readonly List<UnityAction> m_Listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => m_Listeners.Add(call);
-        public void RemoveListener(UnityAction call) => m_Listeners.Remove(call);
-        public void RemoveAllListeners() => m_Listeners.Clear();
 
         /// <summary>Calls each listener in the order added.</summary>
         public void Invoke()
@@ -34,8 +32,6 @@ namespace UnityEngine.Events
         [NonSerialized] private readonly List<UnityAction<T0>> m_Listeners = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => m_Listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_Listeners.Remove(call);
-        public void RemoveAllListeners() => m_Listeners.Clear();
 
         public void Invoke(T0 arg0)
         {
