@@ -16,7 +16,6 @@ namespace UnityEngine
 
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
 
         public GameObject() : this("New Game Object") { }
 
@@ -36,8 +35,6 @@ namespace UnityEngine
             m_Components.Add(t);
             Player.RegisterGameObject(this);
         }
-
-        public GameObject gameObject => this;
 
         public Transform transform => (Transform)m_Components[0];
 
@@ -181,19 +178,6 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_Components)
-                if (!c.m_Destroyed && c.GetType().Name == type) return c;
-            return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null && !component.Equals(null);
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -206,14 +190,6 @@ namespace UnityEngine
             results.Clear();
             foreach (Component c in m_Components)
                 if (!c.m_Destroyed && c is T t) results.Add(t);
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            foreach (Component c in m_Components)
-                if (!c.m_Destroyed && type.IsInstanceOfType(c)) list.Add(c);
-            return list.ToArray();
         }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -243,8 +219,6 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
         {
             results.Clear();
@@ -271,16 +245,6 @@ namespace UnityEngine
                 if (found != null && !found.Equals(null)) return found;
             }
             return default(T);
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent)
-                if (includeInactive || t.gameObject.activeInHierarchy)
-                    foreach (Component c in t.gameObject.m_Components)
-                        if (!c.m_Destroyed && c is T item) list.Add(item);
-            return list.ToArray();
         }
 
         public bool CompareTag(string tag) => this.tag == tag;

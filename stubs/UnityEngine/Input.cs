@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.Input: keys, mouse buttons, the mouse position and axes, fed by the
-// host frame by frame (a key pressed by the host is down for one frame, held, then released).
+// Stand-in for UnityEngine.Input: keys, mouse buttons and the mouse position, fed by the host
+// frame by frame (a key pressed by the host is down for one frame, held, then released).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -28,14 +28,9 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_releaseNext = new HashSet<KeyCode>();
-        private static readonly Dictionary<string, float> s_axes = new Dictionary<string, float>();
 
         public static Vector3 mousePosition { get; set; }
-        public static Vector2 mouseScrollDelta { get; set; }
         public static string inputString { get; set; } = "";
-        public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
-        public static int touchCount => 0;
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
@@ -43,8 +38,8 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static float GetAxis(string axisName) => s_axes.TryGetValue(axisName, out float v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
+        /// <summary>No axis is fed here: every axis reads 0.</summary>
+        public static float GetAxis(string axisName) => 0f;
 
         // ------------------------------------------------------------ fed by the host
 
@@ -66,21 +61,18 @@ namespace UnityEngine
             s_releaseNext.Add(key);
         }
 
-        public static void SetAxis(string axisName, float value) => s_axes[axisName] = value;
-
         internal static void EndFrame()
         {
             s_down.Clear();
             s_up.Clear();
             foreach (KeyCode k in s_releaseNext) ReleaseKey(k);
             s_releaseNext.Clear();
-            s_axes.Remove("Mouse ScrollWheel");
             inputString = "";
         }
 
         internal static void Clear()
         {
-            s_held.Clear(); s_down.Clear(); s_up.Clear(); s_releaseNext.Clear(); s_axes.Clear();
+            s_held.Clear(); s_down.Clear(); s_up.Clear(); s_releaseNext.Clear();
             mousePosition = Vector3.zero;
             inputString = "";
         }

@@ -7,13 +7,13 @@ namespace Innovation.Tests.Editing
 {
     public class TunerMenuTests
     {
-        /// <summary>Three turns of the wheel: the list shows its last eight rows.</summary>
+        /// <summary>Two drags up on the panel (three rows each): the list shows its last eight rows.</summary>
         private static void ScrollToEnd()
         {
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < 2; i++)
             {
-                Input.SetAxis("Mouse ScrollWheel", -1f);
-                HostRun.Frames(1);
+                Vector3 title = Hud(Menu + "/Title");
+                Drag(title, title + new Vector3(0f, 120f, 0f));
             }
         }
 
