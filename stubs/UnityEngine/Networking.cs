@@ -17,10 +17,6 @@ namespace UnityEngine.Networking
     public class UnityWebRequest : IDisposable
     {
         public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbHEAD = "HEAD";
-        public const string kHttpVerbPOST = "POST";
-        public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbDELETE = "DELETE";
 
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
@@ -50,7 +46,6 @@ namespace UnityEngine.Networking
         public long responseCode { get; private set; }
         public string error { get; private set; }
         public Result result { get; private set; } = Result.InProgress;
-        public bool isDone => m_Operation != null && m_Operation.isDone;
         public ulong downloadedBytes => (ulong)Interlocked.Read(ref m_DownloadedBytes);
 
         public void SetRequestHeader(string name, string value) => m_RequestHeaders[name] = value;
@@ -173,7 +168,6 @@ namespace UnityEngine.Networking
     public abstract class DownloadHandler : IDisposable
     {
         public virtual string text => null;
-        public virtual byte[] data => null;
         internal virtual void Open() { }
         internal abstract void Receive(byte[] buffer, int count);
         internal virtual void Close(bool aborted) { }
@@ -185,7 +179,7 @@ namespace UnityEngine.Networking
     {
         private readonly MemoryStream m_Body = new MemoryStream();
 
-        public override byte[] data { get { lock (m_Body) return m_Body.ToArray(); } }
+        public byte[] data { get { lock (m_Body) return m_Body.ToArray(); } }
         public override string text => Encoding.UTF8.GetString(data);
 
         internal override void Receive(byte[] buffer, int count)

@@ -15,7 +15,7 @@ namespace UnityEngine.Networking
         private readonly MemoryStream m_Body = new MemoryStream();
         private Texture2D m_Texture;
 
-        public override byte[] data { get { lock (m_Body) return m_Body.ToArray(); } }
+        public byte[] data { get { lock (m_Body) return m_Body.ToArray(); } }
 
         /// <summary>The decoded image; null when the body is not a PNG or JPG.</summary>
         public Texture2D texture

@@ -58,20 +58,12 @@ namespace UnityEngine
 
         // ------------------------------------------------------------ destruction
 
-        /// <summary>Destroys the object at the end of this frame, or after t seconds of game time.</summary>
-        public static void Destroy(Object obj, float t)
-        {
-            if (IsNull(obj)) return;
-            if (t > 0f) { Player.ScheduleDestroy(obj, Time.time + t); return; }
-            Destroy(obj);
-        }
-
         public static void Destroy(Object obj)
         {
             if (IsNull(obj) || obj.m_DestroyPending) return;
             if (obj is Transform) { Debug.LogError("Destroying the transform component is not permitted. Destroy the GameObject instead."); return; }
             obj.m_DestroyPending = true;
-            Player.ScheduleDestroy(obj, -1f);
+            Player.ScheduleDestroy(obj);
         }
 
         public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
@@ -98,16 +90,9 @@ namespace UnityEngine
 
         // ------------------------------------------------------------ instantiation
 
-        public static Object Instantiate(Object original) => CloneWith(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => CloneWith(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => CloneWith(original, parent, instantiateInWorldSpace, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => CloneWith(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => CloneWith(original, parent, true, position, rotation);
         public static T Instantiate<T>(T original) where T : Object => (T)CloneWith(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneWith(original, parent, false, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)CloneWith(original, parent, worldPositionStays, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)CloneWith(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)CloneWith(original, parent, true, position, rotation);
 
         private static Object CloneWith(Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
         {
@@ -156,7 +141,6 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T), false);
         public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)FindObjectOfType(typeof(T), includeInactive);
-        public static Object FindObjectOfType(Type type) => FindObjectOfType(type, false);
         public static Object FindObjectOfType(Type type, bool includeInactive)
         {
             foreach (Object o in Player.FindAll(type, includeInactive)) return o;
@@ -169,7 +153,6 @@ namespace UnityEngine
             foreach (Object o in Player.FindAll(typeof(T), includeInactive)) list.Add((T)o);
             return list.ToArray();
         }
-        public static Object[] FindObjectsOfType(Type type) => new List<Object>(Player.FindAll(type, false)).ToArray();
     }
 
     public class ScriptableObject : Object

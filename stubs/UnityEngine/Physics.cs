@@ -8,7 +8,6 @@ namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
     public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
 
     [Flags]
     public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
@@ -22,7 +21,6 @@ namespace UnityEngine
         /// <summary>When off, only Simulate moves the bodies (a physics manager drives it).</summary>
         public static bool autoSimulation { get; set; } = true;
         public static int defaultSolverIterations { get; set; } = 6;
-        public static int defaultSolverVelocityIterations { get; set; } = 1;
         public const int DefaultRaycastLayers = -5;
 
         static Physics()
@@ -68,15 +66,6 @@ namespace UnityEngine
                 if ((layerMask & (1 << c.gameObject.layer)) != 0 && c.Raycast(ray, out RaycastHit hit, maxDistance)) hits.Add(hit);
             return hits.ToArray();
         }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
-        {
-            hitInfo = default;
-            bool found = false;
-            foreach (RaycastHit h in RaycastAll(ray, maxDistance, layerMask))
-                if (!found || h.distance < hitInfo.distance) { hitInfo = h; found = true; }
-            return found;
-        }
     }
 
     public class Rigidbody : Component
@@ -97,12 +86,10 @@ namespace UnityEngine
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public RigidbodyConstraints constraints { get; set; }
         public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public Vector3 inertiaTensor { get; set; } = Vector3.one;
         public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
         public void ResetCenterOfMass() => centerOfMass = Vector3.zero;
         public void ResetInertiaTensor() { inertiaTensor = Vector3.one * mass; inertiaTensorRotation = Quaternion.identity; }

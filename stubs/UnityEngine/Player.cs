@@ -17,7 +17,7 @@ namespace UnityEngine
         private static readonly List<Transform> s_roots = new List<Transform>();
         private static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
         private static readonly List<Object> s_assets = new List<Object>();
-        private static readonly List<KeyValuePair<Object, float>> s_destroyQueue = new List<KeyValuePair<Object, float>>();
+        private static readonly List<Object> s_destroyQueue = new List<Object>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
 
         /// <summary>Set by Application.Quit: the host ends its loop.</summary>
@@ -129,16 +129,15 @@ namespace UnityEngine
 
         // ------------------------------------------------------------ destroy
 
-        internal static void ScheduleDestroy(Object obj, float atTime) => s_destroyQueue.Add(new KeyValuePair<Object, float>(obj, atTime));
+        internal static void ScheduleDestroy(Object obj) => s_destroyQueue.Add(obj);
 
-        private static void RunDestroys(bool timedOnly)
+        private static void RunDestroys()
         {
-            foreach (var pair in s_destroyQueue.ToArray())
+            foreach (Object obj in s_destroyQueue.ToArray())
             {
-                if (pair.Value < 0f ? timedOnly : Time.time < pair.Value) continue;
-                s_destroyQueue.Remove(pair);
+                s_destroyQueue.Remove(obj);
                 long start = System.Diagnostics.Stopwatch.GetTimestamp();
-                pair.Key.DestroyNow();
+                obj.DestroyNow();
                 Profiling.Recorder.Sample("Destroy", start);
             }
         }
@@ -184,9 +183,8 @@ namespace UnityEngine
             ResumeCoroutines(Phase.AfterUpdate);
             Animation.StepAll(Time.s_deltaTime);
             UnitySynchronizationContext.RunPending();
-            RunDestroys(true);
             ForEachLive("LateUpdate");
-            RunDestroys(false);
+            RunDestroys();
             GUI.Pass(() => ForEachLive("OnGUI"));
             ResumeCoroutines(Phase.EndOfFrame);
             Input.EndFrame();
