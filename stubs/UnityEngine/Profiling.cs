@@ -9,13 +9,10 @@ namespace UnityEngine.Profiling
 {
     public static class Profiler
     {
-        public static bool enabled { get; set; }
         public static long GetMonoHeapSizeLong() => GC.GetGCMemoryInfo().HeapSizeBytes;
         public static long GetMonoUsedSizeLong() => GC.GetTotalMemory(false);
         public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);
         public static long GetTotalReservedMemoryLong() => Process.GetCurrentProcess().WorkingSet64;
-        public static void BeginSample(string name) { }
-        public static void EndSample() { }
     }
 
     public sealed class Recorder
@@ -67,7 +64,6 @@ namespace Unity.Profiling
 
         public bool Valid => m_Valid;
         public long CurrentValue => m_Valid ? UnityEngine.Player.LiveObjectCount : 0;
-        public long LastValue => CurrentValue;
         public void Dispose() { m_Valid = false; }
     }
 }

@@ -33,9 +33,6 @@ namespace UnityEngine
                 anchoredPosition += Vector2.Scale(offset, pivot);
             }
         }
-
-        /// <summary>The rectangle in its own space, from the size (anchors spread over a parent are not resolved).</summary>
-        public Rect rect => new Rect(-Vector2.Scale(sizeDelta, pivot), sizeDelta);
     }
 
     public struct LayerMask
