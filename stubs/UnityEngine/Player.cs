@@ -164,7 +164,6 @@ namespace UnityEngine
             while (Time.timeScale > 0f && Time.s_fixedTime + Time.fixedDeltaTime <= Time.s_time + 1e-6f)
             {
                 Time.s_fixedTime += Time.fixedDeltaTime;
-                Time.s_fixedUnscaledTime += Time.fixedDeltaTime / Time.timeScale;
                 Time.s_inFixedStep = true;
                 try
                 {
@@ -249,7 +248,7 @@ namespace UnityEngine
             s_destroyQueue.Clear();
             UnitySynchronizationContext.Clear();
             QuitRequested = false;
-            Time.s_time = Time.s_fixedTime = Time.s_unscaledTime = Time.s_fixedUnscaledTime = 0f;
+            Time.s_time = Time.s_fixedTime = Time.s_unscaledTime = 0f;
             Time.s_frameCount = 0;
             Time.timeScale = 1f;
             Time.fixedDeltaTime = 0.02f;

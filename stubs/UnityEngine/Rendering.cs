@@ -15,21 +15,13 @@ namespace UnityEngine
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Color[] colors { get; set; } = new Color[0];
-        public Color32[] colors32 { get; set; } = new Color32[0];
         public int vertexCount => m_Vertices.Length;
         public Bounds bounds { get; set; }
-        public bool isReadable => true;
 
-        public void Clear() { m_Vertices = new Vector3[0]; m_Triangles = new int[0]; uv = new Vector2[0]; normals = new Vector3[0]; colors = new Color[0]; bounds = default; }
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetTriangles(int[] inTriangles, int submesh) => triangles = inTriangles;
         public void SetTriangles(List<int> inTriangles, int submesh) => triangles = inTriangles.ToArray();
         public void SetUVs(int channel, List<Vector2> inUvs) { if (channel == 0) uv = inUvs.ToArray(); }
-        public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
         public void RecalculateNormals() { var n = new Vector3[m_Vertices.Length]; for (int i = 0; i < n.Length; i++) n[i] = Vector3.back; normals = n; }
-        public void RecalculateTangents() { }
-        public void MarkDynamic() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
 
         public void RecalculateBounds()
         {
@@ -64,15 +56,12 @@ namespace UnityEngine
     public class Font : Object
     {
         public Font() { }
-        public Font(string name) { this.name = name; }
         public Material material { get; set; }
-        public int fontSize { get; set; }
     }
 
     public class Shader : Object
     {
         public static Shader Find(string name) => new Shader { name = name };
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     public class Material : Object
@@ -92,21 +81,13 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureScale { get; set; } = Vector2.one;
-        public Vector2 mainTextureOffset { get; set; }
 
         public bool HasProperty(string name) => m_Properties.ContainsKey(name) || name == "_Color" || name == "_MainTex";
         public void SetColor(string name, Color value) => m_Properties[name] = value;
         public Color GetColor(string name) => m_Properties.TryGetValue(name, out object v) && v is Color c ? c : Color.white;
-        public void SetFloat(string name, float value) => m_Properties[name] = value;
         public float GetFloat(string name) => m_Properties.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public void SetInt(string name, int value) => m_Properties[name] = (float)value;
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetTexture(string name, Texture value) => m_Properties[name] = value;
         public Texture GetTexture(string name) => m_Properties.TryGetValue(name, out object v) ? v as Texture : null;
-        public void SetVector(string name, Vector4 value) => m_Properties[name] = value;
-        public void EnableKeyword(string keyword) { }
-        public void DisableKeyword(string keyword) { }
 
         internal override Object CloneAsset() => new Material(this);
     }
@@ -125,21 +106,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        /// <summary>Like Unity, the first access gives this filter its own copy of a shared mesh.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh == null) sharedMesh = new Mesh();
-                else if (!m_Owned) sharedMesh = Instantiate(sharedMesh);
-                m_Owned = true;
-                return sharedMesh;
-            }
-            set { sharedMesh = value; m_Owned = true; }
-        }
-
-        private bool m_Owned;
     }
 
     public class Renderer : Component
@@ -148,9 +114,7 @@ namespace UnityEngine
         private bool m_Instanced;
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
 
         public Material sharedMaterial

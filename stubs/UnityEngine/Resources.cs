@@ -17,8 +17,6 @@ namespace UnityEngine
         internal TextAsset(byte[] bytes) { m_Bytes = bytes; }
 
         public string text => Encoding.UTF8.GetString(m_Bytes);
-        public byte[] bytes => m_Bytes;
-        public long dataSize => m_Bytes.Length;
         public override string ToString() => text;
     }
 
@@ -38,8 +36,6 @@ namespace UnityEngine
         }
 
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
-
-        public static Object Load(string path) => Load(path, typeof(Object));
 
         public static Object Load(string path, Type systemTypeInstance)
         {
@@ -72,7 +68,5 @@ namespace UnityEngine
             op.Complete();
             return op;
         }
-
-        public static void UnloadAsset(Object assetToUnload) { }
     }
 }
