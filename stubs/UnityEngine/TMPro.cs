@@ -22,7 +22,6 @@ namespace TMPro
 
     public class TMP_FontAsset : ScriptableObject
     {
-        public List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new List<TMP_FontAsset>();
     }
 
     public static class TMP_Settings
@@ -47,13 +46,11 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public bool enableWordWrapping { get; set; } = true;
         public TextOverflowModes overflowMode { get; set; }
-        public bool richText { get; set; } = true;
 
         /// <summary>Lines of the text at 1.2 times the font size (no glyph layout here).</summary>
         public float preferredHeight => (text.Split('\n').Length) * fontSize * 1.2f;
 
         public void ForceMeshUpdate() { }
-        public void SetText(string value) => text = value;
     }
 
     public class TextMeshProUGUI : TMP_Text
@@ -68,14 +65,11 @@ namespace TMPro
 
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
-        [Serializable] public class SelectionEvent : UnityEvent<string> { }
 
         [SerializeField] private string m_Text = "";
 
         public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public SelectionEvent onSelect { get; set; } = new SelectionEvent();
 
         /// <summary>Setting a different text raises onValueChanged, as TMP does.</summary>
         public string text
@@ -89,12 +83,6 @@ namespace TMPro
                 ShowText();
                 onValueChanged.Invoke(v);
             }
-        }
-
-        public void SetTextWithoutNotify(string value)
-        {
-            m_Text = value ?? "";
-            ShowText();
         }
 
         /// <summary>The text component shows the text, or a star a character for a password.</summary>
@@ -111,17 +99,12 @@ namespace TMPro
         public LineType lineType { get; set; }
         public ContentType contentType { get; set; }
         public CharacterValidation characterValidation { get; set; }
-        public int characterLimit { get; set; }
         public bool richText { get; set; } = true;
-        public bool readOnly { get; set; }
         public bool restoreOriginalTextOnEscape { get; set; } = true;
         public int caretWidth { get; set; } = 1;
         public bool customCaretColor { get; set; }
         public Color caretColor { get; set; } = Color.white;
         public Color selectionColor { get; set; } = new Color(0.66f, 0.8f, 1f, 0.75f);
         public bool isFocused { get; private set; }
-
-        public void ActivateInputField() => isFocused = true;
-        public void DeactivateInputField() => isFocused = false;
     }
 }
