@@ -11,13 +11,11 @@ namespace UnityEngine.UI
     {
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
     }
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
@@ -26,13 +24,11 @@ namespace UnityEngine.UI
 
         public Sprite sprite { get; set; }
         public Type type { get; set; }
-        public bool preserveAspect { get; set; }
     }
 
     public class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 
     [Serializable]
@@ -98,8 +94,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public void SetIsOnWithoutNotify(bool value) => m_IsOn = value;
-
         public void OnPointerClick(PointerEventData eventData)
         {
             if (IsInteractable()) isOn = !isOn;
@@ -117,17 +111,11 @@ namespace UnityEngine.UI
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public float scrollSensitivity { get; set; } = 1f;
         public float verticalNormalizedPosition { get; set; } = 1f;
-        public float horizontalNormalizedPosition { get; set; }
 
         public void StopMovement() { }
     }
 
     public class RectMask2D : UIBehaviour { }
-
-    public class Mask : UIBehaviour
-    {
-        public bool showMaskGraphic { get; set; } = true;
-    }
 
     public class RectOffset
     {
@@ -138,14 +126,11 @@ namespace UnityEngine.UI
         public int right { get; set; }
         public int top { get; set; }
         public int bottom { get; set; }
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
     }
 
     public abstract class LayoutGroup : UIBehaviour
     {
         public RectOffset padding { get; set; } = new RectOffset();
-        public TextAnchor childAlignment { get; set; }
     }
 
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
@@ -165,19 +150,16 @@ namespace UnityEngine.UI
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
 
-        public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
 
     public class LayoutElement : UIBehaviour
     {
-        public bool ignoreLayout { get; set; }
         public float minWidth { get; set; } = -1f;
         public float minHeight { get; set; } = -1f;
         public float preferredWidth { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
         public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
     }
 
     public static class LayoutRebuilder
