@@ -17,7 +17,7 @@ namespace UnityEngine
         {
             hitInfo = default;
             if (!enabled || !bounds.IntersectRay(ray, out float d) || d > maxDistance) return false;
-            hitInfo = new RaycastHit { point = ray.GetPoint(d), distance = d, collider = this };
+            hitInfo = new RaycastHit { distance = d, collider = this };
             return true;
         }
 
@@ -83,7 +83,6 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Vector3 point { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
     }

@@ -58,7 +58,7 @@ namespace UnityEngine.Networking
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             if (m_Operation != null) throw new InvalidOperationException("UnityWebRequest has already been sent; its request cannot be sent again.");
-            m_Operation = new UnityWebRequestAsyncOperation { webRequest = this };
+            m_Operation = new UnityWebRequestAsyncOperation();
             m_Worker = Task.Run(Run);
             return m_Operation;
         }
@@ -144,10 +144,7 @@ namespace UnityEngine.Networking
         }
     }
 
-    public class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public UnityWebRequest webRequest { get; internal set; }
-    }
+    public class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     public abstract class UploadHandler : IDisposable
     {

@@ -15,7 +15,6 @@ namespace UnityEngine
         private string m_Name = "";
         [NonSerialized] internal bool m_Destroyed;
         [NonSerialized] internal bool m_DestroyPending;
-        [NonSerialized] internal bool m_DontDestroyOnLoad;
 
         public HideFlags hideFlags { get; set; }
 
@@ -80,13 +79,8 @@ namespace UnityEngine
             m_Destroyed = true;
         }
 
-        public static void DontDestroyOnLoad(Object target)
-        {
-            if (IsNull(target)) return;
-            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go != null) go.transform.root.gameObject.m_DontDestroyOnLoad = true;
-            else target.m_DontDestroyOnLoad = true;
-        }
+        /// <summary>No scene is loaded here after the first: nothing to keep.</summary>
+        public static void DontDestroyOnLoad(Object target) { }
 
         // ------------------------------------------------------------ instantiation
 

@@ -85,13 +85,12 @@ namespace UnityEngine
         public int solverIterations { get; set; } = Physics.defaultSolverIterations;
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public RigidbodyConstraints constraints { get; set; }
-        public Vector3 centerOfMass { get; set; }
         public Vector3 inertiaTensor { get; set; } = Vector3.one;
         public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
 
         public Vector3 position { get => transform.position; set => transform.position = value; }
 
-        public void ResetCenterOfMass() => centerOfMass = Vector3.zero;
+        public void ResetCenterOfMass() { }
         public void ResetInertiaTensor() { inertiaTensor = Vector3.one * mass; inertiaTensorRotation = Quaternion.identity; }
 
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);

@@ -50,8 +50,6 @@ namespace UnityEngine
             if (isRoot) s_roots.Add(t);
         }
 
-        internal static int RootIndex(Transform t) => s_roots.IndexOf(t);
-
         internal static void SetRootIndex(Transform t, int index)
         {
             RootsChanged(t, false);

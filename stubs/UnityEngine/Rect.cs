@@ -18,7 +18,6 @@ namespace UnityEngine
         public float xMax { get => Math.Max(x, x + width); set { width = value - x; } }
         public float yMax { get => Math.Max(y, y + height); set { height = value - y; } }
 
-        public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
 
         public bool Equals(Rect other) => x == other.x && y == other.y && width == other.width && height == other.height;
         public override bool Equals(object other) => other is Rect r && Equals(r);
@@ -77,6 +76,5 @@ namespace UnityEngine
 
         public Vector3 origin { get => m_Origin; set => m_Origin = value; }
         public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
-        public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
     }
 }

@@ -14,7 +14,6 @@ namespace UnityEngine
         public int[] triangles { get => (int[])m_Triangles.Clone(); set => m_Triangles = (int[])(value ?? new int[0]).Clone(); }
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Vector3[] normals { get; set; } = new Vector3[0];
-        public Color[] colors { get; set; } = new Color[0];
         public int vertexCount => m_Vertices.Length;
         public Bounds bounds { get; set; }
 
@@ -85,7 +84,6 @@ namespace UnityEngine
         public bool HasProperty(string name) => m_Properties.ContainsKey(name) || name == "_Color" || name == "_MainTex";
         public void SetColor(string name, Color value) => m_Properties[name] = value;
         public Color GetColor(string name) => m_Properties.TryGetValue(name, out object v) && v is Color c ? c : Color.white;
-        public float GetFloat(string name) => m_Properties.TryGetValue(name, out object v) && v is float f ? f : 0f;
         public void SetTexture(string name, Texture value) => m_Properties[name] = value;
         public Texture GetTexture(string name) => m_Properties.TryGetValue(name, out object v) ? v as Texture : null;
 

@@ -105,6 +105,5 @@ namespace TMPro
         public bool customCaretColor { get; set; }
         public Color caretColor { get; set; } = Color.white;
         public Color selectionColor { get; set; } = new Color(0.66f, 0.8f, 1f, 0.75f);
-        public bool isFocused { get; private set; }
     }
 }

@@ -19,11 +19,8 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            format = textureFormat;
             Resize(width, height);
         }
-
-        public TextureFormat format { get; private set; }
 
         internal void Resize(int width, int height)
         {

@@ -6,8 +6,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space { World, Self }
-
     public class Transform : Component, IEnumerable
     {
         private Vector3 m_LocalPosition;
@@ -16,11 +14,9 @@ namespace UnityEngine
         [NonSerialized] internal Transform m_Parent;
         [NonSerialized] internal List<Transform> m_Children = new List<Transform>();
 
-        public bool hasChanged { get; set; }
-
-        public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = value; hasChanged = true; } }
-        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; hasChanged = true; } }
+        public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
+        public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
+        public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
 
         public Vector3 position
         {
@@ -67,41 +63,12 @@ namespace UnityEngine
             return DivideScale(Quaternion.Inverse(m_LocalRotation) * local, m_LocalScale);
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-
         private static Vector3 DivideScale(Vector3 v, Vector3 s)
             => new Vector3(s.x == 0f ? 0f : v.x / s.x, s.y == 0f ? 0f : v.y / s.y, s.z == 0f ? 0f : v.z / s.z);
-
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-        public void Translate(Vector3 translation, Space relativeTo)
-            => position += relativeTo == Space.World ? translation : TransformDirection(translation);
-
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * q;
-            else rotation = q * rotation;
-        }
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
 
         // ------------------------------------------------------------ hierarchy
 
         public Transform parent { get => m_Parent; set => SetParent(value, true); }
-
-        public Transform root
-        {
-            get
-            {
-                Transform t = this;
-                while (t.m_Parent != null) t = t.m_Parent;
-                return t;
-            }
-        }
 
         public int childCount => m_Children.Count;
 
@@ -133,7 +100,6 @@ namespace UnityEngine
                 rotation = rot;
                 localScale = p == null ? scale : DivideScale(scale, p.lossyScale);
             }
-            hasChanged = true;
         }
 
         internal void Detach()
