@@ -1,6 +1,5 @@
 // Stand-in for Unity's mesh and rendering objects. There is no renderer: meshes, materials and
 // renderers hold their data (bounds are computed for real) and nothing is drawn.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
