@@ -1,6 +1,6 @@
 // Stand-in for the Unity player: the object registry and the player loop that the host drives
 // frame by frame (Frame), with the script messages, coroutines, the legacy animations, the OnGUI
-// pass, Invoke, deferred Destroy and the [RuntimeInitializeOnLoadMethod] calls in Unity's order.
+// pass, deferred Destroy and the [RuntimeInitializeOnLoadMethod] calls in Unity's order.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -17,17 +17,8 @@ namespace UnityEngine
         private static readonly List<Transform> s_roots = new List<Transform>();
         private static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
         private static readonly List<Object> s_assets = new List<Object>();
-        private static readonly List<KeyValuePair<Object, float>> s_destroyQueue = new List<KeyValuePair<Object, float>>();
-        private static readonly List<InvokeEntry> s_invokes = new List<InvokeEntry>();
+        private static readonly List<Object> s_destroyQueue = new List<Object>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
-
-        private sealed class InvokeEntry
-        {
-            public MonoBehaviour Target;
-            public string Method;
-            public float Time;
-            public float Repeat;
-        }
 
         /// <summary>Set by Application.Quit: the host ends its loop.</summary>
         public static bool QuitRequested { get; internal set; }
@@ -51,19 +42,13 @@ namespace UnityEngine
 
         internal static void RegisterAsset(Object o) => s_assets.Add(o);
         internal static void RegisterBehaviour(MonoBehaviour mb) => s_behaviours.Add(mb);
-        internal static void UnregisterBehaviour(MonoBehaviour mb)
-        {
-            s_behaviours.Remove(mb);
-            s_invokes.RemoveAll(e => e.Target == mb);
-        }
+        internal static void UnregisterBehaviour(MonoBehaviour mb) => s_behaviours.Remove(mb);
 
         internal static void RootsChanged(Transform t, bool isRoot)
         {
             s_roots.Remove(t);
             if (isRoot) s_roots.Add(t);
         }
-
-        internal static int RootIndex(Transform t) => s_roots.IndexOf(t);
 
         internal static void SetRootIndex(Transform t, int index)
         {
@@ -140,55 +125,18 @@ namespace UnityEngine
             }
         }
 
-        internal static void SendMessageToObject(GameObject go, string method, object value)
+        // ------------------------------------------------------------ destroy
+
+        internal static void ScheduleDestroy(Object obj) => s_destroyQueue.Add(obj);
+
+        private static void RunDestroys()
         {
-            foreach (Component c in go.m_Components.ToArray())
+            foreach (Object obj in s_destroyQueue.ToArray())
             {
-                if (!(c is MonoBehaviour)) continue;
-                foreach (MethodInfo m in c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                {
-                    if (m.Name != method) continue;
-                    int n = m.GetParameters().Length;
-                    if (n > 1) continue;
-                    try { m.Invoke(c, n == 0 ? null : new[] { value }); }
-                    catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-                    break;
-                }
-            }
-        }
-
-        // ------------------------------------------------------------ destroy and invoke
-
-        internal static void ScheduleDestroy(Object obj, float atTime) => s_destroyQueue.Add(new KeyValuePair<Object, float>(obj, atTime));
-
-        private static void RunDestroys(bool timedOnly)
-        {
-            foreach (var pair in s_destroyQueue.ToArray())
-            {
-                if (pair.Value < 0f ? timedOnly : Time.time < pair.Value) continue;
-                s_destroyQueue.Remove(pair);
+                s_destroyQueue.Remove(obj);
                 long start = System.Diagnostics.Stopwatch.GetTimestamp();
-                pair.Key.DestroyNow();
+                obj.DestroyNow();
                 Profiling.Recorder.Sample("Destroy", start);
-            }
-        }
-
-        internal static void ScheduleInvoke(MonoBehaviour target, string method, float delay, float repeat)
-            => s_invokes.Add(new InvokeEntry { Target = target, Method = method, Time = Time.time + delay, Repeat = repeat });
-
-        internal static void CancelInvoke(MonoBehaviour target, string method)
-            => s_invokes.RemoveAll(e => e.Target == target && (method == null || e.Method == method));
-
-        internal static bool IsInvoking(MonoBehaviour target, string method)
-            => s_invokes.Any(e => e.Target == target && e.Method == method);
-
-        private static void RunInvokes()
-        {
-            foreach (InvokeEntry e in s_invokes.ToArray())
-            {
-                if (Time.time < e.Time || !s_invokes.Contains(e)) continue;
-                if (e.Repeat > 0f) e.Time += e.Repeat; else s_invokes.Remove(e);
-                if (e.Target && e.Target.isActiveAndEnabled) SendMessageTo(e.Target, e.Method);
             }
         }
 
@@ -214,7 +162,6 @@ namespace UnityEngine
             while (Time.timeScale > 0f && Time.s_fixedTime + Time.fixedDeltaTime <= Time.s_time + 1e-6f)
             {
                 Time.s_fixedTime += Time.fixedDeltaTime;
-                Time.s_fixedUnscaledTime += Time.fixedDeltaTime / Time.timeScale;
                 Time.s_inFixedStep = true;
                 try
                 {
@@ -233,10 +180,8 @@ namespace UnityEngine
             ResumeCoroutines(Phase.AfterUpdate);
             Animation.StepAll(Time.s_deltaTime);
             UnitySynchronizationContext.RunPending();
-            RunInvokes();
-            RunDestroys(true);
             ForEachLive("LateUpdate");
-            RunDestroys(false);
+            RunDestroys();
             GUI.Pass(() => ForEachLive("OnGUI"));
             ResumeCoroutines(Phase.EndOfFrame);
             Input.EndFrame();
@@ -299,10 +244,9 @@ namespace UnityEngine
             s_behaviours.Clear();
             s_assets.Clear();
             s_destroyQueue.Clear();
-            s_invokes.Clear();
             UnitySynchronizationContext.Clear();
             QuitRequested = false;
-            Time.s_time = Time.s_fixedTime = Time.s_unscaledTime = Time.s_fixedUnscaledTime = 0f;
+            Time.s_time = Time.s_fixedTime = Time.s_unscaledTime = 0f;
             Time.s_frameCount = 0;
             Time.timeScale = 1f;
             Time.fixedDeltaTime = 0.02f;

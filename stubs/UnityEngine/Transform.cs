@@ -6,8 +6,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space { World, Self }
-
     public class Transform : Component, IEnumerable
     {
         private Vector3 m_LocalPosition;
@@ -16,11 +14,9 @@ namespace UnityEngine
         [NonSerialized] internal Transform m_Parent;
         [NonSerialized] internal List<Transform> m_Children = new List<Transform>();
 
-        public bool hasChanged { get; set; }
-
-        public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = value; hasChanged = true; } }
-        public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; hasChanged = true; } }
+        public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
+        public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
+        public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
 
         public Vector3 position
         {
@@ -43,15 +39,11 @@ namespace UnityEngine
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
 
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void SetLocalPositionAndRotation(Vector3 position, Quaternion rotation) { localPosition = position; localRotation = rotation; }
-
         public Vector3 TransformPoint(Vector3 p)
         {
             Vector3 local = m_LocalPosition + m_LocalRotation * Vector3.Scale(m_LocalScale, p);
             return m_Parent == null ? local : m_Parent.TransformPoint(local);
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
 
         public Vector3 InverseTransformPoint(Vector3 p)
         {
@@ -71,51 +63,16 @@ namespace UnityEngine
             return DivideScale(Quaternion.Inverse(m_LocalRotation) * local, m_LocalScale);
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
         private static Vector3 DivideScale(Vector3 v, Vector3 s)
             => new Vector3(s.x == 0f ? 0f : v.x / s.x, s.y == 0f ? 0f : v.y / s.y, s.z == 0f ? 0f : v.z / s.z);
-
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-        public void Translate(Vector3 translation, Space relativeTo)
-            => position += relativeTo == Space.World ? translation : TransformDirection(translation);
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z));
-
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * q;
-            else rotation = q * rotation;
-        }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
 
         // ------------------------------------------------------------ hierarchy
 
         public Transform parent { get => m_Parent; set => SetParent(value, true); }
 
-        public Transform root
-        {
-            get
-            {
-                Transform t = this;
-                while (t.m_Parent != null) t = t.m_Parent;
-                return t;
-            }
-        }
-
         public int childCount => m_Children.Count;
 
         public Transform GetChild(int index) => m_Children[index];
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -143,7 +100,6 @@ namespace UnityEngine
                 rotation = rot;
                 localScale = p == null ? scale : DivideScale(scale, p.lossyScale);
             }
-            hasChanged = true;
         }
 
         internal void Detach()
@@ -190,8 +146,6 @@ namespace UnityEngine
 
         private List<Transform> Siblings => m_Parent != null ? m_Parent.m_Children : null;
 
-        public int GetSiblingIndex() => Siblings != null ? Siblings.IndexOf(this) : Player.RootIndex(this);
-
         public void SetSiblingIndex(int index)
         {
             List<Transform> s = Siblings;
@@ -200,13 +154,7 @@ namespace UnityEngine
             s.Insert(Mathf.Clamp(index, 0, s.Count), this);
         }
 
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void DetachChildren()
-        {
-            foreach (Transform c in m_Children.ToArray()) c.SetParent(null, true);
-        }
 
         /// <summary>Names from the root down, joined by '/'.</summary>
         internal string GetPath() => m_Parent == null ? name : m_Parent.GetPath() + "/" + name;
