@@ -42,6 +42,13 @@ namespace Innovation.Tests.Editing
 
         internal static void Click(string path) => Hold(Hud(path), 0);
 
+        /// <summary>A drag up on the open panel's title: the list scrolls three rows.</summary>
+        internal static void ScrollDown()
+        {
+            Vector3 title = Hud(Menu + "/Title");
+            Drag(title, title + new Vector3(0f, 120f, 0f));
+        }
+
         internal static void OpenMenu(BasePart part) => Hold(Cell(part.m_coordX, part.m_coordY), 25);
 
         internal static void Tap(KeyCode key)

@@ -37,8 +37,7 @@ namespace Innovation.Tests.Editing
             // A key edit refreshes the shown values where the panel was scrolled to.
             string Top() => GameObject.Find("/" + Menu + "/TunerList/TunerRow0/TunerRow0Label").GetComponent<TextMesh>().text;
             string unscrolled = Top();
-            Vector3 title = Hud(Menu + "/Title");
-            Drag(title, title + new Vector3(0f, 120f, 0f));
+            ScrollDown();
             string top = Top();
             Assert.NotEqual(unscrolled, top);
             Input.PressKey(KeyCode.LeftControl);

@@ -10,11 +10,8 @@ namespace Innovation.Tests.Editing
         /// <summary>Two drags up on the panel (three rows each): the list shows its last eight rows.</summary>
         private static void ScrollToEnd()
         {
-            for (int i = 0; i < 2; i++)
-            {
-                Vector3 title = Hud(Menu + "/Title");
-                Drag(title, title + new Vector3(0f, 120f, 0f));
-            }
+            ScrollDown();
+            ScrollDown();
         }
 
         [Fact]
