@@ -32,8 +32,8 @@ public class ContraptionPhysicsOptimizer : MonoBehaviour
     /// </summary>
     private int m_lastJointMapCount = -1;           // 上次重建时看到的 JointMap.Count；变化说明拼接/拆分
     /// <summary>
-    /// Same-component pairs this component ignored; these are the only pairs
-    /// RestoreObsoleteLayerIgnores may hand back to collision.
+    /// Same-component pairs this component ignored; RestoreObsoleteLayerIgnores drops them
+    /// from this set when it hands them back to collision.
     /// </summary>
     private readonly HashSet<(Collider, Collider)> m_layerIgnoredPairs = new HashSet<(Collider, Collider)>();
     /// <summary>
@@ -165,7 +165,7 @@ public class ContraptionPhysicsOptimizer : MonoBehaviour
         m_restoreBuffer.Clear();
         // Obsolete pairs are gathered first and removed in a second loop, because the set can't be
         // changed while it is being enumerated.
-        foreach (var pair in m_layerIgnoredPairs)
+        foreach (var pair in m_ignoredColliderPairs)
         {
             // A destroyed collider compares equal to null under Unity's overloaded ==. Its pair is
             // dropped from bookkeeping but not passed to IgnoreCollision.
@@ -538,8 +538,8 @@ public class ContraptionPhysicsOptimizer : MonoBehaviour
 
         var pair = MakePair(a, b);
         m_layerKeepPairs.Add(pair);
-        // The pair is kept but not added to the layer set. Only layer-set pairs are ever restored,
-        // so structural ignores can't be undone here.
+        // The pair is kept but not added to the layer set. Pairs in the structural set are never
+        // restored, so structural ignores can't be undone here.
         if (m_structuralIgnoredPairs.Contains(pair))
             return;
 
