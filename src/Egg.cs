@@ -143,7 +143,11 @@ public class Egg : BasePart {
             // Always scale from the stock break force rather than the current one.
             float baseBreakForce;
             if (!m_highSpeedBaseBreakForces.TryGetValue(connection.joint, out baseBreakForce)) {
-                baseBreakForce = connection.joint.breakForce;
+                var otherEgg = (connection.partA == this ? connection.partB : connection.partA) as Egg;
+                if (restoring || otherEgg == null || otherEgg.m_highSpeedBaseBreakForces == null
+                        || !otherEgg.m_highSpeedBaseBreakForces.TryGetValue(connection.joint, out baseBreakForce)) {
+                    baseBreakForce = connection.joint.breakForce;
+                }
                 m_highSpeedBaseBreakForces.Add(connection.joint, baseBreakForce);
             }
             connection.joint.breakForce = baseBreakForce * massMultiplier;
