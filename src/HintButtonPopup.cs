@@ -57,6 +57,14 @@ public class HintButtonPopup : MonoBehaviour
         }
         ResetPopupChildren();
         ActivateToggleList(true);
+        if (m_toggleOrigPositions != null)
+        {
+            for (int i = 0; i < toggleList.Count && i < m_toggleOrigPositions.Count; i++)
+            {
+                if (toggleList[i] != null) toggleList[i].transform.position = m_toggleOrigPositions[i];
+            }
+            m_toggleOrigPositions = null;
+        }
         // Only when the menu was out did this component take over PopupOpen and disable the
         // construction UI, so only then is it handed back.
         if (isButtonOut)
@@ -1670,6 +1678,7 @@ public class HintButtonPopup : MonoBehaviour
             }
         }
 
+        if (!hide) m_toggleOrigPositions = null;
         m_toggleSlideCoroutine = null;
     }
     // 切换 toggleList 按钮物体的激活状态
