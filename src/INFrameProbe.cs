@@ -125,8 +125,8 @@ public sealed class INFrameProbe : MonoBehaviour
             if (recorder != null)
             {
                 recorder.enabled = true;
-                // Seeding the previous values here makes the first ReadDelta cover only the time
-                // since Awake, not everything recorded before.
+                // Seeding the previous values here keeps the readings seen at Awake; ReadDelta
+                // reports the recorder's last-frame values directly.
                 s_prevCount[i] = recorder.sampleBlockCount;
                 s_prevNanoseconds[i] = recorder.elapsedNanoseconds;
             }
@@ -249,14 +249,14 @@ public sealed class INFrameProbe : MonoBehaviour
         }
     }
 
-    /// <summary>返回某个采样口当前的样本数；读不到返回 -1。</summary>
+    /// <summary>返回 Instantiate（0）或 Destroy（1）本汇总窗口内累计的样本数；读不到返回 -1。</summary>
     private long CumulativeCount(int index)
     {
         if (s_recorders == null || index >= s_recorders.Length || !s_recorderValid[index])
         {
             return -1;
         }
-        return s_recorders[index].sampleBlockCount;
+        return index == 0 ? s_totalInstantiate : s_totalDestroy;
     }
 
     private long ReadDelta(int index, out long elapsedMilliseconds)
@@ -269,14 +269,15 @@ public sealed class INFrameProbe : MonoBehaviour
         Recorder recorder = s_recorders[index];
         long count = recorder.sampleBlockCount;
         long nanoseconds = recorder.elapsedNanoseconds;
-        long countDelta = count - s_prevCount[index];
+        // The recorder already reports only the previous frame, so its values are used as is.
+        long countDelta = count;
         // Integer division truncates. 1,999,999 ns becomes 1 ms, and any time under 1 ms shows as
         // 0.
-        elapsedMilliseconds = (nanoseconds - s_prevNanoseconds[index]) / 1_000_000L;
+        elapsedMilliseconds = nanoseconds / 1_000_000L;
         s_prevCount[index] = count;
         s_prevNanoseconds[index] = nanoseconds;
-        // A counter that went backwards reports 0 rather than a negative count. The stored
-        // previous values are still updated, so the next delta starts from here.
+        // A negative reading reports 0 rather than a negative count. The stored previous
+        // values are still updated.
         return countDelta >= 0 ? countDelta : 0;
     }
 

@@ -153,6 +153,7 @@ namespace UnityEngine
         private static void RunFrame(float deltaTime)
         {
             Time.s_frameCount++;
+            Profiling.Recorder.NextFrame();
             Time.s_unscaledDeltaTime = deltaTime;
             Time.s_unscaledTime += deltaTime;
             Time.s_deltaTime = Math.Min(deltaTime, Time.maximumDeltaTime) * Time.timeScale;

@@ -1,6 +1,6 @@
 // Stand-in for Unity's profiling API. Memory figures come from the .NET runtime; the recorders
-// count what the stand-in itself does (Instantiate, Destroy, Physics.Simulate) and the number of
-// live objects; other markers are not valid here.
+// count what the stand-in itself does (Instantiate, Destroy, Physics.Simulate) in the previous
+// frame, and the number of live objects; other markers are not valid here.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -25,7 +25,7 @@ namespace UnityEngine.Profiling
         };
 
         private readonly bool m_Valid;
-        private long m_Count, m_Ticks;
+        private long m_Count, m_Ticks, m_LastCount, m_LastTicks;
 
         private Recorder(bool valid) { m_Valid = valid; }
 
@@ -34,8 +34,19 @@ namespace UnityEngine.Profiling
 
         public bool isValid => m_Valid;
         public bool enabled { get; set; }
-        public int sampleBlockCount => (int)m_Count;
-        public long elapsedNanoseconds => (long)(m_Ticks * (1e9 / Stopwatch.Frequency));
+        public int sampleBlockCount => (int)m_LastCount;
+        public long elapsedNanoseconds => (long)(m_LastTicks * (1e9 / Stopwatch.Frequency));
+
+        /// <summary>A new frame begins: what was counted so far becomes the previous frame's.</summary>
+        internal static void NextFrame()
+        {
+            foreach (Recorder r in s_recorders.Values)
+            {
+                r.m_LastCount = r.m_Count;
+                r.m_LastTicks = r.m_Ticks;
+                r.m_Count = r.m_Ticks = 0;
+            }
+        }
 
         /// <summary>Counts one call of that marker that began at the start timestamp.</summary>
         internal static void Sample(string name, long start)
