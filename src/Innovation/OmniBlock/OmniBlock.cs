@@ -68,11 +68,21 @@ namespace Innovation.OmniBlock
             m_compiledSource = null;
         }
 
+        private static readonly object s_idLock = new object();
+        private static readonly System.Random s_idRandom = new System.Random();
+        private static long s_lastIdTicks;
+
         public static string NewId()
         {
             // Id is "b" + the hex tick count with its first six hex digits cut off + a random
             // value in 0..0xFFF in hex; uniqueness rests on the tick tail and the random part.
-            return "b" + DateTime.UtcNow.Ticks.ToString("x").Substring(6) + new System.Random().Next(0, 0x1000).ToString("x");
+            lock (s_idLock)
+            {
+                long ticks = DateTime.UtcNow.Ticks;
+                if (ticks <= s_lastIdTicks) ticks = s_lastIdTicks + 1;
+                s_lastIdTicks = ticks;
+                return "b" + ticks.ToString("x").Substring(6) + s_idRandom.Next(0, 0x1000).ToString("x");
+            }
         }
 
         public void EnsureRuntime()
