@@ -182,7 +182,7 @@ namespace Innovation.OmniBlock
             m[KeyPerm] = ((int)block.Permission).ToString();
             if (!block.Enabled) m[KeyOff] = "1";
             if (enc.Length <= InlineCodeLimit) m[KeyCode64] = enc;
-            else { WriteSidecar(block.Id, code); m[KeyRef] = SanitizeValue(block.Id); }
+            else { string refId = SanitizeValue(block.Id); WriteSidecar(refId, code); m[KeyRef] = refId; }
             block.HasAnchor = true;
             block.AnchorX = part.CoordX; block.AnchorY = part.CoordY;
             block.AnchorLayer = part.LayerIndex; block.AnchorPart = part;
