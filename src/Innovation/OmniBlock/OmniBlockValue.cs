@@ -246,7 +246,7 @@ namespace Innovation.OmniBlock
             // the long cast in range. Other values use up to 12 decimals: 0.1 + 0.2 prints "0.3",
             // and 1e15 prints "1000000000000000" without ".0".
             if (Math.Abs(v - Math.Floor(v)) < 1e-12 && Math.Abs(v) < 1e15)
-                return ((long)v).ToString(CultureInfo.InvariantCulture) + ".0";
+                return ((long)Math.Floor(v)).ToString(CultureInfo.InvariantCulture) + ".0";
             return v.ToString("0.############", CultureInfo.InvariantCulture);
         }
 
