@@ -523,7 +523,9 @@ namespace Innovation.OmniBlock
 		{
 			switch (op)
 			{
-				case PyBinaryOp.Add: return OpAdd(a, b, line);
+				case PyBinaryOp.Add:
+					ChargeConcat(a, b, line);
+					return OpAdd(a, b, line);
 				case PyBinaryOp.Sub: return OpSub(a, b, line);
 				case PyBinaryOp.Mul:
 					ChargeRepeat(a, b, line);
@@ -622,6 +624,19 @@ namespace Innovation.OmniBlock
 				return PyValue.Float(a.AsDouble() - b.AsDouble());
 			}
 			throw PyError.Type("不支持的 - 操作数: " + a.TypeName() + " - " + b.TypeName(), line);
+		}
+
+		/// <summary>字符串 / 列表 / 元组拼接的结果长度计入步数预算。</summary>
+		private void ChargeConcat(PyValue a, PyValue b, int line)
+		{
+			long size;
+			if (a.Type == PyType.Str && b.Type == PyType.Str) size = (long)a.StrValue.Length + b.StrValue.Length;
+			else if ((a.Type == PyType.List && b.Type == PyType.List) || (a.Type == PyType.Tuple && b.Type == PyType.Tuple))
+				size = (long)a.ListValue.Count + b.ListValue.Count;
+			else return;
+			if (size > (long)MaxOps - m_ops)
+				throw PyError.Budget("单次执行步数超限（>" + MaxOps + "），已中止", line);
+			m_ops += (int)size;
 		}
 
 		/// <summary>字符串 / 列表重复的结果长度计入步数预算。</summary>
