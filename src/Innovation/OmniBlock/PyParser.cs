@@ -172,7 +172,7 @@ namespace Innovation.OmniBlock
                     // token that can end a small statement.
                     if (Current.Kind != PyTokenKind.Newline && Current.Kind != PyTokenKind.Semicolon
                         && Current.Kind != PyTokenKind.Eof && Current.Kind != PyTokenKind.Dedent)
-                        v = ParseExpr();
+                        v = ParseExprListOrTuple();
                     return new PyReturnStmt { Line = line, Value = v };
                 }
                 default:
