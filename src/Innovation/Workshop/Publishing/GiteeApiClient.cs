@@ -179,12 +179,12 @@ namespace Innovation.Workshop.Publishing
             // 404 是正常答案：公开仓库没有文件本来就是 404。
             if (call.StatusCode == 404) return null;
 
+            // This runs before the non-JSON check, so an error status is classified before the
+            // body is inspected.
+            EnsureSuccess(call, "读取文件内容 " + path);
+
             // 响应不是 JSON 对象时解不出 content，当作没有内容。
             if (!HasJsonObject(call.Body)) return null;
-
-            // This runs after the non-JSON check, so a plain-text error reply returns null rather
-            // than throwing.
-            EnsureSuccess(call, "读取文件内容 " + path);
 
             string base64 = GiteeJson.ReadString(call.Body, "content");
             if (string.IsNullOrEmpty(base64))
