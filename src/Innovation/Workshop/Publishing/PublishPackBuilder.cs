@@ -397,6 +397,7 @@ namespace Innovation.Workshop.Publishing
 
             string staging = null;
             string outputDirectory = null;
+            bool outputWritten = false;
             try
             {
                 // 投稿目录 = OutputRoot/<id>-<version>/；staging 为临时组装目录，结束后删除
@@ -419,6 +420,7 @@ namespace Innovation.Workshop.Publishing
                     return result;
                 }
 
+                outputWritten = true;
                 Directory.CreateDirectory(outputDirectory);
 
                 ModPackManifest manifest = new ModPackManifest(draft.Id, draft.Name, draft.Author, draft.Version);
@@ -487,11 +489,11 @@ namespace Innovation.Workshop.Publishing
             }
             finally
             {
-                // Staging is always removed; the output folder is removed only on failure, so a
-                // half-written submission never stays behind. An early return before success also
-                // triggers this cleanup.
+                // Staging is always removed; the output folder is removed only on a failure after
+                // this run began writing it, so a half-written submission never stays behind. An
+                // early return before success also triggers the staging cleanup.
                 TryDeleteDirectory(staging);
-                if (!result.Success)
+                if (!result.Success && outputWritten)
                 {
                     TryDeleteDirectory(outputDirectory);
                 }
@@ -531,6 +533,7 @@ namespace Innovation.Workshop.Publishing
                     }
                     if (headerInfo.Resources != null)
                     {
+                        HashSet<string> usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                         for (int i = 0; i < headerInfo.Resources.Count; i++)
                         {
                             AddonPackageResource resource = headerInfo.Resources[i];
@@ -551,9 +554,13 @@ namespace Innovation.Workshop.Publishing
                                 problems.Add("包内声明的资源不存在：" + resource.Path);
                                 continue;
                             }
-                            // Only the file name is kept, so two resources with the same name in
-                            // different folders overwrite each other in content/.
+                            // Only the file name is kept; a name already used in content/ gets a
+                            // numeric suffix so resources from different folders stay separate.
                             string fileName = Path.GetFileName(resource.Path);
+                            for (int n = 2; !usedNames.Add(fileName); n++)
+                            {
+                                fileName = Path.GetFileNameWithoutExtension(resource.Path) + "-" + n + Path.GetExtension(resource.Path);
+                            }
                             string target = PathSafety.Combine(contentDirectory, fileName);
                             using (Stream source = entry.Open())
                             using (FileStream output = File.Create(target))
@@ -572,7 +579,7 @@ namespace Innovation.Workshop.Publishing
                                 result.RequiresScript = true;
                             }
                             result.Resources.Add(new ModPackResource(kind,
-                                string.IsNullOrEmpty(resource.Name) ? Path.GetFileNameWithoutExtension(fileName) : resource.Name,
+                                string.IsNullOrEmpty(resource.Name) ? Path.GetFileNameWithoutExtension(resource.Path) : resource.Name,
                                 "content/" + fileName));
                         }
                     }
