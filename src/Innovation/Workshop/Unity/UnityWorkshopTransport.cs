@@ -165,7 +165,16 @@ namespace Innovation.Workshop.Unity
 
             using (var request = new UnityWebRequest(url, UnityWebRequest.kHttpVerbGET))
             {
-                var fileHandler = new DownloadHandlerFile(destinationPath);
+                DownloadHandlerFile fileHandler;
+                try
+                {
+                    fileHandler = new DownloadHandlerFile(destinationPath);
+                }
+                catch (Exception ex)
+                {
+                    completion.TrySetException(ex);
+                    yield break;
+                }
                 // Unity deletes the partial file itself on Abort; the DeleteQuietly after Abort
                 // also covers the case where it does not.
                 fileHandler.removeFileOnAbort = true;
