@@ -68,7 +68,7 @@ namespace Innovation.Workshop.Unity
                 // name. For example, ID "car01" becomes contraptions/car01.
                 string destPath = Path.Combine(directory, fileBase);
 
-                // 同名装置已存在且非空时先备份到 .before-workshop.bak 再覆盖；备份失败就不覆盖。
+                // 同名装置已存在且非空、且还没有 .before-workshop.bak 时先备份再覆盖；已有的备份保留不动；备份失败就不覆盖。
                 if (File.Exists(destPath) && new FileInfo(destPath).Length > 0)
                 {
                     string backup = destPath + ".before-workshop.bak";
@@ -76,7 +76,7 @@ namespace Innovation.Workshop.Unity
                     {
                         // If the copy throws, the method returns before writing, so the existing
                         // save is never replaced without a backup.
-                        File.Copy(destPath, backup, true);
+                        if (!File.Exists(backup)) File.Copy(destPath, backup, false);
                     }
                     catch
                     {
