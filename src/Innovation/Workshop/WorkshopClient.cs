@@ -139,9 +139,9 @@ namespace Innovation.Workshop
                 {
                     LogMessage("工坊客户端：已初始化后再换协程泵需要先 Reset()，本次仅记录");
                 }
-                // A self-built transport wraps the old pump, so it is discarded and the next
-                // Initialize builds one around the new pump; an injected transport is kept.
-                if (!ReferenceEquals(s_pump, pump) && !s_transportInjected)
+                // A self-built transport wraps the old pump, so before Initialize it is discarded and
+                // the next Initialize builds one around the new pump; an injected transport is kept.
+                if (!s_initialized && !ReferenceEquals(s_pump, pump) && !s_transportInjected)
                 {
                     s_transport = null;
                 }
