@@ -309,8 +309,7 @@ namespace Innovation.Workshop
                 return;
             }
 
-            // 关卡名预填为包 ID。
-            SetInputText(m_managedLevelName, item.Id);
+            // 关卡名为空时用包 ID。
             string levelName = InputText(m_managedLevelName);
             if (string.IsNullOrEmpty(levelName)) levelName = item.Id ?? string.Empty;
 
