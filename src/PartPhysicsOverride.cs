@@ -366,9 +366,14 @@ public class PartPhysicsOverride : MonoBehaviour
     }
 
     public bool AddRemoteLink(BasePart other) {
+        var owner = Owner();
+        if (!m_remoteLinksResolved) {
+            ResolveRemoteLinks(owner != null && owner.contraption != null ? owner.contraption : CurrentContraption());
+            // Saved cells that could not be parsed yet must not be overwritten.
+            if (!m_remoteLinksResolved && !string.IsNullOrEmpty(m_remoteLinkCells)) return false;
+        }
         EnsureRemoteLinkParts();
         RefreshRemoteLinkParts(null);
-        var owner = Owner();
         if (other == null || other.Equals(null) || other == owner || HasRemoteLink(other)) return false;
         // The count includes placeholder slots whose part was not found.
         if (m_remoteLinkParts.Count >= GetRemoteLinkMax(owner)) return false;
@@ -1895,7 +1900,7 @@ public class PartPhysicsOverride : MonoBehaviour
             // Position and game orientation are restored before the fields are cleared. Size is
             // not reset here.
             part.transform.localPosition = ComputeBaseLocalPosition(part);
-            part.transform.localRotation = m_gameOrientation;
+            if (m_rotationApplied) part.transform.localRotation = m_gameOrientation;
         }
         m_offsetX = 0f;
         m_offsetY = 0f;
