@@ -40,6 +40,9 @@ print(x + y + z, t)
 def f(a, b=10, *rest):
     return a + b + len(rest)
 print(f(1), f(1, 2), f(1, 2, 3, 4))
+def pair():
+    return 1, 'b'
+print(pair(), -2.9999999999999996)
 print(math.sqrt(16), min(3, 1), max([4, 9]), abs(-3), round(2.567, 1), int('7'), float('1.5'))
 n = 0
 while n < 5:
@@ -66,6 +69,7 @@ print('end')
                 "{'a': 1, 'b': 2, 'c': 3} 0 3",
                 "6 (1, 2, 3)",
                 "11 3 5",
+                "(1, 'b') -3.0",
                 "4.0 1 9 3 2.6 7 1.5",
                 "n 1",
                 "n 3",
@@ -110,6 +114,8 @@ print('end')
             var interpreter = new PyInterpreter { MaxOps = 1000, MaxWallMs = 10000 };
             PyError steps = Assert.Throws<PyError>(() => Run("while True:\n    pass\n", interpreter));
             Assert.Contains("步数超限", steps.Message);
+            // Adding a string to itself is charged by the length it builds.
+            Assert.Contains("步数超限", Assert.Throws<PyError>(() => Run("s = 'ab'\nfor i in range(20):\n    s = s + s\n", interpreter)).Message);
 
             PyError depth = Assert.Throws<PyError>(() => Run("def r(n):\n    return r(n + 1)\nr(0)\n"));
             Assert.Contains("调用嵌套过深", depth.Message);

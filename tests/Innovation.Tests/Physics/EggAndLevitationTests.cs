@@ -41,6 +41,26 @@ namespace Innovation.Tests.Physics
         }
 
         [Fact]
+        public void Joined_physics_eggs_strengthen_their_joint_at_high_speed_and_give_it_back_after()
+        {
+            HostRun.Boot();
+            BasePart[] eggs = Play(Place(BasePart.PartType.Egg, 0, 0, (int)EggManager.EggType.Physics), Place(BasePart.PartType.Egg, 1, 0, (int)EggManager.EggType.Physics));
+            Joint joint = eggs[0].contraption.JointMap.Find(j => j.partA == eggs[1] || j.partB == eggs[1]).joint;
+            const float stock = 1000f;
+            joint.breakForce = stock;
+            foreach (BasePart egg in eggs) egg.rigidbody.velocity = new Vector3(200f, 0f, 0f);
+            HostRun.Frames(3);
+            Assert.Equal(stock * 25f, joint.breakForce);
+            foreach (BasePart egg in eggs) egg.rigidbody.velocity = Vector3.zero;
+            HostRun.Frames(3);
+            Assert.Equal(stock, joint.breakForce);
+            // One fast egg is enough; the slow one leaves the joint to it.
+            eggs[0].rigidbody.velocity = new Vector3(200f, 0f, 0f);
+            HostRun.Frames(3);
+            Assert.Equal(stock * 25f, joint.breakForce);
+        }
+
+        [Fact]
         public void The_massless_egg_lightens_its_component_and_turns_its_gravity_off_until_tapped()
         {
             HostRun.Boot();

@@ -29,11 +29,13 @@ namespace Innovation.Tests.Physics
 
             Contraption running = r[0].contraption;
             foreach (Contraption.JointConnection j in running.JointMap.ToArray())
-                if (j.partA == r[0] || j.partB == r[0]) Object.DestroyImmediate(j.joint);
+                if (j.partA == r[0] || j.partB == r[0] || j.partA == r[2] || j.partB == r[2]) Object.DestroyImmediate(j.joint);
             running.RefreshConnectedComponents();
             HostRun.Frames(130);
             // The near pair was ignored for sharing a component; split apart, it collides again.
             Assert.False(Ignored(r[0], r[3]));
+            // So does a pair that was joined.
+            Assert.False(Ignored(r[1], r[2]));
         }
 
         [Fact]

@@ -116,6 +116,12 @@ namespace Innovation.Tests.Physics
             copy.DecodeMembers(o.EncodeMembers());
             Assert.Equal(1, copy.ResolveRemoteLinks(owner.contraption));
             Assert.Same(target, copy.GetRemoteLink(0));
+
+            // A link added to a freshly loaded part keeps the saved ones.
+            var loaded = PartPhysicsOverride.Ensure(Place(BasePart.PartType.WoodenFrame, 9, 9));
+            loaded.DecodeMembers(o.EncodeMembers());
+            Assert.True(loaded.AddRemoteLink(owner));
+            Assert.Contains("@remoteCells=6:0:1|0:0:1", loaded.EncodeMembers());
         }
 
         [Fact]

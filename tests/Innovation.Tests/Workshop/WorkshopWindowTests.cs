@@ -115,6 +115,14 @@ namespace Innovation.Tests.Workshop
             Assert.False(File.Exists(Path.Combine(world.Data, "Addons", "scripted.zip")));
             Assert.Contains("Title [TextMeshProUGUI] \"Install failed：broken 包\"", output);
             Assert.Contains("[HashMismatch]", output);
+
+            // A save pack over the player's own save backs it up once; installing it again keeps that backup.
+            Directory.CreateDirectory(Path.Combine(world.Data, "contraptions"));
+            File.WriteAllText(Path.Combine(world.Data, "contraptions", "car01"), "mine");
+            string car = Open + Find("car01") + "click " + Rows + "/Pack\nuntil Installed: car01\n";
+            Run(world, car);
+            Run(world, car);
+            Assert.Equal("mine", File.ReadAllText(Path.Combine(world.Data, "contraptions", "car01.before-workshop.bak")));
         }
 
         [Fact]
@@ -132,6 +140,12 @@ namespace Innovation.Tests.Workshop
             Assert.False(File.Exists(Path.Combine(world.Data, "Addons", "tools.zip")));
             Assert.False(File.Exists(Path.Combine(world.Data, "Addons", "car01.zip")));
             Assert.False(File.Exists(Path.Combine(world.Data, "contraptions", "car01")));
+
+            // A level name typed in the bottom field is the save that goes.
+            File.WriteAllText(Path.Combine(world.Data, "contraptions", "mycar"), "WoodenFrame,0,0\n");
+            Run(world, Open + Find("tools") + "click " + Rows + "/Pack\nuntil Installed: tools\nclick " + Panel + "/Toolbar/Managed\nuntil installed 1 item(s)\n"
+                + "type " + Panel + "/Managed/ManagedBottom/ManagedLevel mycar\nclick " + item + "/Uninstall\nclick " + Confirm + "/Box/Alt\nuntil installed 0 item(s)\n");
+            Assert.False(File.Exists(Path.Combine(world.Data, "contraptions", "mycar")));
         }
 
         [Fact]
