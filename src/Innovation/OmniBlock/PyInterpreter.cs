@@ -670,7 +670,7 @@ namespace Innovation.OmniBlock
 			if (a.Type == PyType.Str && b.Type == PyType.Int)
 			{
 				if (b.IntValue <= 0 || b.IntValue > 4096) return PyValue.Str(string.Empty);
-				StringBuilderCompat sb = new StringBuilderCompat();
+				System.Text.StringBuilder sb = new System.Text.StringBuilder();
 				for (long i = 0; i < b.IntValue; i++) sb.Append(a.StrValue);
 				return PyValue.Str(sb.ToString());
 			}
@@ -925,19 +925,6 @@ namespace Innovation.OmniBlock
 			// example, index -1 on length 3 maps to 2.
 			if (norm < 0 || norm >= length) throw PyError.Runtime("下标越界: " + i + "（长度 " + length + "）", line);
 			return (int)norm;
-		}
-		#endregion
-
-		#region 小工具
-		private sealed class StringBuilderCompat
-		{
-			private string m_text = string.Empty;
-			/// <summary>
-			/// Appending to a string copies it each time, so the cost grows with the total length.
-			/// OpMul keeps the repeat count at 4096 or less.
-			/// </summary>
-			public void Append(string s) { m_text += s ?? string.Empty; }
-			public override string ToString() { return m_text; }
 		}
 		#endregion
 	}

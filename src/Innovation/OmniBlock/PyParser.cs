@@ -704,7 +704,7 @@ namespace Innovation.OmniBlock
                 }
                 case PyTokenKind.String:
                 {
-                    var sb = new StringBuilderCompat();
+                    var sb = new System.Text.StringBuilder();
                     sb.Append(Advance().Text);
                     while (Current.Kind == PyTokenKind.String) sb.Append(Advance().Text);
                     return new PyLiteral { Line = line, Value = PyValue.Str(sb.ToString()) };
@@ -779,17 +779,6 @@ namespace Innovation.OmniBlock
                 default:
                     throw PyError.Syntax("表达式起始非法 '" + Current.Text + "'", Current.Line);
             }
-        }
-
-        /// <summary>
-        /// A minimal append-only builder; each Append copies the whole string, and null appends
-        /// nothing.
-        /// </summary>
-        private sealed class StringBuilderCompat
-        {
-            private string m_text = string.Empty;
-            public void Append(string s) { m_text = m_text + (s ?? string.Empty); }
-            public override string ToString() { return m_text; }
         }
     }
 }
