@@ -397,9 +397,8 @@ public class HintPartMenu : MonoBehaviour
             // commit runs, so a box commits to whatever member its row shows after scrolling.
             field.SetCommit(
                 delegate(string text) { return TunerTypedAt(rowIndex, text); });
-            int captured = i;
-            AttachRowCallbacks(row, delegate { TunerStep(captured, -1f); },
-                delegate { TunerStep(captured, 1f); });
+            AttachRowCallbacks(row, delegate { TunerStep(rowIndex, -1f); },
+                delegate { TunerStep(rowIndex, 1f); });
             m_tunerRows.Add(row);
             m_tunerValueTexts.Add(rowValue);
             m_tunerLabelTexts.Add(rowLabel);
@@ -537,19 +536,19 @@ public class HintPartMenu : MonoBehaviour
         t.localScale = Vector3.one;
         Vector3 position = t.position;
 
-        // orthoSize here is the full visible height in world units, and the width follows from the
+        // viewHeight here is the full visible height in world units, and the width follows from the
         // screen aspect. For example, orthographicSize 4 at 1920x1080 gives 8 by 14.22 units.
-        float orthoSize = hudCamera.orthographicSize * 2f;
-        float orthoWidth = orthoSize * (Screen.width / Mathf.Max(Screen.height, 1f));
-        if (orthoSize <= 0.01f || orthoWidth <= 0.01f) return;
+        float viewHeight = hudCamera.orthographicSize * 2f;
+        float viewWidth = viewHeight * (Screen.width / Mathf.Max(Screen.height, 1f));
+        if (viewHeight <= 0.01f || viewWidth <= 0.01f) return;
 
         // Scale never goes above 1 or below MinAutoScale. With the 8-unit view above and a 7.71
         // panel, scaleForHeight is (8 - 0.3) / 7.71 ≈ 0.999 and scaleForWidth is 1. At the 0.55
         // floor the panel can exceed the view, and then min > max below and it is centred.
         float scaleForWidth = Mathf.Min(1f, Mathf.Max(MinAutoScale,
-            (orthoWidth - ViewportMargin * 2f) / PanelWidth));
+            (viewWidth - ViewportMargin * 2f) / PanelWidth));
         float scaleForHeight = Mathf.Min(1f, Mathf.Max(MinAutoScale,
-            (orthoSize - ViewportMargin * 2f) / height));
+            (viewHeight - ViewportMargin * 2f) / height));
         float scale = Mathf.Min(scaleForWidth, scaleForHeight);
         t.localScale = new Vector3(scale, scale, 1f);
 
@@ -561,10 +560,10 @@ public class HintPartMenu : MonoBehaviour
         Vector3 vCenter = hudCamera.ViewportToWorldPoint(
             new Vector3(0.5f, 0.5f, hudCamera.WorldToViewportPoint(position).z));
 
-        float minX = vCenter.x - orthoWidth * 0.5f + halfWidth;
-        float maxX = vCenter.x + orthoWidth * 0.5f - halfWidth;
-        float minY = vCenter.y - orthoSize * 0.5f + halfHeight;
-        float maxY = vCenter.y + orthoSize * 0.5f - halfHeight;
+        float minX = vCenter.x - viewWidth * 0.5f + halfWidth;
+        float maxX = vCenter.x + viewWidth * 0.5f - halfWidth;
+        float minY = vCenter.y - viewHeight * 0.5f + halfHeight;
+        float maxY = vCenter.y + viewHeight * 0.5f - halfHeight;
 
         Vector3 clamped = new Vector3(
             minX <= maxX ? Mathf.Clamp(position.x, minX, maxX) : vCenter.x,
@@ -666,12 +665,12 @@ public class HintPartMenu : MonoBehaviour
         // The scroll is kept between 0 and Count minus the visible rows. With 11 members and 8
         // rows it stays in 0..3, and at 3 the rows show members 3..10; with 8 or fewer members it
         // is always 0.
-        int maxScroll = Mathf.Clamp(m_tunerScroll, 0,
+        int scroll = Mathf.Clamp(m_tunerScroll, 0,
             Mathf.Max(0, m_tunerMembers.Count - m_tunerRows.Count));
-        m_tunerScroll = maxScroll;
+        m_tunerScroll = scroll;
         for (int row = 0; row < m_tunerRows.Count; row++)
         {
-            int index = maxScroll + row;
+            int index = scroll + row;
             bool show = index < m_tunerMembers.Count;
             m_tunerRows[row].SetActive(show);
             if (!show) continue;
@@ -683,7 +682,7 @@ public class HintPartMenu : MonoBehaviour
             {
                 string text = PartMemberTuner.Read(member);
                 // The shape index is shown by name.
-                if (member.Path == "PartPhysicsOverride:_shape")
+                if (member.Path == PartMemberTuner.FrameShapePath)
                 {
                     text = ShapeNameOf(text);
                 }
@@ -720,10 +719,10 @@ public class HintPartMenu : MonoBehaviour
             }
         }
         if (m_tunerUpText != null)
-            m_tunerUpText.text = maxScroll > 0 ? "▲" : string.Empty;
+            m_tunerUpText.text = scroll > 0 ? "▲" : string.Empty;
         if (m_tunerDownText != null)
             m_tunerDownText.text =
-                maxScroll + m_tunerRows.Count < m_tunerMembers.Count ? "▼" : string.Empty;
+                scroll + m_tunerRows.Count < m_tunerMembers.Count ? "▼" : string.Empty;
     }
 
     // Prefixes the component name for members that come from a sibling
@@ -870,7 +869,7 @@ public class HintPartMenu : MonoBehaviour
     private bool m_pressedBlank;
     private float m_dragMoved;
     private Vector3 m_dragLast;
-    private float m_dragScrollPixels;
+    private float m_dragScrollUnits;
 
     private const int ScrollWheelRows = 2;
     private const float TunerPagerWidth = 0.5f;
@@ -918,7 +917,7 @@ public class HintPartMenu : MonoBehaviour
                 float deltaY = now.y - m_dragLast.y;
                 m_dragMoved += deltaY;
                 // The 6 px dead zone is measured on the net vertical travel since the press.
-                // Movement before it is crossed never reaches m_dragScrollPixels, and the same
+                // Movement before it is crossed never reaches m_dragScrollUnits, and the same
                 // total decides on release whether the press counts as a blank click.
                 if (Mathf.Abs(m_dragMoved) >= DragDeadZone)
                 {
@@ -926,17 +925,17 @@ public class HintPartMenu : MonoBehaviour
                     if (cam != null)
                     {
                         // Converts screen pixels to HUD world units.
-                        float unitsPerPixel = Screen.height
+                        float pixelsPerUnit = Screen.height
                             / Mathf.Max(cam.orthographicSize * 2f, 0.01f);
-                        float localDelta = deltaY / Mathf.Max(unitsPerPixel, 0.01f);
-                        m_dragScrollPixels += localDelta;
-                        if (Mathf.Abs(m_dragScrollPixels) >= RowHeight)
+                        float localDelta = deltaY / Mathf.Max(pixelsPerUnit, 0.01f);
+                        m_dragScrollUnits += localDelta;
+                        if (Mathf.Abs(m_dragScrollUnits) >= RowHeight)
                         {
                             // The cast truncates toward zero, so the leftover keeps its sign and
                             // carries into the next frame. Upward drags (positive screen y) move
                             // the list forward.
-                            int rows = (int)(m_dragScrollPixels / RowHeight);
-                            m_dragScrollPixels -= rows * RowHeight;
+                            int rows = (int)(m_dragScrollUnits / RowHeight);
+                            m_dragScrollUnits -= rows * RowHeight;
                             LogDebug("拖动滚动 " + rows
                                 + " 行 (原始 滚动=" + m_tunerScroll + ")");
                             TunerScrollBy(rows);
@@ -968,7 +967,7 @@ public class HintPartMenu : MonoBehaviour
         m_dragFromPanel = false;
         m_pressedBlank = false;
         m_dragMoved = 0f;
-        m_dragScrollPixels = 0f;
+        m_dragScrollUnits = 0f;
     }
 
     private void TunerScrollBy(int delta)
@@ -1340,10 +1339,7 @@ public class HintPartMenu : MonoBehaviour
         GUILayout.BeginHorizontal(GUILayout.Height(25));
         foreach (PartCommandUI.CommandSection section in Enum.GetValues(typeof(PartCommandUI.CommandSection)))
         {
-            GUIStyle style = m_activeCommandSection == section
-                ? GUI.skin.button
-                : GUI.skin.button;
-            if (GUILayout.Button(GetSectionLabel(section), style))
+            if (GUILayout.Button(GetSectionLabel(section), GUI.skin.button))
             {
                 m_activeCommandSection = section;
             }
