@@ -1490,8 +1490,7 @@ public class HintButtonPopup : MonoBehaviour
     // 激活时重置到父按钮原点位置，播放动画从原点向外扩散；关闭时直接隐藏
     private void SetPopupChildrenActive(bool active)
     {
-        string[] slotNames = new string[] { "HintSlotC", "HintSlotV", "HintSlotD" };
-        foreach (string name in slotNames)
+        foreach (string name in SlotNames)
         {
             Transform child = transform.Find(name);
             if (child != null)
@@ -1584,8 +1583,7 @@ public class HintButtonPopup : MonoBehaviour
     {
         // Same closed pose as SetPopupChildrenActive, applied without deactivating, so an
         // interrupted slide does not leave slots at their last frame.
-        string[] slotNames = new string[] { "HintSlotC", "HintSlotV", "HintSlotD" };
-        foreach (string name in slotNames)
+        foreach (string name in SlotNames)
         {
             Transform child = transform.Find(name);
             if (child != null)
@@ -1807,6 +1805,6 @@ public class HintButtonPopup : MonoBehaviour
     private static readonly string[] SlotNames = new[] { "HintSlotC", "HintSlotV", "HintSlotD" };
 
     // 子按钮缩放动画状态
-    private bool[] m_slotPressed = new bool[3];
-    private Vector3[] m_slotPressScale = new Vector3[3];
+    private bool[] m_slotPressed = new bool[SlotNames.Length];
+    private Vector3[] m_slotPressScale = new Vector3[SlotNames.Length];
 }
