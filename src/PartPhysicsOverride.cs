@@ -183,7 +183,7 @@ public class PartPhysicsOverride : MonoBehaviour
     internal static bool s_suppressGestureMemory;
     private bool m_placementApplied;
     private bool m_rotationApplied;
-    private static int s_runtimeRotationWriteBlocked;
+    private static int s_runtimeRotationWrites;
     private List<NonUniformColliderInfo> m_nonUniformColliders;
     private static Mesh s_unitSphereMesh;
     private const int EllipseSegments = 24;
@@ -191,23 +191,23 @@ public class PartPhysicsOverride : MonoBehaviour
     private Vector3 m_compensatedInertia;
 
     [SerializeField]
-    private float m_massOverride = -1f;
+    private float m_massOverride = UnsetMass;
     [SerializeField]
-    private int m_gravityOverride = -1;
+    private int m_gravityOverride = Unset;
     [SerializeField]
-    private int m_dragOverride = -1;
+    private int m_dragOverride = Unset;
     [SerializeField]
-    private float m_sizeOverride = -1f;
+    private float m_sizeOverride = UnsetFloat;
     [SerializeField]
-    private float m_powerOverride = -1f;
+    private float m_powerOverride = UnsetFloat;
     [SerializeField]
-    private float m_suctionOverride = -1f;
+    private float m_suctionOverride = UnsetFloat;
     [SerializeField]
     private float m_stretchX = 1f;
     [SerializeField]
     private float m_stretchY = 1f;
     [SerializeField]
-    private float m_wheelScale = -1f;
+    private float m_wheelScale = UnsetFloat;
     [SerializeField]
     private bool m_dockMerge = true;
     [SerializeField]
@@ -220,7 +220,7 @@ public class PartPhysicsOverride : MonoBehaviour
     [SerializeField]
     private bool m_defaultUseGravity = true;
     [SerializeField]
-    private float m_defaultDrag = 0.2f;
+    private float m_defaultDrag = DefaultDrag;
     [SerializeField]
     private Vector3 m_defaultScale = Vector3.one;
     [SerializeField]
@@ -618,7 +618,7 @@ public class PartPhysicsOverride : MonoBehaviour
         x = 0;
         y = 0;
         // A token with only x:y gets layer 1.
-        layer = 1;
+        layer = ContraptionLayer.BaseLayer;
         if (string.IsNullOrEmpty(text)) return false;
 
         // 兼容 2 段的 x:y
@@ -967,7 +967,7 @@ public class PartPhysicsOverride : MonoBehaviour
         m_stretchX = 1f;
         m_stretchY = 1f;
         m_layer = 0;
-        m_wheelScale = -1f;
+        m_wheelScale = UnsetFloat;
         m_remoteLink = false;
         m_remoteLinkCells = string.Empty;
         // The remote lists are emptied and marked unresolved, so the next EnsureResolved parses
@@ -1204,8 +1204,8 @@ public class PartPhysicsOverride : MonoBehaviour
         if (m_part == null) m_part = GetComponent<BasePart>();
         EnsureSubscription();
         RecomputeSeenState();
-        var first = m_part;
-        RebuildCollisionIgnores(first != null ? first.contraption : null);
+        var part = m_part;
+        RebuildCollisionIgnores(part != null ? part.contraption : null);
     }
 
     private void RecomputeSeenState() {
@@ -1400,13 +1400,13 @@ public class PartPhysicsOverride : MonoBehaviour
         // Decode first: it resets the local fields, and the scalar overrides below must not be
         // overwritten by it.
         overridable.DecodeMembers(members);
-        overridable.m_massOverride = mass < 0f ? -1f : ClampNoCap(mass, MassMin);
+        overridable.m_massOverride = mass < 0f ? UnsetMass : ClampNoCap(mass, MassMin);
         // Gravity and drag are normalised to -1 unset, 0 off or 1 on. For example, 5 becomes 1.
-        overridable.m_gravityOverride = gravity < 0 ? -1 : (gravity == 0 ? 0 : 1);
-        overridable.m_dragOverride = drag < 0 ? -1 : (drag == 0 ? 0 : 1);
-        overridable.m_sizeOverride = size < 0f ? -1f : ClampNoCap(size, SizeMin);
-        overridable.m_powerOverride = power < 0f ? -1f : ClampNoCap(power, PowerMin);
-        overridable.m_suctionOverride = suction < 0f ? -1f : ClampNoCap(suction, SuctionMin);
+        overridable.m_gravityOverride = gravity < 0 ? Unset : (gravity == 0 ? 0 : 1);
+        overridable.m_dragOverride = drag < 0 ? Unset : (drag == 0 ? 0 : 1);
+        overridable.m_sizeOverride = size < 0f ? UnsetFloat : ClampNoCap(size, SizeMin);
+        overridable.m_powerOverride = power < 0f ? UnsetFloat : ClampNoCap(power, PowerMin);
+        overridable.m_suctionOverride = suction < 0f ? UnsetFloat : ClampNoCap(suction, SuctionMin);
         // Suppresses edit memory while loading. The finally block clears the flag even if Apply
         // throws.
         s_suppressTransformMemory = true;
@@ -1429,12 +1429,12 @@ public class PartPhysicsOverride : MonoBehaviour
         dataset.AddPart(
             part.m_coordX, part.m_coordY, (int)part.m_partType, part.customPartIndex,
             part.m_gridRotation, part.m_flipped,
-            overridable != null ? overridable.m_massOverride : -1f,
-            overridable != null ? overridable.m_gravityOverride : -1,
-            overridable != null ? overridable.m_dragOverride : -1,
-            overridable != null ? overridable.m_sizeOverride : -1f,
-            overridable != null ? overridable.m_powerOverride : -1f,
-            overridable != null ? overridable.m_suctionOverride : -1f,
+            overridable != null ? overridable.m_massOverride : UnsetMass,
+            overridable != null ? overridable.m_gravityOverride : Unset,
+            overridable != null ? overridable.m_dragOverride : Unset,
+            overridable != null ? overridable.m_sizeOverride : UnsetFloat,
+            overridable != null ? overridable.m_powerOverride : UnsetFloat,
+            overridable != null ? overridable.m_suctionOverride : UnsetFloat,
             overridable != null ? overridable.EncodeMembers() : string.Empty,
             part.LayerIndex);
     }
@@ -1462,12 +1462,12 @@ public class PartPhysicsOverride : MonoBehaviour
     public static void CopyToUnit(INContraptionData.Unit unit, BasePart part) {
         if (unit == null || part == null) return;
         var overridable = Find(part);
-        unit.Mass = overridable != null ? overridable.m_massOverride : -1f;
-        unit.Gravity = overridable != null ? overridable.m_gravityOverride : -1;
-        unit.Drag = overridable != null ? overridable.m_dragOverride : -1;
-        unit.Size = overridable != null ? overridable.m_sizeOverride : -1f;
-        unit.Power = overridable != null ? overridable.m_powerOverride : -1f;
-        unit.Suction = overridable != null ? overridable.m_suctionOverride : -1f;
+        unit.Mass = overridable != null ? overridable.m_massOverride : UnsetMass;
+        unit.Gravity = overridable != null ? overridable.m_gravityOverride : Unset;
+        unit.Drag = overridable != null ? overridable.m_dragOverride : Unset;
+        unit.Size = overridable != null ? overridable.m_sizeOverride : UnsetFloat;
+        unit.Power = overridable != null ? overridable.m_powerOverride : UnsetFloat;
+        unit.Suction = overridable != null ? overridable.m_suctionOverride : UnsetFloat;
         unit.Members = overridable != null ? overridable.EncodeMembers() : string.Empty;
         unit.Layer = part.LayerIndex;
     }
@@ -1530,7 +1530,7 @@ public class PartPhysicsOverride : MonoBehaviour
         value = ClampNoCap(value, MassMin);
         // A mass equal to the captured default clears the override: default 2 set to 2.0 stores
         // -1.
-        m_massOverride = Mathf.Approximately(value, m_defaultMass) ? -1f : value;
+        m_massOverride = Mathf.Approximately(value, m_defaultMass) ? UnsetMass : value;
     }
 
     /// <summary>
@@ -1588,12 +1588,12 @@ public class PartPhysicsOverride : MonoBehaviour
         CaptureDefault(part);
         // Turning gravity on clears the override rather than forcing 1; only "off" is stored.
         // SetDrag works the same way.
-        m_gravityOverride = on ? -1 : 0;
+        m_gravityOverride = on ? Unset : 0;
     }
 
     public void SetDrag(BasePart part, bool on) {
         CaptureDefault(part);
-        m_dragOverride = on ? -1 : 0;
+        m_dragOverride = on ? Unset : 0;
     }
 
     public void SetSize(BasePart part, float value) {
@@ -1601,7 +1601,7 @@ public class PartPhysicsOverride : MonoBehaviour
         CaptureDefault(part);
         value = ClampNoCap(value, SizeMin);
         // Size 1 is the same as unset.
-        m_sizeOverride = Mathf.Approximately(value, 1f) ? -1f : value;
+        m_sizeOverride = Mathf.Approximately(value, 1f) ? UnsetFloat : value;
     }
 
     public void SetStretchX(BasePart part, float value) {
@@ -1694,7 +1694,7 @@ public class PartPhysicsOverride : MonoBehaviour
     public void SetPower(BasePart part, float value) {
         CaptureDefault(part);
         value = ClampNoCap(value, PowerMin);
-        m_powerOverride = Mathf.Approximately(value, 1f) ? -1f : value;
+        m_powerOverride = Mathf.Approximately(value, 1f) ? UnsetFloat : value;
         if (part != null) ApplySpringForce(part);
     }
 
@@ -1709,7 +1709,7 @@ public class PartPhysicsOverride : MonoBehaviour
     public void SetSuction(BasePart part, float value) {
         CaptureDefault(part);
         value = ClampNoCap(value, SuctionMin);
-        m_suctionOverride = Mathf.Approximately(value, 1f) ? -1f : value;
+        m_suctionOverride = Mathf.Approximately(value, 1f) ? UnsetFloat : value;
         if (part != null) ApplyMagnetForce(part);
     }
 
@@ -1843,7 +1843,7 @@ public class PartPhysicsOverride : MonoBehaviour
         // scale.
         if (IsSizeLocked(part)) {
             MigrateLegacyWheelScale(part);
-            m_sizeOverride = -1f;
+            m_sizeOverride = UnsetFloat;
             m_stretchX = 1f;
             m_stretchY = 1f;
             if (m_scaleCaptured && part.transform.localScale != m_defaultScale) part.transform.localScale = m_defaultScale;
@@ -1861,7 +1861,7 @@ public class PartPhysicsOverride : MonoBehaviour
         ApplyNonUniformColliderCompensation(1f);
         if (m_rotZ != 0f || m_rotationApplied) {
             // Counts rotation writes made while the contraption is running.
-            if (IsRunning(part)) s_runtimeRotationWriteBlocked++;
+            if (IsRunning(part)) s_runtimeRotationWrites++;
             ApplyRotationOnly(part);
         }
         ApplyWheelScale(part);
@@ -1914,7 +1914,7 @@ public class PartPhysicsOverride : MonoBehaviour
     }
 
     public static int RuntimeRotationWriteBlocked {
-        get { return s_runtimeRotationWriteBlocked; }
+        get { return s_runtimeRotationWrites; }
     }
 
     private static bool IsRunning(BasePart part) {
@@ -2084,13 +2084,13 @@ public class PartPhysicsOverride : MonoBehaviour
         // Defaults are captured first so the restore below has values to write back.
         CaptureDefault(part);
         ResetMemberOverrides(part);
-        m_massOverride = -1f;
-        m_gravityOverride = -1;
-        m_dragOverride = -1;
-        m_sizeOverride = -1f;
-        m_powerOverride = -1f;
-        m_suctionOverride = -1f;
-        m_wheelScale = -1f;
+        m_massOverride = UnsetMass;
+        m_gravityOverride = Unset;
+        m_dragOverride = Unset;
+        m_sizeOverride = UnsetFloat;
+        m_powerOverride = UnsetFloat;
+        m_suctionOverride = UnsetFloat;
+        m_wheelScale = UnsetFloat;
         m_dockMerge = true;
         m_frameShape = FrameShapeSquare;
         m_remoteLink = false;
