@@ -296,10 +296,10 @@ public class PartCommandUI
         if (part == null)
             return;
 
-        var partType = part.GetType();
+        var partClass = part.GetType();
         // The name has one-second resolution, so two saves of the same part class within the same
         // second get the same name.
-        string presetName = $"{partType.Name}_预设_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}";
+        string presetName = $"{partClass.Name}_预设_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}";
         var preset = new PartCommandPreset(presetName, (int)part.Type, -1);
 
         var members = PartMemberTuner.Discover(part);
@@ -343,8 +343,8 @@ public class PartCommandUI
         if (part == null)
             return;
 
-        var override_ = part.GetComponent<PartPhysicsOverride>();
-        if (override_ == null)
+        var physicsOverride = part.GetComponent<PartPhysicsOverride>();
+        if (physicsOverride == null)
         {
             BP.Feedback("该部件无物理覆盖");
             return;

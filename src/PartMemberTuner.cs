@@ -375,7 +375,7 @@ public static class PartMemberTuner
         for (int i = 0; i < components.Length; i++)
         {
             Component component = components[i];
-            if (component == null || component == (Component)part)
+            if (component == null || component == part)
             {
                 continue;
             }
@@ -390,7 +390,7 @@ public static class PartMemberTuner
             Component component = children[i];
             // GetComponentsInChildren also returns the components on the part's own transform.
             // Those were already scanned, so they are skipped here.
-            if (component == null || component == (Component)part || component.transform == part.transform)
+            if (component == null || component == part || component.transform == part.transform)
             {
                 continue;
             }
@@ -823,14 +823,14 @@ public static class PartMemberTuner
             object parsed;
             if (member.IsBool)
             {
-                float flag;
-                if (!TryParseNumber(text, out flag))
+                float numeric;
+                if (!TryParseNumber(text, out numeric))
                 {
                     return false;
                 }
                 // Any nonzero number means on, e.g. "0.5" sets true. Only a value equal to zero,
                 // such as "0" or "-0", sets false.
-                parsed = (flag != 0f);
+                parsed = (numeric != 0f);
             }
             else if (member.ValueType.IsEnum)
             {
@@ -958,10 +958,9 @@ public static class PartMemberTuner
             return true;
         }
 
-        Type partType = part.GetType();
         // Walks base types, so a part class derived from an allowed type name also qualifies.
         // Matching uses the simple type Name, not the full name.
-        for (Type t = partType; t != null; t = t.BaseType)
+        for (Type t = part.GetType(); t != null; t = t.BaseType)
         {
             if (owners.Contains(t.Name))
             {
