@@ -70,7 +70,7 @@ namespace Innovation
             foreach (IBasePart item in parts)
             {
                 BasePart part = item as BasePart;
-                if (part == null || (int)part.m_gridRotation > (int)BasePart.GridRotation.Deg_270) continue;
+                if (part == null || part.m_gridRotation > BasePart.GridRotation.Deg_270) continue;
                 int rotation = (((int)part.m_gridRotation + steps) % 4 + 4) % 4;
                 part.SetRotation((BasePart.GridRotation)rotation);
                 part.OnChangeConnections();

@@ -314,17 +314,17 @@ namespace Innovation
             // like its absolute value.
             float sx = Mathf.Abs(rootScale.x) < 1e-5f ? 1f : Mathf.Abs(rootScale.x);
             float sy = Mathf.Abs(rootScale.y) < 1e-5f ? 1f : Mathf.Abs(rootScale.y);
-            float worldW = maxX - minX, worldH = maxY - minY;
-            if (worldW <= 0f || worldH <= 0f) return;
+            float width = maxX - minX, height = maxY - minY;
+            if (width <= 0f || height <= 0f) return;
 
             // The local corner size is a third of the quad divided by scale, so it keeps its
             // unscaled world size. Example: width 1 at scale 3 gives cw 0.111, which is 0.333 once
             // scaled, the same as at scale 1.
-            float cw = worldW / 3f / sx, ch = worldH / 3f / sy;
+            float cw = width / 3f / sx, ch = height / 3f / sy;
             // Below scale 1.5 the corners would overlap, so they are capped at half and the middle
             // column shrinks to zero. Example: scale 0.5 gives cw 0.667, capped to 0.5.
-            if (cw * 2f > worldW) cw = worldW / 2f;
-            if (ch * 2f > worldH) ch = worldH / 2f;
+            if (cw * 2f > width) cw = width / 2f;
+            if (ch * 2f > height) ch = height / 2f;
 
             float innerMinX = minX + cw, innerMaxX = maxX - cw;
             float innerMinY = minY + ch, innerMaxY = maxY - ch;

@@ -193,11 +193,11 @@ namespace Innovation
                 }
             }
 
-            float extent = Mathf.Max(Mathf.Abs(transform.lossyScale.x), Mathf.Abs(transform.lossyScale.y));
+            float largerScale = Mathf.Max(Mathf.Abs(transform.lossyScale.x), Mathf.Abs(transform.lossyScale.y));
             // The offset is in local units, divided by the larger scale axis so the band keeps
             // roughly the same world width. Example: smaller side 1 and lossy scale (3, 2) give
             // 0.13 / 3 = 0.043 locally, 0.13 along x once scaled. Zero scale is clamped to 0.001.
-            float amount = Mathf.Min(maxX - minX, maxY - minY) * Band / Mathf.Max(extent, 0.001f);
+            float amount = Mathf.Min(maxX - minX, maxY - minY) * Band / Mathf.Max(largerScale, 0.001f);
             Vector2[] inner = OffsetInward(path, amount);
 
             List<Vector3> verts = new List<Vector3>();

@@ -274,7 +274,7 @@ namespace Innovation
                 Handle hitGizmoHandle = (targetByPointer != null && m_handlesVisible)
                     ? HitHandle(targetByPointer, flatDown) : Handle.None;
                 // 箭头线附近按下即命中（手柄与零件本体优先）
-                bool arrowStartHit = targetByPointer != null
+                bool arrowHit = targetByPointer != null
                     && hitGizmoHandle == Handle.None
                     && m_arrowVisible
                     && !targetContains
@@ -289,7 +289,7 @@ namespace Innovation
                         + " 手柄可见=" + m_handlesVisible
                         + " 命中手柄=" + hitGizmoHandle
                         + " 箭头可见=" + m_arrowVisible
-                        + " 命中箭头=" + arrowStartHit
+                        + " 命中箭头=" + arrowHit
                         + " 命中零件=" + targetContains
                         + " 箭头=(" + m_arrowStart.x.ToString("0.##") + "," + m_arrowStart.y.ToString("0.##")
                         + ")->(" + m_arrowTip.x.ToString("0.##") + "," + m_arrowTip.y.ToString("0.##")
@@ -312,7 +312,7 @@ namespace Innovation
                     }
                 }
 
-                bool startDrag = hitGizmoHandle != Handle.None || arrowStartHit || targetContains;
+                bool startDrag = hitGizmoHandle != Handle.None || arrowHit || targetContains;
 
                 // A press on the menu panel never starts a drag, even if a part lies underneath
                 // it.
@@ -323,7 +323,7 @@ namespace Innovation
                         // Stretch by dragging this edge handle; do not rotate.
                         StartHandleDrag(targetByPointer, hitGizmoHandle, flatDown);
                     }
-                    else if (arrowStartHit)
+                    else if (arrowHit)
                     {
                         // Pure rotation: keep the original box size.
                         m_drag = DragKind.Rotate;
@@ -402,15 +402,15 @@ namespace Innovation
                 return;
             }
 
-            Contraption contraptionLevel = WPFMonoBehaviour.levelManager.ContraptionProto;
-            if (contraptionLevel == null)
+            Contraption contraption = WPFMonoBehaviour.levelManager.ContraptionProto;
+            if (contraption == null)
             {
                 return;
             }
 
             // Long press is retained for all parts.
             BasePart part = FindPartForPointer(
-                contraptionLevel,
+                contraption,
                 ToGridLocal(pointer.position));
             if (part == null)
             {
@@ -519,23 +519,23 @@ namespace Innovation
             }
 
             Vector3 localGrid = ToGridLocal(screenPosition);
-            BasePart targetPart = FindPartAtVisualPosition(contraption, localGrid, target);
+            BasePart tappedPart = FindPartAtVisualPosition(contraption, localGrid, target);
             // Tapping the part being edited, or empty space, is not a link tap. The tap then falls
             // through to normal selection and dragging.
-            if (targetPart == null || ReferenceEquals(targetPart, target))
+            if (tappedPart == null || ReferenceEquals(tappedPart, target))
             {
                 return false;
             }
 
             // The same tap adds a link if none exists and removes it if it does. The result is
             // false when nothing changed.
-            bool changed = physics.HasRemoteLink(targetPart)
-                ? physics.RemoveRemoteLink(targetPart)
-                : physics.AddRemoteLink(targetPart);
+            bool changed = physics.HasRemoteLink(tappedPart)
+                ? physics.RemoveRemoteLink(tappedPart)
+                : physics.AddRemoteLink(tappedPart);
             if (TraceGesture)
             {
                 Debug.Log("[PartEditGizmo] 远程连接" + (changed ? "变更" : "未变更")
-                    + " 目标=" + targetPart.GetType().Name
+                    + " 目标=" + tappedPart.GetType().Name
                     + " 已连=" + physics.RemoteLinkCount + "/"
                     + PartPhysicsOverride.GetRemoteLinkMax(target)
                     + " 模式=" + physics.RemoteLinkEnabled);

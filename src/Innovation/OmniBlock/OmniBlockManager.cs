@@ -189,9 +189,8 @@ namespace Innovation.OmniBlock
             // Fallback radius is 6% of screen height; at 1080 px that is 64.8 px, compared as
             // squared distances so no square root is needed.
             float radius = Screen.height * 0.06f;
-            float r2 = radius * radius;
-            float bestDist = r2;
-            BasePart proxy = null;
+            float bestDist = radius * radius;
+            BasePart nearest = null;
             var parts = CurrentParts();
             for (int i = 0; i < parts.Count; i++)
             {
@@ -206,9 +205,9 @@ namespace Innovation.OmniBlock
                 float d2 = dx * dx + dy * dy;
                 if (d2 >= bestDist) continue;
                 bestDist = d2;
-                proxy = part;
+                nearest = part;
             }
-            return proxy;
+            return nearest;
         }
 
         /// <summary>这个部件的坐标上挂着绑定方块。</summary>

@@ -45,13 +45,13 @@ namespace Innovation.OmniBlock
         {
             try
             {
-                GameData d = WPFMonoBehaviour.gameData;
-                if (d == null) return false;
+                GameData data = WPFMonoBehaviour.gameData;
+                if (data == null) return false;
                 if (s_info == null || s_customIndex <= 0) return false;
                 // CustomIndex counts from 1, so index 3 refers to PartList[2].
                 if (s_customIndex - 1 >= s_info.PartList.Count) return false;
                 if (s_info.PartList[s_customIndex - 1] != s_template) return false;
-                if ((System.Object)d.m_customParts == null || !d.m_customParts.Contains(s_info)) return false;
+                if (data.m_customParts == null || !data.m_customParts.Contains(s_info)) return false;
                 return true;
             }
             catch (Exception) { return false; }
@@ -73,8 +73,8 @@ namespace Innovation.OmniBlock
                 if (data == null) return false;
                 BasePart source = FindSourcePart(data);
                 if (source == null) return false;
-                CustomPartInfo info = data.GetCustomPart(BasePart.PartType.WoodenFrame);
-                if (info == null) { info = new CustomPartInfo(BasePart.PartType.WoodenFrame, new List<BasePart>()); data.m_customParts.Add(info); }
+                CustomPartInfo info = data.GetCustomPart(BaseType);
+                if (info == null) { info = new CustomPartInfo(BaseType, new List<BasePart>()); data.m_customParts.Add(info); }
                 for (int i = 0; i < info.PartList.Count; i++)
                 {
                     BasePart existing = info.PartList[i];
@@ -89,7 +89,7 @@ namespace Innovation.OmniBlock
                 // Copies the live part, so the source part's prefab is left untouched.
                 BasePart copy = UnityEngine.Object.Instantiate(source);
                 copy.gameObject.name = PrefabName;
-                copy.m_partType = BasePart.PartType.WoodenFrame;
+                copy.m_partType = BaseType;
                 copy.m_partTier = BasePart.PartTier.Common;
                 copy.craftable = false;
                 copy.lootCrateReward = false;
@@ -124,7 +124,7 @@ namespace Innovation.OmniBlock
         {
             try
             {
-                GameObject go = data.GetPart(BasePart.PartType.WoodenFrame);
+                GameObject go = data.GetPart(BaseType);
                 if (go != null) { BasePart bp = go.GetComponent<BasePart>(); if (bp != null) return bp; }
             }
             catch (Exception) { }
@@ -137,7 +137,7 @@ namespace Innovation.OmniBlock
                         if (go == null) continue;
                         BasePart bp = go.GetComponent<BasePart>();
                         if (bp == null) continue;
-                        if (bp.m_partType == BasePart.PartType.WoodenFrame) return bp;
+                        if (bp.m_partType == BaseType) return bp;
                     }
             }
             catch (Exception) { }
@@ -170,7 +170,7 @@ namespace Innovation.OmniBlock
         public static BasePart SpawnAt(int x, int y, out string message)
         {
             message = null;
-            if (OmniBlockGate.Sealed) { message = "命令方块总闸已封闭（OmniBlockGate.Sealed = true）"; return null; }
+            if (OmniBlockGate.Sealed) { message = OmniBlockGate.SealedMessage; return null; }
             if (!EnsureRegistered()) { message = "命令方块载体未就绪：本关没有「木框」零件，无法生成"; return null; }
             try
             {
@@ -187,7 +187,7 @@ namespace Innovation.OmniBlock
                 if (placed == null) { message = "放置失败（可能正在「全部图层」视图，或该格不可放）"; return null; }
                 try
                 {
-                    ConstructionUI.PartDesc desc = ui.FindPartDesc(BasePart.PartType.WoodenFrame);
+                    ConstructionUI.PartDesc desc = ui.FindPartDesc(BaseType);
                     // The block is a wooden frame copy, so the wooden frame use count is raised to
                     // keep the part counts consistent.
                     if (desc != null) desc.useCount++;

@@ -356,8 +356,7 @@ private static string ReadGameState()
     {
         if (BP.CoreService != null)
         {
-            GameState state = BP.GetGameState();
-            return state.ToString();
+            return BP.GetGameState().ToString();
         }
     }
     catch (Exception) { /* 服务未就绪 */ }
@@ -592,7 +591,7 @@ public bool TryGetAttr(string name, out PyValue value)
             case "set_enabled":
                 // Permission is checked when the method is called, not when it is looked up.
                 // Read-only scripts can still fetch the function.
-                value = Bind0(name, (a, k, s) =>
+                value = BindMethod(name, (a, k, s) =>
                 {
                     RequireControl();
                     // Called with no arguments, this switches the part off.
@@ -602,7 +601,7 @@ public bool TryGetAttr(string name, out PyValue value)
                 }, 1);
                 return true;
             case "trigger":
-                value = Bind0(name, (a, k, s) =>
+                value = BindMethod(name, (a, k, s) =>
                 {
                     RequireControl();
                     m_part.ProcessTouch();
@@ -610,7 +609,7 @@ public bool TryGetAttr(string name, out PyValue value)
                 }, 0);
                 return true;
             case "set_vel":
-                value = Bind0(name, (a, k, s) =>
+                value = BindMethod(name, (a, k, s) =>
                 {
                     RequireControl();
                     Rigidbody body = Body;
@@ -620,7 +619,7 @@ public bool TryGetAttr(string name, out PyValue value)
                 }, 1);
                 return true;
             case "set_ang_vel":
-                value = Bind0(name, (a, k, s) =>
+                value = BindMethod(name, (a, k, s) =>
                 {
                     RequireControl();
                     Rigidbody body = Body;
@@ -630,7 +629,7 @@ public bool TryGetAttr(string name, out PyValue value)
                 }, 1);
                 return true;
             case "apply_force":
-                value = Bind0(name, (a, k, s) =>
+                value = BindMethod(name, (a, k, s) =>
                 {
                     RequireControl();
                     Rigidbody body = Body;
@@ -640,7 +639,7 @@ public bool TryGetAttr(string name, out PyValue value)
                 }, 1);
                 return true;
             case "apply_impulse":
-                value = Bind0(name, (a, k, s) =>
+                value = BindMethod(name, (a, k, s) =>
                 {
                     RequireControl();
                     Rigidbody body = Body;
@@ -650,7 +649,7 @@ public bool TryGetAttr(string name, out PyValue value)
                 }, 1);
                 return true;
             case "set_mass":
-                value = Bind0(name, (a, k, s) =>
+                value = BindMethod(name, (a, k, s) =>
                 {
                     RequireControl();
                     // Clamped to 0.01–10000 so the rigidbody never receives zero or negative mass.
@@ -663,7 +662,7 @@ public bool TryGetAttr(string name, out PyValue value)
                 }, 1);
                 return true;
             case "set_engine_power":
-                value = Bind0(name, (a, k, s) =>
+                value = BindMethod(name, (a, k, s) =>
                 {
                     RequireControl();
                     // Negative values are floored to 0.
@@ -672,7 +671,7 @@ public bool TryGetAttr(string name, out PyValue value)
                 }, 1);
                 return true;
             case "set_power_use":
-                value = Bind0(name, (a, k, s) =>
+                value = BindMethod(name, (a, k, s) =>
                 {
                     RequireControl();
                     m_part.PowerConsumption = Mathf.Max(0f, (float)a[0].AsDouble());
@@ -680,7 +679,7 @@ public bool TryGetAttr(string name, out PyValue value)
                 }, 1);
                 return true;
             case "distance_to":
-                value = Bind0(name, (a, k, s) =>
+                value = BindMethod(name, (a, k, s) =>
                 {
                     // The part is checked again because the bound method can be called after the
                     // part was destroyed.
@@ -754,7 +753,7 @@ public bool TrySetAttr(string name, PyValue value, out string error)
     catch (PyError e) { error = e.Message; return false; }
     catch (Exception e) { error = "设置部件属性 '" + name + "' 失败: " + e.Message; return false; }
 }
-private PyValue Bind0(string name, PyBuiltin fn, int minArgs)
+private PyValue BindMethod(string name, PyBuiltin fn, int minArgs)
 {
     return PyValue.NewBuiltin(new PyBuiltinFunc
     {

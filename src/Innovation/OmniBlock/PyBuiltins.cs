@@ -351,7 +351,7 @@ namespace Innovation.OmniBlock
                 if (s.Length != 1) throw PyError.Type("ord() 需要单字符字符串", site.Line);
                 // The result is the UTF-16 code unit, so a character outside the Basic
                 // Multilingual Plane is a two-char string and fails the length check above.
-                return PyValue.Int((int)s[0]);
+                return PyValue.Int(s[0]);
             }));
         }
 
@@ -817,9 +817,8 @@ namespace Innovation.OmniBlock
                     case 'd': case 'i': text = v.AsInt().ToString(CultureInfo.InvariantCulture); break;
                     case 'f': case 'F':
                         {
-                            double dv = v.AsDouble();
                             // Without a precision %f prints six decimals: 1.5 gives "1.500000".
-                            text = dv.ToString(prec >= 0 ? "F" + prec.ToString() : "F6", CultureInfo.InvariantCulture);
+                            text = v.AsDouble().ToString(prec >= 0 ? "F" + prec.ToString() : "F6", CultureInfo.InvariantCulture);
                         }
                         break;
                     case 'g': case 'G':

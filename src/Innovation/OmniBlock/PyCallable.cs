@@ -18,7 +18,7 @@ namespace Innovation.OmniBlock
         /// Stored as object; the comment marks its intended contents as a List&lt;PyStmt&gt;.
         /// </summary>
         public object Body;          // List<PyStmt>
-        public PyScope Closure;      // 定义时的词法作用域（一期为共享顶层作用域）
+        public PyScope Closure;      // 定义时的词法作用域
         public int Line;
     }
 
@@ -42,7 +42,7 @@ namespace Innovation.OmniBlock
     }
 
     /// <summary>
-    /// 可导入模块：当前一期 <c>math</c> 仅作为 <c>math.xxx</c> 属性空间。
+    /// 可导入模块：<c>math</c> 仅作为 <c>math.xxx</c> 属性空间。
     /// </summary>
     public sealed class PyModule
     {

@@ -33,8 +33,7 @@ namespace Innovation.OmniBlock
 		/// <summary>执行一段模块源码。返回 return 的值（多数时候为 null）。</summary>
 		public object Run(string source)
 		{
-			PyStmtList module = PyParser.Parse(source);
-			return Run(module);
+			return Run(PyParser.Parse(source));
 		}
 		public object Run(PyStmtList module)
 		{
@@ -462,10 +461,10 @@ namespace Innovation.OmniBlock
 		{
 			int paramCount = function.ParamNames.Length;
 			// 必填个数 = 参数数 - 默认值个数。
-			int requiredDefaults = 0;
+			int defaultedCount = 0;
 			for (int i = 0; i < function.Defaults.Length; i++)
-				if (function.Defaults[i] != null) { requiredDefaults = function.Defaults.Length - i; break; }
-			int requiredCount = paramCount - requiredDefaults;
+				if (function.Defaults[i] != null) { defaultedCount = function.Defaults.Length - i; break; }
+			int requiredCount = paramCount - defaultedCount;
 			// Keyword arguments count toward the total here, and their names are checked later
 			// against the parameter list. With varargs, any surplus is allowed past paramCount.
 			int provided = args.Length + (kwargs != null ? kwargs.Count : 0);

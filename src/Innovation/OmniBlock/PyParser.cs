@@ -4,9 +4,9 @@ using System.Collections.Generic;
 namespace Innovation.OmniBlock
 {
     /// <summary>
-    /// OmniBlock Python Parser: 递归下降 + 优先级爬升（PARSER-SPEC §四）。
+    /// OmniBlock Python Parser: 递归下降 + 优先级爬升。
     /// 输入 Token 流（含 Newline/Indent/Dedent），输出语句/表达式 AST。
-    /// 纯逻辑、无 Unity 依赖。语法错误抛 PyError；track 不支持的语法结构化报错（SEC-05）。
+    /// 纯逻辑、无 Unity 依赖。语法错误抛 PyError；不支持的语法结构化报错。
     /// </summary>
     public sealed class PyParser
     {
@@ -100,7 +100,7 @@ namespace Innovation.OmniBlock
                 case PyTokenKind.KwWhile: return ParseWhile();
                 case PyTokenKind.KwFor: return ParseFor();
                 case PyTokenKind.KwDef: return ParseFuncDef();
-                // 不支持的语法结构化报错（SEC-05）
+                // 不支持的语法结构化报错
                 case PyTokenKind.KwClass:
                     throw PyError.Syntax("暂不支持 class，请用 dict / 游戏对象接口替代", Current.Line);
                 case PyTokenKind.KwLambda:
@@ -530,7 +530,7 @@ namespace Innovation.OmniBlock
                 node.Ops.Add(op.Value);
                 node.Comparands.Add(ParseAdditive());
             }
-            return any ? (PyExpr)node : left;
+            return any ? node : left;
         }
 
         private PyCompareOp? TryParseCompareOp()
@@ -711,8 +711,7 @@ namespace Innovation.OmniBlock
                 }
                 case PyTokenKind.Name:
                 {
-                    PyToken t = Advance();
-                    return new PyNameExpr { Line = line, Name = t.Text };
+                    return new PyNameExpr { Line = line, Name = Advance().Text };
                 }
                 case PyTokenKind.KwTrue: Advance(); return new PyLiteral { Line = line, Value = PyValue.True };
                 case PyTokenKind.KwFalse: Advance(); return new PyLiteral { Line = line, Value = PyValue.False };

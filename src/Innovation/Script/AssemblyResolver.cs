@@ -29,13 +29,13 @@ namespace Innovation.Script
         {
             try
             {
-                            if (reference is AssemblyByteReference a)
+                            if (reference is AssemblyByteReference byteReference)
                             {
-                                return LoadFromBytes(a.Bytes);
+                                return LoadFromBytes(byteReference.Bytes);
                             }
-                            else if (reference is AssemblyFileReference b)
+                            else if (reference is AssemblyFileReference fileReference)
                             {
-                                return LoadFromFile(b.Path);
+                                return LoadFromFile(fileReference.Path);
                             }
                             else
                             {

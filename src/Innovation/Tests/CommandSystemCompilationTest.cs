@@ -102,7 +102,7 @@ namespace Innovation.Tests
                 BPCommandExtensions.ApplyPartPreset(testPart, "预设");
                 
                 // 测试预设获取
-                var part = BPCommandExtensions.GetPartPresets(1, 0);
+                var presets = BPCommandExtensions.GetPartPresets(1, 0);
                 
                 // 测试参数比较
                 var diff = BPCommandExtensions.ComparePartParameters(testPart, testPart);
