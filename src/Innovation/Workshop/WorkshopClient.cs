@@ -430,7 +430,7 @@ namespace Innovation.Workshop
             {
                 // Used both when no mirror config could be read and when it leaves giteeRoot
                 // empty.
-                return "https://gitee.com/workshop-owner/addon-workshop/raw/master/";
+                return WorkshopEndpointPlan.BuiltInGiteeRoot;
             }
             return mirror.GiteeRoot;
         }

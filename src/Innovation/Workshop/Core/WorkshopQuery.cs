@@ -57,7 +57,7 @@ namespace Innovation.Workshop.Core
             // match.
             if (IsNumericQuery(q))
             {
-                if (HasDigitPrefix(pack.DevId, q) || HasDigitPrefix(pack.ComponentCode, q))
+                if (StartsWithOrdinal(pack.DevId, q) || StartsWithOrdinal(pack.ComponentCode, q))
                 {
                     return true;
                 }
@@ -168,13 +168,13 @@ namespace Innovation.Workshop.Core
                     {
                         return !string.IsNullOrEmpty(pack.ComponentCode);
                     }
-                    return Contains(pack.ComponentCode, term) || HasDigitPrefix(pack.ComponentCode, term);
+                    return Contains(pack.ComponentCode, term) || StartsWithOrdinal(pack.ComponentCode, term);
                 case "dev":
                     if (string.IsNullOrEmpty(term))
                     {
                         return !string.IsNullOrEmpty(pack.DevId);
                     }
-                    return Contains(pack.DevId, term) || HasDigitPrefix(pack.DevId, term);
+                    return Contains(pack.DevId, term) || StartsWithOrdinal(pack.DevId, term);
                 case "tag":
                     // An empty tag term matches every pack, unlike "code:" and "dev:".
                     return string.IsNullOrEmpty(term) || ContainsTag(pack, term);
@@ -427,7 +427,7 @@ namespace Innovation.Workshop.Core
             return raw;
         }
 
-        private static bool HasDigitPrefix(string value, string prefix)
+        private static bool StartsWithOrdinal(string value, string prefix)
         {
             return !string.IsNullOrEmpty(value) && value.StartsWith(prefix, StringComparison.Ordinal);
         }

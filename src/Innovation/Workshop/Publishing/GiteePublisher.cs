@@ -712,7 +712,7 @@ namespace Innovation.Workshop.Publishing
                 try
                 {
                     string indexText = await m_api.GetFileTextAsync(
-                        m_repo.Owner, m_repo.Repo, "index.json", branch, request.Token, cancellationToken
+                        m_repo.Owner, m_repo.Repo, WorkshopEndpointPlan.IndexFileName, branch, request.Token, cancellationToken
                     );
                     if (!string.IsNullOrEmpty(indexText))
                     {
@@ -726,10 +726,10 @@ namespace Innovation.Workshop.Publishing
                         if (!string.IsNullOrEmpty(updated) && !string.Equals(updated, indexText, StringComparison.Ordinal))
                         {
                             string indexSha = await m_api.GetFileShaAsync(
-                                m_repo.Owner, m_repo.Repo, "index.json", branch, request.Token, cancellationToken
+                                m_repo.Owner, m_repo.Repo, WorkshopEndpointPlan.IndexFileName, branch, request.Token, cancellationToken
                             );
                             await m_api.PutFileAsync(
-                                m_repo.Owner, m_repo.Repo, branch, "index.json",
+                                m_repo.Owner, m_repo.Repo, branch, WorkshopEndpointPlan.IndexFileName,
                                 Convert.ToBase64String(new UTF8Encoding(false).GetBytes(updated)),
                                 message + "（更新索引）", indexSha, request.Token, cancellationToken
                             );
@@ -783,7 +783,7 @@ namespace Innovation.Workshop.Publishing
             try
             {
                 string indexText = await m_api.GetFileTextAsync(
-                    m_repo.Owner, m_repo.Repo, "index.json", branch, request.Token, cancellationToken
+                    m_repo.Owner, m_repo.Repo, WorkshopEndpointPlan.IndexFileName, branch, request.Token, cancellationToken
                 );
                 // An empty or missing index is not created here. The first index must come from
                 // the separate generator.
@@ -806,10 +806,10 @@ namespace Innovation.Workshop.Publishing
                 }
 
                 string indexSha = await m_api.GetFileShaAsync(
-                    m_repo.Owner, m_repo.Repo, "index.json", branch, request.Token, cancellationToken
+                    m_repo.Owner, m_repo.Repo, WorkshopEndpointPlan.IndexFileName, branch, request.Token, cancellationToken
                 );
                 await m_api.PutFileAsync(
-                    m_repo.Owner, m_repo.Repo, branch, "index.json",
+                    m_repo.Owner, m_repo.Repo, branch, WorkshopEndpointPlan.IndexFileName,
                     Convert.ToBase64String(new UTF8Encoding(false).GetBytes(merged)),
                     commitMessage + "（更新索引）", indexSha, request.Token, cancellationToken
                 );

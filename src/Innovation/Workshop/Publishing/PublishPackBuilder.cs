@@ -256,7 +256,7 @@ namespace Innovation.Workshop.Publishing
             StringBuilder sb = new StringBuilder(stem.Length);
             // Stops once 64 characters are collected; each disallowed character becomes '-', e.g.
             // "My Car!" becomes "My-Car-".
-            for (int i = 0; i < stem.Length && sb.Length < 64; i++)
+            for (int i = 0; i < stem.Length && sb.Length < ModPackManifestWriter.MaxIdLength; i++)
             {
                 char c = stem[i];
                 bool ok = (c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9')
@@ -278,9 +278,9 @@ namespace Innovation.Workshop.Publishing
             {
                 id = "c" + id;
             }
-            if (id.Length > 64)
+            if (id.Length > ModPackManifestWriter.MaxIdLength)
             {
-                id = id.Substring(0, 64);
+                id = id.Substring(0, ModPackManifestWriter.MaxIdLength);
             }
             return id;
         }
@@ -339,10 +339,10 @@ namespace Innovation.Workshop.Publishing
             // The confirmation is compared only when the password itself passes; both sides are
             // normalized first so input differing only in what normalization removes still
             // matches.
-            string delProblem = DeleteCredential.DescribePasswordProblem(draft.DeletePassword);
-            if (delProblem != null)
+            string passwordProblem = DeleteCredential.DescribePasswordProblem(draft.DeletePassword);
+            if (passwordProblem != null)
             {
-                problems.Add(delProblem);
+                problems.Add(passwordProblem);
             }
             else if (!string.Equals(
                      DeleteCredential.NormalizePassword(draft.DeletePassword),

@@ -46,10 +46,10 @@ namespace Innovation.Workshop.Publishing
                     return credentials;
                 }
                 credentials.Token = JsonLite.GetString(root, "token") ?? string.Empty;
-                bool flag;
+                bool usePullRequest;
                 // The flag is true only when the key exists, parses as a bool and is true;
                 // anything else means local export only.
-                credentials.UseBranchAndPullRequest = JsonLite.TryGetBool(root, "usePullRequest", out flag) && flag;
+                credentials.UseBranchAndPullRequest = JsonLite.TryGetBool(root, "usePullRequest", out usePullRequest) && usePullRequest;
             }
             catch
             {

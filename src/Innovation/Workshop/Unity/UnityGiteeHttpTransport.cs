@@ -152,10 +152,10 @@ namespace Innovation.Workshop.Unity
                     }
                 }
 
-                var result = request.responseCode;
+                var responseCode = request.responseCode;
                 // A response code of 0 means no HTTP response arrived, so the error text is
                 // returned instead of any body.
-                if (result == 0)
+                if (responseCode == 0)
                 {
                     // 传输层失败（DNS/连接/超时等）
                     completion.TrySetResult(new HttpCallResult { StatusCode = 0, Body = string.IsNullOrEmpty(request.error) ? "请求未完成" : request.error });
@@ -164,7 +164,7 @@ namespace Innovation.Workshop.Unity
 
                 // Any real status, including 4xx and 5xx, completes normally; callers must check
                 // StatusCode themselves.
-                completion.TrySetResult(new HttpCallResult { StatusCode = (int)result, Body = body ?? string.Empty });
+                completion.TrySetResult(new HttpCallResult { StatusCode = (int)responseCode, Body = body ?? string.Empty });
             }
             finally
             {

@@ -110,7 +110,7 @@ namespace Innovation.Workshop.Unity
         public static string CredentialsPath
         {
             // The credentials file sits in the data root, not in the Workshop folder.
-            get { return PathSafety.Combine(DataRoot, "gitee-token-REMEMBER-DO-NOT-SHARE.json"); }
+            get { return PathSafety.Combine(DataRoot, Publishing.WorkshopCredentials.FileName); }
         }
 
         /// <summary>意造自己管的插件包目录（INAddonManager.DataPath）。</summary>
