@@ -305,7 +305,7 @@ namespace Innovation.Workshop
             headerRect.anchorMin = new Vector2(0f, 1f);
             headerRect.anchorMax = new Vector2(1f, 1f);
             headerRect.pivot = new Vector2(0.5f, 1f);
-            headerRect.sizeDelta = new Vector2(0f, 58f);
+            headerRect.sizeDelta = new Vector2(0f, HeaderHeight);
             headerRect.anchoredPosition = Vector2.zero;
 
             Image headerImage = header.AddComponent<Image>();
@@ -349,7 +349,7 @@ namespace Innovation.Workshop
             infoRect.sizeDelta = new Vector2(0f, InfoBarHeight);
             // Sits directly below the 58-unit header. Changing the header height means changing
             // this offset and the toolbar offset too.
-            infoRect.anchoredPosition = new Vector2(0f, -58f);
+            infoRect.anchoredPosition = new Vector2(0f, -HeaderHeight);
 
             m_sourceText = NewText("Source", infoBar.transform, 15f, TextAlignmentOptions.MidlineLeft);
             m_sourceText.color = DimTextColor;
@@ -371,7 +371,7 @@ namespace Innovation.Workshop
             toolbarRect.sizeDelta = new Vector2(0f, 128f);
             // Stacks below header and info bar. The toolbar is 128 units tall, and its rows sit at
             // +ToolbarHalfRow, 0 and -ToolbarHalfRow around the middle.
-            toolbarRect.anchoredPosition = new Vector2(0f, -58f - InfoBarHeight);
+            toolbarRect.anchoredPosition = new Vector2(0f, -HeaderHeight - InfoBarHeight);
 
             // Top row: refresh, publish, manage and profile buttons, with the count on the right.
             Button refresh = NewButton("Refresh", toolbar.transform, L("刷新索引", "REFRESH"));
@@ -713,7 +713,7 @@ namespace Innovation.Workshop
             layout.childControlWidth = true;
             layout.childForceExpandHeight = false;
             layout.childForceExpandWidth = true;
-            layout.spacing = 6f;
+            layout.spacing = RowSpacing;
             layout.padding = new RectOffset(6, 6, 6, 6);
             // The ContentSizeFitter sizes the content to its rows' preferred height, giving the
             // ScrollRect a real scroll range. Without it the content height stays 0 and nothing

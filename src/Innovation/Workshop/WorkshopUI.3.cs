@@ -116,8 +116,8 @@ namespace Innovation.Workshop
             var row = new Row();
             var root = NewUI("Pack", m_content);
             var rootLayout = root.AddComponent<LayoutElement>();
-            rootLayout.minHeight = 96f;
-            rootLayout.preferredHeight = 96f;
+            rootLayout.minHeight = RowHeight;
+            rootLayout.preferredHeight = RowHeight;
             var background = root.AddComponent<Image>();
             background.sprite = m_rounded;
             background.type = Image.Type.Sliced;
@@ -189,7 +189,7 @@ namespace Innovation.Workshop
             detailRect.anchorMin = new Vector2(1f, 0.5f);
             detailRect.anchorMax = new Vector2(1f, 0.5f);
             detailRect.pivot = new Vector2(1f, 0.5f);
-            detailRect.sizeDelta = new Vector2(96f, 34f);
+            detailRect.sizeDelta = new Vector2(DetailButtonWidth, 34f);
             detailRect.anchoredPosition = new Vector2(-142f, 0f);
             var detailBg = detail.GetComponent<Image>();
             if (detailBg != null)
@@ -552,7 +552,7 @@ namespace Innovation.Workshop
                 var dataRoot = SafePath(() => WorkshopPaths.DataRoot);
                 if (!string.IsNullOrEmpty(dataRoot))
                 {
-                    return PathSafety.Combine(dataRoot, "Published");
+                    return PathSafety.Combine(dataRoot, WorkshopPaths.PublishedFolderName);
                 }
                 // An unavailable data root yields an empty string, which callers must treat as "no
                 // published folder".
@@ -620,7 +620,7 @@ namespace Innovation.Workshop
             rootRect.anchorMin = Vector2.zero;
             rootRect.anchorMax = Vector2.one;
             rootRect.offsetMin = new Vector2(0f, FooterHeight);
-            rootRect.offsetMax = new Vector2(0f, -58f);
+            rootRect.offsetMax = new Vector2(0f, -HeaderHeight);
             var bg = m_publishRoot.AddComponent<Image>();
             bg.sprite = m_rounded;
             bg.type = Image.Type.Sliced;

@@ -19,7 +19,7 @@ public partial class WorkshopUI
         rt.anchorMin = new Vector2(0f, 0f);
         rt.anchorMax = new Vector2(1f, 0f);
         rt.pivot = new Vector2(0.5f, 0f);
-        rt.sizeDelta = new Vector2(0f, 58f);
+        rt.sizeDelta = new Vector2(0f, PublishActionHeight);
         rt.anchoredPosition = Vector2.zero;
 
         m_publishUploadButton = NewButton("Upload", row.transform, L("一键上传", "UPLOAD"));
@@ -259,7 +259,7 @@ public partial class WorkshopUI
     {
         GameObject row = NewUI("Field", parent);
         LayoutElement rowLayout = row.AddComponent<LayoutElement>();
-        float rowHeight = multiline ? 62f : PublishFormRowHeight;
+        float rowHeight = multiline ? PublishMultilineRowHeight : PublishFormRowHeight;
         rowLayout.minHeight = rowHeight;
         rowLayout.preferredHeight = rowHeight;
 

@@ -27,8 +27,8 @@ namespace Innovation.Workshop
             rect.anchorMax = Vector2.one;
             // The panel fills its parent except for 104 units at the bottom and 58 at the top,
             // which stay uncovered.
-            rect.offsetMin = new Vector2(0f, 104f);
-            rect.offsetMax = new Vector2(0f, -58f);
+            rect.offsetMin = new Vector2(0f, FooterHeight);
+            rect.offsetMax = new Vector2(0f, -HeaderHeight);
             Image image = m_profileRoot.AddComponent<Image>();
             image.sprite = m_rounded;
             image.type = Image.Type.Sliced;
@@ -42,7 +42,7 @@ namespace Innovation.Workshop
             headerRect.anchorMin = new Vector2(0f, 1f);
             headerRect.anchorMax = new Vector2(1f, 1f);
             headerRect.pivot = new Vector2(0.5f, 1f);
-            headerRect.sizeDelta = new Vector2(0f, 38f);
+            headerRect.sizeDelta = new Vector2(0f, PublishHeaderHeight);
             headerRect.anchoredPosition = Vector2.zero;
             Image headerImage = header.AddComponent<Image>();
             headerImage.sprite = m_rounded;
@@ -129,7 +129,7 @@ namespace Innovation.Workshop
             LayoutElement rowLayout = row.AddComponent<LayoutElement>();
             // Multiline rows use a fixed 62-unit height; single-line rows use the shared publish
             // row height.
-            float rowHeight = multiline ? 62f : PublishFormRowHeight;
+            float rowHeight = multiline ? PublishMultilineRowHeight : PublishFormRowHeight;
             rowLayout.minHeight = rowHeight;
             rowLayout.preferredHeight = rowHeight;
 
@@ -222,7 +222,7 @@ namespace Innovation.Workshop
                     // Pasted paths often carry spaces or surrounding quotes; both are removed
                     // before the file is read.
                     string cleaned = path.Trim().Trim('"');
-                    string prepared = WorkshopScreenshot.PrepareFromFile(cleaned, 512, WorkshopScreenshot.TempFileName("profile-avatar"), true);
+                    string prepared = WorkshopScreenshot.PrepareFromFile(cleaned, WorkshopScreenshot.AvatarEdge, WorkshopScreenshot.TempFileName("profile-avatar"), true);
                     // An empty result covers a missing file and an unsupported format. The stored
                     // avatar is left untouched in that case.
                     if (string.IsNullOrEmpty(prepared))
@@ -309,8 +309,8 @@ namespace Innovation.Workshop
             RectTransform rect = m_editRoot.GetComponent<RectTransform>();
             rect.anchorMin = Vector2.zero;
             rect.anchorMax = Vector2.one;
-            rect.offsetMin = new Vector2(0f, 104f);
-            rect.offsetMax = new Vector2(0f, -58f);
+            rect.offsetMin = new Vector2(0f, FooterHeight);
+            rect.offsetMax = new Vector2(0f, -HeaderHeight);
             Image image = m_editRoot.AddComponent<Image>();
             image.sprite = m_rounded;
             image.type = Image.Type.Sliced;
@@ -322,7 +322,7 @@ namespace Innovation.Workshop
             headerRect.anchorMin = new Vector2(0f, 1f);
             headerRect.anchorMax = new Vector2(1f, 1f);
             headerRect.pivot = new Vector2(0.5f, 1f);
-            headerRect.sizeDelta = new Vector2(0f, 38f);
+            headerRect.sizeDelta = new Vector2(0f, PublishHeaderHeight);
             headerRect.anchoredPosition = Vector2.zero;
             Image headerImage = header.AddComponent<Image>();
             headerImage.sprite = m_rounded;
@@ -457,7 +457,7 @@ namespace Innovation.Workshop
                 string clean = path.Trim().Trim('"');
                 // Unlike the avatar, the cover is prepared with a different size argument and the
                 // final flag false.
-                string prepared = WorkshopScreenshot.PrepareFromFile(clean, 1280, WorkshopScreenshot.TempFileName("edit-cover"), false);
+                string prepared = WorkshopScreenshot.PrepareFromFile(clean, WorkshopScreenshot.MaxEdge, WorkshopScreenshot.TempFileName("edit-cover"), false);
                 if (string.IsNullOrEmpty(prepared))
                 {
                     SetStatus(L("封面读取失败：文件不存在或不是 png/jpg。", "Failed to read the image."), true);

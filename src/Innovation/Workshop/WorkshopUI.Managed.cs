@@ -32,7 +32,7 @@ namespace Innovation.Workshop
             // The bottom inset keeps FooterHeight clear, and the 58 above it leaves room for the
             // tab bar, so the page sits between the two.
             rt.offsetMin = new Vector2(0, FooterHeight);          // 底部让页内自己的动作栏
-            rt.offsetMax = new Vector2(0f, -58f);                 // 顶部让出页签栏
+            rt.offsetMax = new Vector2(0f, -HeaderHeight);                 // 顶部让出页签栏
 
             Image bg = m_managedRoot.AddComponent<Image>();
             bg.sprite = m_rounded;
@@ -100,7 +100,7 @@ namespace Innovation.Workshop
             rt.anchorMax = new Vector2(1, 1);
             rt.pivot = new Vector2(0.5f, 1);
             rt.sizeDelta = new Vector2(0, PublishHeaderHeight);
-            rt.anchoredPosition = new Vector2(0f, -38f);
+            rt.anchoredPosition = new Vector2(0f, -PublishHeaderHeight);
 
             m_managedRescanButton = NewButton("Rescan", bar.transform, L("重新扫描", "RESCAN"));
             RectTransform rrt = m_managedRescanButton.GetComponent<RectTransform>();
@@ -256,8 +256,8 @@ namespace Innovation.Workshop
 
             GameObject go = NewUI("ManagedItem", m_managedListRoot.transform);
             LayoutElement le = go.AddComponent<LayoutElement>();
-            le.minHeight = 62f;
-            le.preferredHeight = 62f;
+            le.minHeight = PublishRowHeight;
+            le.preferredHeight = PublishRowHeight;
 
             Image bg = go.AddComponent<Image>();
             bg.sprite = m_rounded;

@@ -22,7 +22,7 @@ namespace Innovation.Workshop
             rt.anchorMin = Vector2.zero;
             rt.anchorMax = Vector2.one;
             rt.offsetMin = new Vector2(0, FooterHeight);          // 底部让详情页自己的动作栏
-            rt.offsetMax = new Vector2(0f, -58f);                 // 顶部让出页签栏
+            rt.offsetMax = new Vector2(0f, -HeaderHeight);                 // 顶部让出页签栏
 
             Image bg = m_detailRoot.AddComponent<Image>();
             bg.sprite = m_rounded;

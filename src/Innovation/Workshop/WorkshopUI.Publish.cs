@@ -44,12 +44,12 @@ namespace Innovation.Workshop
             {
                 // The processed copy goes into a temp file, so the user's original file is never
                 // the one attached to the draft.
-                string dest = WorkshopScreenshot.PrepareFromFile(path, 512, WorkshopScreenshot.TempFileName("avatar"), cropSquare: true);
+                string dest = WorkshopScreenshot.PrepareFromFile(path, WorkshopScreenshot.AvatarEdge, WorkshopScreenshot.TempFileName("avatar"), cropSquare: true);
                 ApplyAvatarPath(dest);
             }
             else
             {
-                string dest = WorkshopScreenshot.PrepareFromFile(path, 1280, WorkshopScreenshot.TempFileName("cover"), cropSquare: false);
+                string dest = WorkshopScreenshot.PrepareFromFile(path, WorkshopScreenshot.MaxEdge, WorkshopScreenshot.TempFileName("cover"), cropSquare: false);
                 ApplyCoverPath(dest);
             }
         }
@@ -99,7 +99,7 @@ namespace Innovation.Workshop
 
             // Even the profile avatar is reprocessed into a fresh temp copy. The status message is
             // shown only when preparation produced a path.
-            string dest = WorkshopScreenshot.PrepareFromFile(path, 512, WorkshopScreenshot.TempFileName("avatar"), cropSquare: true);
+            string dest = WorkshopScreenshot.PrepareFromFile(path, WorkshopScreenshot.AvatarEdge, WorkshopScreenshot.TempFileName("avatar"), cropSquare: true);
             ApplyAvatarPath(dest);
             if (!string.IsNullOrEmpty(dest))
             {
@@ -231,8 +231,8 @@ namespace Innovation.Workshop
 
             GameObject row0 = NewUI("PublishItem", m_publishListRoot.transform);
             LayoutElement layout = row0.AddComponent<LayoutElement>();
-            layout.minHeight = 62f;
-            layout.preferredHeight = 62f;
+            layout.minHeight = PublishRowHeight;
+            layout.preferredHeight = PublishRowHeight;
 
             Image background = row0.AddComponent<Image>();
             background.sprite = m_rounded;
