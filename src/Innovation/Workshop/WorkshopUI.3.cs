@@ -533,9 +533,9 @@ namespace Innovation.Workshop
             colors.highlightedColor = new Color(1.15f, 1.15f, 1.15f, 1f);
             colors.pressedColor = new Color(0.8f, 0.8f, 0.8f, 1f);
             button.colors = colors;
-            var label2 = NewText(name + "Label", go.transform, 18f, TextAlignmentOptions.Center);
-            Stretch(label2.rectTransform);
-            label2.text = label;
+            var labelText = NewText(name + "Label", go.transform, 18f, TextAlignmentOptions.Center);
+            Stretch(labelText.rectTransform);
+            labelText.text = label;
             return button;
         }
         private static UnityEngine.Sprite MakeRoundedSprite()

@@ -432,7 +432,7 @@ namespace Innovation.Workshop
         {
             // The object cast also rejects a target whose managed reference is gone, not just a
             // destroyed one.
-            if (target == null || ((object)target).Equals(null))
+            if (target == null || target.Equals(null))
                 return;
             if (!m_thumbWanted.TryGetValue(target, out string wantedUrl) || !string.Equals(wantedUrl, url, StringComparison.Ordinal))
                 return;

@@ -95,8 +95,7 @@ namespace Innovation.Workshop
                 case 1:
                     return IsMinePack(pack);
                 case 2:
-                    string installedVersion;
-                    return WorkshopInstallations.Evaluate(pack, m_installedById, out installedVersion) != WorkshopInstallState.NotInstalled;
+                    return WorkshopInstallations.Evaluate(pack, m_installedById, out _) != WorkshopInstallState.NotInstalled;
                 default:
                     return true;
             }

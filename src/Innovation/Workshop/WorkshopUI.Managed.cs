@@ -267,11 +267,11 @@ namespace Innovation.Workshop
             row.Background = bg;
             row.Root = go;
 
-            TMP_Text t = NewText("Title", go.transform, 18f, TextAlignmentOptions.Left);
-            t.color = TextColor;
-            t.text = (string.IsNullOrEmpty(item.Name) ? item.Id : item.Name)
+            TMP_Text title = NewText("Title", go.transform, 18f, TextAlignmentOptions.Left);
+            title.color = TextColor;
+            title.text = (string.IsNullOrEmpty(item.Name) ? item.Id : item.Name)
                    + "  v" + (string.IsNullOrEmpty(item.Version) ? "?" : item.Version);
-            PlaceRowLine(t.rectTransform, -58f, -144f, -6f, 24f);
+            PlaceRowLine(title.rectTransform, -58f, -144f, -6f, 24f);
 
             TMP_Text meta = NewText("Meta", go.transform, 14f, TextAlignmentOptions.Left);
             meta.color = DimTextColor;
@@ -290,9 +290,7 @@ namespace Innovation.Workshop
             brt.anchoredPosition = new Vector2(-10f, 0f);
             Image ubg = uninstall.GetComponent<Image>();
             if (ubg != null) ubg.color = CloseColor;
-            // The lambda captures a local copy of item, so each button uninstalls its own package.
-            PublishItem captured = item;
-            uninstall.onClick.AddListener(() => AskUninstall(captured));
+            uninstall.onClick.AddListener(() => AskUninstall(item));
 
             return row;
         }
@@ -394,12 +392,12 @@ namespace Innovation.Workshop
                     return L("已删文件；内存卸载跳过（INAddonManager 还没就绪），重启游戏后彻底生效",
                         "file deleted; in-memory unload skipped (INAddonManager not ready) — restart the game to finish");
 
-                INAddonManager.AddonPackageManager package = manager.PackageManager;
-                if (package == null)
+                INAddonManager.AddonPackageManager packageManager = manager.PackageManager;
+                if (packageManager == null)
                     return L("已删文件；内存卸载跳过（PackageManager 尚未初始化），重启游戏后彻底生效",
                         "file deleted; in-memory unload skipped (PackageManager not initialised) — restart the game to finish");
 
-                package.UnloadPackage(id);
+                packageManager.UnloadPackage(id);
                 return L("已从内存卸载（INAddonManager.UnloadPackage）", "unloaded from memory (INAddonManager.UnloadPackage)");
             }
             catch (Exception e)

@@ -229,19 +229,19 @@ namespace Innovation.Workshop
             PublishRow row = new PublishRow();
             row.Item = item;
 
-            GameObject row0 = NewUI("PublishItem", m_publishListRoot.transform);
-            LayoutElement layout = row0.AddComponent<LayoutElement>();
+            GameObject rowObject = NewUI("PublishItem", m_publishListRoot.transform);
+            LayoutElement layout = rowObject.AddComponent<LayoutElement>();
             layout.minHeight = PublishRowHeight;
             layout.preferredHeight = PublishRowHeight;
 
-            Image background = row0.AddComponent<Image>();
+            Image background = rowObject.AddComponent<Image>();
             background.sprite = m_rounded;
             background.type = Image.Type.Sliced;
             background.color = PublishRowColor(item.Source);
             background.raycastTarget = true;
             row.Background = background;
 
-            Button button = row0.AddComponent<Button>();
+            Button button = rowObject.AddComponent<Button>();
             button.targetGraphic = background;
             ColorBlock colors = button.colors;
             colors.normalColor = Color.white;
@@ -250,12 +250,10 @@ namespace Innovation.Workshop
             colors.highlightedColor = new Color(1.15f, 1.15f, 1.15f, 1f);
             colors.pressedColor = new Color(0.8f, 0.8f, 0.8f, 1f);
             button.colors = colors;
-            // A separate local is captured so each listener refers to its own row.
-            PublishRow captured = row;
-            button.onClick.AddListener(() => SelectPublishItem(captured));
+            button.onClick.AddListener(() => SelectPublishItem(row));
 
             // 第一行：标题（名称 + 版本 + 来源）
-            TMP_Text title = NewText("Title", row0.transform, 18f, TextAlignmentOptions.Left);
+            TMP_Text title = NewText("Title", rowObject.transform, 18f, TextAlignmentOptions.Left);
             title.color = TextColor;
             title.text = (string.IsNullOrEmpty(item.Name) ? item.Id : item.Name)
                 + "  v" + (string.IsNullOrEmpty(item.Version) ? "?" : item.Version)
@@ -265,14 +263,14 @@ namespace Innovation.Workshop
             PlaceRowLine(title.rectTransform, 0f, -28f, -6f, 24f);
 
             // 第二行：id · 大小 · 扫描提示
-            TMP_Text meta = NewText("Meta", row0.transform, 14f, TextAlignmentOptions.Left);
+            TMP_Text meta = NewText("Meta", rowObject.transform, 14f, TextAlignmentOptions.Left);
             meta.color = DimTextColor;
             meta.overflowMode = TextOverflowModes.Ellipsis;
             meta.text = (item.Id ?? "?") + " · " + FormatSize(item.Size)
                 + (string.IsNullOrEmpty(item.Note) ? string.Empty : " · " + item.Note);
             PlaceRowLine(meta.rectTransform, 0f, -28f, -32f, 22f);
 
-            row.Root = row0;
+            row.Root = rowObject;
             return row;
         }
 
@@ -591,7 +589,7 @@ namespace Innovation.Workshop
         /// <summary>
         /// Each save replaces the stored credentials with this token and direct-commit mode.
         /// </summary>
-        private string SaveOrClearCredentials(string token)
+        private string SaveCredentials(string token)
         {
             string path = SafePath(() => WorkshopPaths.CredentialsPath);
             if (string.IsNullOrEmpty(path))
@@ -690,7 +688,7 @@ namespace Innovation.Workshop
             // The token is saved only after the draft has passed validation. If the credential
             // path is unavailable, this returns a note saying the token is used for this session
             // only, and the upload still goes ahead.
-            string credentialNote = SaveOrClearCredentials(token);
+            string credentialNote = SaveCredentials(token);
 
             // The token is stashed because the upload starts later, in OnExportedForUpload, after
             // the background export finishes. At that point only the draft and these fields are

@@ -731,7 +731,7 @@ namespace Innovation.Workshop
         private void ConfirmAccept()
         {
             Action accept = m_confirmAcceptAction;
-            Action<string> password = m_confirmPasswordAction;
+            Action<string> passwordAction = m_confirmPasswordAction;
             string passwordText = string.Empty;
             if (m_confirmPasswordRow != null && m_confirmPasswordRow.activeSelf)
             {
@@ -749,9 +749,9 @@ namespace Innovation.Workshop
             }
 
             HideConfirm();
-            if (password != null)
+            if (passwordAction != null)
             {
-                password(passwordText);
+                passwordAction(passwordText);
             }
             else if (accept != null)
             {
@@ -832,7 +832,7 @@ namespace Innovation.Workshop
             {
                 yield return AwaitTask(
                     task,
-                    (Action<WorkshopInstallResult>)OnInstalled,
+                    OnInstalled,
                     (string reason) => OnInstallFailed(pack, reason));
             }
             finally
