@@ -66,8 +66,7 @@ namespace Innovation.Updater
                 yield break;
             }
 
-            UpdateAssetInfo localAsset;
-            UpdateRelease candidate = UpdateSelector.PickCandidate(releases, local, platform, out localAsset);
+            UpdateRelease candidate = UpdateSelector.PickCandidate(releases, local, platform, out _);
             if (candidate == null)
             {
                 result.Success = true;
@@ -83,7 +82,7 @@ namespace Innovation.Updater
             result.RemoteVersion = candidate.Version;
 
             string manifestUrl;
-            if (!candidate.TryGetAssetUrl("update-manifest.json", out manifestUrl))
+            if (!candidate.TryGetAssetUrl(UpdateManifest.FileName, out manifestUrl))
             {
                 result.Success = true;
                 result.Message = "最新发行版没有更新清单，已跳过";
@@ -105,11 +104,11 @@ namespace Innovation.Updater
                 yield break;
             }
 
-            string error2;
-            UpdateManifest manifest = UpdateManifestParser.Parse(manifestJson, UpdateConfig.Product, out error2);
+            string manifestError;
+            UpdateManifest manifest = UpdateManifestParser.Parse(manifestJson, UpdateConfig.Product, out manifestError);
             if (manifest == null)
             {
-                result.Message = "更新清单无效：" + error2;
+                result.Message = "更新清单无效：" + manifestError;
                 Done(onDone, result, localVersion, platform);
                 yield break;
             }

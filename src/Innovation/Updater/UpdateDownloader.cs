@@ -33,7 +33,7 @@ namespace Innovation.Updater
                 yield break;
             }
 
-            const int maxAttempts = 3;
+            const int maxAttempts = UpdateConfig.DownloadAttempts;
             string lastError = null;
             int attempt = 1;
             // Each pass is one attempt. Every path that continues increments attempt first, so at
@@ -402,9 +402,9 @@ namespace Innovation.Updater
                 File.Move(partPath, finalPath);
                 return true;
             }
-            catch (Exception error_)
+            catch (Exception saveError)
             {
-                error = "保存安装包失败：" + error_.Message;
+                error = "保存安装包失败：" + saveError.Message;
                 return false;
             }
         }

@@ -111,7 +111,7 @@ namespace Innovation.Updater
             }
 
             string notes = string.IsNullOrEmpty(result.Manifest.Notes) ? string.Empty : "\n" + result.Manifest.Notes;
-            string action = UpdateConfig.CurrentPlatform == "android-arm"
+            string action = UpdateConfig.CurrentPlatform == UpdateConfig.AndroidPlatform
                 ? "\n下载完成后会打开系统安装器，请按提示完成安装。"
                 : "\n下载完成后游戏会关闭，由更新程序替换文件并自动重启。";
             return "当前版本 " + result.LocalVersion + " → " + result.Manifest.Version + "\n需要下载完整安装包" +
@@ -175,13 +175,13 @@ namespace Innovation.Updater
 
             string error = null;
             string downloaded = null;
-            // 1800 is the per-request timeout in seconds, i.e. 30 minutes for a single request.
-            yield return UpdateDownloader.Download(asset.DownloadUrl, partPath, finalPath, asset.Size, 1800,
+            // The per-request timeout is in seconds, i.e. 30 minutes for a single request.
+            yield return UpdateDownloader.Download(asset.DownloadUrl, partPath, finalPath, asset.Size, UpdateConfig.DownloadTimeoutSeconds,
                 delegate(long done, long total)
                 {
                     // 1048576 bytes per MB. With a total of 0 or -1, progress stays at 0 and only
                     // the downloaded MB are shown.
-                    View.Progress = total > 0 ? Mathf.Clamp01((float)done / (float)total) : 0f;
+                    View.Progress = total > 0 ? Mathf.Clamp01((float)done / total) : 0f;
                     View.Message = total > 0
                         ? string.Format("{0:F1} / {1:F1} MB", done / 1048576.0f, total / 1048576.0f)
                         : (done / 1048576.0f).ToString("F1") + " MB";
@@ -190,7 +190,7 @@ namespace Innovation.Updater
                 delegate(string message) { error = message; },
                 delegate(int attempt)
                 {
-                    View.Title = "正在重试下载（" + attempt + "/" + 3 + "）";
+                    View.Title = "正在重试下载（" + attempt + "/" + UpdateConfig.DownloadAttempts + "）";
                     View.Message = "下载未完成，正在准备重试…";
                 });
 
@@ -210,11 +210,11 @@ namespace Innovation.Updater
                 // own check.
                 actualSize = new System.IO.FileInfo(downloaded).Length;
             }
-            catch (Exception resizeError)
+            catch (Exception readError)
             {
                 // 删除是为了让损坏的最终安装包不会被再次信任。
                 DeleteQuietly(downloaded);
-                Fail(onDone, "读取安装包失败：" + resizeError.Message);
+                Fail(onDone, "读取安装包失败：" + readError.Message);
                 yield break;
             }
 

@@ -54,8 +54,7 @@ namespace Innovation.Updater
                     continue;
                 }
 
-                string manifestUrl;
-                if (!release.TryGetAssetUrl(UpdateManifest.FileName, out manifestUrl))
+                if (!release.TryGetAssetUrl(UpdateManifest.FileName, out _))
                 {
                     // 没有更新清单的发行版不作为候选。
                     continue;

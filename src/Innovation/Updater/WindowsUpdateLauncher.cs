@@ -47,13 +47,13 @@ namespace Innovation.Updater
                 // as a write failure.
                 File.WriteAllText(scriptPath, LoadScript(), new UTF8Encoding(true));
             }
-            catch (Exception error2)
+            catch (Exception writeError)
             {
-                error = "写入更新脚本失败：" + error2.Message;
+                error = "写入更新脚本失败：" + writeError.Message;
                 return false;
             }
 
-            string log = UpdatePaths.Combine(UpdatePaths.Root, "update.log");
+            string logPath = UpdatePaths.Combine(UpdatePaths.Root, "update.log");
             // Passes this process's id, the install dir, package, exe name and log path as script
             // parameters. Paths are quoted so spaces survive.
             string arguments = string.Format(
@@ -63,7 +63,7 @@ namespace Innovation.Updater
                 installDir,
                 packagePath,
                 exeName,
-                log);
+                logPath);
 
             // No shell and no window keep the console hidden; -ExecutionPolicy Bypass lets the
             // unsigned script run.
@@ -80,9 +80,9 @@ namespace Innovation.Updater
                 Process.Start(startInfo);
                 return true;
             }
-            catch (Exception error3)
+            catch (Exception startError)
             {
-                error = "启动更新器失败：" + error3.Message;
+                error = "启动更新器失败：" + startError.Message;
                 return false;
             }
         }
@@ -114,9 +114,9 @@ namespace Innovation.Updater
                 }
                 return true;
             }
-            catch (Exception error2)
+            catch (Exception processError)
             {
-                error = "读取进程信息失败：" + error2.Message;
+                error = "读取进程信息失败：" + processError.Message;
                 return false;
             }
         }
