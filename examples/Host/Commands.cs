@@ -12,31 +12,31 @@ namespace Host
         /// <summary>Runs one command line; false ends the host.</summary>
         public static bool Run(string line)
         {
-            string[] a = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            switch (a[0])
+            string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            switch (words[0])
             {
                 case "frames":
-                    int n = a.Length > 1 ? int.Parse(a[1]) : 1;
+                    int n = words.Length > 1 ? int.Parse(words[1]) : 1;
                     for (int i = 0; i < n && !Player.QuitRequested; i++) Player.Frame();
                     Console.WriteLine("frame " + Time.frameCount + ", time " + Time.time.ToString("0.00"));
                     return true;
                 case "wait":
-                    Program.Wait(Program.ParseFloat(a[1]));
+                    Program.Wait(Program.ParseFloat(words[1]));
                     Console.WriteLine("frame " + Time.frameCount + ", time " + Time.time.ToString("0.00"));
                     return true;
                 case "tree":
-                    Console.Write(Tree.Print(a.Length > 1 ? line.Substring(line.IndexOf(' ') + 1) : null));
+                    Console.Write(Tree.Print(words.Length > 1 ? line.Substring(line.IndexOf(' ') + 1) : null));
                     return true;
                 case "key":
                     // KEY or a chord such as LeftControl+RightArrow: all go down together for one frame.
-                    var keys = Array.ConvertAll(a[1].Split('+'), k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true));
+                    var keys = Array.ConvertAll(words[1].Split('+'), k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true));
                     foreach (KeyCode key in keys) Input.TapKey(key);
                     Player.Frame();
                     Player.Frame();
                     Console.WriteLine("pressed " + string.Join("+", keys));
                     return true;
                 case "place":
-                    Place(a);
+                    Place(words);
                     return true;
                 case "play":
                     Scene.Level.SetGameState(LevelManager.GameState.Running);
@@ -47,7 +47,7 @@ namespace Host
                     Console.WriteLine("building: " + Scene.Level.ContraptionProto.Parts.Count + " parts");
                     return true;
                 case "pointer":
-                    Pointer(a[1], Program.ParseFloat(a[2]), Program.ParseFloat(a[3]));
+                    Pointer(words[1], Program.ParseFloat(words[2]), Program.ParseFloat(words[3]));
                     return true;
                 case "save":
                     INContraption.SaveContraption();
@@ -59,19 +59,19 @@ namespace Host
                         : "nothing to load");
                     return true;
                 case "omni":
-                    PartTools.Omni(a, line);
+                    PartTools.Omni(words, line);
                     return true;
                 case "click":
                     // A game widget is pressed and released; anything else gets the event system's click.
-                    if (!GameWidgets.Click(a[1])) Click(line.Substring(line.IndexOf(' ') + 1).Trim());
+                    if (!GameWidgets.Click(words[1])) Click(line.Substring(line.IndexOf(' ') + 1).Trim());
                     return true;
                 case "type":
                     // A game widget gets the keys typed; a UI input field gets the text.
-                    string typed = a.Length > 2 ? line.Substring(line.IndexOf(a[1], line.IndexOf(' ')) + a[1].Length + 1) : "";
-                    if (!GameWidgets.Type(a[1], typed)) UiWidgets.Type(a[1], typed);
+                    string typed = words.Length > 2 ? line.Substring(line.IndexOf(words[1], line.IndexOf(' ')) + words[1].Length + 1) : "";
+                    if (!GameWidgets.Type(words[1], typed)) UiWidgets.Type(words[1], typed);
                     return true;
                 case "submit":
-                    UiWidgets.Submit(a[1]);
+                    UiWidgets.Submit(words[1]);
                     return true;
                 case "workshop":
                     // The game's menu opens the workshop window.
@@ -80,12 +80,12 @@ namespace Host
                     Console.WriteLine("workshop opened");
                     return true;
                 case "gui":
-                    GameWidgets.Gui(a.Length > 1 ? line.Substring(line.IndexOf(' ') + 1).Trim() : null);
+                    GameWidgets.Gui(words.Length > 1 ? line.Substring(line.IndexOf(' ') + 1).Trim() : null);
                     return true;
                 case "quit":
                     return false;
                 default:
-                    Console.WriteLine("unknown command: " + a[0]);
+                    Console.WriteLine("unknown command: " + words[0]);
                     return true;
             }
         }
@@ -122,14 +122,14 @@ namespace Host
         }
 
         /// <summary>place PARTTYPE[:CUSTOMINDEX] X Y [LAYER]: the build screen drops a part of its palette on a cell.</summary>
-        private static void Place(string[] a)
+        private static void Place(string[] words)
         {
-            string[] kind = a[1].Split(':');
+            string[] kind = words[1].Split(':');
             BasePart.PartType type = Scene.ParsePartType(kind[0]);
             int custom = kind.Length > 1 ? int.Parse(kind[1]) : 0;
-            int x = int.Parse(a[2]), y = int.Parse(a[3]);
+            int x = int.Parse(words[2]), y = int.Parse(words[3]);
             Contraption contraption = Scene.Level.ContraptionProto;
-            if (a.Length > 4) contraption.ActiveLayer = int.Parse(a[4]);
+            if (words.Length > 4) contraption.ActiveLayer = int.Parse(words[4]);
             BasePart part = Scene.Level.ConstructionUI.PlacePart(type, x, y, custom);
             Console.WriteLine(part != null
                 ? "placed " + type + " at (" + x + ", " + y + ") layer " + part.LayerIndex

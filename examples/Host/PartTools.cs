@@ -14,30 +14,30 @@ namespace Host
         /// omni: the registered command-block part, the blocks the built parts carry and the free-standing
         /// ones. omni bind X Y CODE | omni run X Y | omni new [CODE] | omni delete ID (CODE takes \n for a new line).
         /// </summary>
-        public static void Omni(string[] a, string line)
+        public static void Omni(string[] words, string line)
         {
             OmniBlockManager manager = OmniBlockManager.Instance;
-            switch (a.Length > 1 ? a[1] : "list")
+            switch (words.Length > 1 ? words[1] : "list")
             {
                 case "bind":
-                    var block = new Block { Id = Block.NewId(), Name = "命令方块 " + a[2] + " " + a[3], Code = Rest(line, 4), Trigger = OmniTrigger.OnTouch };
-                    Console.WriteLine(OmniBlockPartRegistry.BindToBlock(PartAt(a[2], a[3]), block) ? "bound " + block.Id + " to (" + a[2] + ", " + a[3] + ")" : "cannot bind");
+                    var block = new Block { Id = Block.NewId(), Name = "命令方块 " + words[2] + " " + words[3], Code = Rest(line, 4), Trigger = OmniTrigger.OnTouch };
+                    Console.WriteLine(OmniBlockPartRegistry.BindToBlock(PartAt(words[2], words[3]), block) ? "bound " + block.Id + " to (" + words[2] + ", " + words[3] + ")" : "cannot bind");
                     return;
                 case "run":
-                    Block bound = manager.FindBlockForPart(PartAt(a[2], a[3]));
+                    Block bound = manager.FindBlockForPart(PartAt(words[2], words[3]));
                     manager.RunBlockOnce(bound);
-                    Console.WriteLine(bound == null ? "no block on (" + a[2] + ", " + a[3] + ")" : bound.Id + " log: " + string.Join(" | ", bound.Log.Entries.Select(e => e.Level + " " + e.Text)));
+                    Console.WriteLine(bound == null ? "no block on (" + words[2] + ", " + words[3] + ")" : bound.Id + " log: " + string.Join(" | ", bound.Log.Entries.Select(e => e.Level + " " + e.Text)));
                     return;
                 case "new":
                     Block created = manager.CreateStandaloneBlock();
-                    if (a.Length > 2) { created.Code = Rest(line, 2); manager.SaveAllStandalone(); }
+                    if (words.Length > 2) { created.Code = Rest(line, 2); manager.SaveAllStandalone(); }
                     Console.WriteLine("created " + created.Id + " \"" + created.Name + "\" in " + System.IO.Path.Combine(OmniBlockStore.SidecarDir(), "blocks.json"));
                     return;
                 case "delete":
                     manager.SaveAllStandalone(); // the manager reads blocks.json in first
-                    Block gone = manager.FindBlockById(a[2]);
+                    Block gone = manager.FindBlockById(words[2]);
                     manager.DeleteBlock(gone);
-                    Console.WriteLine((gone == null ? "no block " : "deleted ") + a[2]);
+                    Console.WriteLine((gone == null ? "no block " : "deleted ") + words[2]);
                     return;
             }
             BasePart template = OmniBlockPartRegistry.Template;

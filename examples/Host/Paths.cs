@@ -14,8 +14,8 @@ namespace Host
             {
                 string name = parts[i];
                 int nth = 1;
-                int hash = name.LastIndexOf('#');
-                if (hash > 0 && int.TryParse(name.Substring(hash + 1), out nth)) name = name.Substring(0, hash);
+                int hashIndex = name.LastIndexOf('#');
+                if (hashIndex > 0 && int.TryParse(name.Substring(hashIndex + 1), out nth)) name = name.Substring(0, hashIndex);
                 else nth = 1;
                 current = Nth(current, name, nth);
                 if (current == null) return null;

@@ -24,21 +24,21 @@ namespace Host
         private static void Write(Transform t, int depth, StringBuilder sb)
         {
             sb.Append(' ', depth * 2).Append(t.name);
-            var parts = new StringBuilder();
+            var componentNames = new StringBuilder();
             foreach (Component c in t.GetComponents<Component>())
             {
                 if (c is Transform) continue;
-                parts.Append(parts.Length > 0 ? ", " : "").Append(c.GetType().Name);
+                componentNames.Append(componentNames.Length > 0 ? ", " : "").Append(c.GetType().Name);
             }
-            if (parts.Length > 0) sb.Append(" [").Append(parts).Append(']');
+            if (componentNames.Length > 0) sb.Append(" [").Append(componentNames).Append(']');
             TMPro.TMP_Text text = t.GetComponent<TMPro.TMP_Text>();
             if (text != null) sb.Append(" \"").Append(text.text.Replace("\n", "\\n")).Append('"');
             TMPro.TMP_InputField input = t.GetComponent<TMPro.TMP_InputField>();
             if (input != null && input.textComponent != null) sb.Append(" value \"").Append(input.textComponent.text).Append('"');
             UnityEngine.UI.Toggle toggle = t.GetComponent<UnityEngine.UI.Toggle>();
             if (toggle != null) sb.Append(toggle.isOn ? " [on]" : " [off]");
-            TextMesh mesh = t.GetComponent<TextMesh>();
-            if (mesh != null) sb.Append(" \"").Append(mesh.text).Append('"');
+            TextMesh textMesh = t.GetComponent<TextMesh>();
+            if (textMesh != null) sb.Append(" \"").Append(textMesh.text).Append('"');
             MeshFilter filter = t.GetComponent<MeshFilter>();
             if (filter != null && filter.sharedMesh != null) sb.Append(" mesh ").Append(filter.sharedMesh.vertexCount).Append(" vertices");
             BasePart part = t.GetComponent<BasePart>();

@@ -19,7 +19,6 @@ namespace Innovation.Tests.Frames
             HostRun.Boot();
             BasePart frame = Place(BasePart.PartType.WoodenFrame, 0, 0);
             HostRun.Frames(1);
-            Mesh quad = MeshOf(frame);
             PartPhysicsOverride o = PartPhysicsOverride.Ensure(frame);
 
             o.SetMemberValue(frame, PartMemberTuner.StretchXPath, "3");

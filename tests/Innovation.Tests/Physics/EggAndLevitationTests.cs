@@ -8,8 +8,7 @@ namespace Innovation.Tests.Physics
     {
         private static void Tap(BasePart part)
         {
-            Camera cam = Camera.main;
-            Input.mousePosition = cam.WorldToScreenPoint(part.transform.position);
+            Input.mousePosition = Camera.main.WorldToScreenPoint(part.transform.position);
             Input.TapKey(KeyCode.Mouse0);
             HostRun.Frames(2);
         }

@@ -59,12 +59,12 @@ namespace Innovation.Tests.Physics
             Assert.Equal(2f, frame.transform.localScale.x, 3);
             Assert.True(o.HasCollisionShapeOverride);
 
-            PartPhysicsOverride w = PartPhysicsOverride.Ensure(wheel);
-            w.SetMemberValue(wheel, PartMemberTuner.StretchYPath, "1.5");
+            PartPhysicsOverride wheelOverride = PartPhysicsOverride.Ensure(wheel);
+            wheelOverride.SetMemberValue(wheel, PartMemberTuner.StretchYPath, "1.5");
             Assert.False(wheel.GetComponent<SphereCollider>().enabled);
             MeshCollider ellipse = wheel.GetComponent<MeshCollider>();
             Assert.True(ellipse.enabled && ellipse.convex && ellipse.sharedMesh != null);
-            w.SetMemberValue(wheel, PartMemberTuner.StretchYPath, "1");
+            wheelOverride.SetMemberValue(wheel, PartMemberTuner.StretchYPath, "1");
             Assert.True(wheel.GetComponent<SphereCollider>().enabled);
             Assert.False(ellipse.enabled);
         }

@@ -63,14 +63,14 @@ namespace Innovation.Tests.Workshop
         public void Search_tag_sort_type_and_variant_each_narrow_or_order_the_list()
         {
             using WorkshopWorld world = Serve();
-            string t = Panel + "/Toolbar/";
+            string toolbar = Panel + "/Toolbar/";
             string output = Run(world, Open
-                + Find("car") + "tree " + t + "Count\n" + Find("")
-                + "click " + t + "Tag\ntree " + t + "Count\ntree " + t + "Tag\n"
-                + "click " + t + "Tag\nclick " + t + "Tag\ntree " + t + "Tag\n"
-                + "click " + t + "Sort\ntree " + Rows + "/Pack#1/Title\n"
-                + "click " + t + "TypeFilter\ntree " + t + "TypeFilter\nclick " + t + "TypeFilter\nclick " + t + "TypeFilter\nclick " + t + "TypeFilter\n"
-                + "click " + t + "BpFilter\ntree " + t + "Count\ntree " + t + "BpFilter\n");
+                + Find("car") + "tree " + toolbar + "Count\n" + Find("")
+                + "click " + toolbar + "Tag\ntree " + toolbar + "Count\ntree " + toolbar + "Tag\n"
+                + "click " + toolbar + "Tag\nclick " + toolbar + "Tag\ntree " + toolbar + "Tag\n"
+                + "click " + toolbar + "Sort\ntree " + Rows + "/Pack#1/Title\n"
+                + "click " + toolbar + "TypeFilter\ntree " + toolbar + "TypeFilter\nclick " + toolbar + "TypeFilter\nclick " + toolbar + "TypeFilter\nclick " + toolbar + "TypeFilter\n"
+                + "click " + toolbar + "BpFilter\ntree " + toolbar + "Count\ntree " + toolbar + "BpFilter\n");
 
             Assert.Contains("Count [TextMeshProUGUI] \"showing 1 / 4\"", output);
             // The tag button goes through the tags, most frequent first, then back to all.
