@@ -49,7 +49,7 @@ public class PartGridOverlay : MonoBehaviour
 	{
 		get
 		{
-			if ((Object)s_instance != (Object)null && !s_instance.Equals(null))
+			if (s_instance != null && !s_instance.Equals(null))
 			{
 				return s_instance.m_visible;
 			}
@@ -59,17 +59,17 @@ public class PartGridOverlay : MonoBehaviour
 
 	public static PartGridOverlay Ensure()
 	{
-		if ((Object)s_instance != (Object)null && !s_instance.Equals(null))
+		if (s_instance != null && !s_instance.Equals(null))
 		{
 			return s_instance;
 		}
-		GameObject val = new GameObject("PartGridOverlay");
+		GameObject overlayObject = new GameObject("PartGridOverlay");
 		// DontDestroyOnLoad is only allowed in play mode, so edit-mode instances skip it.
 		if (Application.isPlaying)
 		{
-			Object.DontDestroyOnLoad((Object)val);
+			Object.DontDestroyOnLoad(overlayObject);
 		}
-		s_instance = val.AddComponent<PartGridOverlay>();
+		s_instance = overlayObject.AddComponent<PartGridOverlay>();
 		return s_instance;
 	}
 
@@ -83,7 +83,7 @@ public class PartGridOverlay : MonoBehaviour
 	/// </summary>
 	private void OnDestroy()
 	{
-		if ((Object)s_instance == (Object)this)
+		if (s_instance == this)
 		{
 			s_instance = null;
 		}
@@ -112,10 +112,10 @@ public class PartGridOverlay : MonoBehaviour
 			return;
 		}
 		LevelManager levelManager = WPFMonoBehaviour.levelManager;
-		if (!((Object)levelManager == (Object)null) && (bool)(Object)levelManager && levelManager.gameState == LevelManager.GameState.Building)
+		if (!(levelManager == null) && (bool)levelManager && levelManager.gameState == LevelManager.GameState.Building)
 		{
 			Contraption contraptionProto = levelManager.ContraptionProto;
-			if (!((Object)contraptionProto == (Object)null) && (bool)(Object)contraptionProto)
+			if (!(contraptionProto == null) && (bool)contraptionProto)
 			{
 				int structureVersion = contraptionProto.StructureVersion;
 				int count = contraptionProto.Parts.Count;
@@ -125,7 +125,7 @@ public class PartGridOverlay : MonoBehaviour
 				{
 					m_lastStructureVersion = structureVersion;
 					m_lastPartCount = count;
-					m_nextRebuildTime = Time.unscaledTime + 0.5f;
+					m_nextRebuildTime = Time.unscaledTime + RebuildInterval;
 					Rebuild(contraptionProto);
 				}
 				return;
@@ -147,23 +147,23 @@ public class PartGridOverlay : MonoBehaviour
 		List<BasePart> parts = contraption.Parts;
 		for (int i = 0; i < parts.Count; i++)
 		{
-			BasePart val = parts[i];
-			if ((Object)val == (Object)null || val.Equals(null))
+			BasePart part = parts[i];
+			if (part == null || part.Equals(null))
 			{
 				continue;
 			}
-			PartPhysicsOverride val2 = PartPhysicsOverride.Find(val);
+			PartPhysicsOverride physicsOverride = PartPhysicsOverride.Find(part);
 			// Parts with RemoteLinkEnabled get neither a marker nor a line.
-			if (!((Object)val2 != (Object)null) || !val2.RemoteLinkEnabled)
+			if (!(physicsOverride != null) || !physicsOverride.RemoteLinkEnabled)
 			{
-				ShowQuad(m_markers, ref m_usedMarkers, val.m_coordX, val.m_coordY, -0.5f, 0.26f, GetMarkerMaterial());
-				float num = ((Object)val2 != (Object)null) ? val2.OffsetX : 0f;
-				float num2 = ((Object)val2 != (Object)null) ? val2.OffsetY : 0f;
+				ShowQuad(m_markers, ref m_usedMarkers, part.m_coordX, part.m_coordY, MarkerZ, MarkerScale, GetMarkerMaterial());
+				float offsetX = (physicsOverride != null) ? physicsOverride.OffsetX : 0f;
+				float offsetY = (physicsOverride != null) ? physicsOverride.OffsetY : 0f;
 				// 0.0004 is 0.02 squared, matching LineMinLength; an offset of (0.01, 0.01) gives
 				// 0.0002 and is skipped.
-				if (num * num + num2 * num2 >= 0.0004f)
+				if (offsetX * offsetX + offsetY * offsetY >= LineMinLength * LineMinLength)
 				{
-					ShowLine(new Vector2(val.m_coordX, val.m_coordY), new Vector2((float)val.m_coordX + num, (float)val.m_coordY + num2), GetLineMaterial());
+					ShowLine(new Vector2(part.m_coordX, part.m_coordY), new Vector2(part.m_coordX + offsetX, part.m_coordY + offsetY), GetLineMaterial());
 				}
 			}
 		}
@@ -175,103 +175,103 @@ public class PartGridOverlay : MonoBehaviour
 	{
 		// If ConstructionUI is missing, Rebuild returns early and leaves earlier quads as they
 		// were.
-		if ((Object)m_parent != (Object)null)
+		if (m_parent != null)
 		{
 			return true;
 		}
 		ConstructionUI constructionUI = WPFMonoBehaviour.levelManager.ConstructionUI;
-		if ((Object)constructionUI == (Object)null)
+		if (constructionUI == null)
 		{
 			return false;
 		}
-		GameObject val = new GameObject("PartGridOverlayQuads");
+		GameObject quadParent = new GameObject("PartGridOverlayQuads");
 		// Local placement means cell (x, y) sits at local (x, y) under the UI.
-		val.transform.SetParent(((Component)constructionUI).transform, false);
-		val.transform.localPosition = Vector3.zero;
-		m_parent = val.transform;
+		quadParent.transform.SetParent(constructionUI.transform, false);
+		quadParent.transform.localPosition = Vector3.zero;
+		m_parent = quadParent.transform;
 		return true;
 	}
 
 	private void ShowQuad(List<GameObject> pool, ref int used, int x, int y, float z, float scale, Material material)
 	{
 		// A destroyed slot is replaced in place, so indexes stay aligned with the used count.
-		GameObject val = ((used < pool.Count) ? pool[used] : null);
-		if ((Object)val == (Object)null)
+		GameObject quad = ((used < pool.Count) ? pool[used] : null);
+		if (quad == null)
 		{
-			val = CreateQuad();
-			if ((Object)val == (Object)null)
+			quad = CreateQuad();
+			if (quad == null)
 			{
 				// The used count is not advanced when no quad could be made.
 				return;
 			}
 			if (used < pool.Count)
 			{
-				pool[used] = val;
+				pool[used] = quad;
 			}
 			else
 			{
-				pool.Add(val);
+				pool.Add(quad);
 			}
 		}
-		Transform transform = val.transform;
-		transform.localPosition = new Vector3((float)x, (float)y, z);
-		transform.localRotation = Quaternion.identity;
-		transform.localScale = new Vector3(scale, scale, 1f);
-		MeshRenderer component = val.GetComponent<MeshRenderer>();
-		if ((Object)component != (Object)null && (Object)((Renderer)component).sharedMaterial != (Object)material)
+		Transform quadTransform = quad.transform;
+		quadTransform.localPosition = new Vector3(x, y, z);
+		quadTransform.localRotation = Quaternion.identity;
+		quadTransform.localScale = new Vector3(scale, scale, 1f);
+		MeshRenderer meshRenderer = quad.GetComponent<MeshRenderer>();
+		if (meshRenderer != null && meshRenderer.sharedMaterial != material)
 		{
-			((Renderer)component).sharedMaterial = material;
+			meshRenderer.sharedMaterial = material;
 		}
-		if (!val.activeSelf)
+		if (!quad.activeSelf)
 		{
-			val.SetActive(true);
+			quad.SetActive(true);
 		}
 		used++;
 	}
 
 	private void ShowLine(Vector2 cellCenter, Vector2 partCenter, Material material)
 	{
-		Vector2 val = partCenter - cellCenter;
-		float magnitude = val.magnitude;
-		if (!(magnitude < 0.02f))
+		Vector2 offset = partCenter - cellCenter;
+		float magnitude = offset.magnitude;
+		if (!(magnitude < LineMinLength))
 		{
 			// Unit quad stretched to the length, centred on the midpoint and turned by atan2 in
 			// degrees. Cell (2,3) with offset (1,1) gives centre (2.5,3.5), 45° and length 1.414.
-			ShowQuad(m_lines, ref m_usedLines, (cellCenter + partCenter) * 0.5f, Mathf.Atan2(val.y, val.x) * 57.29578f, new Vector2(magnitude, 0.09f), -0.45f, material);
+			ShowQuad(m_lines, ref m_usedLines, (cellCenter + partCenter) * 0.5f, Mathf.Atan2(offset.y, offset.x) * 57.29578f, new Vector2(magnitude, LineThickness), LineZ, material);
 		}
 	}
 
 	private void ShowQuad(List<GameObject> pool, ref int used, Vector2 center, float angleDeg, Vector2 size, float z, Material material)
 	{
-		GameObject val = ((used < pool.Count) ? pool[used] : null);
-		if ((Object)val == (Object)null)
+		GameObject quad = ((used < pool.Count) ? pool[used] : null);
+		if (quad == null)
 		{
-			val = CreateQuad();
-			if ((Object)val == (Object)null)
+			quad = CreateQuad();
+			if (quad == null)
 			{
 				return;
 			}
 			if (used < pool.Count)
 			{
-				pool[used] = val;
+				pool[used] = quad;
 			}
 			else
 			{
-				pool.Add(val);
+				pool.Add(quad);
 			}
 		}
-		Transform transform = val.transform;
-		transform.localPosition = new Vector3(center.x, center.y, z);
-		transform.localRotation = Quaternion.Euler(0f, 0f, angleDeg);
-		transform.localScale = new Vector3(size.x, size.y, 1f);
-		MeshRenderer component = val.GetComponent<MeshRenderer>();
-		if ((Object)component != (Object)null && (Object)((Renderer)component).sharedMaterial != (Object)material)
+		Transform quadTransform = quad.transform;
+		quadTransform.localPosition = new Vector3(center.x, center.y, z);
+		quadTransform.localRotation = Quaternion.Euler(0f, 0f, angleDeg);
+		quadTransform.localScale = new Vector3(size.x, size.y, 1f);
+		MeshRenderer meshRenderer = quad.GetComponent<MeshRenderer>();
+		if (meshRenderer != null && meshRenderer.sharedMaterial != material)
 		{
-			((Renderer)component).sharedMaterial = material;
+			meshRenderer.sharedMaterial = material;
 		}
-		if (!val.activeSelf)
+		if (!quad.activeSelf)
 		{
-			val.SetActive(true);
+			quad.SetActive(true);
 		}
 		used++;
 	}
@@ -280,7 +280,7 @@ public class PartGridOverlay : MonoBehaviour
 	{
 		for (int i = count; i < pool.Count; i++)
 		{
-			if ((Object)pool[i] != (Object)null && pool[i].activeSelf)
+			if (pool[i] != null && pool[i].activeSelf)
 			{
 				pool[i].SetActive(false);
 			}
@@ -294,45 +294,45 @@ public class PartGridOverlay : MonoBehaviour
 			return null;
 		}
 		Mesh sharedQuadMesh = HintButtonPopup.GetSharedQuadMesh();
-		GameObject val;
-		if ((Object)sharedQuadMesh == (Object)null)
+		GameObject quad;
+		if (sharedQuadMesh == null)
 		{
-			val = GameObject.CreatePrimitive(PrimitiveType.Quad);
+			quad = GameObject.CreatePrimitive(PrimitiveType.Quad);
 			// The primitive's collider is removed so overlay quads stay out of physics queries.
-			Object.Destroy((Object)val.GetComponent<Collider>());
+			Object.Destroy(quad.GetComponent<Collider>());
 		}
 		else
 		{
-			val = new GameObject("Cell");
-			val.AddComponent<MeshFilter>().sharedMesh = sharedQuadMesh;
-			val.AddComponent<MeshRenderer>();
+			quad = new GameObject("Cell");
+			quad.AddComponent<MeshFilter>().sharedMesh = sharedQuadMesh;
+			quad.AddComponent<MeshRenderer>();
 		}
-		((Object)val).name = "Cell";
+		quad.name = "Cell";
 		// The layer and the Popup sorting layer come from the UI, so the UI camera draws the
 		// quads.
-		val.layer = ((Component)m_parent).gameObject.layer;
-		val.transform.SetParent(m_parent, false);
-		MeshRenderer component = val.GetComponent<MeshRenderer>();
-		if ((Object)component != (Object)null)
+		quad.layer = m_parent.gameObject.layer;
+		quad.transform.SetParent(m_parent, false);
+		MeshRenderer meshRenderer = quad.GetComponent<MeshRenderer>();
+		if (meshRenderer != null)
 		{
-			((Renderer)component).sortingLayerName = "Popup";
-			((Renderer)component).sortingOrder = -5;
+			meshRenderer.sortingLayerName = "Popup";
+			meshRenderer.sortingOrder = -5;
 		}
-		val.SetActive(false);
-		return val;
+		quad.SetActive(false);
+		return quad;
 	}
 
 	private Material GetLineMaterial()
 	{
-		if ((Object)m_lineMaterial == (Object)null)
+		if (m_lineMaterial == null)
 		{
 			// Falls back to Sprites/Default when the custom shader can't be loaded.
-			Shader val = INUnity.LoadShader("Unlit_ColorTransparent");
-			if ((Object)val == (Object)null)
+			Shader shader = INUnity.LoadShader("Unlit_ColorTransparent");
+			if (shader == null)
 			{
-				val = Shader.Find("Sprites/Default");
+				shader = Shader.Find("Sprites/Default");
 			}
-			m_lineMaterial = new Material(val);
+			m_lineMaterial = new Material(shader);
 			m_lineMaterial.color = LineColor;
 		}
 		return m_lineMaterial;
@@ -340,14 +340,14 @@ public class PartGridOverlay : MonoBehaviour
 
 	private static Material GetMarkerMaterial()
 	{
-		if ((Object)s_markerMaterial == (Object)null)
+		if (s_markerMaterial == null)
 		{
-			Shader val = INUnity.LoadShader("Unlit_ColorTransparent");
-			if ((Object)val == (Object)null)
+			Shader shader = INUnity.LoadShader("Unlit_ColorTransparent");
+			if (shader == null)
 			{
-				val = Shader.Find("Sprites/Default");
+				shader = Shader.Find("Sprites/Default");
 			}
-			s_markerMaterial = new Material(val);
+			s_markerMaterial = new Material(shader);
 			s_markerMaterial.color = new Color(0.95f, 0.97f, 1f, 0.85f);
 		}
 		return s_markerMaterial;
