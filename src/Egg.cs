@@ -334,7 +334,7 @@ public class Egg : BasePart {
         m_enabled = enabled;
 
         switch (customPartIndex) {
-            case 2:
+            case (int)EggManager.EggType.AllMassless:
 
                 if (m_enabled) {
                     if (IsDiagonalRotation()) {
@@ -352,15 +352,15 @@ public class Egg : BasePart {
                         // Enable masslessness for all parts in the connected component
                         foreach (var part in contraption.Parts) {
                             if (part.ConnectedComponent == ConnectedComponent) {
-                                if (part is Umbrella epic) {
-                                    if (epic.m_partTier == PartTier.Epic) {
-                                        m_originalUmbrellaOutputs[epic] = (epic.m_forceMultiplier, epic.m_lateralForceMultiplier, epic.m_steeringMultiplier);
+                                if (part is Umbrella umbrella) {
+                                    if (umbrella.m_partTier == PartTier.Epic) {
+                                        m_originalUmbrellaOutputs[umbrella] = (umbrella.m_forceMultiplier, umbrella.m_lateralForceMultiplier, umbrella.m_steeringMultiplier);
                                         // Epic umbrellas are not made light; their outputs are
                                         // raised instead, with the previous values kept for
                                         // restoring.
-                                        epic.m_forceMultiplier = kMasslessUmbrellaLiftMultiplier;
-                                        epic.m_lateralForceMultiplier = kMasslessUmbrellaLateralForceMultiplier;
-                                        epic.m_steeringMultiplier = kMasslessUmbrellaSteeringMultiplier;
+                                        umbrella.m_forceMultiplier = kMasslessUmbrellaLiftMultiplier;
+                                        umbrella.m_lateralForceMultiplier = kMasslessUmbrellaLateralForceMultiplier;
+                                        umbrella.m_steeringMultiplier = kMasslessUmbrellaSteeringMultiplier;
                                     }
                                 } else if (!(part is PoweredUmbrella)) {
                                     foreach (var rb in part.GetRigidbodies()) {
@@ -414,7 +414,7 @@ public class Egg : BasePart {
                     }
                 }
                 break;
-            case 3:
+            case (int)EggManager.EggType.NoCollision:
                 if (!m_enabled) {
                     // Restore collisions for colliders that were disabled
                     foreach (var c in m_colliders) {
@@ -437,7 +437,7 @@ public class Egg : BasePart {
                     return;
                 }
                 break;
-            case 4:
+            case (int)EggManager.EggType.NoCollisionExceptConnected:
                 if (!m_enabled) {
                     // Restore collisions for colliders that were disabled
                     foreach (var c in m_colliders) {
@@ -481,7 +481,7 @@ public class Egg : BasePart {
                 continue;
             }
             var egg = part as Egg;
-            if (egg != null && egg.customPartIndex == 2 && egg.m_enabled && egg.IsDiagonalRotation()) {
+            if (egg != null && egg.customPartIndex == (int)EggManager.EggType.AllMassless && egg.m_enabled && egg.IsDiagonalRotation()) {
                 return true;
             }
         }
@@ -497,7 +497,7 @@ public class Egg : BasePart {
                 continue;
             }
             var egg = part as Egg;
-            if (egg != null && egg.customPartIndex == 2 && egg.m_enabled && egg.m_masslessApplied) {
+            if (egg != null && egg.customPartIndex == (int)EggManager.EggType.AllMassless && egg.m_enabled && egg.m_masslessApplied) {
                 return true;
             }
         }
@@ -517,7 +517,7 @@ public class Egg : BasePart {
             }
             var egg = part as Egg;
             // Diagonal siblings are left alone; they only ever change gravity.
-            if (egg != null && egg.customPartIndex == 2 && egg.m_enabled && !egg.m_gravityFreeMode) {
+            if (egg != null && egg.customPartIndex == (int)EggManager.EggType.AllMassless && egg.m_enabled && !egg.m_gravityFreeMode) {
                 egg.SetEnabled(false);
                 egg.SetEnabled(true);
             }
@@ -555,16 +555,16 @@ public class Egg : BasePart {
             case (int)EggManager.EggType.Physics:
                 Rigidbody thisRb = rigidbody;
                 float thisMass = thisRb.mass;
-                Vector3 thisTransform = thisRb.position;
+                Vector3 thisPosition = thisRb.position;
                 float force = INSettings.GetFloat(INFeature.GravityEggForce);
                 float innerRadius = INSettings.GetFloat(INFeature.GravityEggInnerRadius);
                 float outerRadius = INSettings.GetFloat(INFeature.GravityEggOuterRadius);
                 foreach (Rigidbody rb in INContraption.Instance.GetComponentsList<Rigidbody>()) {
-                    Vector3 transform = rb.position;
+                    Vector3 bodyPosition = rb.position;
                     // The vector points from the body to the egg, so the force pulls toward the
                     // egg.
-                    float x = thisTransform.x - transform.x;
-                    float y = thisTransform.y - transform.y;
+                    float x = thisPosition.x - bodyPosition.x;
+                    float y = thisPosition.y - bodyPosition.y;
                     float distance = Mathf.Sqrt(x * x + y * y);
                     if (distance < outerRadius) {
                         float radialScale = RadialEnvelope(distance, innerRadius);
@@ -722,10 +722,10 @@ public class Egg : BasePart {
             if (part == null || part.ConnectedComponent != ConnectedComponent) {
                 continue;
             }
-            if (part is Umbrella epic) {
-                if (epic.m_partTier == PartTier.Epic && m_originalUmbrellaOutputs != null
-                        && !m_originalUmbrellaOutputs.ContainsKey(epic)) {
-                    m_originalUmbrellaOutputs[epic] = (epic.m_forceMultiplier, epic.m_lateralForceMultiplier, epic.m_steeringMultiplier);
+            if (part is Umbrella umbrella) {
+                if (umbrella.m_partTier == PartTier.Epic && m_originalUmbrellaOutputs != null
+                        && !m_originalUmbrellaOutputs.ContainsKey(umbrella)) {
+                    m_originalUmbrellaOutputs[umbrella] = (umbrella.m_forceMultiplier, umbrella.m_lateralForceMultiplier, umbrella.m_steeringMultiplier);
                 }
                 continue;
             }
