@@ -51,28 +51,28 @@ public sealed class INFrameProbe : MonoBehaviour
     /// reads fixed indices: 0 Instantiate, 1 Destroy, 2 Physics.Simulate, 3 GC.Alloc, 4 GC.Collect.
     /// Reordering the candidate table changes what each log field shows.
     /// </summary>
-    private Recorder[] s_recorders;
-    private bool[] s_recorderValid;
-    private long[] s_prevCount;
-    private long[] s_prevNanoseconds;
+    private Recorder[] m_recorders;
+    private bool[] m_recorderValid;
+    private long[] m_prevCount;
+    private long[] m_prevNanoseconds;
 
     /// <summary>
-    /// -1 means not counted yet. Because s_nextChildCountAt starts at 0, the first SampleChildCount
+    /// -1 means not counted yet. Because m_nextChildCountAt starts at 0, the first SampleChildCount
     /// call always does a real count.
     /// </summary>
-    private int s_lastChildCount = -1;
-    private float s_nextChildCountAt;
+    private int m_lastChildCount = -1;
+    private float m_nextChildCountAt;
     /// <summary>
     /// Starts at 0, so the first Update prints a summary immediately.
     /// </summary>
-    private float s_nextSummaryAt;
-    private int s_frameCount;
-    private float s_worstFrameMs;
-    private long s_totalInstantiate;
-    private long s_totalDestroy;
-    private bool s_startupReported;
-    private Unity.Profiling.ProfilerRecorder s_objectCountRecorder;
-    private bool s_objectCountValid;
+    private float m_nextSummaryAt;
+    private int m_frameCount;
+    private float m_worstFrameMs;
+    private long m_totalInstantiate;
+    private long m_totalDestroy;
+    private bool m_startupReported;
+    private Unity.Profiling.ProfilerRecorder m_objectCountRecorder;
+    private bool m_objectCountValid;
 
     /// <summary>
     /// 场景加载后自动创建一个常驻节点并挂上探针；已存在时不重复创建。
@@ -99,10 +99,10 @@ public sealed class INFrameProbe : MonoBehaviour
 
     private void Awake()
     {
-        s_recorders = new Recorder[s_markerCandidates.Length];
-        s_recorderValid = new bool[s_markerCandidates.Length];
-        s_prevCount = new long[s_markerCandidates.Length];
-        s_prevNanoseconds = new long[s_markerCandidates.Length];
+        m_recorders = new Recorder[s_markerCandidates.Length];
+        m_recorderValid = new bool[s_markerCandidates.Length];
+        m_prevCount = new long[s_markerCandidates.Length];
+        m_prevNanoseconds = new long[s_markerCandidates.Length];
 
         for (int i = 0; i < s_markerCandidates.Length; i++)
         {
@@ -119,16 +119,16 @@ public sealed class INFrameProbe : MonoBehaviour
                 recorder = null;
             }
 
-            s_recorders[i] = recorder;
-            s_recorderValid[i] = recorder != null;
+            m_recorders[i] = recorder;
+            m_recorderValid[i] = recorder != null;
 
             if (recorder != null)
             {
                 recorder.enabled = true;
-                // Seeding the previous values here keeps the readings seen at Awake; ReadDelta
+                // Seeding the previous values here keeps the readings seen at Awake; ReadLastFrame
                 // reports the recorder's last-frame values directly.
-                s_prevCount[i] = recorder.sampleBlockCount;
-                s_prevNanoseconds[i] = recorder.elapsedNanoseconds;
+                m_prevCount[i] = recorder.sampleBlockCount;
+                m_prevNanoseconds[i] = recorder.elapsedNanoseconds;
             }
         }
 
@@ -150,8 +150,8 @@ public sealed class INFrameProbe : MonoBehaviour
                 Unity.Profiling.ProfilerRecorderOptions.Default);
             if (recorder.Valid)
             {
-                s_objectCountRecorder = recorder;
-                s_objectCountValid = true;
+                m_objectCountRecorder = recorder;
+                m_objectCountValid = true;
                 break;
             }
             // Each recorder that fails is disposed at once. At most one recorder is kept, and
@@ -162,10 +162,10 @@ public sealed class INFrameProbe : MonoBehaviour
 
     private void OnDestroy()
     {
-        if (s_objectCountValid)
+        if (m_objectCountValid)
         {
-            s_objectCountRecorder.Dispose();
-            s_objectCountValid = false;
+            m_objectCountRecorder.Dispose();
+            m_objectCountValid = false;
         }
     }
 
@@ -174,21 +174,21 @@ public sealed class INFrameProbe : MonoBehaviour
         // Unscaled time keeps a paused or slowed timeScale from hiding long frames. A delta of
         // 0.065 s gives 65 ms.
         float frameMs = Time.unscaledDeltaTime * 1000f;
-        s_frameCount++;
-        if (frameMs > s_worstFrameMs)
+        m_frameCount++;
+        if (frameMs > m_worstFrameMs)
         {
-            s_worstFrameMs = frameMs;
+            m_worstFrameMs = frameMs;
         }
 
         // 差值窗口是"上一次 Update 到本次 Update"。
-        long instantiateCount = ReadDelta(0, out long instantiateMs);
-        long destroyCount = ReadDelta(1, out long destroyMs);
-        long simulateCount = ReadDelta(2, out long simulateMs);
+        long instantiateCount = ReadLastFrame(0, out long instantiateMs);
+        long destroyCount = ReadLastFrame(1, out long destroyMs);
+        long simulateCount = ReadLastFrame(2, out long simulateMs);
         // Missing recorders return -1, and the > 0 checks below keep that -1 out of the totals.
-        long allocCount = ReadDelta(3, out _);
-        long collectCount = ReadDelta(4, out _);
-        if (instantiateCount > 0) s_totalInstantiate += instantiateCount;
-        if (destroyCount > 0) s_totalDestroy += destroyCount;
+        long allocCount = ReadLastFrame(3, out _);
+        long collectCount = ReadLastFrame(4, out _);
+        if (instantiateCount > 0) m_totalInstantiate += instantiateCount;
+        if (destroyCount > 0) m_totalDestroy += destroyCount;
 
         // Uses >=, so a frame of exactly 50 ms is logged.
         if (frameMs >= LongFrameThresholdMs)
@@ -206,16 +206,16 @@ public sealed class INFrameProbe : MonoBehaviour
             Debug.Log(sb.ToString());
         }
 
-        if (Time.unscaledTime >= s_nextSummaryAt)
+        if (Time.unscaledTime >= m_nextSummaryAt)
         {
             // The next deadline counts from now rather than from the previous deadline. A late
             // frame therefore pushes all later summaries back.
-            s_nextSummaryAt = Time.unscaledTime + SummaryIntervalSeconds;
+            m_nextSummaryAt = Time.unscaledTime + SummaryIntervalSeconds;
             Debug.Log("[帧探针] 汇总："
-                + "帧数 " + s_frameCount
-                + " | 最长帧 " + s_worstFrameMs.ToString("F1")
-                + " ms | Instantiate 累计 " + (s_recorderValid[0] ? s_totalInstantiate.ToString() : "未采到")
-                + " | Destroy 累计 " + (s_recorderValid[1] ? s_totalDestroy.ToString() : "未采到")
+                + "帧数 " + m_frameCount
+                + " | 最长帧 " + m_worstFrameMs.ToString("F1")
+                + " ms | Instantiate 累计 " + (m_recorderValid[0] ? m_totalInstantiate.ToString() : "未采到")
+                + " | Destroy 累计 " + (m_recorderValid[1] ? m_totalDestroy.ToString() : "未采到")
                 + " | 已加载对象 " + FormatObjectCount()
                 + " | 引擎内存 " + (UnityEngine.Profiling.Profiler.GetTotalAllocatedMemoryLong() / (1024L * 1024L)).ToString()
                 + "/" + (UnityEngine.Profiling.Profiler.GetTotalReservedMemoryLong() / (1024L * 1024L)).ToString()
@@ -223,17 +223,17 @@ public sealed class INFrameProbe : MonoBehaviour
             );
             // These reset after every summary, so each summary and the snapshot's longest frame
             // cover only the current window.
-            s_frameCount = 0;
-            s_worstFrameMs = 0f;
-            s_totalInstantiate = 0;
-            s_totalDestroy = 0;
+            m_frameCount = 0;
+            m_worstFrameMs = 0f;
+            m_totalInstantiate = 0;
+            m_totalDestroy = 0;
         }
 
-        if (!s_startupReported)
+        if (!m_startupReported)
         {
             // Set before reporting, so the validity line is printed once, right after the first
             // summary.
-            s_startupReported = true;
+            m_startupReported = true;
             // 最早的一行需要说清楚哪些采样口真正挂上了采样；否则后续全 -1 无从判断。
             ReportRecorderValidity();
         }
@@ -244,7 +244,7 @@ public sealed class INFrameProbe : MonoBehaviour
                 + "ConstructionUI 子节点 " + SampleChildCount()
                 + " | Instantiate 累计 " + CumulativeCount(0)
                 + " | Destroy 累计 " + CumulativeCount(1)
-                + " | 最长帧 " + s_worstFrameMs.ToString("F1") + " ms"
+                + " | 最长帧 " + m_worstFrameMs.ToString("F1") + " ms"
             );
         }
     }
@@ -252,33 +252,32 @@ public sealed class INFrameProbe : MonoBehaviour
     /// <summary>返回 Instantiate（0）或 Destroy（1）本汇总窗口内累计的样本数；读不到返回 -1。</summary>
     private long CumulativeCount(int index)
     {
-        if (s_recorders == null || index >= s_recorders.Length || !s_recorderValid[index])
+        if (m_recorders == null || index >= m_recorders.Length || !m_recorderValid[index])
         {
             return -1;
         }
-        return index == 0 ? s_totalInstantiate : s_totalDestroy;
+        return index == 0 ? m_totalInstantiate : m_totalDestroy;
     }
 
-    private long ReadDelta(int index, out long elapsedMilliseconds)
+    private long ReadLastFrame(int index, out long elapsedMilliseconds)
     {
         elapsedMilliseconds = 0;
-        if (s_recorders == null || index >= s_recorders.Length || !s_recorderValid[index])
+        if (m_recorders == null || index >= m_recorders.Length || !m_recorderValid[index])
         {
             return -1;
         }
-        Recorder recorder = s_recorders[index];
+        Recorder recorder = m_recorders[index];
         long count = recorder.sampleBlockCount;
         long nanoseconds = recorder.elapsedNanoseconds;
         // The recorder already reports only the previous frame, so its values are used as is.
-        long countDelta = count;
         // Integer division truncates. 1,999,999 ns becomes 1 ms, and any time under 1 ms shows as
         // 0.
         elapsedMilliseconds = nanoseconds / 1_000_000L;
-        s_prevCount[index] = count;
-        s_prevNanoseconds[index] = nanoseconds;
+        m_prevCount[index] = count;
+        m_prevNanoseconds[index] = nanoseconds;
         // A negative reading reports 0 rather than a negative count. The stored previous
         // values are still updated.
-        return countDelta >= 0 ? countDelta : 0;
+        return count >= 0 ? count : 0;
     }
 
     private static string FormatCount(long count, long milliseconds)
@@ -293,11 +292,11 @@ public sealed class INFrameProbe : MonoBehaviour
 
     private string FormatObjectCount()
     {
-        if (!s_objectCountValid)
+        if (!m_objectCountValid)
         {
             return "未采到";
         }
-        long value = s_objectCountRecorder.CurrentValue;
+        long value = m_objectCountRecorder.CurrentValue;
         // A negative reading is shown the same way as a missing recorder.
         return value >= 0 ? value.ToString() : "未采到";
     }
@@ -308,29 +307,29 @@ public sealed class INFrameProbe : MonoBehaviour
     /// </summary>
     private int SampleChildCount()
     {
-        if (Time.unscaledTime < s_nextChildCountAt)
+        if (Time.unscaledTime < m_nextChildCountAt)
         {
-            return s_lastChildCount;
+            return m_lastChildCount;
         }
         // Long-frame lines, summaries and snapshots share this 0.5 s cache, so lines within the
         // window can show the same count.
-        s_nextChildCountAt = Time.unscaledTime + 0.5f;
+        m_nextChildCountAt = Time.unscaledTime + 0.5f;
         // Passing true also finds an inactive ConstructionUI.
         ConstructionUI ui = FindObjectOfType<ConstructionUI>(true);
-        s_lastChildCount = ui == null ? -1 : ui.transform.childCount;
-        return s_lastChildCount;
+        m_lastChildCount = ui == null ? -1 : ui.transform.childCount;
+        return m_lastChildCount;
     }
 
     private void ReportRecorderValidity()
     {
         StringBuilder sb = new StringBuilder(128);
         sb.Append("[帧探针] Recorder 可用性：");
-        for (int i = 0; i < s_recorders.Length; i++)
+        for (int i = 0; i < m_recorders.Length; i++)
         {
             if (i > 0) sb.Append("，");
             // The label is always the first candidate name, even when a later fallback name is the
             // one that matched.
-            sb.Append(s_markerCandidates[i][0]).Append('=').Append(s_recorderValid[i] ? "可用" : "不可用");
+            sb.Append(s_markerCandidates[i][0]).Append('=').Append(m_recorderValid[i] ? "可用" : "不可用");
         }
         Debug.Log(sb.ToString());
     }
