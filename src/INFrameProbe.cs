@@ -180,7 +180,7 @@ public sealed class INFrameProbe : MonoBehaviour
             m_worstFrameMs = frameMs;
         }
 
-        // 差值窗口是"上一次 Update 到本次 Update"。
+        // 读数是录制器上一帧的值。
         long instantiateCount = ReadLastFrame(0, out long instantiateMs);
         long destroyCount = ReadLastFrame(1, out long destroyMs);
         long simulateCount = ReadLastFrame(2, out long simulateMs);
