@@ -320,8 +320,8 @@ public class ContraptionPhysicsOptimizer : MonoBehaviour
 
         foreach (KeyValuePair<long, List<int>> item in m_sameComponentBuckets)
         {
-            int coordX = MakeCellKeyX(item.Key);
-            int coordY = MakeCellKeyY(item.Key);
+            int coordX = CellKeyX(item.Key);
+            int coordY = CellKeyY(item.Key);
             List<int> cellParts = item.Value;
             for (int i = 0; i < cellParts.Count; i++)
             {
@@ -400,14 +400,14 @@ public class ContraptionPhysicsOptimizer : MonoBehaviour
         return ((long)coordX << 32) ^ (uint)coordY;
     }
 
-    private static int MakeCellKeyX(long cellKey)
+    private static int CellKeyX(long cellKey)
     {
         // An arithmetic shift gives back a negative X; the low-32 cast below gives back a negative
         // Y.
         return (int)(cellKey >> 32);
     }
 
-    private static int MakeCellKeyY(long cellKey)
+    private static int CellKeyY(long cellKey)
     {
         return (int)(cellKey & 0xffffffffL);
     }

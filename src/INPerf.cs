@@ -177,16 +177,16 @@ public static class INPerf
             return;
         }
 
-        GameObject object_ = new GameObject("INPerfHost");
+        GameObject hostObject = new GameObject("INPerfHost");
         // HideAndDontSave keeps the host out of the hierarchy and out of saved scenes;
         // DontDestroyOnLoad keeps it alive across scene changes.
-        object_.hideFlags = HideFlags.HideAndDontSave;
-        UnityEngine.Object.DontDestroyOnLoad(object_);
-        INPerfHost host = object_.AddComponent<INPerfHost>();
+        hostObject.hideFlags = HideFlags.HideAndDontSave;
+        UnityEngine.Object.DontDestroyOnLoad(hostObject);
+        INPerfHost host = hostObject.AddComponent<INPerfHost>();
         if (host == null)
         {
             s_hostFailed = true;
-            UnityEngine.Object.Destroy(object_);
+            UnityEngine.Object.Destroy(hostObject);
             return;
         }
 
@@ -549,11 +549,11 @@ public static class INPerf
             // Trimming runs only after a successful write, so the new file is counted among the 20
             // kept.
             TrimCsvFiles(directory);
-            Debug.Log("[性能] CSV 已写出：" + path);
+            Debug.Log(LogPrefix + " CSV 已写出：" + path);
         }
         catch (Exception ex)
         {
-            Debug.Log("[性能] CSV 写出失败（已忽略）：" + ex.Message);
+            Debug.Log(LogPrefix + " CSV 写出失败（已忽略）：" + ex.Message);
         }
     }
 
@@ -591,7 +591,7 @@ public static class INPerf
         }
         catch (Exception ex)
         {
-            Debug.Log("[性能] CSV 清理失败（已忽略）：" + ex.Message);
+            Debug.Log(LogPrefix + " CSV 清理失败（已忽略）：" + ex.Message);
         }
     }
 

@@ -17,12 +17,12 @@ public class PartLevitation : WPFMonoBehaviour
 
 	private void FixedUpdate()
 	{
-		if ((Object)rigidbody != (Object)null)
+		if (rigidbody != null)
 		{
 			// enclosedForce applies while the part is enclosed, force otherwise, every physics
 			// step.
-			float num = (((Object)part.enclosedInto != (Object)null) ? enclosedForce : force);
-			rigidbody.AddForce(Vector3.up * num, ForceMode.Force);
+			float lift = ((part.enclosedInto != null) ? enclosedForce : force);
+			rigidbody.AddForce(Vector3.up * lift, ForceMode.Force);
 		}
 	}
 }

@@ -109,17 +109,17 @@ public class PartLinkOverlay : MonoBehaviour
             if (part == null || part.Equals(null) || !PartPhysicsOverride.IsRemoteLinkAvailable(part))
                 continue;
 
-            PartPhysicsOverride p = PartPhysicsOverride.Find(part);
-            if (p == null || !p.RemoteLinkEnabled)
+            PartPhysicsOverride physicsOverride = PartPhysicsOverride.Find(part);
+            if (physicsOverride == null || !physicsOverride.RemoteLinkEnabled)
                 continue;
 
-            p.EnsureResolved(contraption);
+            physicsOverride.EnsureResolved(contraption);
             Vector2 center = PartCenter(part);
 
             int max = PartPhysicsOverride.GetRemoteLinkMax(part);
             for (var j = 0; j < max; j++)
             {
-                BasePart other = p.GetRemoteLink(j);
+                BasePart other = physicsOverride.GetRemoteLink(j);
                 if (other == null || other.Equals(null))
                     continue;
 
