@@ -33,8 +33,7 @@ namespace Innovation.OmniBlock
 		/// <summary>执行一段模块源码。返回 return 的值（多数时候为 null）。</summary>
 		public object Run(string source)
 		{
-			PyStmtList module = PyParser.Parse(source);
-			return Run(module);
+			return Run(PyParser.Parse(source));
 		}
 		public object Run(PyStmtList module)
 		{
@@ -462,10 +461,10 @@ namespace Innovation.OmniBlock
 		{
 			int paramCount = function.ParamNames.Length;
 			// 必填个数 = 参数数 - 默认值个数。
-			int requiredDefaults = 0;
+			int defaultedCount = 0;
 			for (int i = 0; i < function.Defaults.Length; i++)
-				if (function.Defaults[i] != null) { requiredDefaults = function.Defaults.Length - i; break; }
-			int requiredCount = paramCount - requiredDefaults;
+				if (function.Defaults[i] != null) { defaultedCount = function.Defaults.Length - i; break; }
+			int requiredCount = paramCount - defaultedCount;
 			// Keyword arguments count toward the total here, and their names are checked later
 			// against the parameter list. With varargs, any surplus is allowed past paramCount.
 			int provided = args.Length + (kwargs != null ? kwargs.Count : 0);
@@ -670,7 +669,7 @@ namespace Innovation.OmniBlock
 			if (a.Type == PyType.Str && b.Type == PyType.Int)
 			{
 				if (b.IntValue <= 0 || b.IntValue > 4096) return PyValue.Str(string.Empty);
-				StringBuilderCompat sb = new StringBuilderCompat();
+				System.Text.StringBuilder sb = new System.Text.StringBuilder();
 				for (long i = 0; i < b.IntValue; i++) sb.Append(a.StrValue);
 				return PyValue.Str(sb.ToString());
 			}
@@ -925,19 +924,6 @@ namespace Innovation.OmniBlock
 			// example, index -1 on length 3 maps to 2.
 			if (norm < 0 || norm >= length) throw PyError.Runtime("下标越界: " + i + "（长度 " + length + "）", line);
 			return (int)norm;
-		}
-		#endregion
-
-		#region 小工具
-		private sealed class StringBuilderCompat
-		{
-			private string m_text = string.Empty;
-			/// <summary>
-			/// Appending to a string copies it each time, so the cost grows with the total length.
-			/// OpMul keeps the repeat count at 4096 or less.
-			/// </summary>
-			public void Append(string s) { m_text += s ?? string.Empty; }
-			public override string ToString() { return m_text; }
 		}
 		#endregion
 	}

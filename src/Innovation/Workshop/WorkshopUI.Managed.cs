@@ -32,7 +32,7 @@ namespace Innovation.Workshop
             // The bottom inset keeps FooterHeight clear, and the 58 above it leaves room for the
             // tab bar, so the page sits between the two.
             rt.offsetMin = new Vector2(0, FooterHeight);          // 底部让页内自己的动作栏
-            rt.offsetMax = new Vector2(0f, -58f);                 // 顶部让出页签栏
+            rt.offsetMax = new Vector2(0f, -HeaderHeight);                 // 顶部让出页签栏
 
             Image bg = m_managedRoot.AddComponent<Image>();
             bg.sprite = m_rounded;
@@ -100,7 +100,7 @@ namespace Innovation.Workshop
             rt.anchorMax = new Vector2(1, 1);
             rt.pivot = new Vector2(0.5f, 1);
             rt.sizeDelta = new Vector2(0, PublishHeaderHeight);
-            rt.anchoredPosition = new Vector2(0f, -38f);
+            rt.anchoredPosition = new Vector2(0f, -PublishHeaderHeight);
 
             m_managedRescanButton = NewButton("Rescan", bar.transform, L("重新扫描", "RESCAN"));
             RectTransform rrt = m_managedRescanButton.GetComponent<RectTransform>();
@@ -256,8 +256,8 @@ namespace Innovation.Workshop
 
             GameObject go = NewUI("ManagedItem", m_managedListRoot.transform);
             LayoutElement le = go.AddComponent<LayoutElement>();
-            le.minHeight = 62f;
-            le.preferredHeight = 62f;
+            le.minHeight = PublishRowHeight;
+            le.preferredHeight = PublishRowHeight;
 
             Image bg = go.AddComponent<Image>();
             bg.sprite = m_rounded;
@@ -267,11 +267,11 @@ namespace Innovation.Workshop
             row.Background = bg;
             row.Root = go;
 
-            TMP_Text t = NewText("Title", go.transform, 18f, TextAlignmentOptions.Left);
-            t.color = TextColor;
-            t.text = (string.IsNullOrEmpty(item.Name) ? item.Id : item.Name)
+            TMP_Text title = NewText("Title", go.transform, 18f, TextAlignmentOptions.Left);
+            title.color = TextColor;
+            title.text = (string.IsNullOrEmpty(item.Name) ? item.Id : item.Name)
                    + "  v" + (string.IsNullOrEmpty(item.Version) ? "?" : item.Version);
-            PlaceRowLine(t.rectTransform, -58f, -144f, -6f, 24f);
+            PlaceRowLine(title.rectTransform, -58f, -144f, -6f, 24f);
 
             TMP_Text meta = NewText("Meta", go.transform, 14f, TextAlignmentOptions.Left);
             meta.color = DimTextColor;
@@ -290,9 +290,7 @@ namespace Innovation.Workshop
             brt.anchoredPosition = new Vector2(-10f, 0f);
             Image ubg = uninstall.GetComponent<Image>();
             if (ubg != null) ubg.color = CloseColor;
-            // The lambda captures a local copy of item, so each button uninstalls its own package.
-            PublishItem captured = item;
-            uninstall.onClick.AddListener(() => AskUninstall(captured));
+            uninstall.onClick.AddListener(() => AskUninstall(item));
 
             return row;
         }
@@ -394,12 +392,12 @@ namespace Innovation.Workshop
                     return L("已删文件；内存卸载跳过（INAddonManager 还没就绪），重启游戏后彻底生效",
                         "file deleted; in-memory unload skipped (INAddonManager not ready) — restart the game to finish");
 
-                INAddonManager.AddonPackageManager package = manager.PackageManager;
-                if (package == null)
+                INAddonManager.AddonPackageManager packageManager = manager.PackageManager;
+                if (packageManager == null)
                     return L("已删文件；内存卸载跳过（PackageManager 尚未初始化），重启游戏后彻底生效",
                         "file deleted; in-memory unload skipped (PackageManager not initialised) — restart the game to finish");
 
-                package.UnloadPackage(id);
+                packageManager.UnloadPackage(id);
                 return L("已从内存卸载（INAddonManager.UnloadPackage）", "unloaded from memory (INAddonManager.UnloadPackage)");
             }
             catch (Exception e)
