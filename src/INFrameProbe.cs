@@ -53,8 +53,6 @@ public sealed class INFrameProbe : MonoBehaviour
     /// </summary>
     private Recorder[] m_recorders;
     private bool[] m_recorderValid;
-    private long[] m_prevCount;
-    private long[] m_prevNanoseconds;
 
     /// <summary>
     /// -1 means not counted yet. Because m_nextChildCountAt starts at 0, the first SampleChildCount
@@ -101,8 +99,6 @@ public sealed class INFrameProbe : MonoBehaviour
     {
         m_recorders = new Recorder[s_markerCandidates.Length];
         m_recorderValid = new bool[s_markerCandidates.Length];
-        m_prevCount = new long[s_markerCandidates.Length];
-        m_prevNanoseconds = new long[s_markerCandidates.Length];
 
         for (int i = 0; i < s_markerCandidates.Length; i++)
         {
@@ -125,10 +121,6 @@ public sealed class INFrameProbe : MonoBehaviour
             if (recorder != null)
             {
                 recorder.enabled = true;
-                // Seeding the previous values here keeps the readings seen at Awake; ReadLastFrame
-                // reports the recorder's last-frame values directly.
-                m_prevCount[i] = recorder.sampleBlockCount;
-                m_prevNanoseconds[i] = recorder.elapsedNanoseconds;
             }
         }
 
@@ -273,10 +265,7 @@ public sealed class INFrameProbe : MonoBehaviour
         // Integer division truncates. 1,999,999 ns becomes 1 ms, and any time under 1 ms shows as
         // 0.
         elapsedMilliseconds = nanoseconds / 1_000_000L;
-        m_prevCount[index] = count;
-        m_prevNanoseconds[index] = nanoseconds;
-        // A negative reading reports 0 rather than a negative count. The stored previous
-        // values are still updated.
+        // A negative reading reports 0 rather than a negative count.
         return count >= 0 ? count : 0;
     }
 
